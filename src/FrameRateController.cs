@@ -1,0 +1,81 @@
+using UnityEngine;
+
+public class FrameRateController : MonoBehaviour {
+	public enum FrameRateMode {
+		Constant,
+		Progressive
+	}
+	
+	private static FrameRateController 	_instance;
+	
+	public FrameRateMode Mode = FrameRateMode.Constant;
+	
+	public int FrameRateTarget = 30;
+	
+	public int HighActivityFPS = 60;
+	public int LowActivityFPS = 30;
+	
+	/// <summary>
+	/// Starting at MinValue keeps Progressive mode at the low rate until DeclareActivity is called.
+	/// </summary>
+	private float _activityEnds = float.MinValue;
+	private int _lastValueSet = -1;
+	
+	/// <summary>
+	/// Only has an effect in Constant mode. Progressive mode ignores FrameRateTarget.
+	/// </summary>
+	public void SetHighTarget() {
+		FrameRateTarget = HighActivityFPS;
+	}
+
+	// Get the current instance, create it if necessary
+	public static FrameRateController Instance {
+		get {
+			// no instance so we create one
+			if(_instance == null) {
+				// Created on first access and kept across scene loads.
+				GameObject container = new GameObject();
+				container.name = "FrameRateController";
+				
+				DontDestroyOnLoad(container);
+				
+				_instance = container.AddComponent<FrameRateController>();
+			}
+
+			return _instance;
+		}
+
+	}
+	
+	public void Update() {
+
+		if(Mode == FrameRateMode.Constant) {
+			LazyFrameRate = FrameRateTarget;
+		} else {
+			if(Time.time < _activityEnds) {
+				LazyFrameRate = HighActivityFPS;
+			} else {
+				LazyFrameRate = LowActivityFPS;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Application.targetFrameRate is written only when the value changes, not on every frame.
+	/// </summary>
+	int LazyFrameRate {
+		set { 
+			if(_lastValueSet != value) { 
+				Application.targetFrameRate = value; 
+				_lastValueSet = value;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Only ever extends the window. At time 10 with an end of 15, DeclareActivity(2) keeps 15.
+	/// </summary>
+	public void DeclareActivity(float durationInSeconds) {
+		_activityEnds = Mathf.Max(_activityEnds, Time.time + durationInSeconds);
+	}
+}
