@@ -1,6 +1,5 @@
 using System;
 using Amazing.Maze_Generator;
-using Opencoding.Console;
 using DG.Tweening;
 using UnityEngine;
 

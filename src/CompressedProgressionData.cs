@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MonsterGame.Ranked;
 using UnityEngine;
 using JsonProperty = Newtonsoft.Json.JsonPropertyAttribute;
 using JsonIgnore = Newtonsoft.Json.JsonIgnoreAttribute;

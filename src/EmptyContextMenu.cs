@@ -4,7 +4,6 @@ using DG.Tweening;
 using UnityEngine;
 using UnityEngine.SocialPlatforms;
 
-using Opencoding.CommandHandlerSystem;
 
 
 /// <summary>

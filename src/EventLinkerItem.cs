@@ -5,9 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.Analytics;
 using DG.Tweening;
 using System.IO;
-using Utils = VallebexTools.Utils;
-using Opencoding.Console;
-using Assets.Scripts;
 
 public class EventLinkerItem : MonoBehaviour
 {

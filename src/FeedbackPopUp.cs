@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = Spin.Utils;
 
 /// <summary>
 /// Pop-up asking for feedback; accepting opens the support page, and either choice ends in the same

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using System.Collections.Generic;
 using DG.Tweening;
 using System;
-using Opencoding.Shared;
 using System.IO;
 
 public class FightManager

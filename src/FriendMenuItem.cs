@@ -1,7 +1,4 @@
 using System;
-using Opencoding.CommandHandlerSystem;
-using Opencoding.Console;
-using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;

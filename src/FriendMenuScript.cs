@@ -3,9 +3,6 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using Opencoding.CommandHandlerSystem;
-using Opencoding.Console;
-using Opencoding.Console.CommandHandlers;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -2,7 +2,6 @@ using System;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
-using ChestSpecialItem = PlayerData.ChestSpecialItem;
 
 /// <summary>
 /// Top bar behaviour. Every cached count starts at -1, which no real count equals, so the first

@@ -1,10 +1,3 @@
-using Com.Proyecto_Zendavo.Idle_Mmo.Unitaleart.Service;
-using LITJson;
-using Opencoding.CommandHandlerSystem;
-using Opencoding.Console;
-using SampleClassLibrary;
-using Stores;
-using Stores.Util;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

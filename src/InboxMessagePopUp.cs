@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = Spin.Utils;
 
 /// <summary>
 /// Shows one inbox message; the message type and gift decide which of accept/decline, claim or

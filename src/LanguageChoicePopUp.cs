@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = Spin.Utils;
 
 /// <summary>
 /// Language picker; row 0 is the automatic choice and row i is SupportedLocales[i - 1].

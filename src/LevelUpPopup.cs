@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = Spin.Utils;
 
 /// <summary>
 /// Level-up celebration showing the new limits and sending the level reward to the inbox.

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Utils = Spin.Utils;
 
 /// <summary>
 /// Notice shown without fading the background or scaling earlier pop-ups.

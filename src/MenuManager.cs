@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Amazing;
 using DG.Tweening;
-using Communication;
-using MonsterLove.StateMachine;
 
 // This class goal is to load/unload menu screens based on demande coming from the player
 // It loads the new menu in the PushMenu and unload it at PopMenu (because most of it are stateless)

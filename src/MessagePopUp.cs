@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System;
+using JALTAREL.Core;
 
 /// <summary>
 /// Message dialog with title, body, optional image and one button; call Configure before it is

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Opencoding.CommandHandlers;
 using System.Collections.Generic;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using AlsaroCustomUI;
 
 /// <summary>
 /// Lays out NbLine x NbColumn card slots in row-major order and forwards clicks from the cards

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using ZALTERIA;
+using ArmsDealer.Model;
 using UnityEngine;
 
 /// <summary>

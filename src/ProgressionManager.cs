@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameAnalyticsSDK;
-using MiniJSON;
 using UnityEngine;
-using Utils;
 
 
 public class ProgressionManager : InitialLoadable

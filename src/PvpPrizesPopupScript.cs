@@ -3,7 +3,6 @@ using UnityEngine;
 using DG.Tweening;
 using System;
 using UnityEngine.UI;
-using Opencoding.Console;
 
 /// <summary>
 /// Popup listing every PvP league with its prizes, highest league first, and scrolling to the

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using ZALTERIA;
 
 /// <summary>
 /// Tracks a player's position within one quest thread and the counter for its current quest.

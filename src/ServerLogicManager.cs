@@ -1,6 +1,4 @@
 using GameAnalyticsSDK;
-using MiniJSON;
-using Opencoding.CommandHandlerSystem;
 using Parse;
 using System;
 using System.Collections.Generic;

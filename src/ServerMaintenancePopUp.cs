@@ -1,4 +1,5 @@
 using System;
+using JALTAREL.Core;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using ZALTERIA;
+using ArmsDealer.Model;
 
 public class ServerProgression : CoreProgressionModel
 {

@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using ZALTERIA;
 
 /// <summary>
 /// Special item stack; created by id it starts with a count of 1.

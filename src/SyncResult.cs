@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SampleClassLibrary;
 
 /// <summary>
 /// Server reply to a sync of game progress, friends and inbox.

@@ -1,4 +1,3 @@
-using SampleClassLibrary;
 using System.Collections.Generic;
 
 /// <summary>

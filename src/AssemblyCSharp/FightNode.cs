@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Amazing.UI;
 using System.Collections.Generic;
 using Amazing.Maze_Generator;
 using Amazing;

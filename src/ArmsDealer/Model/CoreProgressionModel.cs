@@ -1,8 +1,6 @@
 using System;
-using Leguar.TotalJSON;
 using UnityEngine;
 using UnityEngine.Purchasing;
-using CognitoModel;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
@@ -58,7 +56,7 @@ namespace ArmsDealer.Model
     public CoreProgressionModel()
     {
       // -1 marks that no fight-token checkpoint has been taken yet.
-      this.FightTokensCheckPoint = (SecureValue<double>) -1.0;
+      this.FightTokensCheckPoint = (SecureValue<double>) (-1.0);
       this.FightTokensTimeSecured = new NonRewindableTimeStamp(DateTime.MinValue);
       this.nickName = string.Empty;
       this.NickNameTL = string.Empty;

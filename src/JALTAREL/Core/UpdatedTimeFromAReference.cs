@@ -9,8 +9,8 @@ namespace JALTAREL.Core
     public class UpdatedTimeFromAReference
     {
         /// <summary>
-        /// The stored difference is a signed value from UtcNow - value, and this flag picks the
-        /// sign in ReferenceTime. Copying only one of the two fields would give the wrong time.
+        /// The stored difference is a signed value from UtcNow - value; subtracting it gives the
+        /// reference back on either side of the device's clock.
         /// </summary>
         bool _isAdanced = false;
         TimeSpan _diffTime = new TimeSpan();
@@ -31,7 +31,7 @@ namespace JALTAREL.Core
                 if (_isAdanced)
                     newTime = DateTime.UtcNow - _diffTime;
                 else
-                    newTime = DateTime.UtcNow + _diffTime;
+                    newTime = DateTime.UtcNow - _diffTime;
                 // Converted to local time, matching the local-time comparisons used for promotion
                 // periods.
                 return newTime.ToLocalTime();
