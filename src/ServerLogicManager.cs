@@ -1860,7 +1860,7 @@ public class ServerLogicManager  {
                 ProgressionManager.Instance.SaveProgressionToDisk(true);
             }
 
-            AnalyticsManager.Instance.TrackErrorEvent(GA_Error.GAErrorSeverity.GAErrorSeverityCritical, "0070", "vRef failed sync " + cParam.param);
+            AnalyticsManager.Instance.TrackErrorEvent(GAErrorSeverity.Critical, "0070", "vRef failed sync " + cParam.param);
 
             if (_syncIsRequestedAfterReport)
             {
@@ -1929,7 +1929,7 @@ public class ServerLogicManager  {
 				ProgressionManager.Instance.SaveProgressionToDisk(true);
             }
 
-            AnalyticsManager.Instance.TrackErrorEvent(GA_Error.GAErrorSeverity.GAErrorSeverityCritical, "0072", "vRef failed sync TO");
+            AnalyticsManager.Instance.TrackErrorEvent(GAErrorSeverity.Critical, "0072", "vRef failed sync TO");
 
             if (_syncIsRequestedAfterReport)
             {

@@ -1,0 +1,18 @@
+// Stand-in for Unity (UnityEngine): RectOffset and TextAnchor, used by the UI layout groups.
+namespace UnityEngine
+{
+    public class RectOffset
+    {
+        public int left;
+        public int right;
+        public int top;
+        public int bottom;
+    }
+
+    public enum TextAnchor
+    {
+        UpperLeft, UpperCenter, UpperRight,
+        MiddleLeft, MiddleCenter, MiddleRight,
+        LowerLeft, LowerCenter, LowerRight
+    }
+}
