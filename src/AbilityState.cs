@@ -16,9 +16,9 @@ public class AbilityState {
     // Maps AbilityLevel 1..maxLevel onto 0..1, for example level 3 of 5 gives 0.5. A non-null
     // holder must be a PlayerMonster.
     float lvlmod = holder == null ? 0 : ((Holder as PlayerMonster).AbilityLevel-1) / (ability.maxLevel-1f);
-    // Instant and Forever trigger once. Other durations take the rounded DurationParam at this
+    // Once and Forever trigger once. Other durations take the rounded DurationParam at this
     // level.
-    if (this.Ability.Duration == AbilityDuration.Instant || this.Ability.Duration == AbilityDuration.Forever) {
+    if (this.Ability.Duration == AbilityDuration.Once || this.Ability.Duration == AbilityDuration.Forever) {
       this.TriggerCounter = 1;
     } else {
       this.TriggerCounter = Mathf.RoundToInt(AbilityDefinition.ParseParamValue(Ability.DurationParam,lvlmod, out ret));
@@ -29,7 +29,7 @@ public class AbilityState {
     AbilityAction action = this.Ability.Action;
     return action == AbilityAction.ChangeCriticalDamage || 
            action == AbilityAction.ChangeCriticalRate || 
-           action == AbilityAction.ChangeDamage ||
+           action == AbilityAction.ChangeAttackDamage ||
            action == AbilityAction.ChangeInitiative || 
            action == AbilityAction.ModifyElement;
   }

@@ -103,7 +103,7 @@ public class AllySelectionMenu : MenuListScript
 
         // On success, friend registrations are updated and the ally cache is refreshed only when
         // the server returned entries.
-        if (status == RequestResultType.Sucess)
+        if (status == RequestResultType.Success)
         {
             if (result.syncedFriends != null && result.syncedFriends.Count > 0)
             {

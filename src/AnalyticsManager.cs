@@ -154,8 +154,8 @@ public class AnalyticsManager
             return;
         try
         {
-            // GET counts as a source. Every other mode counts as a sink.
-            GAResourceFlowType type = mode == TransactionType.GET ? GAResourceFlowType.Source : GAResourceFlowType.Sink;
+            // A credit counts as a source. Every other mode counts as a sink.
+            GAResourceFlowType type = mode == TransactionType.Credit ? GAResourceFlowType.Source : GAResourceFlowType.Sink;
             GameAnalytics.NewResourceEvent(type, currency, amount, itemType, itemId);
         }
         catch (Exception e)

@@ -399,7 +399,7 @@ public class CampaignMenuScript : MenuListScript
 				GameObject tempItem = AddEventItemToList(record, newItemList, def);
 				if (tempItem != null)
 					newItem = tempItem;
-				ProgressionManager.Instance.PlayerData.SetEventSeen(def.Id);
+				ProgressionManager.Instance.PlayerData.SetEventSeen(def.Id, true);
 			}
 		}
 		newItemList.Sort(CompareEventItems);

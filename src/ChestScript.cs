@@ -199,7 +199,7 @@ public class ChestScript : MonoBehaviour
 
     private void DropStarBox(GameObject chestObj)
     {
-        LootFactory.Instance.DropMysteryBox(LootFactory.MysteryBoxType.StarBox, chestObj.transform, delay: 2.5f, explode: true);
+        LootFactory.Instance.DropMysteryBox(LootFactory.MysteryBoxType.StarBox, chestObj.transform, towardsCam: true);
         InGameHudView.Instance.SetSpecialItem("StarBox");
         TutorialManager.Instance.ShowFirstTimeTutorial("StarBox", FirstTimeTutoCallBack);
     }
@@ -256,7 +256,7 @@ public class ChestScript : MonoBehaviour
             // Gold is also the fallback for any content not handled above.
             int amount = _maze.ComputeGoldGainChest();
 
-            LootFactory.Instance.SpawnGold(amount, tmp.transform, delay: 2f, explode: 10f);
+            LootFactory.Instance.SpawnGold(amount, tmp.transform, spawnVel: 10f);
 
             bool specialBoxMonster;
             bool specialBoxWave;
@@ -265,7 +265,7 @@ public class ChestScript : MonoBehaviour
             // When both rolls succeed, the monster roll wins and a single rare box drops.
             if (specialBoxMonster || specialBoxWave)
             {
-                LootFactory.Instance.DropMysteryBox(specialBoxMonster ? LootFactory.MysteryBoxType.RareMysteryBox : LootFactory.MysteryBoxType.MysteryBox, tmp.transform, delay: 2.5f, explode: true);
+                LootFactory.Instance.DropMysteryBox(specialBoxMonster ? LootFactory.MysteryBoxType.Rare : LootFactory.MysteryBoxType.Common, tmp.transform, towardsCam: true);
             }
         }
     }
@@ -338,7 +338,7 @@ public class ChestScript : MonoBehaviour
         else
             _summonPrefabName = "MysteryBox";
 
-        _summonDrop = LootFactory.Instance.InstantiateMysteryBox(_summonPrefabName, chestLid.transform, delay: 2.5f, explode: true, outCam: summonCam).GetComponent<LootDrop>();
+        _summonDrop = LootFactory.Instance.InstantiateMysteryBox(_summonPrefabName, chestLid.transform, towardsCam: true, theCam: summonCam).GetComponent<LootDrop>();
         // The drop is made hidden and disabled here. SpawnSummonLoot turns it back on 0.4s after
         // the lid opens.
         _summonDrop.gameObject.SetActive(false);

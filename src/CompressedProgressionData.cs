@@ -98,6 +98,12 @@ public class CompressedProgressionData
     public SettingModel Settings;
 
     /// <summary>
+    /// The hash of the login that the save belongs to (the legacy Parse sync checks it).
+    /// </summary>
+    [JsonProperty("linker")]
+    public string Linker;
+
+    /// <summary>
     /// Time reference for the amount of energy seen
     /// </summary>
     [JsonProperty("energyCheckPoint")]

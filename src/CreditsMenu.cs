@@ -51,7 +51,7 @@ public class CreditsMenu : MenuMonoBehaviour
 	public override void OnDisplayed()
 	{
         base.OnDisplayed();
-        SoundManager.instance.PlayMusic("Fanfare");
+        SoundManager.instance.PlayMusic("Fanfare", false, 1f, 0.2f, 0f, false);
     }
     
     public override void OnMenuLeaving()

@@ -101,7 +101,7 @@ public class DeviceTransferManager
 		}
 		// The timeout is 10 s unless the server boot config gives one. There is no retry, so one
 		// failure shows the fail popup.
-		GameCommandManager.RunGameCommand<long>("ExecuteDeviceTransfer", parameters, SuccessfullDT_NewBackend, retry: false, timeout);
+		GameCommandManager.RunGameCommand<long>("ExecuteDeviceTransfer", parameters, SuccessfullDT_NewBackend, forceCallCommand: false, timeout);
 	}
 
 	private void SuccessfullDT_NewBackend(object response, RequestResultType status, string error)
@@ -217,7 +217,7 @@ public class DeviceTransferManager
 		{
 			timeout = localRegistry.ServerBootData.config.RequestsValidationTimeOut;
 		}
-		GameCommandManager.RunGameCommand<DeviceTransferRQData>("StartDeviceTransfer", parameters, SuccesAuthDT_NewBackend, retry: false, timeout);
+		GameCommandManager.RunGameCommand<DeviceTransferRQData>("StartDeviceTransfer", parameters, SuccesAuthDT_NewBackend, forceCallCommand: false, timeout);
 	}
 
 	private void SuccesAuthDT_NewBackend(object response, RequestResultType status, string error)
@@ -294,7 +294,7 @@ public class DeviceTransferManager
 			{
 				timeout = localRegistry.ServerBootData.config.RequestsValidationTimeOut;
 			}
-			GameCommandManager.RunGameCommand<FBValidationResult>("ValidateFBID", result.TokenString, FBConnectServerValidationCallback, retry: false, timeout);
+			GameCommandManager.RunGameCommand<FBValidationResult>("ValidateFBID", result.TokenString, FBConnectServerValidationCallback, forceCallCommand: false, timeout);
 		}
 		else
 		{
@@ -331,7 +331,7 @@ public class DeviceTransferManager
 			Fb_firstName = (data.ResultDictionary["first_name"] as string);
 			Fb_lastName = (data.ResultDictionary["last_name"] as string);
 		}
-		ImageManager.Instance.GetTexture("https://graph.facebook.com/" + FbUID + "/picture?type=large", FBPicLoaded, linkedToScene: false);
+		ImageManager.Instance.GetTexture("https://graph.facebook.com/" + FbUID + "/picture?type=large", FBPicLoaded);
 		IdentifyUser();
 	}
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 using DG.Tweening;
-using Amazing;
+using Maze_Generator = Amazing.Maze_Generator;
 
 public class DoorScript : MonoBehaviour
 {

@@ -74,7 +74,7 @@ public class DungeonLinker : MonoBehaviour
         _parent = parent;
         _monsterId = monsterID;
         // The locked-dungeon lookup happens only when no dungeon in progression has the monster.
-        _dungeonsList = new List<DungeonDefSearchItem>(ProgressionManager.Instance.WhereToFindInProgression(monsterID));
+        _dungeonsList = new List<DungeonDefSearchItem>(ProgressionManager.Instance.WhereToFindInProgression(monsterID, int.MaxValue));
         if (_dungeonsList.Count == 0) _lockedDungeon = CampaignsDefinitionManager.Instance.WhereToFindInDefinition(monsterID);
         LoadDungeonTicket();
     }

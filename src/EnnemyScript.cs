@@ -635,7 +635,7 @@ public class EnnemyScript : MonoBehaviour {
 			JumpTo (0.1f*Jumpyness, 0, CurrentZ, 0.3f);
 	}
 	
-	public void AdjustPositionPvP(int index, float ratio, bool playerSide, float delay = 0)
+	public void AdjustPositionPvP(int index, float ratio, bool playerSide = true, float delay = 0)
 	{
 		Vector3 pos = PvPPosition(index, ratio, playerSide  );
 		if (Mathf.Abs(transform.localPosition.z-CurrentZ)>0.001f)
@@ -779,7 +779,7 @@ public class EnnemyScript : MonoBehaviour {
 			// A mystery box and a quest item never drop together.
 			if ( granny || troll )
 			{
-				LootFactory.Instance.DropMysteryBox( granny ? LootFactory.MysteryBoxType.GRANNY : LootFactory.MysteryBoxType.TROLL, transform );
+				LootFactory.Instance.DropMysteryBox( granny ? LootFactory.MysteryBoxType.Rare : LootFactory.MysteryBoxType.Common, transform );
 			}else
 			{
 				string itemId = maze.QuestItemDiceRoll();

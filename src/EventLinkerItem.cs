@@ -283,7 +283,7 @@ public class EventLinkerItem : MonoBehaviour
 
         UpdateSubText();
 
-        ValuableData rewardValuableData = _eventDefinition.GetClearReward();
+        Valuable rewardValuableData = _eventDefinition.GetClearReward();
 
         RewardDisplay.InitWithValuable(rewardValuableData, null, true);
 

@@ -576,7 +576,7 @@ public class EvoMenuScript : FusionMenuScript
                     if(TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete) && !TutorialManager.Instance.IsFirstTimeTutoPlayed("monsterlinker"))
                     {
                         MonsterDefinition targetDefinition = monsterToReapeatInTuto.Definition;
-                  		if(targetDefinition != null && targetDefinition.Type == EMonsterType.Attack && MonsterDefinitionManager.Instance.IsEvolvedFrom(targetDefinition.MonsterID) == null && ProgressionManager.Instance.WhereToFindInProgression(targetDefinition.MonsterID, 1).Count > 0)
+                  		if(targetDefinition != null && targetDefinition.Type == MonsterType.Regular && MonsterDefinitionManager.Instance.IsEvolvedFrom(targetDefinition.MonsterID) == null && ProgressionManager.Instance.WhereToFindInProgression(targetDefinition.MonsterID, 1).Count > 0)
                             TutorialManager.Instance.ShowFirstTimeTutorial("monsterlinker1", FirstTimeLinkerDialogueComplete);
                     }
                 }

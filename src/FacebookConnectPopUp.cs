@@ -128,7 +128,7 @@ public class FacebookConnectPopUp : PopUpGeneric {
 	
 	void FBAuthCallback_NewBackend(object response, RequestResultType status, string error)
 	{
-		if (status == RequestResultType.Ok)
+		if (status == RequestResultType.Success)
 		{
 			FBValidationResult result = response as FBValidationResult;
 			if (!string.IsNullOrEmpty(_fbUserId))

@@ -9,6 +9,8 @@ public class FightManager
 {
     public static float TOTAL_ATTACK_QUANTUM = 10.0f;
     public static float TURN_ATTACK_QUANTUM = 1;
+    // The monsters of a PvP wave, read by ArenaScript.
+    public const int TEAM_SIZE = 3;
 
     private List<EnnemyScript> _ennemyScripts;
     private MazeScript _maze;
@@ -565,7 +567,7 @@ public class FightManager
                         {
                             fxpos = new Vector3(0, 0, 0);
                         }
-                        else if (startFX.Anchor == AbilityFXAnchor.middle)
+                        else if (startFX.Anchor == AbilityFXAnchor.center)
                         {
                             fxpos = new Vector3(0, offsetY, 0);
                         }
@@ -820,7 +822,7 @@ public class FightManager
                     }
                     break;
                 case AbilityTrigger.AtFightStart:
-                    if (abilityTriggerOpportunity == AbilityTriggerOpportunity.AfterFightStart)
+                    if (abilityTriggerOpportunity == AbilityTriggerOpportunity.FightStart)
                     {
                         TriggerAbility(state, attacker, target, AttackDamages);
                     }
@@ -865,7 +867,7 @@ public class FightManager
                     break;
                 case AbilityTrigger.AtFightStart:
                     if (!ActivePlayer) continue;
-                    if (abilityTriggerOpportunity == AbilityTriggerOpportunity.AfterFightStart)
+                    if (abilityTriggerOpportunity == AbilityTriggerOpportunity.FightStart)
                     {
                         TriggerAbilityPvP(state, attacker, target, AttackDamages, fromPlayerTeam, fight, silent);
                     }
@@ -1523,7 +1525,7 @@ public class FightManager
             {
                 // When IgnoreInstant is set, only abilities that are both Instant-triggered and of
                 // Instant duration are ignored.
-                if (!IgnoreInstant || state.Ability.Trigger != AbilityTrigger.Instant || state.Ability.Duration != AbilityDuration.Instant)
+                if (!IgnoreInstant || state.Ability.Trigger != AbilityTrigger.Instant || state.Ability.Duration != AbilityDuration.Once)
                 {
                     b = true;
                 }

@@ -8,7 +8,7 @@ public class FrameRateController : MonoBehaviour {
 	
 	private static FrameRateController 	_instance;
 	
-	public FrameRateMode Mode = FrameRateMode.Constant;
+	public global::FrameRateMode Mode = global::FrameRateMode.Fixed;
 	
 	public int FrameRateTarget = 30;
 	
@@ -16,13 +16,13 @@ public class FrameRateController : MonoBehaviour {
 	public int LowActivityFPS = 30;
 	
 	/// <summary>
-	/// Starting at MinValue keeps Progressive mode at the low rate until DeclareActivity is called.
+	/// Starting at MinValue keeps Automatic mode at the low rate until DeclareActivity is called.
 	/// </summary>
 	private float _activityEnds = float.MinValue;
 	private int _lastValueSet = -1;
 	
 	/// <summary>
-	/// Only has an effect in Constant mode. Progressive mode ignores FrameRateTarget.
+	/// Only has an effect in Fixed mode. Automatic mode ignores FrameRateTarget.
 	/// </summary>
 	public void SetHighTarget() {
 		FrameRateTarget = HighActivityFPS;
@@ -49,7 +49,7 @@ public class FrameRateController : MonoBehaviour {
 	
 	public void Update() {
 
-		if(Mode == FrameRateMode.Constant) {
+		if(Mode == global::FrameRateMode.Fixed) {
 			LazyFrameRate = FrameRateTarget;
 		} else {
 			if(Time.time < _activityEnds) {
@@ -75,7 +75,7 @@ public class FrameRateController : MonoBehaviour {
 	/// <summary>
 	/// Only ever extends the window. At time 10 with an end of 15, DeclareActivity(2) keeps 15.
 	/// </summary>
-	public void DeclareActivity(float durationInSeconds) {
+	public void DeclareActivity(float durationInSeconds = 1f) {
 		_activityEnds = Mathf.Max(_activityEnds, Time.time + durationInSeconds);
 	}
 }

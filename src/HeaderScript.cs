@@ -483,7 +483,7 @@ public class HeaderScript : MonoBehaviour
         if(!currentlyAnimatingEnergy)
         {
             ResolveComponent();
-            PlayerDataExt data = ProgressionManager.Instance.PlayerData;
+            CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
             long currentEnergy = data.CurrentEnergy;
             if (_remainingEnergy != currentEnergy)
             {

@@ -172,7 +172,7 @@ public class InboxManager : InitialLoadable
     }
 
     #region SEND GAMEPLAY MESSAGE
-    public void SendGameplayMessage(string title, string body, string summary = null, Gift gift = null, string[] paramsString = null)
+    public void SendGameplayMessage(string title, string body, string summary = null, Gift gift = null, params string[] paramsString)
     {
         MessageModel message = new MessageModel();
         message.Title = title;
@@ -461,7 +461,7 @@ public class InboxManager : InitialLoadable
                 _syncCompletedHandler = null; //We don't trigger the event.
                 MessagePopUp msgPopUp = PopUpManager.Instance.ShowMessage("messagepopup_resetgame_title",
                     "messagepopup_resetgame_body", "ok_button");
-                msgPopUp.PopUpClosed += ExecGameResetAndReboot();
+                msgPopUp.PopUpClosed += ExecGameResetAndReboot;
             }
             // With an invalid client time, the server time is recorded, the cheat check runs and
             // the inbox is left unchanged.
@@ -636,7 +636,7 @@ public class InboxManager : InitialLoadable
         List<MessageModel> msgs = inbox.Messages;
         DeleteInvitesWithAFollowingDecline(msgs);
         // first of all we remove multiple invites
-        DeleteMultipleMessages(msgs, InboxMessageType.Invite);
+        DeleteMultipleMessages(msgs, InboxMessageType.InviteRequest);
         DeleteMultipleMessages(msgs, InboxMessageType.InviteAccept);
         DeleteMessagesWithSameGID(msgs);
 
@@ -695,7 +695,7 @@ public class InboxManager : InitialLoadable
                     // listed.
                     inbox.Messages.RemoveAt(i--);
                     break;
-                case InboxMessageType.Invite:
+                case InboxMessageType.InviteRequest:
                     if (friend == null && pending == null)//This is the normal case - we are both not friends
                     {
                         //If the sender had the recipient in his friend historic, we dump the badge, this is not normal
@@ -766,7 +766,7 @@ public class InboxManager : InitialLoadable
 
             if (sender == null) continue;
 
-            if ((msgs[i].MsgType == InboxMessageType.Invite || msgs[i].MsgType == InboxMessageType.InviteAccept))
+            if ((msgs[i].MsgType == InboxMessageType.InviteRequest || msgs[i].MsgType == InboxMessageType.InviteAccept))
             {
                 for (int j = i + 1; j < msgs.Count; j++)
                 {
@@ -986,12 +986,10 @@ public class InboxManager : InitialLoadable
         }
     }
 
-    private PopUpGeneric.CallbackHandler ExecGameResetAndReboot()
+    private void ExecGameResetAndReboot(object sender)
     {
-        // The reboot starts as soon as this method is called; the returned handler is always null.
+        // The reboot starts when the reset pop-up is closed.
         Utils.ProceedToGameReboot(true,true);
-
-        return null;
     }
     
     #region MESSAGE_DATE_COMPARER

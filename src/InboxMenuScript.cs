@@ -66,7 +66,7 @@ public class InboxMenuScript : MenuListScript
 		// fusion tutorial. Otherwise the local inbox is shown at once.
 		if (TutorialManager.Instance.StateIsHigherOrEqualThan(TutorialStep.WaitForEnoughMonsters) && !TutorialManager.Instance.StateIs(TutorialStep.FusionTutoRail))
 		{
-			this._syncLoadingPopUp = (PopUpManager.Instance.PushPopup("LoadingPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp) as LoadingPopUp).Configure("check_inbox_info", null);
+			this._syncLoadingPopUp = (PopUpManager.Instance.PushPopup("LoadingPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp) as LoadingPopUp).Configure("check_inbox_info");
 			InboxManager.Instance.SyncInboxes(new EventHandler(this.InboxSyncComplete), true);
 		}
 		else
@@ -210,7 +210,7 @@ public class InboxMenuScript : MenuListScript
 		// The VIP level is captured before crediting, so that a level-up caused by the claimed
 		// gifts can be detected and shown with the old level.
 		long currentVIPLevel = ProgressionManager.Instance.PlayerData.CurrentVIPLevel;
-		PopUpManager.Instance.CloseTopPopup(null);
+		PopUpManager.Instance.CloseTopPopup();
 		bool flag = false;
 		UIComponentManager.Instance.AddFading.FadeFromTo(new Color(1f, 1f, 1f, 1f), new Color(1f, 1f, 0f, 0f), 0.5f, null, true, false);
 		// Gifts are claimed before any invite is answered, so the VIP check below sees only what
@@ -519,7 +519,7 @@ public class InboxMenuScript : MenuListScript
 		// sync completes, or right away if there is nothing to send.
 		if (InboxManager.Instance.OutBox.Messages.Count > 0 && !this._isATutoPlaying)
 		{
-			(PopUpManager.Instance.PushPopup("LoadingPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp) as LoadingPopUp).Configure("synchronization_info", null);
+			(PopUpManager.Instance.PushPopup("LoadingPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp) as LoadingPopUp).Configure("synchronization_info");
 			InboxManager.Instance.SyncInboxes(new EventHandler(this.CloseSyncPopup), true);
 		}
 		else
@@ -530,7 +530,7 @@ public class InboxMenuScript : MenuListScript
 
 	private void CloseSyncPopup(object sender, EventArgs e)
 	{
-		PopUpManager.Instance.CloseAllPopUps(0f);
+		PopUpManager.Instance.CloseAllPopUps();
 		InnMenuScript.GiveEnlistRewards();
 	}
 }

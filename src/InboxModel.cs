@@ -175,3 +175,69 @@ public class InboxMessageItem : PoolableMonoBehaviour
 
     }
 }
+
+/// <summary>
+/// An inbox: the player's personal one (saved with the progression) or the global one (saved in
+/// GlobalInboxCache.json). LastReceived is the sent date of the newest server message, from which
+/// the next sync asks for personal messages.
+/// </summary>
+[Serializable]
+public class InboxModel
+{
+    public System.Collections.Generic.List<MessageModel> Messages = new System.Collections.Generic.List<MessageModel>();
+
+    public DateTime LastReceived = DateTime.MinValue;
+
+    /// <summary>
+    /// Adds a message made by the game; it does not move LastReceived, which follows the server.
+    /// </summary>
+    public void AddMessage(MessageModel message)
+    {
+        Messages.Add(message);
+    }
+
+    /// <summary>
+    /// Merges the messages of a sync: adds those not already held (same sender and non-zero GID)
+    /// and moves LastReceived to the newest of them.
+    /// </summary>
+    public void UpdateMessages(InboxModel incoming)
+    {
+        if (incoming == null || incoming.Messages == null)
+        {
+            return;
+        }
+
+        foreach (MessageModel message in incoming.Messages)
+        {
+            if (message == null)
+            {
+                continue;
+            }
+
+            // GID 0 is an unnumbered message, never taken for a duplicate.
+            if (message.GID == 0 || !Messages.Exists(held => held.GID == message.GID && SameSender(held.Sender, message.Sender)))
+            {
+                Messages.Add(message);
+            }
+
+            if (message.sentDate > LastReceived)
+            {
+                LastReceived = message.sentDate;
+            }
+        }
+
+        if (incoming.LastReceived > LastReceived)
+        {
+            LastReceived = incoming.LastReceived;
+        }
+    }
+
+    private static bool SameSender(Ally a, Ally b)
+    {
+        if (a == null || b == null)
+        {
+            return a == b;
+        }
+        return a.objectId == b.objectId;
+    }
+}

@@ -223,7 +223,7 @@ public class PlayerProgressionModel : CoreProgressionModel
     /// </summary>
     public System.Collections.Generic.HashSet<int> GetNotificationsToReset()
     {
-        var allNotifsIDosToRemove = FileManager.Instance.GetJSONObject<System.Collections.Generic.HashSet<int>>("notifcache.txt");
+        var allNotifsIDosToRemove = FileManager.Instance.GetJSONObject<System.Collections.Generic.HashSet<int>>("notifcache.txt", false, true);
         if (allNotifsIDosToRemove == null)
         {
             allNotifsIDosToRemove = new System.Collections.Generic.HashSet<int>();

@@ -19,7 +19,7 @@ public class ProgressionManager : InitialLoadable
     {
     }
 
-    public event CallbackHandler OnBoxUpdated;
+    public event Utils.CallbackHandler OnBoxUpdated;
 
     public PlayerProgressionModel PlayerProgression
     {
@@ -648,7 +648,7 @@ public class ProgressionManager : InitialLoadable
             
             Difficulty difficulty = GlobalGameConfigManager.Instance.GameConfig.DifficultyModes[(int)PlayerData.UnlockedDifficulties];
             
-            var popup = PopUpManager.Instance.PushPopup("DifficultyUnlockedPopup",type:PopUpManager.EPopUpAnimation.ScaleUp) as DifficultyUnlockedPopupScript;
+            var popup = PopUpManager.Instance.PushPopup("DifficultyUnlockedPopup",AppearAnimation:PopUpManager.EPopUpAnimation.ScaleUp) as DifficultyUnlockedPopupScript;
             popup.InitializeText();
             return popup;
         }
@@ -805,7 +805,7 @@ public class ProgressionManager : InitialLoadable
 
             if (camp is EventDefinition)
             {
-                CampaignProgression dunProgress = PlayerData.GetEventProgression(camp.Id, generateIfEmpty: false);
+                CampaignProgression dunProgress = PlayerData.GetEventProgression(camp.Id, create: false);
                 if (dungeon != null)
                 {
                     int index = camp.Dungeons.IndexOf(dungeon);
@@ -860,7 +860,7 @@ public class ProgressionManager : InitialLoadable
 
             if (camp is EventDefinition)
             {
-                return PlayerData.GetEventProgression(camp.Id, generateIfEmpty: false);
+                return PlayerData.GetEventProgression(camp.Id, create: false);
             }
 
             int indexChapter = 0, indexCamp = 0;

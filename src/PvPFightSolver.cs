@@ -480,10 +480,10 @@ public class PvPFightSolver
 		// start permanent ability for front monster
 		StartLeaderSkill(this.PlayerState[0]);
 		// start 'fightstart skill'
-		FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : true, teamFront : true);
+		FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : true, silent : true);
 		
 		StartLeaderSkill(this.OpponentState[0]);
-		FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : false, teamFront : true);
+		FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : false, silent : true);
 		
 		AttackDesc currentAttack = NextAttack();
 		while (!_fightComplete)
@@ -505,7 +505,7 @@ public class PvPFightSolver
 				{
 					mon = OpponentState[2].Monster;
 				}
-				FightManager.Instance.StartAbilityPvP(_log, skillToStart, mon, this, currentAttack.PlayerAttacks, teamFront : true);
+				FightManager.Instance.StartAbilityPvP(_log, skillToStart, mon, this, currentAttack.PlayerAttacks, silent : true);
 			}
 			SwitchWaves();
 			currentAttack = NextAttack();
@@ -516,13 +516,13 @@ public class PvPFightSolver
 			{
 				if (!currentAttack.PlayerAttacks)
 				{
-					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterPlayerAttack, this, fromPlayerTeam : false, teamFront : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
-					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterEnemyAttack, this, fromPlayerTeam : true, teamFront : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
+					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterPlayerAttack, this, fromPlayerTeam : false, silent : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
+					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterEnemyAttack, this, fromPlayerTeam : true, silent : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
 				}
 				else
 				{
-					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterPlayerAttack, this, fromPlayerTeam : true, teamFront : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
-					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterEnemyAttack, this, fromPlayerTeam : false, teamFront : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
+					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterPlayerAttack, this, fromPlayerTeam : true, silent : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
+					FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.AfterEnemyAttack, this, fromPlayerTeam : false, silent : true, attacker : currentAttack.attacker.Monster, target : currentAttack.target.Monster);
 				}
 			}
 			FightManager.Instance.CleanUpAbilities();
@@ -536,17 +536,17 @@ public class PvPFightSolver
 	{
 		if (_playerWaveIsDead)
 		{
-			FightManager.Instance.StopPermanentAbility(this, fromPlayerMonster : true);
+			FightManager.Instance.StopPermanentAbility(this, playerSide : true);
 			StartLeaderSkill(PlayerState[0]);
-			FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : true, teamFront : true);
+			FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : true, silent : true);
 			_playerWaveIsDead = false;
 		}
 		
 		if (_opponentWaveIsDead)
 		{
-			FightManager.Instance.StopPermanentAbility(this, fromPlayerMonster : false);
+			FightManager.Instance.StopPermanentAbility(this, playerSide : false);
 			StartLeaderSkill(OpponentState[0]);
-			FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : false, teamFront : true);
+			FightManager.Instance.InferAbilitiesPvP(AbilityTriggerOpportunity.FightStart, this, fromPlayerTeam : false, silent : true);
 			_opponentWaveIsDead = false;
 		}
 	}

@@ -87,7 +87,7 @@ public class PvPManager
 	{
 		PvpBoard result = (PvpBoard) response;
 
-		if (status == RequestResultType.OK && result != null)
+		if (status == RequestResultType.Success && result != null)
 		{
 			PvPSyncFailed = false;
 
@@ -106,7 +106,7 @@ public class PvPManager
 
 			PendingRewardLevel = result.PendingRewardLevel;
 
-			NewLeagueIndex = result.LeagueLevel;
+			LeagueIndex = NewLeagueIndex = result.LeagueLevel;
 
 			long myId = UpdateManager.GetLocalRegistry().Session.DataBaseId;
 
@@ -213,7 +213,7 @@ public class PvPManager
 
 		FightEntity result = (FightEntity) response;
 
-		if (status == RequestResultType.OK && result != null)
+		if (status == RequestResultType.Success && result != null)
 		{
 			_currentFightResult = result;
 
@@ -394,7 +394,7 @@ public class PvPManager
 
 		_currentFight = null;
 
-		if (status == RequestResultType.OK && result != null)
+		if (status == RequestResultType.Success && result != null)
 		{
 			List<FightValidationResult> solved = new List<FightValidationResult>();
 
@@ -467,7 +467,7 @@ public class PvPManager
 		_currentFightResult = null;
 		FightEntity result = (FightEntity) response;
 
-		if (status == RequestResultType.OK && result != null)
+		if (status == RequestResultType.Success && result != null)
 		{
 			_currentFightResult = result;
 
@@ -537,7 +537,7 @@ public class PvPManager
 
 		PvPHistory = (List<PvpHistoric>) response;
 
-		if (status == RequestResultType.OK && PvPHistory != null)
+		if (status == RequestResultType.Success && PvPHistory != null)
 		{
 			MenuManager.Instance.PushMenu("PvPHistoryMenu", MenuManager.EMenuAnimation.ALLSWIPELEFT);
 		}

@@ -241,7 +241,7 @@ public class ScoreCardMenuScript : MenuMonoBehaviour
 		}
 		else
 		{
-			ProgressionManager.Instance.SaveProgressionToDisk(exportToCloud:false);
+			ProgressionManager.Instance.SaveProgressionToDisk();
 
 			long monsterAdded = MissionRecord.RareLootNb + MissionRecord.CommonLootNb;
 
@@ -420,11 +420,11 @@ public class ScoreCardMenuScript : MenuMonoBehaviour
 		   !ProgressionManager.Instance.PlayerProgression.Isolated && 
 		   _missionRecord.Cleared)
 		{
-			if(FriendManager.Instance.IsFriend(FriendManager.Instance.SelectedAlly.objectId,isInvite:false))
+			if(FriendManager.Instance.IsFriend(FriendManager.Instance.SelectedAlly.objectId,pending:false))
 			{
 				FriendManager.Instance.CreditUsedFriendBonus(FriendManager.Instance.SelectedAlly);
 			}
-			else if(FriendManager.Instance.IsFriend(FriendManager.Instance.SelectedAlly.objectId,isInvite:true) == false && 
+			else if(FriendManager.Instance.IsFriend(FriendManager.Instance.SelectedAlly.objectId,pending:true) == false && 
 			        FriendManager.Instance.EnoughFriendRoom() && 
 			        ProgressionManager.Instance.PlayerProgression.Isolated == false)
 			{

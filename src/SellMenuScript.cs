@@ -223,7 +223,7 @@ public class SellMenuScript : MenuMonoBehaviour {
             DropSlot slot = _inventoryBox.Grid.GetSlot(i);
             if (card != null)
             {
-                card.SetTicked(value: false, onGrid: _sellGrid.Contains(card.PlayerMonster));
+                card.SetTicked(false, _sellGrid.Contains(card.PlayerMonster));
                 if (slot.Card != null)
                 {
                     // A slot glows when it holds a sell material that is not picked, drawing the
@@ -293,7 +293,7 @@ public class SellMenuScript : MenuMonoBehaviour {
         for (int i = 0; i < 5; i++) {
             MenuMonsterCardScript card = _sellGrid.GetCard(i);
             if (card != null) {
-                if (card.Monsterdef.Rarity >= MonsterRarity.Rare) {
+                if (card.Monsterdef.Rarity >= MonsterRarity.rare) {
                 
                     // Rare sell materials are exempt, since they exist to be sold.
                     if (card.Monsterdef.Type != MonsterType.SellMaterial) {

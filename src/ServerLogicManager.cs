@@ -268,7 +268,7 @@ public class ServerLogicManager  {
 				Debug.Log ("model is not null");
                 // Settings are attached only long enough to be copied into the server payload.
                 // They are cleared again so they do not stay in the in-memory model.
-                model.CompressedData.Settings = Settings.Instance.CurrentSettings;
+                model.CompressedData.Settings = UserSettings.Instance.CurrentSettings;
                 ServerProgression progData = new ServerProgression ();
                 progData.FromClientData (model);
 

@@ -1170,7 +1170,7 @@ public class SummonMenuScript : MenuMonoBehaviour
 	/// </summary>
 	private void SyncResultCallback_NewBackend(object response, RequestResultType status, string error)
 	{
-		if (status == RequestResultType.Successful) 
+		if (status == RequestResultType.Success) 
 		{
 			Debug.Log("All Okey");
 			UIComponentManager.Instance.AlphaFading.FadeFromTo(new Color(0f, 0f, 0f, 0f), new Color(0f, 0f, 0f, 1.0f), 0.0f);

@@ -665,7 +665,7 @@ public class TutorialManager
         for (int i = 0; i < _monsterBox.Grid.NbCard; i++)
         {
             MenuMonsterCardScript card = _monsterBox.Grid.GetCard(i);
-            if (!card.Ticked && card.InTeam == MonsterBox.TeamButtonState.Unavailaible)
+            if (!card.Ticked && card.InTeam == MonsterFusability.Available)
             {
                 // This picks the last unticked, non-team card below rare rarity. If there is none,
                 // it takes the first unticked, non-team card. If no card matches at all,
@@ -2191,7 +2191,7 @@ public class TutorialManager
         if (_isInAFight)
         {
             TutoMask.ShowSimpleTutorialMask(UIComponentManager.Instance.CardsZone.transform as RectTransform, "tutohint_show_ability", TutorialMask.HintTextPosition.Middle, 0f, 0f, 0.2f, 0.6f);
-            TutoMask.AddTutoWidget("Tutorial/HoldClickTuto");
+            TutoMask.AddTutoWidget("Tutorial/HoldClickTuto", Vector2.zero);
             _waitToShowAbility = true;
         }
         else

@@ -462,7 +462,7 @@ public class XpFusionMenuScript : FusionMenuScript
         {
             xpSelfGainRatio = monsterDef.XPGainRatioOverride;
         } else {
-            xpSelfGainRatio = IndexedFloatPair<int>.GetValueForIndex(GlobalGameConfigManager.Instance.GameConfig.FusionRarityXPGainRatio, rarityString);
+            xpSelfGainRatio = IndexedFloatPair<string>.GetValueForIndex(GlobalGameConfigManager.Instance.GameConfig.FusionRarityXPGainRatio, rarityString);
         }
         
         if (m.MonsterId == Target.MonsterId) {
@@ -544,7 +544,7 @@ public class XpFusionMenuScript : FusionMenuScript
         for(int i = 0; i < 5; i++)
         {
             MenuMonsterCardScript card = _fuelGrid.GetCard(i);
-            if(card != null && card.Monsterdef.Rarity >= MonsterRarity.Rare && card.Monsterdef.Type != MonsterType.FusionMaterial)
+            if(card != null && card.Monsterdef.Rarity >= MonsterRarity.rare && card.Monsterdef.Type != MonsterType.FusionMaterial)
             {
                 PopUpManager.Instance.ShowQuestionPopUp("fusionmenu_rarewarning_title", "fusionmenu_rarewarning_body", "ok_button", "cancel_button",
                     ForceRareFusion, ResetForceVariables, PopUpManager.EPopUpAnimation.ScaleUp, 0.0f);

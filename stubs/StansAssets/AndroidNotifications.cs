@@ -61,6 +61,9 @@ public class AndroidNotificationManager : SA_Singleton<AndroidNotificationManage
         _scheduled.RemoveAll(n => n.Id == id);
     }
 
+    // Nothing is shown in a tray here, so there is nothing to hide.
+    public void HideAllNotifications() { }
+
     public void CancelAllLocalNotifications()
     {
         _scheduled.Clear();

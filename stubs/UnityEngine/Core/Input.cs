@@ -6,6 +6,8 @@ namespace UnityEngine
 {
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
 
+    public struct Touch { public float pressure; public float maximumPossiblePressure; }
+
     public static class Input
     {
         static readonly HashSet<int> held = new HashSet<int>(), last = new HashSet<int>(), down = new HashSet<int>(), up = new HashSet<int>();
@@ -23,6 +25,10 @@ namespace UnityEngine
         internal static void Reset() { held.Clear(); last.Clear(); down.Clear(); up.Clear(); mouse = Vector3.zero; }
 
         public static Vector3 mousePosition { get { return mouse; } }
+        // No touch screen here: no touches and no pressure.
+        public static bool touchPressureSupported { get { return false; } }
+        public static int touchCount { get { return 0; } }
+        public static Touch GetTouch(int index) { throw new System.ArgumentOutOfRangeException(nameof(index)); }
         public static bool GetKey(KeyCode key) { return held.Contains((int)key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains((int)key); }
         public static bool GetKeyUp(KeyCode key) { return up.Contains((int)key); }

@@ -4,5 +4,6 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         public Color startColor { get; set; } = Color.white;
+        public void Stop() { }
     }
 }

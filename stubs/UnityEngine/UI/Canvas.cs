@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): Canvas and ICanvasRaycastFilter, state only.
+// Stand-in for Unity (UnityEngine): Canvas, CanvasGroup and ICanvasRaycastFilter, state only.
 namespace UnityEngine
 {
     [RequireComponent(typeof(RectTransform))]
@@ -6,6 +6,12 @@ namespace UnityEngine
     {
         public Camera worldCamera;
         public int sortingOrder;
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public bool interactable = true;
+        public bool blocksRaycasts = true;
     }
 
     public interface ICanvasRaycastFilter
