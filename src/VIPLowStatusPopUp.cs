@@ -93,7 +93,7 @@ public class VIPLowStatusPopUp : PopUpGeneric
 
 	public void ClickOnDetailsButton()
 	{
-		VIPPopUp popup = PopUpManager.Instance.PushPopup("VIPPopUp", 0, PopUpManager.EPopUpAnimation.ScaleUp) as VIPPopUp;
+		VIPPopUp popup = PopUpManager.Instance.PushPopup("VIPPopup", 0, PopUpManager.EPopUpAnimation.ScaleUp) as VIPPopUp;
 		popup.Configure();
 	}
 
