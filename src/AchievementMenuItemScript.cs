@@ -93,11 +93,11 @@ public class AchievementMenuItemScript : PoolableMonoBehaviour
 			}
 		}
 	    
-        // create stars
+        // create stars, after removing those of the row's previous use
+	    for (int i = _starsHolder.childCount - 1; i >= 0; i--)
+	        Destroy(_starsHolder.GetChild(i).gameObject);
 	    for (int i = 0; i < totalAchievements; i++)
 	    {
-            // Stars are added on every setup and never removed here, so a reused row keeps its
-            // earlier stars.
             GameObject go = Utils.InstantiatePrefab("ScreenPrefabs/MenuStar");
             Utils.KeepSizeButChangeParent(go.transform, _starsHolder);
 	        if (i < completedAchievements)

@@ -518,11 +518,12 @@ public class AlliesCacheManager : InitialLoadable
         ally.level = minLevel;
         ally.objectId = null;
         ally.updatedAt = DateTime.Now;
-        // When gacha data isn't loaded, the leader comes from a fixed list of monster IDs.
+        // The leader is monsterId when given, else drawn from the tuto gacha, or from a fixed list
+        // of monster IDs when gacha data isn't loaded.
         if (GachaManager.Instance.IsLoaded)
         {
             GachaLoot gachaLoot = GachaManager.Instance.GachasModel.tutoGacha.DrawRandomLoot(false);
-            PlayerMonster playerMonster = new PlayerMonster(gachaLoot.monsterId, 0, 1, 0, MonsterStarGrowthModel.HPAndDP)
+            PlayerMonster playerMonster = new PlayerMonster(monsterId ?? gachaLoot.monsterId, 0, 1, 0, MonsterStarGrowthModel.HPAndDP)
             {
                 Stars = gachaLoot.stars
             };
@@ -555,7 +556,7 @@ public class AlliesCacheManager : InitialLoadable
                 "CrabShadow",
                 "CrabLight"
             };
-            ally.leaderMonster = PlayerMonster.RandomPlayerMonster(minLevel, array[UnityEngine.Random.Range(0, array.Length - 1) % array.Length]);
+            ally.leaderMonster = PlayerMonster.RandomPlayerMonster(minLevel, monsterId ?? array[UnityEngine.Random.Range(0, array.Length)]);
         }
         ally.bot = true;
         ally.leaderMonster.Id = TeamDefinition.AllyMonsterGenericID;

@@ -174,7 +174,7 @@ public class AnalyticsManager
 
     public void TrackDesign(string eventName, float val, params string[] metaData)
     {
-        if (!AllowAnalytics && eventName != "Cheat")
+        if (!AllowAnalytics && eventName != "Cheat" && eventName != "BannedPlayerSync")
             return;
         // At most 8 strings, i.e. 4 key/value pairs. With an odd count the last unpaired string is
         // dropped.

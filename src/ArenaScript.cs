@@ -348,7 +348,7 @@ public class ArenaScript
                 {
 					CallbackInvoker.Instance.InvokeCallback(p => {
 						SoundManager.instance.PlaySound("Sound/SoundFX/hit_malus", 1f, 1f, 0f);
-						LootFactory.Instance.PopText("Skill Missed", 0.8f, Color.white, new Vector3(0f, 3f, 0f), false, null, 0.6f);
+						LootFactory.Instance.PopText("Skill Missed", 0.8f, Color.white, new Vector3(0f, 3f, 0f), false, _camera, 0.6f);
 					}, null, 2.5f);
                 }
 
@@ -1082,9 +1082,8 @@ public class ArenaScript
 
 	internal void UpdateMonsterStatus(MonsterState scr, bool fromTeam) 
 	{
-		// false selects the player team, as the inline notes say, though the flag is passed to the
-		// solver negated in the other branch.
-		if (fromTeam == false) //playerteam
+		// The team is the one of the monster whose gauge changed, whichever side cast the ability.
+		if (IsPlayerSide(scr)) //playerteam
 		{
 			var state = scr;
 			var index = _pvpSolver.GetIndexOfState(scr, true);
@@ -1112,7 +1111,7 @@ public class ArenaScript
 		else //ennemy team
 		{
 			var state = scr;
-			var index = _pvpSolver.GetIndexOfState(scr, !fromTeam);
+			var index = _pvpSolver.GetIndexOfState(scr, false);
 			if (index == -1)
 			{
 				Debug.LogWarning("Monster state not found in ennemies");

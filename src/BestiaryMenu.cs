@@ -62,7 +62,7 @@ public class BestiaryMenu : MenuMonoBehaviour
             monsters.Add(monster);
         }
 
-        _boxes.UpdateCardList(monsters, MonsterSortingType.index, true, false);
+        _boxes.UpdateCardList(monsters, MonsterSortingType.index, true, false, true, false, false);
 
         AllowMonsterLinker = true;
         updateReadystate(true);

@@ -71,7 +71,7 @@ public class EventDefinition : CampaignDefinition
 
 				bool startOk = DateTime.TryParse(StartTime, CultureInfo.InvariantCulture, style, out startTime);
 				bool endOk = DateTime.TryParse(EndTime, CultureInfo.InvariantCulture, style, out endTime);
-				if (startOk || endOk)
+				if (startOk && endOk)
 				{
 					var datesDifference = endTime - startTime;
 					return StartDateTime.AddDays(datesDifference.TotalDays);
@@ -97,7 +97,7 @@ public class EventDefinition : CampaignDefinition
 			if (Id == "BeginnerEvent")
 			{
 				var playerData = ProgressionManager.Instance.PlayerData;
-				return playerData.EventsUnlockDate;
+				return playerData.EventsUnlockDate.ToLocalTime();
 			}
 
 			if (Promo != null)

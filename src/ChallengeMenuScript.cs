@@ -296,6 +296,8 @@ public class ChallengeMenuScript : MenuListScript
     /// </summary>
     public bool CheckIfListDifferent<T>(List<T> list, List<T> list2)
     {
+        if (list == null && list2 == null)
+            return false;
         if (list == null && list2 != null ||
             list != null && list2 == null ||
             list.Count != list2.Count)

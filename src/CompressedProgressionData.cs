@@ -600,7 +600,7 @@ public class CompressedProgressionData
     {
         get
         {
-            return 99999999;
+            return (Int64)CurrentFloatEnergy;
         }
         set
         {
@@ -661,7 +661,7 @@ public class CompressedProgressionData
     {
         get
         {
-            return 99999999;
+            return (Int64)MaxMonstersSlot + (Int64)PurchasedMonsterSlot;
         }
     }
 
@@ -795,7 +795,7 @@ public class CompressedProgressionData
                 chapterProgress.Campaigns.Add(campaignProgress);
                 campaignProgress.Dungeons.Add(mazeProgress);
 
-                ProgressionManager.Instance.PlayerData.PVEChaptersElite.Add(newWorldProgress);
+                PVEChaptersElite.Add(newWorldProgress);
             }
         }
         if (difficulty == 0)
@@ -1182,8 +1182,7 @@ public class CompressedProgressionData
                 {
                     if (campId >= curChapter.Campaigns.Count - 1)
                     {
-                        // Checks the selected difficulty, not the difficulty parameter.
-                        if (ProgressionManager.Instance.PlayerData.SelectedDifficulty == 0)
+                        if (difficulty == 0)
                         {
                             // Captured before the next chapter is appended below, so the delayed
                             // callback reports the chapter count as it is now. It runs one second

@@ -356,8 +356,8 @@ public class DeepLinkManager
 		dungeonMissionRecord.DungeonReturnFlowPassed = false;
 		MenuManager.Instance.CurrentMissionRecord = dungeonMissionRecord;
 		
-		// Chapters open the campaign menu, not the detail menu, positioned on the first dungeon.
-		string[] links = new string[] {"CampaignMenu", "Campaigns", firstDungeon.Id};
+		// Chapters open the campaign menu, not the detail menu, with the id of their first campaign.
+		string[] links = new string[] {"CampaignMenu", "Campaigns", chapter.Campaigns[0].Id};
 		MenuManager.Instance.GoToMenuByDeepLink(links);
 	}
 	

@@ -110,7 +110,7 @@ public class DeviceTransferManager
 		{
 			// A positive integer response is the cooldown left. The transfer did not happen, so
 			// the cooldown message is shown and the game does not reboot.
-			if (int.TryParse(response as string, out var result) && result > 0)
+			if (response is long result && result > 0)
 			{
 				MessagePopUp messagePopUp = PopUpManager.Instance.ShowMessage("devicetransfer_timeBlock_title", string.Format(LocalizationManager.Instance.Localize("devicetransfer_timeBlock_body"), result), "ok_button");
 				messagePopUp.PopUpClosed += CloseFailPopUp;

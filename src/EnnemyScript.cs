@@ -638,7 +638,7 @@ public class EnnemyScript : MonoBehaviour {
 	public void AdjustPositionPvP(int index, float ratio, bool playerSide = true, float delay = 0)
 	{
 		Vector3 pos = PvPPosition(index, ratio, playerSide  );
-		if (Mathf.Abs(transform.localPosition.z-CurrentZ)>0.001f)
+		if (Mathf.Abs(transform.localPosition.z-pos.z)>0.001f)
 		{
 			JumpTo (0.1f*Jumpyness, 0, pos.z, 0.3f, delay, pos.x);
 		}
@@ -846,7 +846,7 @@ public class EnnemyScript : MonoBehaviour {
 		if ( isCritical )
 		{
 			if (ArenaScript.Instance.IsActive)
-				LootFactory.Instance.PopText("critical_hit", 0.4f, color, popPosition + new Vector3(0, -1*size - 1, 0), true);
+				LootFactory.Instance.PopText("critical_hit", 0.4f, color, popPosition + new Vector3(0, -1*size - 1, 0), true, cam);
 			else
 				LootFactory.Instance.PopText("critical_hit", 0.7f, color, popPosition + new Vector3(0, -0.6f, 0), true);
 		}

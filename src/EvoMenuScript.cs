@@ -110,9 +110,9 @@ public class EvoMenuScript : FusionMenuScript
 		public override void SkipFusion()
 		{
 			base.SkipFusion();
-			// The kill completes these tweens first, and OnComplete(RevealCard) may then run.
-			// RevealCard is called again right after, which can push a second popup.
-			DOTween.Kill("Phase2", true);
+			// The tweens are killed without completing, so their OnComplete(RevealCard) does not
+			// run and the card is revealed once, right after.
+			DOTween.Kill("Phase2");
 			Utils.KillAllTweens(_fusionScript.SpriteRenderer);
 			Utils.KillAllTweens(_monsterImage.SpriteRenderer);
 			RevealCard();
@@ -1015,7 +1015,7 @@ public class EvoMenuScript : FusionMenuScript
 
     private bool CanStarEvolve(PlayerMonster monster)
     {
-        return monster.Definition.FinalEvolution.StarsMonsterNeeded.Length > monster.Stars;
+        return monster.Definition.FinalEvolution.StarsMonsterNeeded != null && monster.Definition.FinalEvolution.StarsMonsterNeeded.Length > monster.Stars;
     }
 
     private void SetCorrectDisplay()
@@ -1301,6 +1301,9 @@ public class EvoMenuScript : FusionMenuScript
 			// Input on the fusion zone stays disabled until BackToMenuFromStarMode re-enables it.
 			// BackToMenu never does this and only toggles the zone active.
 			Utils.SetInputEventsEnables(_fusionZone.gameObject, false);
+			// Set only once an evolution really starts; BackToMenu and BackToMenuFromStarMode
+			// clear it.
+			_isInAnimationZone = true;
         }
         else
         {
@@ -1309,8 +1312,6 @@ public class EvoMenuScript : FusionMenuScript
             // the new gold balance.
             pop.PopUpValidated += NotEnoughGoldPopUpValidated;
         }
-		// This flag is set even when a popup rejected the fusion and no animation started.
-		_isInAnimationZone = true;
     }
 
 	private bool CheckAllRequiredMonsters()
@@ -1442,6 +1443,7 @@ public class EvoMenuScript : FusionMenuScript
         UpdateDisplay();
 
         SwapToMenu();
+		_isInAnimationZone = false;
 
         if(TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete))
         {
@@ -1530,9 +1532,9 @@ public class EvoMenuScript : FusionMenuScript
         {
             if (_resultEvolution != null)
                 _resultEvolution.DestroyMonster();
-            else if (_resultStarEvolution != null)
-                _resultStarEvolution.DestroyMonster();
         }
+        else if (_resultStarEvolution != null)
+            _resultStarEvolution.DestroyMonster();
 		
     }
 

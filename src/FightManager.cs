@@ -95,7 +95,7 @@ public class FightManager
     public int MonsterAttackDamage(NPCMonster attacker)
     {
 
-        Difficulty d = GlobalGameConfigManager.Instance.SelectedDifficulty;
+        Difficulty d = GlobalGameConfigManager.Instance.ApplicableDifficulty;
 
         // The ability modulation gets a null defender, so abilities with a defender filter still
         // match here, because MatchTarget accepts null.
@@ -347,7 +347,7 @@ public class FightManager
 
         if (ability.stateFX != null && !silent)
         {
-            state.StateFXs = ApplyAbilityFX(ability.stateFX, state.StateMonsters);
+            state.StateFXs = ApplyAbilityFX(ability.stateFX, state.StateMonsters, fight.IsFromPlayerTeam(monster), fight);
         }
     }
 
@@ -1257,7 +1257,7 @@ public class FightManager
         var npc = EnemyScriptByMonster(target);
         if (npc != null && !npc.IsDead)
         {
-            npc.Hit(_maze, damages, false, 1, ability.DamagesElement);
+            npc.Hit(_maze, damages, false, 1, ability.DamagesElement, true);
             InGameHudView.Instance.UpdateEnemy(npc, true);
         }
     }

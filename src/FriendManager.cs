@@ -437,7 +437,7 @@ public class FriendManager
 			
 			if (!InboxManager.Instance.SendInvite (_allyFound, InviteSentCallback))
 			{
-				var messagePopup = PopUpManager.Instance.ShowMessage ("friendpopup_toomanyfriendtoday_title", "friendpopup_toomanyfriendtoday_title");
+				var messagePopup = PopUpManager.Instance.ShowMessage ("friendpopup_toomanyfriendtoday_title", LocalizationManager.Instance.Format("friendpopup_toomanyfriendtoday_body", GlobalGameConfigManager.Instance.GameConfig.MaxAddFriendByDay.ToString()));
 				messagePopup.PopUpClosed += HandleAskCodeInviteFriendDeclined;
 			}
 			else

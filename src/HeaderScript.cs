@@ -328,8 +328,8 @@ public class HeaderScript : MonoBehaviour
             }
 
             // The rename button appears only while the displayed name, after AutoCaps, is exactly
-            // "Adventurer".
-            if(_playerName.text == "Adventurer")
+            // the default name.
+            if(_playerName.text == EnterNamePopUp.DefaultName)
             {
                 _modifyNameBtn.gameObject.SetActive(true);
             }

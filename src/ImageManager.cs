@@ -39,7 +39,8 @@ public class ImageManager
 
             foreach (ImageLoadFinishedHandler iTemp in DelegatesToCall)
             {
-                iTemp(texName, tex);
+                if (iTemp != null)
+                    iTemp(texName, tex);
             }
         }
     }

@@ -183,6 +183,7 @@ public class InAppManager : InitialLoadable
             _purchaseCallBack = callback;
         }
         _currentOfferToPurchase = offer;
+        _purchaseOrigin = shopType;
         
         _waitPurchasePopUp = (LoadingPopUp)PopUpManager.Instance.PushPopup("LoadingPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp);
 
@@ -504,6 +505,7 @@ public class InAppManager : InitialLoadable
             _purchaseCallBack(false);
             _purchaseCallBack = null;
         }
+        _currentOfferToPurchase = null;
         _pendingProductToValidate = null;
         _isProcessingAPurchase = false;
     }
@@ -570,6 +572,8 @@ public class InAppManager : InitialLoadable
     private void OnPurchaseFlowComplete(object sender = null)
     {
         // This releases the single-purchase lock only after every popup in the chain has closed.
+        _currentOfferToPurchase = null;
+        _pendingProductToValidate = null;
         _isProcessingAPurchase = false;
         if (_purchaseCallBack != null)
         {

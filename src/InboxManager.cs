@@ -755,7 +755,7 @@ public class InboxManager : InitialLoadable
 
     /// <summary>
     /// Removes the later InviteDecline messages from the same sender, not the invite itself. It
-    /// does so only when the message directly before the decline has a lower GID: [Invite A GID 5,
+    /// does so only when the invite has a lower GID than the decline: [Invite A GID 5,
     /// Decline A GID 7] keeps only the invite.
     /// </summary>
     private void DeleteInvitesWithAFollowingDecline(List<MessageModel> msgs)
@@ -775,7 +775,7 @@ public class InboxManager : InitialLoadable
 
                     if (sender.objectId == msgs[j].Sender.objectId &&
                         (msgs[j].MsgType == InboxMessageType.InviteDecline) &&
-                        (msgs[j - 1].GID < msgs[j].GID)) //only when Invite message is received first and decline later
+                        (msgs[i].GID < msgs[j].GID)) //only when Invite message is received first and decline later
                     {
                         msgs.RemoveAt(j--);
                     }

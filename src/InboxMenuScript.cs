@@ -134,14 +134,12 @@ public class InboxMenuScript : MenuListScript
 				if (InboxManager.Instance.DeleteMessage(current))
 				{
 					bool reply = false;
-					if (InboxManager.Instance.ReplyToInvite(current.Sender, false, out reply, false))
+					InboxManager.Instance.ReplyToInvite(current.Sender, false, out reply, false);
+					AnalyticsManager.Instance.TrackDesign("AnswerReceivedInvite", new string[]
 					{
-						AnalyticsManager.Instance.TrackDesign("AnswerReceivedInvite", new string[]
-						{
-							"Confirm",
-							"false"
-						});
-					}
+						"Confirm",
+						"false"
+					});
 				}
 			}
 			else if (current.Gift == null)
@@ -239,6 +237,7 @@ public class InboxMenuScript : MenuListScript
 				if (FriendManager.Instance.EnoughFriendRoom())
 				{
 					bool flag2 = false;
+					bool inFriendHistoric = FriendManager.Instance.IsInFriendHistoric(current2.Sender.objectId);
 					if (InboxManager.Instance.ReplyToInvite(current2.Sender, true, out flag2, true))
 					{
 						AnalyticsManager.Instance.TrackDesign("AnswerReceivedInvite", new string[]
@@ -250,7 +249,7 @@ public class InboxMenuScript : MenuListScript
 						{
 							// A sender already in the friend history gets its invite gift dropped,
 							// so the same sender cannot credit the invite reward twice.
-							if (FriendManager.Instance.IsInFriendHistoric(current2.Sender.objectId))
+							if (inFriendHistoric)
 							{
 								current2.Gift = null;
 							}

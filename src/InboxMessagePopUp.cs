@@ -68,7 +68,7 @@ public class InboxMessagePopUp : PopUpGeneric
         this._dateText.text = this._msg.sentDate.ToLocalTime().ToString(LocalizationManager.Instance.Localize("date_format"));
         this._body.LocalizedText = this._msg.FormattedBody;
         // Running content height: body text plus 20 of padding, and later the sender display
-        // height for Message types.
+        // height for invites.
         num = this._body.preferredHeight + 20f;
         // All action buttons start hidden so a reused pop-up shows only the ones for this message.
         this._deleteButton.gameObject.SetActive(false);
@@ -77,9 +77,9 @@ public class InboxMessagePopUp : PopUpGeneric
         this._claimButton.gameObject.SetActive(false);
         switch (this._msg.MsgType)
         {
-            // Message-type entries are ally invites with accept and decline; every other type
-            // shows claim when there is a gift, else delete.
-            case InboxMessageType.Message:
+            // Ally invites show the sender with accept and decline; every other type shows claim
+            // when there is a gift, else delete.
+            case InboxMessageType.InviteRequest:
                 this._allyDisplay.SetAlly(this._msg.Sender);
                 this._allyDisplay.gameObject.SetActive(true);
                 num += (this._allyDisplay.transform as RectTransform).sizeDelta.y;
@@ -236,13 +236,14 @@ public class InboxMessagePopUp : PopUpGeneric
         if (FriendManager.Instance.EnoughFriendRoom())
         {
             bool replyFlag = false;
+            bool inFriendHistoric = FriendManager.Instance.IsInFriendHistoric(this._msg.Sender.objectId);
             if (InboxManager.Instance.ReplyToInvite(this._msg.Sender, true, out replyFlag, false))
             {
                 if (InboxManager.Instance.DeleteMessage(this._msg))
                 {
                     // The invite gift is credited only for senders not already in the friend
                     // history, so repeated invites give no repeated reward.
-                    if (!FriendManager.Instance.IsInFriendHistoric(this._msg.Sender.objectId) && this._msg.Gift != null)
+                    if (!inFriendHistoric && this._msg.Gift != null)
                     {
                         using (List<Valuable>.Enumerator enumerator = this._msg.Gift.Items.GetEnumerator())
                         {
@@ -258,9 +259,9 @@ public class InboxMessagePopUp : PopUpGeneric
                 base.OnPopUpValidated();
                 base.OnPopUpClosed();
             }
-            // Set by ReplyToInvite even when it returns false; in that case the message is still
-            // deleted and the pop-up closed.
-            if (replyFlag)
+            // replyFlag (already a friend) comes with a true reply, handled above; only a reply that
+            // failed with it set would still delete the message and close here.
+            else if (replyFlag)
             {
                 InboxManager.Instance.DeleteMessage(this._msg);
                 base.OnPopUpValidated();

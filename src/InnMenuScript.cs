@@ -496,7 +496,7 @@ public class InnMenuScript : MenuMonoBehaviour
                 switch (currentLevel)
                 {
                     case 0:
-                        val = new Valuable(ValuableType.SpecialItem, 5, "FireBottle");
+                        val = new Valuable(ValuableType.SpecialItem, GlobalGameConfigManager.Instance.GameConfig.EnlistNumPotions, "FireBottle");
 
                         break;
 

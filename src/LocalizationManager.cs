@@ -100,10 +100,14 @@ public class LocalizationManager : InitialLoadable
 		}
 		_texts = texts;
 
-		if (BootLoaderLocLoadedCallback != null)
+		// Raised on the player loop, after the caller's Start has finished (UpdateScript sets up its bar after the call).
+		CallbackInvoker.Instance.InvokeCallback(p =>
 		{
-			BootLoaderLocLoadedCallback(this, EventArgs.Empty);
-		}
+			if (BootLoaderLocLoadedCallback != null)
+			{
+				BootLoaderLocLoadedCallback(this, EventArgs.Empty);
+			}
+		}, null);
 	}
 
 	/// <summary>

@@ -140,7 +140,7 @@ public class MazeProgression
   /// <summary>
   /// LastPlayed starts at MinValue, so a record that has never been played compares equal here.
   /// </summary>
-  public bool IsNew() => this.LastPlayed == DateTime.MinValue.ToUniversalTime();
+  public bool IsNew() => this.LastPlayed == DateTime.MinValue;
 
   /// <summary>
   /// Complete only when the opened chests and both loot tiers exactly match the dungeon's totals.

@@ -529,9 +529,9 @@ public class MenuManager
 		newTrans.anchoredPosition = newStart;
 		newTrans.DOAnchorPos(s, AnimDuration).SetEase(Ease.OutQuad).SetDelay(0.05f);
 		
-		Utils.FindComponent<TickerText>(_footerPanel, "Bg/CommunicationTickerText").Text = "ticker_" + CurrentMenu.name.ToLower();
 		if(CurrentMenu != null)
 		{
+			Utils.FindComponent<TickerText>(_footerPanel, "Bg/CommunicationTickerText").Text = "ticker_" + CurrentMenu.name.ToLower();
 			CurrentMenu.OnMenuPreDisplayed();
 		}
 

@@ -413,14 +413,6 @@ public class MonsterBox : MonoBehaviour
 			ShowPage(0);
 		else
 			ShowPage(CurrentPage);
-
-		// In the collection, not the bestiary, a new choice is tracked once and stored as the
-		// player's favorite. Picking the same sorting again sends nothing.
-		if (!_bestiaryMode && ProgressionManager.Instance.PlayerData.FavoriteSorting != sort)
-		{
-			AnalyticsManager.Instance.TrackDesign("SelectedSortingOption", new string[] { "Source", MenuManager.Instance.CurrentMenu.name});
-			ProgressionManager.Instance.PlayerData.FavoriteSorting = sort;
-		}
 	}
 
 	public void ShowPage(int page)
@@ -473,11 +465,10 @@ public class MonsterBox : MonoBehaviour
 			return null;
 
 		PlayerMonster highestLevel = null;
-		// Returns the highest-level monster in the whole list. monsterID is only checked for empty
-		// and is not used to filter.
+		// Returns the highest-level monster of that id in the whole list.
 		foreach(PlayerMonster pm in _monsterList)
 		{
-			if(highestLevel == null || highestLevel.Level < pm.Level)
+			if(pm.MonsterId == monsterID && (highestLevel == null || highestLevel.Level < pm.Level))
 				highestLevel = pm;
 		}
 
@@ -634,6 +625,14 @@ public class MonsterBox : MonoBehaviour
         // mode, so it is parsed back by name rather than cast from the index.
         MonsterSortingType type = (MonsterSortingType)System.Enum.Parse(typeof (MonsterSortingType), _sortingList[result]);
         SetSorting(type) ;
+
+		// In the collection, not the bestiary, a new choice of the player is tracked once and
+		// stored as the player's favorite. Picking the same sorting again sends nothing.
+		if (!_bestiaryMode && ProgressionManager.Instance.PlayerData.FavoriteSorting != type)
+		{
+			AnalyticsManager.Instance.TrackDesign("SelectedSortingOption", new string[] { "Source", MenuManager.Instance.CurrentMenu.name});
+			ProgressionManager.Instance.PlayerData.FavoriteSorting = type;
+		}
     }
 
     void GenerateSortList()

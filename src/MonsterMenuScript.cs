@@ -129,13 +129,13 @@ public class MonsterMenuScript : MenuMonoBehaviour
     {
         base.OnDisplayed();
 
-        // Undoes the disabling done in OnMenuButtonClick; LockMenus does not run here, so locked
-        // buttons become clickable again.
+        // Undoes the disabling done in OnMenuButtonClick, then applies the tutorial locks again.
         _TeamButton.interactable = true;
         _FusionButton.interactable = true;
         _EvolutionButton.interactable = true;
         _SellButton.interactable = true;
         _BestiaryButton.interactable = true;
+        LockMenus(!TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete));
 
         // Only the first matching tutorial step is handled, so the order of these checks sets
         // priority.

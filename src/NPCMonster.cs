@@ -59,9 +59,7 @@ public class NPCMonster : Monster
 	[XmlIgnore]
 	public int Hp
 	{
-		// Always 1 regardless of OverWriteHP, so the strength score is driven by Dp and Initiative
-		// alone.
-		get { return 1; }
+		get { return OverWriteHP != 0 ? OverWriteHP : Definition.HP(Level, Stars, StarGrowth); }
 	}
 
 	[JsonIgnore]

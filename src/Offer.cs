@@ -54,13 +54,13 @@ public class Offer : Gift, IPromotionableContent
   }
 
   /// <summary>
-  /// Also true for any SpecialItem whose id equals itemId, even when type is not SpecialItem.
+  /// True for a valuable of this type; a SpecialItem must also have this item id.
   /// </summary>
   public bool Contains(ValuableType type, string itemId)
   {
     foreach (Valuable val in Items)
     {
-      if ((val.ItemType == ValuableType.SpecialItem && val.ItemId == itemId) || type == val.ItemType)
+      if (type == val.ItemType && (type != ValuableType.SpecialItem || val.ItemId == itemId))
       {
         return true;
       }

@@ -60,10 +60,9 @@ public class PlayerMonster : Monster
         }
 
         monster.MonsterId = monsterId;
-        // random.Next(minLvl) returns 0 to minLvl - 1, which is below minLvl; level 0 makes
-        // XPForLevel take a negative ratio to a power. A null id when no definitions are loaded
-        // goes to the glitch definition.
-        monster.Xp = monster.Definition.XPForLevel(random.Next(minLvl));
+        // The level is drawn from minLvl to the definition's LvlMax. A null id when no definitions
+        // are loaded goes to the glitch definition.
+        monster.Xp = monster.Definition.XPForLevel(random.Next(minLvl, monster.Definition.LvlMax + 1));
 
         return monster;
     }

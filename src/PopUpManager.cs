@@ -411,9 +411,9 @@ public class PopUpManager {
                    .SetEase(Ease.OutQuad);
                 break;
             case EPopUpAnimation.None:
-            // None leaves tween null, and the OnComplete call below needs a tween.
             default:
                 popUpTr.anchoredPosition = Vector3.zero;
+                tween = popUpTr.DOAnchorPos(Vector2.zero, 0f);
                 break;
         }
 
@@ -582,7 +582,7 @@ public class PopUpManager {
     {
         // Diamond requests need the store; when it is not ready a message is shown and neither
         // callback is ever called.
-        if (neededValuable.ItemType == ValuableType.Diamond && !InAppManager.Instance.IAPReady)
+        if (neededValuable != null && neededValuable.ItemType == ValuableType.Diamond && !InAppManager.Instance.IAPReady)
         {
 			PopUpManager.Instance.ShowMessage("inapp_storenotreached_title", "inapp_storenotreached_body");
             return;

@@ -306,7 +306,7 @@ public class ProgressionManager : InitialLoadable
             if (prog != null)
             {
                 string message;
-                if (System.IO.File.Exists(Application.persistentDataPath + "/GameSave.wtf"))
+                if (!System.IO.File.Exists(Application.persistentDataPath + "/GameSave.wtf"))
                 {
                     message = "Save File missing";
                 }

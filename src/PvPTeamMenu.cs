@@ -474,6 +474,7 @@ public class PvPTeamMenu : MenuMonoBehaviour
                             if (ProgressionManager.Instance.PlayerData.PvPTeam[i] != teamList[i].Id)
                             {
                                 AnalyticsManager.Instance.TrackDesign("ChangeAttackTeam", TeamData.ComputeTeamStrength(teamList), new string[0]);
+                                break;
                             }
                         }
                     }

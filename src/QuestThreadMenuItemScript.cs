@@ -212,7 +212,7 @@ public class QuestThreadMenuItemScript : PoolableMonoBehaviour
     }
     
     /// <summary>
-    /// Listeners are added each time the row comes out of the pool and never removed in EndService.
+    /// Listeners are added each time the row comes out of the pool and removed in EndService.
     /// </summary>
     public override void BeginService() {
         ShowButton.onClick.AddListener( OpenLink );
@@ -220,6 +220,7 @@ public class QuestThreadMenuItemScript : PoolableMonoBehaviour
     }
     
     public override void EndService() {
-        
+        ShowButton.onClick.RemoveListener( OpenLink );
+        ClaimButton.onClick.RemoveListener( ClaimQuest );
     }
 }

@@ -78,16 +78,14 @@ public class RateTextScript : MonoBehaviour {
         // Tweens on both arrows stop first, so a bounce still running cannot later hide the new
         // arrow or turn the text black.
         Utils.KillAllTweens(_goodImg.transform);
-        Utils.KillAllTweens(_badImg.transform);
-        _badImg.SetActive(false);
+        if (_badImg != null) { Utils.KillAllTweens(_badImg.transform); _badImg.SetActive(false); }
         AnimateArrow(_goodImg.transform as RectTransform, Vector3.zero, 10.0f);
       }
     }
     if (this._badImg != null) {
       if (bad == true) {
-        Utils.KillAllTweens(_goodImg.transform);
+        if (_goodImg != null) { Utils.KillAllTweens(_goodImg.transform); _goodImg.SetActive(false); }
         Utils.KillAllTweens(_badImg.transform);
-        _goodImg.SetActive(false);
         AnimateArrow(_badImg.transform as RectTransform, Vector3.zero, -10.0f);
       }
     }

@@ -124,7 +124,8 @@ public class RetryPurchaseValidationPopup : PopUpGeneric
 
     /// <summary>
     /// Only on success is the transaction validated and cleaned, the pending offer dropped and the
-    /// support page opened; a failure is logged to analytics and the popup just closes.
+    /// support page opened; a failure is logged to analytics. Either way the popup closes and the
+    /// purchase process is released.
     /// </summary>
     void PurchaseReportCallback(System.Object response, RequestResultType status, string error)
     {
@@ -167,6 +168,7 @@ public class RetryPurchaseValidationPopup : PopUpGeneric
 
             Close();
         }
+        InAppManager.Instance.ResetPurchaseProcess();
     }
 
     /// <summary>

@@ -57,9 +57,11 @@ public class ScoreCardMenuScript : MenuMonoBehaviour
 				_waitManualLeaveCalled = true;
 		}
 
-		// Stamps the last time the chosen ally was used, as UTC.
+		// Stamps the last time the chosen ally was used, as UTC, and puts it on cool-down (bots
+		// and no ally are skipped there).
 		if( FriendManager.Instance.SelectedAlly != null )
 			FriendManager.Instance.SelectedAlly.lastUse = System.DateTime.UtcNow;
+		AlliesCacheManager.Instance.DeclareUsedAlly(FriendManager.Instance.SelectedAlly);
 
 		float result = animateScore(_goldLine.transform as RectTransform, "GoldValue", (long)MissionRecord.GoldAmount, 0.0f,GoldSlideComplete);
 		result = animateScore(_commonLootLine.transform as RectTransform, "CommonLootValue", (long)MissionRecord.CommonLootNb, result);

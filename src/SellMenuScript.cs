@@ -406,12 +406,13 @@ public class SellMenuScript : MenuMonoBehaviour {
         Utils.KeepSizeButChangeParent(explodingCardEffect.transform, _sellGrid.transform, dropSlot.transform.localPosition);
 
         explosionList.Add(explodingCardEffect);
+        // Delay is (cards - rank among the sold cards) / 10, e.g. with three cards the first waits
+        // 0.3 s and the third 0.1 s, so later cards burst first. Each burst clears its own slot.
+        float delay = (_sellGrid.NbCard - explosionList.Count + 1) / 10.0f;
         if (explosionList.Count == _sellGrid.NbCard) {
-            // Delay is (cards - slot index) / 10, e.g. with three cards slot 0 waits 0.3 s and
-            // slot 2 waits 0.1 s, so later slots burst first.
-            explodingCardEffect.Explode((_sellGrid.NbCard - index) / 10.0f, MakeCardDisappear, OnExplosionCompleteFinal);
+            explodingCardEffect.Explode(delay, (sender, e) => MakeCardDisappear(index), OnExplosionCompleteFinal);
         }else {
-            explodingCardEffect.Explode((_sellGrid.NbCard - index) / 10.0f, MakeCardDisappear, OnExplosionComplete);
+            explodingCardEffect.Explode(delay, (sender, e) => MakeCardDisappear(index), OnExplosionComplete);
         }
 
         return;
@@ -431,13 +432,8 @@ public class SellMenuScript : MenuMonoBehaviour {
         Utils.SetInputEventsEnables(gameObject, true);
     }
 
-    void MakeCardDisappear(object sender, EventArgs e) {
-        // The position in the explosion list is used as the grid slot index, which matches only
-        // while the sold cards fill slots from 0 with no gaps.
-        int index = explosionList.IndexOf((ExplodingCardEffect)sender);
-        if (index != -1) {
-            _sellGrid.SetCard(index, null);
-        }
+    void MakeCardDisappear(int index) {
+        _sellGrid.SetCard(index, null);
     }
 
     public override bool NeedHeader { get { return false; } }

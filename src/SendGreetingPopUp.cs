@@ -46,7 +46,7 @@ public class SendGreetingPopUp : PopUpGeneric
         // One recipient is named in colour; several are shown only as a count.
         string alliesPreview = _recipients.Count == 1 ? "<color=#9C592D>" + _recipients[0].nickname + "</color>" : _recipients.Count.ToString();
         // The recipient count is passed to Localize, which selects the confirm text for it.
-        string valMessage = string.Format(LocalizationManager.Instance.Localize("sendgreeting_confirm_body", _recipients.Count), LocalizationManager.Instance.Localize(_itemList[Result] + "_body"), alliesPreview);
+        string valMessage = string.Format(LocalizationManager.Instance.Localize("sendgreeting_confirm_body", _recipients.Count), LocalizationManager.Instance.Localize(_itemList[Result].ToLower() + "_body"), alliesPreview);
         PopUpManager.Instance.ShowQuestionPopUp("sendgreeting_confirm_title", valMessage, "accept_button", "decline_button", SendAndClosePopUp, ClosePopUp, PopUpManager.EPopUpAnimation.ScaleUp);
     }
 
@@ -55,7 +55,7 @@ public class SendGreetingPopUp : PopUpGeneric
         // The item names come from GreetingType.ToString(), so parsing them back always gives a
         // valid value.
         InboxManager.GreetingType result = (InboxManager.GreetingType)Enum.Parse(typeof(InboxManager.GreetingType), _itemList[Result]);
-        AnalyticsManager.Instance.TrackDesign(_recipients.Count <= 1 ? "SendMessageToAllAllies" : "SendMessageToAlly", new string[] 
+        AnalyticsManager.Instance.TrackDesign(_recipients.Count <= 1 ? "SendMessageToAlly" : "SendMessageToAllAllies", new string[] 
             { "Confirmed", "false", "Message", result.ToString() });
 
         OnPopUpDeclined();
@@ -73,7 +73,7 @@ public class SendGreetingPopUp : PopUpGeneric
         PopUpManager.Instance.CloseTopPopup();
 
         InboxManager.GreetingType result = (InboxManager.GreetingType)Enum.Parse(typeof(InboxManager.GreetingType), _itemList[Result]);
-        AnalyticsManager.Instance.TrackDesign(_recipients.Count <= 1 ? "SendMessageToAllAllies" : "SendMessageToAlly", new string[]
+        AnalyticsManager.Instance.TrackDesign(_recipients.Count <= 1 ? "SendMessageToAlly" : "SendMessageToAllAllies", new string[]
             { "Confirmed", "true", "Message", result.ToString() });
         
         foreach (Ally ally in _recipients)

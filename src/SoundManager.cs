@@ -475,7 +475,8 @@ public class SoundManager
 		{
 			Debug.LogWarning("SoundFX missing : " + soundPrefabName);
 
-			ReleaseAudioSource(soundChannel);
+			if (releaseAtEnd)
+				ReleaseAudioSource(soundChannel);
 
 			return 0;
 		}

@@ -356,7 +356,8 @@ public class SummonMenuScript : MenuMonoBehaviour
 				
 				var button = newTab.GetComponent<Button>();
 				int index = i;
-				button.onClick.AddListener(() => { this.SetActiveGacha(index); });
+				// The crystal and friend gacha tutorials wait for OnGachaLoaded after a tab click.
+				button.onClick.AddListener(() => { this.SetActiveGacha(index, false, OnTabChangeDone); });
 
 				switch (_models [i].id) 
 				{
@@ -398,15 +399,15 @@ public class SummonMenuScript : MenuMonoBehaviour
 			}
 
 			modelIndex = index;
-			_ChangeTabDoneCallBack = OnTabChangeDone;
+			_ChangeTabDoneCallBack = OnChangeTabDone;
 			// Sprites are gathered first, and the panel is filled only after LoadingManager
 			// reports that everything has loaded.
 			PreloadGachaImages();
 			LoadingManager.Instance.WaitEverythingLoaded(NewGachaLoaded);
 		}
-		else
+		else if (OnChangeTabDone != null)
 		{
-			OnTabChangeDone (this);
+			OnChangeTabDone (this);
 		}
 	}
 

@@ -51,9 +51,7 @@ public class TeamSelectionMenu : MenuMonoBehaviour {
 		{
 			if(_dungeonDef.theMaze != null)
 			{
-				// Reads the energy from CampaignsDefinitionManager's CurrentDungeon rather than
-				// _dungeonDef, so it shows only when no fallback was needed.
-				_energyCount.text = CampaignsDefinitionManager.Instance.CurrentDungeon.EnergyForCurrentDifficulty.ToString();
+				_energyCount.text = _dungeonDef.EnergyForCurrentDifficulty.ToString();
 			}
 			
 			SetTitle(_dungeonDef);

@@ -549,6 +549,7 @@ public class TutorialManager
         {
             _fusionSelectButton.onClick.RemoveListener(FusionTutoButtonClicked);
         }
+        MenuManager.Instance.FooterPanel.MonstersButton.onClick.RemoveListener(FusionTutoButtonClicked);
         TutoMask.HideMask();
     }
 
@@ -940,6 +941,7 @@ public class TutorialManager
     void onAfterWelcomeInboxComplete(object sender, EventArgs e)
     {
         _inboxMenu = MenuManager.Instance.CurrentMenu as InboxMenuScript;
+        _currentInboxButton = _inboxMenu.AcceptAllGiftButton;
         _inboxMenu.AcceptAllGiftButton.onClick.AddListener(InboxTutoButtonClicked);
         TutoMask.ShowTutoMaskWithClick(_inboxMenu.AcceptAllGiftButton.transform as RectTransform, null, default(Vector2), TutorialMask.HintTextPosition.Inside, 0f, 0f, 0.2f, 0.6f);
         NextSubStep();
@@ -1077,6 +1079,7 @@ public class TutorialManager
     {
         MenuManager.Instance.FooterPanel.EnableFooterButton(false, false, false, false, false, false);
         TeamSelectionMenu menu = MenuManager.Instance.CurrentMenu as TeamSelectionMenu;
+        _NextDungeonCurrentStepButton = menu._startButton;
         menu._startButton.onClick.AddListener(NextDungeonButtonClicked);
         TutoMask.ShowTutoMaskWithClick(menu._startButton.transform as RectTransform, null, new Vector2(115, -29) * MenuManager.ReScaleFactor, TutorialMask.HintTextPosition.Inside, 0f, 0f, 0.2f, 0.6f);
     }
@@ -1395,6 +1398,7 @@ public class TutorialManager
     {
         MenuManager.Instance.FooterPanel.EnableFooterButton(false, false, false, false, false, false);
         TeamSelectionMenu menu = MenuManager.Instance.CurrentMenu as TeamSelectionMenu;
+        _NextDungeonCurrentStepButton = menu._startButton;
         menu._startButton.onClick.AddListener(NextDungeonButtonClicked);
         TutoMask.ShowTutoMaskWithClick(menu._startButton.transform as RectTransform, null, new Vector2(115, -29) * MenuManager.ReScaleFactor, TutorialMask.HintTextPosition.Inside, 0f, 0f, 0.2f, 0.6f);
     }

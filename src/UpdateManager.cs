@@ -267,7 +267,7 @@ public class UpdateManager {
 		// memory until the registry is saved.
 		_registryData.LastCheck = DateTime.UtcNow;
 
-		GameServerManager.Instance.SyncProgression(true, true, true, SyncProgressCallback_NewBackend);
+		GameServerManager.Instance.SyncProgression(true, true, true, SyncProgressCallback_NewBackend, forceSave);
 	}
 
 	/// <summary>

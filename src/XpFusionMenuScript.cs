@@ -510,9 +510,6 @@ public class XpFusionMenuScript : FusionMenuScript
             // purchase.
             popup.PopUpValidated += NotEnoughGoldPopUpValidated;
         }
-
-        // This is set on every path, including the pop-ups that do not start a fusion.
-        _isInAnimationZone = true;
     }
 
     private void CheckBeforeFusion()
@@ -521,7 +518,7 @@ public class XpFusionMenuScript : FusionMenuScript
         // shows a question pop-up and returns false, and its OK callback sets the force flag and
         // calls this method again, so at most one pop-up is open at a time. Cancelling clears both
         // flags.
-        if (_forceRareFusion || (CheckForRareFusion() && (_forceEvoMaterialFusion || CheckForEvoMaterialFusion())))
+        if ((_forceRareFusion || CheckForRareFusion()) && (_forceEvoMaterialFusion || CheckForEvoMaterialFusion()))
         {
             DoFusion();
         }
@@ -653,6 +650,8 @@ public class XpFusionMenuScript : FusionMenuScript
         // early does not lose the result.
         SaveFusionResult();
         Utils.SetInputEventsEnables(_fusionZone.gameObject, false);
+        // Set only once a fusion really starts; BackToMenu clears it.
+        _isInAnimationZone = true;
     }
 
     private void NotEnoughGoldPopUpValidated(object obj)

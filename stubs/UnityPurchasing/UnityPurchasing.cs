@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine.Purchasing
 {
     public enum InitializationFailureReason { PurchasingUnavailable, NoProductsAvailable, AppNotKnown }
-    public enum PurchaseFailureReason { ProductUnavailable, UserCancelled }
+    public enum PurchaseFailureReason { ProductUnavailable, PaymentDeclined, UserCancelled }
     public enum PurchaseProcessingResult { Complete, Pending }
 
     public interface IExtensionProvider { }
@@ -68,7 +68,7 @@ namespace UnityEngine.Purchasing
                 else if (!approved)
                 {
                     Debug.Log("[Unity IAP stand-in] purchase of " + productId + " declined: nothing is paid here");
-                    _listener.OnPurchaseFailed(product, PurchaseFailureReason.UserCancelled);
+                    _listener.OnPurchaseFailed(product, PurchaseFailureReason.PaymentDeclined);
                 }
                 else
                 {
