@@ -90,8 +90,8 @@ public class FacebookConnectPopUp : PopUpGeneric {
 		// twice.
 		Utils.SetInputEventsEnables(gameObject, false);
 
-		SocialUtils.ConnectToFacebook(OnConnectSuccess, OnConnectFail);
 		_loadingPopUp = (PopUpManager.Instance.PushPopup("LoadingPopUp") as LoadingPopUp).Configure("loading_screen");
+		SocialUtils.ConnectToFacebook(OnConnectSuccess, OnConnectFail);
 	}
 	
 	void CloseLoadingPopUp()
