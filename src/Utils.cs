@@ -396,15 +396,7 @@ public static class Utils
 	/// </summary>
 	public static string GetCurrentPlateform()
 	{
-		switch (Application.platform)
-		{
-			case RuntimePlatform.Android:
-				return "Android";
-			case RuntimePlatform.IPhonePlayer:
-				return "iOs";
-			default:
-				return "Desktop";
-		}
+		return UpdateManager.Instance.PlatformString;
 	}
 
 	/// <summary>
