@@ -109,10 +109,15 @@ public static class Utils
 
 	/// <summary>
 	/// Turns touches on or off for the object and everything under it, through its CanvasGroup
-	/// (added when missing). The look of the controls does not change.
+	/// (added when missing). The look of the controls does not change. No object: nothing to do
+	/// (MenuManager passes a sub-header slot that may be empty).
 	/// </summary>
 	public static void SetInputEventsEnables(this GameObject go, bool enabled)
 	{
+		if (go == null)
+		{
+			return;
+		}
 		CanvasGroup group = go.GetComponent<CanvasGroup>();
 		if (group == null)
 		{

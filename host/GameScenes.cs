@@ -1,0 +1,122 @@
+// The engine's part: the game's two scenes ("Update", "Game") and the prefabs that the start path loads, each in its
+// plainest working form (see Builder). Used by the host and by the tests.
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public static class GameScenes
+    {
+        /// <summary>
+        /// Registers both scenes and the prefabs with the engine stand-in.
+        /// </summary>
+        public static void Register()
+        {
+            Engine.RegisterScene("Update", BuildUpdate);
+            Engine.RegisterScene("Game", BuildGame);
+            Prefabs.Register();
+        }
+
+        /// <summary>
+        /// The canvas of both scenes: UIComponentManager and the parts the code finds on it.
+        /// </summary>
+        static GameObject Canvas(MazeScript maze)
+        {
+            GameObject canvas = Builder.Root("Canvas");
+            Builder.Add<UnityEngine.Canvas>(canvas);
+            Builder.Children(canvas, "PopUpSlot:Image", "NotificationSlot",
+                "TipsText:Text,BestFitStaticFont", "OwnedCurrency/Text:Text", "OwnedCurrency/ButtonMoreDiamonds", "OwnedCurrency/PlusButton",
+                "tutorialMask/topPanel:Image", "tutorialMask/bottomPanel:Image", "tutorialMask/leftPanel:Image", "tutorialMask/rightPanel:Image",
+                "tutorialMask/maskedPanel:Image", "dungeonView:InGameHudView");
+            Builder.Add<UIComponentManager>(canvas, ("_canvas", canvas), ("MazeScript", maze), ("ArenaView", null),
+                ("TipsText", canvas.transform.Find("TipsText").GetComponent<Text>()),
+                ("OwnedCurrency", canvas.transform.Find("OwnedCurrency").gameObject));
+            return canvas;
+        }
+
+        /// <summary>
+        /// The scene "Update": UpdateScript with its fields, and the canvas.
+        /// </summary>
+        public static void BuildUpdate()
+        {
+            GameObject canvas = Canvas(null);
+            GameObject update = Builder.Root("UpdateScene");
+            Builder.Children(update, "ProgressBarGameObject:ProgressBar,Image");
+            UpdateScript script = Builder.Add<UpdateScript>(update, ("CanvasContext", canvas),
+                ("PopupSlot", canvas.transform.Find("PopUpSlot").gameObject),
+                ("NotificationSlot", canvas.transform.Find("NotificationSlot").gameObject));
+            canvas.SetActive(true);
+            update.SetActive(true);
+            // The boot screen's background (the scene's value): loaded from the content, a placeholder when absent.
+            script.BackgroundImageHandler.ImagePath = "Backgrounds/UpdateBackground.jpg";
+            // The back key's handler: it keeps itself across scenes (DontDestroyOnLoad) and ignores the scene "Update".
+            new GameObject("AndroidBackButtonHandler").AddComponent<AndroidBackButtonHandler>();
+        }
+
+        /// <summary>
+        /// The scene "Game": the menus (MenuControllerScript), the canvas with the dungeon's HUD (InGameHudView on its
+        /// dungeon view), the context switcher and the maze ("MazeRoot").
+        /// </summary>
+        public static void BuildGame()
+        {
+            GameObject mazeRoot = Builder.Root("MazeRoot");
+            MazeScript maze = Builder.Add<MazeScript>(mazeRoot);
+            GameObject canvas = Canvas(maze);
+            GameObject menuView = canvas.transform.Find("menuView").gameObject;
+            GameObject arenaRoot = canvas.transform.Find("ArenaRoot").gameObject;
+
+            GameObject switcher = Builder.Root("ContextSwitcher");
+            ContextSwitcherScript contexts = Builder.Add<ContextSwitcherScript>(switcher);
+            contexts.MazeGameObjects.AddRange(new[] { mazeRoot, canvas.transform.Find("dungeonView").gameObject });
+            contexts.MenuGameObjects.Add(menuView);
+            contexts.ArenaGameObjects.Add(arenaRoot);
+
+            // The menus' frame (MenuManager.BindToScene gets this object): the header, the footer, the slot of the
+            // screens; the backgrounds beside it.
+            Builder.Children(menuView, "BG/MainBG:Image", "BG/Vignette:Image", "BG/BGSlot");
+            GameObject panel = Builder.Child(menuView, "MenuContentPanel");
+            Builder.Children(panel, "MenuContentMask", "SubHeaderSlot",
+                "FooterPanel/Bg", "FooterPanel/Bg/CommunicationTickerText:TickerText",
+                "FooterPanel/InnButton/Text:Text", "FooterPanel/DungeonButton/Text:Text", "FooterPanel/MonstersButton/Text:Text",
+                "FooterPanel/ShopButton/Text:Text", "FooterPanel/SummonButton/Text:Text", "FooterPanel/MiscButton/Text:Text",
+                "FooterPanel:FooterPanelScript",
+                "HeaderPanel/HeaderShadow", "HeaderPanel/HeaderBG/LeftInfos/PlayerName:Text", "HeaderPanel/HeaderBG/LeftInfos/ChangeName:Button",
+                "HeaderPanel/HeaderBG/LeftInfos/XPBarBG/LevelLabel:Text", "HeaderPanel/HeaderBG/LeftInfos/XPBarBG/XPRatioText:Text",
+                "HeaderPanel/HeaderBG/LeftInfos/XPBarBG/Gauge:ProgressBar", "HeaderPanel/HeaderBG/LeftInfos/EnergyRatioText:Text",
+                "HeaderPanel/HeaderBG/LeftInfos/EnergyTimer:Text", "HeaderPanel/HeaderBG/LeftInfos/EnergyBarBG/Gauge:ProgressBar",
+                "HeaderPanel/HeaderBG/RightInfos/GemsText:Text", "HeaderPanel/HeaderBG/RightInfos/GoldsText:Text",
+                "HeaderPanel/HeaderBG/RightInfos/GoldKeysText:Text", "HeaderPanel/HeaderBG/RightInfos/RaidTicketsText:Text",
+                "HeaderPanel/HeaderBG/RightInfos/ButtonMoreGold:Button", "HeaderPanel/HeaderBG/RightInfos/ButtonMoreDiamonds:Button",
+                "HeaderPanel/HeaderBG/RightInfos/GoldPlus", "HeaderPanel/HeaderBG/RightInfos/DiamondsPlus",
+                "HeaderPanel/HeaderBG/VIPButton/VIPLevel:Text,BestFitStaticFont", "HeaderPanel/HeaderBG/VIPButton/CallToAction",
+                "HeaderPanel:HeaderScript");
+            Builder.Add<MenuControllerScript>(panel, ("_canvas", canvas), ("_contextSwitcher", contexts),
+                ("_popUpSlot", canvas.transform.Find("PopUpSlot").gameObject),
+                ("_notificationSlot", canvas.transform.Find("NotificationSlot").gameObject));
+
+            foreach (GameObject root in new[] { mazeRoot, canvas, switcher }) root.SetActive(true);
+        }
+
+        /// <summary>
+        /// The end of the start path: in the scene "Game", the tutorial's first dungeon running, or the home menu shown.
+        /// </summary>
+        public static bool ReachedEndState() { return EndStateName() != null; }
+
+        public static string EndStateName()
+        {
+            if (Application.loadedLevelName != "Game") return null;
+            MazeScript maze = UIComponentManager.Instance != null ? UIComponentManager.Instance.MazeScript : null;
+            if (maze != null && maze.IsRunning)
+                return "dungeon " + MenuManager.Instance.CurMazeId + " running" + (PopUpManager.Instance.CurrentPopUp != null ? ", pop-up " + PopUpManager.Instance.CurrentPopUp.name + " shown" : "");
+            MenuMonoBehaviour menu = MenuManager.Instance.CurrentMenu;
+            PopUpGeneric popUp = PopUpManager.Instance.CurrentPopUp;
+            // A pop-up that waits for the player over the menus (the daily news over EmptyContextMenu, before InnMenu).
+            if (menu != null && popUp != null && popUp.IsReady && MenuManager.Instance.MenuSize > 0)
+                return "menu " + menu.name + " shown, pop-up " + popUp.name + " waiting for the player";
+            if (menu != null && menu.gameObject.activeInHierarchy && menu.name == MenuManager.HomeMenuName && MenuManager.Instance.MenuSize > 0)
+                return "menu " + menu.name + " shown";
+            return null;
+        }
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using GameServer;
+using Host;
+using UnityEngine;
+using Xunit;
+
+// The tests share the game's static state (singletons, the engine stand-in): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// One test's game: a fresh data folder (GAME_DATA_PATH), the engine stand-in reset, the game server stand-in on a free
+/// loopback port with its own data folder and the repository's content/ (GAME_BACKEND_URL), and the player loop.
+/// </summary>
+public sealed class GameHarness : IDisposable
+{
+    public readonly string DataFolder = NewFolder("game");
+    public readonly string ServerFolder = NewFolder("server");
+    public readonly string ServerUrl;
+    public readonly PlayerLoop Loop = new PlayerLoop();
+    readonly HttpServer _server;
+
+    public GameHarness()
+    {
+        Environment.SetEnvironmentVariable(Application.DataPathVariable, DataFolder);
+        Engine.Reset();
+        UpdateManager.Instance.ResetForReboot();
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        ServerUrl = "http://127.0.0.1:" + port;
+        var packs = new ContentPacks(RepositoryFolder("content"));
+        _server = new HttpServer(ServerUrl, new Backend(new DataStore(ServerFolder), packs, ServerUrl), packs);
+        _server.Start();
+        Environment.SetEnvironmentVariable(ServerCommandManager.BACKEND_URL_VARIABLE, ServerUrl);
+    }
+
+    /// <summary>
+    /// Runs frames until the condition holds (true) or limitSeconds of game time pass (false).
+    /// </summary>
+    public bool RunUntil(Func<bool> condition, float limitSeconds = 60f) { return Loop.RunUntil(condition, limitSeconds); }
+
+    /// <summary>
+    /// A folder of the repository (beside src/), found above this source file or above the test's output.
+    /// </summary>
+    public static string RepositoryFolder(string name, [CallerFilePath] string source = "")
+    {
+        foreach (string start in new[] { Path.GetDirectoryName(source), AppContext.BaseDirectory })
+            for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                if (Directory.Exists(Path.Combine(dir.FullName, "src")) && Directory.Exists(Path.Combine(dir.FullName, name)))
+                    return Path.Combine(dir.FullName, name);
+        throw new DirectoryNotFoundException(name);
+    }
+
+    static string NewFolder(string what)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "game-tests", what + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    public void Dispose()
+    {
+        _server.Stop();
+        Engine.Reset();
+        foreach (string folder in new[] { DataFolder, ServerFolder })
+            try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
