@@ -52,6 +52,8 @@ namespace Host
             script.BackgroundImageHandler.ImagePath = "Backgrounds/UpdateBackground.jpg";
             // The back key's handler: it keeps itself across scenes (DontDestroyOnLoad) and ignores the scene "Update".
             new GameObject("AndroidBackButtonHandler").AddComponent<AndroidBackButtonHandler>();
+            // The device-transfer button (issue 11): its click opens the transfer.
+            Builder.Add<Button>(script.DeviceTransferButton).onClick.AddListener(script.OpenDeviceTransfer);
         }
 
         /// <summary>
@@ -94,8 +96,61 @@ namespace Host
             Builder.Add<MenuControllerScript>(panel, ("_canvas", canvas), ("_contextSwitcher", contexts),
                 ("_popUpSlot", canvas.transform.Find("PopUpSlot").gameObject),
                 ("_notificationSlot", canvas.transform.Find("NotificationSlot").gameObject));
+            // The header's buttons bound in the scene (HeaderScript: the VIP pop-up, the name pop-up); the camera of the
+            // UI effects (fireworks of VIPLevelUpPopup and LootFactory, found by name).
+            HeaderScript header = panel.transform.Find("HeaderPanel").GetComponent<HeaderScript>();
+            Builder.Add<Button>(header.transform.Find("HeaderBG/VIPButton").gameObject).onClick.AddListener(header.ClickOnVIPButton);
+            header.transform.Find("HeaderBG/LeftInfos/ChangeName").GetComponent<Button>().onClick.AddListener(header.OpenChangeNamePopUp);
+            new GameObject("UIFXCamera").AddComponent<Camera>();
+            // The monster screens (issue 13): the menus' frame under the name they find its background by
+            // ("Canvas/MenuView/BG/MainBG"), the tutorial mask's panels hidden until a tutorial shows them (the box pages only
+            // then), the camera of the fusion and evolution results (found by name).
+            menuView.name = "MenuView";
+            canvas.GetComponent<UIComponentManager>().TutorialMask.SetPanelsActive(false);
+            new GameObject("3DOverlayCamera").AddComponent<Camera>();
+
+            // The arena (issue 14): its HUD (UIComponentManager.ArenaView), shown with the arena's context.
+            canvas.GetComponent<UIComponentManager>().ArenaView = ArenaHud(arenaRoot);
 
             foreach (GameObject root in new[] { mazeRoot, canvas, switcher }) root.SetActive(true);
+        }
+
+        /// <summary>
+        /// The arena's HUD: three vignettes, gauges, wave crosses, portals and trackers a side (gauges: a sprite per
+        /// element); the arena's camera, which ArenaCamera moves; the fury skill's banner.
+        /// </summary>
+        static ArenaHudScript ArenaHud(GameObject arenaRoot)
+        {
+            GameObject hud = Builder.Child(arenaRoot, "ArenaHud");
+            GameObject camera = Builder.Child(hud, "PvPCamera", typeof(Camera));
+            Builder.Children(hud, "SkillAnimation/AbilityCard/Title:Text", "SkillAnimation/AbilityCard/Desc:Text",
+                "SkillAnimation/MonsterImage/MonsterImageSprite:Image");
+            System.Collections.Generic.List<Sprite> sprites() { return new System.Collections.Generic.List<Sprite> { new Sprite(), new Sprite(), new Sprite(), new Sprite(), new Sprite() }; }
+            T[] three<T>(string name, string[] parts, params (string, object)[] links) where T : Component
+            {
+                var all = new T[3];
+                for (int i = 0; i < 3; i++)
+                {
+                    GameObject one = Builder.Child(hud, name + i);
+                    Builder.Children(one, parts);
+                    all[i] = typeof(T) == typeof(Transform) ? (T)(Component)one.transform : (T)Builder.Add(one, typeof(T), 0, links);
+                }
+                return all;
+            }
+            string[] gauge = { "HPBar:ProgressBar,Image", "HPSubBar:ProgressBar", "ATBBar:ProgressBar", "ATBBar/ATBBlink:Image",
+                "ATBBar/ATBGlow:Image", "Image:Image", "IconGrid:IconGrid" };
+            GameObject[] objects(string name) { return Array.ConvertAll(three<Transform>(name, new string[0]), t => t.gameObject); }
+            ArenaHudScript script = Builder.Add<ArenaHudScript>(hud, ("PvPCamera", camera.GetComponent<Camera>()), ("ArenaCamera", Builder.Add<ArenaCamera>(camera)),
+                ("Vignettes", three<PVPCombatVignette>("PlayerVignette", new string[0])),
+                ("EnnemiesVignettes", three<PVPCombatVignette>("EnemyVignette", new string[0])),
+                ("PlayersAtb", three<EnnemiATB>("PlayerAtb", gauge, ("BarSprites", sprites()), ("EnemyBarSprites", sprites()))),
+                ("EnnemiesAtb", three<EnnemiATB>("EnemyAtb", gauge, ("BarSprites", sprites()), ("EnemyBarSprites", sprites()))),
+                ("PlayerWavesCrosses", three<Image>("PlayerWaveCross", new string[0])), ("EnemyWavesCrosses", three<Image>("EnemyWaveCross", new string[0])),
+                ("TeleportPortal", objects("Portal")), ("EnnemiesTrackers", objects("Tracker")));
+            // Its buttons, bound in the scene.
+            script.FastForwardButton.onClick.AddListener(script.OnFastForwardClick);
+            script.ContinueButton.onClick.AddListener(script.ContinueBackToMenus);
+            return script;
         }
 
         /// <summary>

@@ -91,6 +91,7 @@ public class InboxManager : InitialLoadable
             return;
         }
         
+        _globalInbox = null;
         UpdateReferencesToBox();
         IsLoaded = true;
         OnLoadingComplete();
@@ -98,7 +99,7 @@ public class InboxManager : InitialLoadable
 
     /// <summary>
     /// Guarantees non-null models and lists so callers can use Messages without checks. The global
-    /// inbox is re-read from the cache file on every call, including on each sync.
+    /// inbox is read from the cache file once per load, so a sync keeps the messages deleted since.
     /// </summary>
     private void UpdateReferencesToBox()
     {
@@ -122,7 +123,10 @@ public class InboxManager : InitialLoadable
             OutBox.Messages = new List<MessageToSend>();
         }
 
-        _globalInbox = FileManager.Instance.GetJSONObject<InboxModel>("GlobalInboxCache.json", false);
+        if (_globalInbox == null)
+        {
+            _globalInbox = FileManager.Instance.GetJSONObject<InboxModel>("GlobalInboxCache.json", false);
+        }
         if (_globalInbox == null)
         {
             _globalInbox = new InboxModel();

@@ -490,10 +490,14 @@ public class PopUpManager {
 
     public void CloseAllPopUps()
     {
-        // Closing always removes index 0, so the loop ends once every stacked pop-up is gone.
+        // Closing always removes index 0, so the loop ends once every stacked pop-up is gone; one
+        // destroyed without being closed (its scene gone) is only dropped from the stack.
         while (_popUpStack.Count > 0)
         {
-            ClosePopup(_popUpStack[0]);
+            if (_popUpStack[0] == null)
+                _popUpStack.RemoveAt(0);
+            else
+                ClosePopup(_popUpStack[0]);
         }
     }
 

@@ -251,7 +251,8 @@ public class TutorialMask : MonoBehaviour
 
 		if (delay == 0f)
 			FadeAfterDelay(new Color(0f, 0f, 0f, 0f), new Color(0f, 0f, 0f, fadeAlpha), fadeDuration);
-		else DOVirtual.DelayedCall(delay, () => { FadeAfterDelay(new Color(0f, 0f, 0f, 0f), new Color(0f, 0f, 0f, fadeAlpha), fadeDuration); });
+		// A HideMask during the delay cancels the fade-in.
+		else DOVirtual.DelayedCall(delay, () => { if (_maskEnabled) FadeAfterDelay(new Color(0f, 0f, 0f, 0f), new Color(0f, 0f, 0f, fadeAlpha), fadeDuration); });
 		return this;
 	}
 

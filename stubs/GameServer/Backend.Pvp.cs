@@ -2,7 +2,8 @@
 // who synced PvP, ranked by score); Matchmake offers other players with a defence team;
 // RegisterAttack gives the attack random fight seeds; ResolveFight stores the result the client
 // solved, with its points: the winner gains the fight's points and the loser loses them. There are
-// no leagues and no seasons (league 0, no reward pending).
+// no leagues and no seasons of its own (league 0, no season, no reward pending): pvp_seasons.json, by
+// hand, gives a player's board other ones.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +24,8 @@ namespace GameServer
 
 		/// <summary>
 		/// Param PvpSyncParams {level, nickname, teamData: {teamStrength, composition}}; answer
-		/// PvpBoard.
+		/// PvpBoard. pvp_seasons.json in the data folder replaces any of its fields for a player
+		/// ({"playerId": {"leagueLevel": 1, "pendingRewardLevel": 0, "lastTimeReward": ..., ...}}).
 		/// </summary>
 		private JToken SyncPvp(Account caller, JToken param)
 		{
@@ -58,7 +60,7 @@ namespace GameServer
 				surrounding.Add(Ranked(ranking[r - 1], r));
 			}
 
-			return new JObject
+			JObject board = new JObject
 			{
 				["pvpStatusMessage"] = null,
 				["score"] = profile.Score,
@@ -71,6 +73,13 @@ namespace GameServer
 				["lastTimeReward"] = Json.Time(DateTime.MinValue),
 				["pendingRewardLevel"] = -1,
 			};
+			JObject seasons = _store.ReadHandWritten("pvp_seasons.json") as JObject;
+			JObject season = seasons != null ? seasons[caller.Id.ToString()] as JObject : null;
+			if (season != null)
+			{
+				board.Merge(season);
+			}
+			return board;
 		}
 
 		/// <summary>

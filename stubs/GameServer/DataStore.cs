@@ -5,6 +5,7 @@
 //   inboxes/{id}.json      each player's personal messages
 //   global_inbox.json      the global messages (written by hand: a list of messages as the game reads them)
 //   pvp.json               each player's PvP profile (defence team, score), by player id
+//   pvp_seasons.json       optional, written by hand: fields that replace a player's PvP board (league, season), by player id
 //   fights.json            the PvP fights
 //   ids.json               old id -> new id, as ConvertIds gave them
 //   codes.json             the promotional codes (written by hand: [{"code": "...", "gift": {...}, ...}])
@@ -72,7 +73,7 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// A file written by hand (global_inbox.json, codes.json, boot.json), read at each use;
+		/// A file written by hand (global_inbox.json, codes.json, boot.json, pvp_seasons.json), read at each use;
 		/// null when missing.
 		/// </summary>
 		public JToken ReadHandWritten(string name)

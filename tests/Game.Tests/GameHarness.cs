@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using GameServer;
 using Host;
@@ -28,6 +29,12 @@ public sealed class GameHarness : IDisposable
         Environment.SetEnvironmentVariable(Application.DataPathVariable, DataFolder);
         Engine.Reset();
         UpdateManager.Instance.ResetForReboot();
+        ProgressionManager.Instance.WipeLoadedProgression(); // as in a new process: no player loaded from an earlier test
+        // As in a new process: no load left pending by an earlier test (a screen waits for every pending load to end, an
+        // image asked for again waits for the load in flight), no server command left running (its answer never comes),
+        // no boot left loading, no sound channel or settings of an earlier test.
+        foreach (Type loader in new[] { typeof(LoadingManager), typeof(ImageManager), typeof(ServerCommandManager), typeof(BootLoaderManager), typeof(SoundManager), typeof(UserSettings) })
+            loader.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(loader, true));
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -84,6 +84,8 @@ namespace UnityEngine
                     foreach (var f in t.GetFields(Fields))
                     {
                         if (t == typeof(Behaviour) && f.Name != "enabledFlag") continue;
+                        // A script's fields that Unity does not serialize keep the copy's own initial value.
+                        if (t.Assembly != typeof(Object).Assembly && (f.IsNotSerialized || !f.IsPublic && !f.IsDefined(typeof(SerializeField)))) continue;
                         l.Add(f);
                     }
                 fieldCache[type] = l;

@@ -180,6 +180,14 @@ namespace UnityEngine
                         var t = root.transform.Find(path.Substring(i + 1));
                         if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
                     }
+                // A relative path ("Panel/Title") may start at any object, not only at a root.
+                if (!name.StartsWith("/") && i > 0)
+                    foreach (var go in Engine.AllObjects())
+                        if (go.name == head && go.Live && go.activeInHierarchy)
+                        {
+                            var t = go.transform.Find(path.Substring(i + 1));
+                            if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+                        }
                 return null;
             }
             foreach (var go in Engine.AllObjects())

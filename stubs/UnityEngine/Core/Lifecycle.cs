@@ -131,6 +131,12 @@ namespace UnityEngine
             c.gameObject?.components.Remove(c);
         }
 
+        static bool Under(GameObject g, GameObject root)
+        {
+            for (Transform t = g.transform; t != null; t = t.parent) if (t.gameObject == root) return true;
+            return false;
+        }
+
         internal static void DestroyGameObject(GameObject go)
         {
             if (go.destroyed) return;
@@ -141,11 +147,14 @@ namespace UnityEngine
                     if (c is Behaviour b && b.enabledCalled) { b.enabledCalled = false; Call(b, "OnDisable"); }
                     if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); Coroutines.CancelInvoke(mb, null); }
                 }
+            // What an OnDestroy moved out of the hierarchy (e.g. back into a pool) is not destroyed with it.
             foreach (var g in all)
-                foreach (var c in g.components.ToArray())
-                    if (c is Behaviour b && b.awoken && !b.destroyed) Call(b, "OnDestroy");
+                if (Under(g, go))
+                    foreach (var c in g.components.ToArray())
+                        if (c is Behaviour b && b.awoken && !b.destroyed) Call(b, "OnDestroy");
             foreach (var g in all)
             {
+                if (!Under(g, go)) continue;
                 foreach (var c in g.components) c.destroyed = true;
                 g.destroyed = true;
                 Engine.Unregister(g);

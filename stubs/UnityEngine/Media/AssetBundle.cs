@@ -1,11 +1,12 @@
-// Stand-in for Unity (UnityEngine): AssetBundle; a bundle holds no assets.
+// Stand-in for Unity (UnityEngine): AssetBundle; its art is blank: a model (a GameObject asset) is an empty object named
+// after it, kept aside as a prefab is; other assets are missing (null).
 using System;
 
 namespace UnityEngine
 {
     public class AssetBundle : Object
     {
-        public Object LoadAsset(string name) => null;
-        public Object LoadAsset(string name, Type type) => null;
+        public Object LoadAsset(string name) => LoadAsset(name, typeof(GameObject));
+        public Object LoadAsset(string name, Type type) => type == typeof(GameObject) ? new GameObject(name, false, true) : null;
     }
 }
