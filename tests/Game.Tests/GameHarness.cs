@@ -55,6 +55,27 @@ public sealed class GameHarness : IDisposable
     /// <summary>
     /// A folder of the repository (beside src/), found above this source file or above the test's output.
     /// </summary>
+    /// <summary>
+    /// A new player boots (the tutorial's first dungeon), then comes back past the tutorial, with a name and the news
+    /// seen (seed changes the save before that): the scene "Update" is loaded again to sync, install the rest of the
+    /// content and show the home screen.
+    /// </summary>
+    public void BootReturningPlayer(Action<CompressedProgressionData> seed = null)
+    {
+        GameScenes.Register();
+        Engine.LoadScene("Update");
+        Assert.True(RunUntil(GameScenes.ReachedEndState), "the boot did not reach the scene Game");
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        data.CurrentTutorialStep = TutorialStep.TutorialComplete;
+        TutorialManager.Instance.SetFirstTimeTutorial("TutorialReward", true);
+        ProgressionManager.Instance.PlayerProgression.nickName = "Tester";
+        NewsManager.Instance.UpdateLastNewsSeen(NewsManager.Instance.GetCurrentDailyNews());
+        data.LastNewsAppeared = DateTime.Now;
+        seed?.Invoke(data);
+        ProgressionManager.Instance.SaveProgressionToDisk(true);
+        Engine.LoadScene("Update");
+    }
+
     public static string RepositoryFolder(string name, [CallerFilePath] string source = "")
     {
         foreach (string start in new[] { Path.GetDirectoryName(source), AppContext.BaseDirectory })

@@ -334,18 +334,7 @@ public class MenuShopTests
     static GameHarness BootToInn(Action<CompressedProgressionData> seed = null)
     {
         var game = new GameHarness();
-        GameScenes.Register();
-        Engine.LoadScene("Update");
-        Assert.True(game.RunUntil(GameScenes.ReachedEndState), "the boot did not reach the scene Game");
-        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
-        data.CurrentTutorialStep = TutorialStep.TutorialComplete;
-        TutorialManager.Instance.SetFirstTimeTutorial("TutorialReward", true);
-        ProgressionManager.Instance.PlayerProgression.nickName = "Tester";
-        NewsManager.Instance.UpdateLastNewsSeen(NewsManager.Instance.GetCurrentDailyNews());
-        data.LastNewsAppeared = DateTime.Now;
-        seed?.Invoke(data);
-        ProgressionManager.Instance.SaveProgressionToDisk(true);
-        Engine.LoadScene("Update");
+        game.BootReturningPlayer(seed);
         Wait(game, MenuManager.HomeMenuName);
         return game;
     }

@@ -423,18 +423,7 @@ public class SocialTests
     /// </summary>
     static void StartReturningPlayer(GameHarness game, Action<CompressedProgressionData> seed = null)
     {
-        GameScenes.Register();
-        Engine.LoadScene("Update");
-        Assert.True(game.RunUntil(GameScenes.ReachedEndState), "the boot did not reach the scene Game");
-        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
-        data.CurrentTutorialStep = TutorialStep.TutorialComplete;
-        TutorialManager.Instance.SetFirstTimeTutorial("TutorialReward", true);
-        ProgressionManager.Instance.PlayerProgression.nickName = "Tester";
-        NewsManager.Instance.UpdateLastNewsSeen(NewsManager.Instance.GetCurrentDailyNews());
-        data.LastNewsAppeared = DateTime.Now;
-        seed?.Invoke(data);
-        ProgressionManager.Instance.SaveProgressionToDisk(true);
-        Engine.LoadScene("Update");
+        game.BootReturningPlayer(seed);
         Assert.True(game.RunUntil(() => MenuIs("InnMenu") && PopUpManager.Instance.CurrentPopUp == null, 20), "no home screen: " + Shown());
         game.RunUntil(() => false, 0.5f);
     }
