@@ -25,6 +25,8 @@ namespace Host
         {
             GameObject canvas = Builder.Root("Canvas");
             Builder.Add<UnityEngine.Canvas>(canvas);
+            // A phone's screen: the monster boxes fit their pages to it.
+            ((RectTransform)canvas.transform).sizeDelta = new Vector2(640, 1136);
             Builder.Children(canvas, "PopUpSlot:Image", "NotificationSlot",
                 "TipsText:Text,BestFitStaticFont", "OwnedCurrency/Text:Text", "OwnedCurrency/ButtonMoreDiamonds", "OwnedCurrency/PlusButton",
                 "tutorialMask/topPanel:Image", "tutorialMask/bottomPanel:Image", "tutorialMask/leftPanel:Image", "tutorialMask/rightPanel:Image",

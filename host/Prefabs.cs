@@ -55,7 +55,7 @@ namespace Host
                 "Panel/WinHeader/RedBanner:Image", "Panel/WinHeader/RedBanner/TitleText:LocalizedTextField", "Panel/DungeonNameText:LocalizedTextField",
                 "Panel/Gold/Value:Text", "Panel/CommonLoot/Value:Text", "Panel/RareLoot/Value:Text", "Panel/Treasures/XPValue:Text",
                 "Panel/Treasures/Title:Text", "Panel/Treasures/Value:Text", "Panel/Treasures/XPImage:Image", "Panel/Treasures/Icon:Image",
-                "Panel/Treasures/Particles:UIParticles", "Panel/Unlocks/Title:Text", "Panel/Unlocks/Value:Text", "Panel/Unlocks/Image",
+                "Panel/Treasures/Particles:UIParticles", "Panel/Treasures/Particles/ParticleObjects:Image", "Panel/Unlocks/Title:Text", "Panel/Unlocks/Value:Text", "Panel/Unlocks/Image",
                 "Panel/WinHeader/RightFlags/Trump1", "Panel/WinHeader/RightFlags/Trump2", "Panel/WinHeader/RightFlags/Trump3",
                 "Panel/WinHeader/LeftFlags/Trump1", "Panel/WinHeader/LeftFlags/Trump2", "Panel/WinHeader/LeftFlags/Trump3",
                 "Panel/WinHeader/RightFlags/Flag1", "Panel/WinHeader/RightFlags/Flag2", "Panel/WinHeader/RightFlags/Flag3",
@@ -70,7 +70,7 @@ namespace Host
             Make("ScreenPrefabs/CampaignMenuSubHeader", typeof(CampaignSubHeaderScript), "SpecialTab/Mask:Image");
             Make("ScreenPrefabs/CampaignMenuItem", typeof(CampaignMenuItemScript), typeof(Button), "Panel/Title:Image", "Panel/Title/Text:Text",
                 "Panel/Title/CampaignCounter:Text", "Panel/DungeonCleared:Text", "Panel/Chest/Text:Text", "Panel/CommonLoot/Text:Text",
-                "Panel/RareLoot/Text:Text", "Panel/Particles:UIParticles", "Panel/Chest/Progress/ProgressBar:ProgressBar",
+                "Panel/RareLoot/Text:Text", "Panel/Particles:UIParticles", "Panel/Particles/ParticleObjects:Image", "Panel/Chest/Progress/ProgressBar:ProgressBar",
                 "Panel/CommonLoot/Progress/ProgressBar:ProgressBar", "Panel/RareLoot/Progress/ProgressBar:ProgressBar",
                 "Panel/DungeonThumbnail/BG:Image", "Panel/DungeonThumbnail/Monster:Image", "Panel/DungeonThumbnail:DungeonThumbnailScript",
                 "Panel/NewFlag", "Panel/ClearedFlag", "Panel/CompletedFlag");
@@ -83,13 +83,17 @@ namespace Host
                 "EventHeader/EventItem2/Text:Text", "EventHeader/EventItem3:OfferDisplay", "EventHeader/EventItem3/Text:Text");
             Make("ScreenPrefabs/CampaignDetailMenuItem", typeof(CampaignDetailMenuItemScript), "Panel/Title:Image", "Panel/Title/Text:LocalizedTextField",
                 "Panel/ChestCompletion/Text:Text", "Panel/StartDungeonButton:Button", "Panel/StartDungeonButton/StepsCounter/Text:Text",
-                "Panel/RaidButton:Button", "Panel/Particles:UIParticles", "Panel/LootGrid:GridLayoutGroup", "Panel/DungeonThumbnail/BG:Image",
+                "Panel/RaidButton:Button", "Panel/Particles:UIParticles", "Panel/Particles/ParticleObjects:Image", "Panel/LootGrid:GridLayoutGroup", "Panel/DungeonThumbnail/BG:Image",
                 "Panel/DungeonThumbnail/Monster:Image", "Panel/DungeonThumbnail:DungeonThumbnailScript", "Panel/BonusLootSlot/CardSlot",
                 "Panel/BonusLootSlot/Lock", "Panel/NewFlag", "Panel/ClearedFlag", "Panel/CompletedFlag");
             Make("ScreenPrefabs/CampaignDetailMenuItemLootSlot", null, "UnknownRare", "UnknownCommon");
             Builder.Add(Make("ScreenPrefabs/AllySelectionMenu", null), typeof(AllySelectionMenu), 0, ("_SubHeaderPrefab", null));
             Make("ScreenPrefabs/AllySelectionMenuSubHeader", null, "BGImage/BackButton:Button");
-            Make("ScreenPrefabs/AllySelectionMenuItem", typeof(AllySelectionMenuItem), "Panel");
+            // The item is its own button (the next-dungeon rail listens on it).
+            GameObject allyItem = Make("ScreenPrefabs/AllySelectionMenuItem", null, typeof(Button), "Panel");
+            Builder.Add<AllySelectionMenuItem>(allyItem, ("_button", allyItem.GetComponent<Button>()));
+            // The empty object that the rail's mask is placed around.
+            Make("EmptyPrefab", null);
             // Its texts and buttons are found by path (the fields left empty); the team panel is its own prefab.
             Builder.Add(Make("ScreenPrefabs/TeamSelectionMenu", null, "Panel/Rules:LocalizedTextField", "Panel/TeamPanelSlot",
                 "BackButton:Button", "ManageTeamButton:Button", "Panel/EnterDungeonButton:Button", "Panel/Torch/Image/Text:Text",
@@ -105,8 +109,9 @@ namespace Host
                 ("_acceptButtonText", null), ("_declineButtonText", null));
             Make("PopUpPrefabs/EventBeginPopUp", typeof(EventBeginPopUp));
             Make("PopUpPrefabs/RewardPopup", typeof(RewardPopup), typeof(OfferDisplay), "Ray1:Image", "Ray2:Image", "Ray3:Image");
-            Make("PopUpPrefabs/DifficultyUnlockedPopup", typeof(DifficultyUnlockedPopupScript));
-            Make("PopUpPrefabs/LevelUpPopUp", typeof(LevelUpPopup));
+            Make("PopUpPrefabs/DifficultyUnlockedPopup", typeof(DifficultyUnlockedPopupScript), "Ray1:Image", "Ray2:Image", "Ray3:Image");
+            Make("PopUpPrefabs/LevelUpPopUp", typeof(LevelUpPopup), "Ray1:Image", "Ray2:Image", "Ray3:Image", "PopUp/Star1/LevelLabel:Text",
+                "PopUp/Star2/LevelLabel:Text", "PopUp/Title:Text", "PopUp/Details:Text", "PopUp/Details2:Text");
             // Menus, shop, VIP, challenges and quests, news, settings (issue 16).
             Make("ScreenPrefabs/VerticalList", typeof(VerticalListScript), typeof(GridLayoutGroup));
             Make("ScreenPrefabs/MiscMenu", typeof(MiscMenuScript));

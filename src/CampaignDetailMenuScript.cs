@@ -148,7 +148,7 @@ public class CampaignDetailMenuScript : MenuListScript
         // The footer stays disabled while a tutorial, popup or return animation owns the screen.
         // The flag is cleared only when input is handed back.
         if (_doDisableEventsAtDisplay)
-            panel.EnableFooterButton(false);
+            panel.EnableFooterButton(false, false, false, false, false, false);
     }
 
     void InitCampaignDetails()

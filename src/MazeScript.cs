@@ -49,6 +49,7 @@ public class MazeScript : MonoBehaviour
 	private MazeCell _fightCell;
 	private EnnemyScript _target;
 	private float _fightClock;
+	private float _rareDropsDue;
 	private bool _permanentAbilitiesStarted;
 
 	private bool _loaded;
@@ -157,6 +158,7 @@ public class MazeScript : MonoBehaviour
 		bool tutorial = TutorialManager.Instance.StateIsLowerOrEqualThan(TutorialStep.FirstDungeon);
 
 		_maze = compact.Expand();
+		_rareDropsDue = 0f;
 		_progression = ProgressionManager.Instance.GetCurrentMazeProgression();
 		_progression.LastPlayed = DateTime.UtcNow;
 		_progression.plays++;
@@ -614,12 +616,9 @@ public class MazeScript : MonoBehaviour
 		}
 		UpdateSign();
 
-		if (_cell.room != null && _cell.room.Name == RoomDefinition.ExitName)
-		{
-			ExitDungeon();
-			return;
-		}
 		TutorialManager.Instance.MazeStep(_cell.X, _cell.Y, _viewDirection);
+		if (_cell.room != null && _cell.room.Name == RoomDefinition.ExitName)
+			ExitDungeon();
 	}
 
 	public bool TurnRight()
@@ -1000,13 +999,22 @@ public class MazeScript : MonoBehaviour
 
 	/// <summary>
 	/// Rolls the two mystery boxes of a kill (or a gold chest): each drops with the enemy's share of
-	/// the maze's expected drops, times the difficulty's loot multiplier.
+	/// the maze's expected drops, times the difficulty's loot multiplier. The scripted first dungeon
+	/// rolls no dice for its rare boxes: each falls when its share comes due, so that the run brings
+	/// both its loots and with them the bonus monster that the inbox rail hands over.
 	/// </summary>
 	public void LootDropDiceRoll(out bool commonBox, out bool rareBox)
 	{
 		float lootsMul = Difficulty.lootsMul;
 		commonBox = UnityEngine.Random.value < PerEnemy(_maze.Economy.fightsCommonDrop) * lootsMul;
 		rareBox = UnityEngine.Random.value < PerEnemy(_maze.Economy.fightsRareDrop) * lootsMul;
+		if (TutorialManager.Instance.StateIs(TutorialStep.FirstDungeon))
+		{
+			_rareDropsDue += PerEnemy(_maze.Economy.fightsRareDrop) * lootsMul;
+			rareBox = _rareDropsDue > 0.999f;
+			if (rareBox)
+				_rareDropsDue -= 1f;
+		}
 	}
 
 	/// <summary>

@@ -116,7 +116,7 @@ public class ScoreCardMenuScript : MenuMonoBehaviour
 		_texture = tex;
 		LoadingManager.Instance.ReportObjectLoaded(this);
 		Sprite sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
-		_treasureImage = Utils.FindComponent<Image>("Panel/Treasures/Icon");
+		_treasureImage = Utils.FindComponent<Image>(gameObject, "Panel/Treasures/Icon");
 		_treasureImage.sprite = sprite;
 	}
 
@@ -1023,7 +1023,7 @@ public class ScoreCardMenuScript : MenuMonoBehaviour
 		_waitManualLeaveCalled = false;
 		gameObject.GetComponent<Button>().onClick.RemoveListener(LeaveScoreCardMenu);
 		
-		DOTween.Kill("DelayCallOfMenu",true);
+		DOTween.Kill("DelayCallOfMenu");
 		DOTween.Kill("FireWorksCaller",true);
 
 		Utils.KillAllTweens(this,true);

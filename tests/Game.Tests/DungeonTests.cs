@@ -122,11 +122,9 @@ public class DungeonTests
         MazeScript maze = StartDungeon(game, FirstDungeon);
         long coins = ProgressionManager.Instance.PlayerProgression.Coins, xp = (long)ProgressionManager.Instance.PlayerData.Xp;
         int monsters = ProgressionManager.Instance.PlayerData.MonstersInventory.Count;
-        MazeFloor floor = maze.Maze.Floors[0];
-        MazeCell exit = floor.Cells.SelectMany(c => c).Single(c => c.room != null && c.room.Name == RoomDefinition.ExitName);
 
         // Every chest, then the exit.
-        var route = floor.Cells.SelectMany(c => c).Where(c => c.chest != null).Select(c => (c.X, c.Y)).Append((exit.X, exit.Y)).ToArray();
+        var route = EveryChestThenTheExit(maze);
         Assert.True(PlayRoute(game, maze, route), "the run did not end: " + TutorialState());
         MissionRecord record = MenuManager.Instance.CurrentMissionRecord;
         Assert.True(record.Cleared);
@@ -283,13 +281,436 @@ public class DungeonTests
         Assert.False(maze.IsNew());
     }
 
+    // The tutorial's rails after the first dungeon: the first from the dungeon's end, the others from a save at their step.
+    [Fact]
+    public void TheInboxGachaAndTeamBuildingRailsCreditTheGiftSummonAndSaveTheChosenTeam()
+    {
+        using var game = new GameHarness();
+        MazeScript maze = Boot(game);
+        // Whatever the dice, the run's rare box comes due beside the common ones: the run has every loot of the tutorial
+        // dungeon and the unboxing sends its bonus monster to the inbox (the inbox rail's gift).
+        Assert.True(PlayRoute(game, maze, new[] { (0, 3), (2, 3), (2, 0), (2, 3), (4, 3), (4, 4), (4, 0) }), "the first dungeon was not played: " + TutorialState());
+        Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("InnMenu") && TutorialManager.Instance.StateIs(TutorialStep.InboxMenuRail); }, 30), TutorialState());
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        TutorialMask mask = TutorialManager.Instance.TutoMask;
+        FooterPanelScript footer = MenuManager.Instance.FooterPanel;
+        string gift = GlobalGameConfigManager.Instance.GameConfig.TutorialBonusLoot.MonsterId;
+        Assert.Equal(gift, Assert.Single(InboxManager.Instance.GetInbox()).Gift.Items.Single().MonsterValuable.MonsterId);
+        int monsters = data.MonstersInventory.Count;
+        long gems = ProgressionManager.Instance.PlayerProgression.Gems;
+
+        // The inbox button, then accept-all: the gift is credited and the gacha rail starts.
+        ((InnMenuScript)RailMaskShown(game, "the inbox rail did not point at the inbox")).InboxButton.onClick.Invoke();
+        var inbox = (InboxMenuScript)RailMaskShown(game, "the inbox rail did not point at accept-all");
+        inbox.AcceptAllGiftButton.onClick.Invoke();
+        RailMaskShown(game, "the gacha rail did not start");
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.GachaRail));
+        Assert.Empty(InboxManager.Instance.GetInbox());
+        Assert.Equal(gift, data.MonstersInventory.Last().MonsterId);
+        // The rail's listener left accept-all: a later tap does not move the tutorial on.
+        int subStep = data.CurrentTutorialSubStep;
+        inbox.AcceptAllGiftButton.onClick.Invoke();
+        Assert.Equal(subStep, data.CurrentTutorialSubStep);
+
+        // The summon button, the left offer, the summon's chest tapped through: back on the summon menu, the team rail.
+        footer.SummonButton.onClick.Invoke();
+        var summon = (SummonMenuScript)RailMaskShown(game, "the gacha rail did not point at the offer");
+        summon.SummonOfferButtonsLeft.GetComponent<Button>().onClick.Invoke();
+        Assert.True(game.RunUntil(() => summon.SummonChest != null, 10), "no summon: " + TutorialState());
+        TapAnywhere(game);
+        TapAnywhere(game);
+        Assert.IsType<SummonMenuScript>(RailMaskShown(game, "the team building rail did not start"));
+        GachaModel tuto = GachaManager.Instance.GachasModel.tutoGacha;
+        Assert.Equal(gems - tuto.pricePoints[0].price, (long)ProgressionManager.Instance.PlayerProgression.Gems);
+        Assert.Equal(monsters + 2, data.MonstersInventory.Count);
+        Assert.Contains(data.MonstersInventory.Last().MonsterId, tuto.loots.Select(l => l.monsterId));
+
+        // The monsters button, the team button; in the team menu the leader the mask shows (the rarest: the gift), the
+        // monsters the hand points at, then the save button.
+        footer.MonstersButton.onClick.Invoke();
+        RailMaskShown(game, "the team rail did not point at the team button", dialog: false).transform.Find("TeamButton").GetComponent<Button>().onClick.Invoke();
+        var team = (TeamMenuScript)RailMaskShown(game, "the team rail did not point at the leader");
+        MonsterBox box = team.GetComponentsInChildren<MonsterBox>().Single();
+        var chosen = new List<int>();
+        for (int i = 0; i < 5 && data.CurrentTutorialSubStep < 4; i++)
+        {
+            Vector3 pointed = (i == 0 ? mask.transform.Find("maskedPanel") : mask.transform.Cast<Transform>().Last(t => t.name.StartsWith("ClickTuto"))).position;
+            MenuMonsterCardScript card = Enumerable.Range(0, box.Grid.NbCard).Select(c => box.Grid.GetCard(c))
+                .OrderBy(c => Math.Abs(c.transform.position.x - pointed.x) + Math.Abs(c.transform.position.y - pointed.y)).First();
+            card.OnPointerDown(null);
+            card.OnPointerUp(null);
+            chosen.Add(card.PlayerMonster.Id);
+            game.RunUntil(() => false, 0.1f);
+        }
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.TeamBuildingRail) && data.CurrentTutorialSubStep == 4, "the save button was not shown: " + TutorialState());
+        team.OkButton.onClick.Invoke();
+
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.NextDungeonRail));
+        Assert.Equal(gift, data.GetMonsterById(chosen[0]).MonsterId);
+        Assert.Equal(chosen.Append(-1), data.MonstersTeams[0].Monsters);
+        Assert.Equal(chosen.Append(-1), ProgressionManager.Instance.ReadProgressionFromDisk().CompressedData.MonstersTeams[0].Monsters);
+        // Back on the monster menu, the next dungeon's rail.
+        Assert.IsType<MonsterMenuScript>(RailMaskShown(game, "the next dungeon rail did not start"));
+    }
+
+    [Fact]
+    public void TheNextDungeonRailLeadsToTheFirstDungeonAndItsReturnsToTheFusionRail()
+    {
+        using var game = new GameHarness();
+        // As the team-building rail leaves the player: the first dungeon done, four monsters in the first team.
+        BootInTutorial(game, TutorialStep.NextDungeonRail, "InnMenu");
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        MazeScript maze = UIComponentManager.Instance.MazeScript;
+        FooterPanelScript footer = MenuManager.Instance.FooterPanel;
+        TutorialMask mask = TutorialManager.Instance.TutoMask;
+
+        // The home screen's dialog, then the mask on the footer's dungeon button, the only one open.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("InnMenu") && mask.MaskEnabled; }, 20), "the rail did not start: " + TutorialState());
+        Assert.True(footer.DungeonButton.interactable && !footer.InnButton.interactable && !footer.MonstersButton.interactable);
+        footer.DungeonButton.onClick.Invoke();
+        // The campaign menu: its dialog, the mask on the first campaign.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("CampaignMenu") && data.CurrentTutorialSubStep == 3; }, 20), "no campaign step: " + TutorialState());
+        ((CampaignMenuScript)MenuManager.Instance.CurrentMenu).ItemGameObjects[0].GetComponent<CampaignMenuItemScript>().Button.onClick.Invoke();
+        // The detail menu: the mask on the first dungeon.
+        Assert.True(game.RunUntil(() => IsMenu("CampaignDetailMenu") && data.CurrentTutorialSubStep == 5, 20), "no dungeon step: " + TutorialState());
+        long energy = data.CurrentEnergy;
+        ((CampaignDetailMenuScript)MenuManager.Instance.CurrentMenu).ItemGameObjects[0].GetComponent<CampaignDetailMenuItemScript>().Button.onClick.Invoke();
+        Assert.Equal(6, data.CurrentTutorialSubStep);
+        // The ally selection: the tutorial's allies under the mask; a tap leads to the team selection.
+        Assert.True(game.RunUntil(() => IsMenu("AllySelectionMenu") && data.CurrentTutorialSubStep == 7, 20), "no ally step: " + TutorialState());
+        var allies = (AllySelectionMenu)MenuManager.Instance.CurrentMenu;
+        Assert.Equal(3, allies.ItemGameObjects.Count);
+        Assert.True(mask.MaskEnabled);
+        allies.ItemGameObjects[0].GetComponent<Button>().onClick.Invoke();
+        // The team selection: its dialog, the mask on the start button.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return MenuManager.Instance.CurrentMenu is TeamSelectionMenu && PopUpManager.Instance.CurrentPopUp == null && mask.MaskEnabled; }, 20),
+            "no start step: " + TutorialState());
+        Button start = ((TeamSelectionMenu)MenuManager.Instance.CurrentMenu)._startButton;
+        start.onClick.Invoke();
+        Assert.True(game.RunUntil(() => maze.IsRunning, 10), "the run did not start: " + TutorialState());
+        // The first campaign's first dungeon runs, its energy spent; a later tap on the start button neither spends
+        // again nor moves the rail on.
+        Assert.Equal(FirstDungeon, MenuManager.Instance.CurMazeId);
+        Assert.Equal(energy - CampaignsDefinitionManager.Instance.CurrentDungeon.EnergyForCurrentDifficulty, data.CurrentEnergy);
+        (long, int) after = (data.CurrentEnergy, data.CurrentTutorialSubStep);
+        start.onClick.Invoke();
+        Assert.Equal(after, (data.CurrentEnergy, data.CurrentTutorialSubStep));
+
+        // Played to the exit, the results: the rail waits for enough monsters (at most four commons could drop); the
+        // return's one-time dialog on the bonus loot, then the screen is the player's.
+        Assert.True(PlayRoute(game, maze, EveryChestThenTheExit(maze)), "the run did not end: " + TutorialState());
+        Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("CampaignDetailMenu"); }, 30), "the run did not return: " + TutorialState());
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.WaitForEnoughMonsters), TutorialState());
+
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return footer.DungeonButton.interactable && PopUpManager.Instance.CurrentPopUp == null; }, 20),
+            "the return did not hand the screen back: " + TutorialState());
+
+        // Five commons in no team (as more runs or summons give), the dungeon again: its return starts the fusion rail.
+        while (data.MonstersInventory.Count(m => !data.IsMonsterInAnyTeams(m) && m.Definition.Rarity < MonsterRarity.rare) < 5)
+            Assert.True(data.AddMonster(new PlayerMonster("MushroomWater"), false));
+        StartDungeon(game, FirstDungeon, () => { });
+        Assert.True(PlayRoute(game, maze, EveryChestThenTheExit(maze)), "the second run did not end: " + TutorialState());
+        Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("CampaignDetailMenu"); }, 30), "the second run did not return: " + TutorialState());
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.FusionTutoRail), TutorialState());
+        // The footer stays closed while the return plays; after the rail's dialog only the home button is open, under the mask.
+        Assert.False(footer.InnButton.interactable || footer.DungeonButton.interactable || footer.MonstersButton.interactable || footer.ShopButton.interactable
+            || footer.SummonButton.interactable || footer.MiscButton.interactable, "the footer is open during the return");
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return mask.MaskEnabled && PopUpManager.Instance.CurrentPopUp == null; }, 20), "the fusion rail did not start: " + TutorialState());
+        Assert.True(footer.InnButton.interactable);
+        Assert.False(footer.DungeonButton.interactable || footer.MonstersButton.interactable || footer.ShopButton.interactable || footer.SummonButton.interactable || footer.MiscButton.interactable);
+    }
+
+    [Fact]
+    public void TheFusionRailLeadsFromTheInboxToAFusionOfTheSpareMonstersAndOnToTheSecondDungeon()
+    {
+        using var game = new GameHarness();
+        // As the next-dungeon rail leaves the player: a team of four, five spare commons (a WormWood, the first dungeon's
+        // common drop, which the rail takes as the target) and its rare drop DarumaWood (content/Campaigns.json), its gold,
+        // its bonus monster in the inbox.
+        List<PlayerMonster> spares = null;
+        DungeonDefinition dungeon = null;
+        BootInTutorial(game, TutorialStep.WaitForEnoughMonsters, null, data =>
+        {
+            spares = new[] { "WormWood", "MushroomWater", "MushroomWater", "ScarabWood", "RatWater", "DarumaWood" }.Select(id => GiveAtLevel(data, id, 1)).ToList();
+            ProgressionManager.Instance.AddCoins(1000);
+            dungeon = CampaignsDefinitionManager.Instance.AllChapters[0].Campaigns[0].Dungeons[0];
+            InboxManager.Instance.SendGameplayMessage("msg_monster_unlocked_title", "msg_monster_unlocked_body", "msg_monster_unlocked_summary",
+                new Gift("monster_unlocked_gift", dungeon.GetBonusLoot()), dungeon.Caption);
+        });
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        // Five spares below rare in no team: the check the run's return makes starts the fusion rail.
+        TutorialManager.Instance.CheckIfPassToFusionTuto();
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.FusionTutoRail));
+        MenuManager.Instance.ReturnToMenuScene("InnMenu");
+
+        // The home screen: the rail's dialog, then the mask on the inbox button.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("InnMenu") && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20), "the fusion rail did not start: " + TutorialState());
+        ((InnMenuScript)MenuManager.Instance.CurrentMenu).InboxButton.onClick.Invoke();
+        // The inbox: its dialog, then the mask on accept-all; the gift is credited, then the mask on the footer's monsters button.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return MenuManager.Instance.CurrentMenu is InboxMenuScript && IsMenu("InboxMenu") && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20),
+            "the inbox did not point at accept-all: " + TutorialState());
+        ((InboxMenuScript)MenuManager.Instance.CurrentMenu).AcceptAllGiftButton.onClick.Invoke();
+        Assert.Contains(data.MonstersInventory, m => m.MonsterId == dungeon.GetBonusLoot().MonsterId);
+        Assert.Empty(InboxManager.Instance.GetInbox());
+        Button footer = MenuManager.Instance.FooterPanel.MonstersButton;
+        Assert.True(footer.interactable && TutorialManager.Instance.TutoMask.MaskEnabled, "the footer's monsters button is not shown: " + TutorialState());
+        footer.onClick.Invoke();
+        Assert.False(TutorialManager.Instance.TutoMask.MaskEnabled);
+
+        // The monster menu: the mask on the fusion button, open during the rail.
+        ShowMenu(game, "MonsterMenu", "no monster menu: " + TutorialState());
+        Button fusionButton = MenuManager.Instance.CurrentMenu.transform.Find("FusionButton").GetComponent<Button>();
+        Assert.True(fusionButton.interactable && TutorialManager.Instance.TutoMask.MaskEnabled, "the fusion button is not shown: " + TutorialState());
+        fusionButton.onClick.Invoke();
+        // The fusion screen: its dialog, then the hints for the target, the Daruma (after its dialog), more fuel, the fuse button.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("XpFuseMenu") && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20), "no fusion hint: " + TutorialState());
+        var fusion = (XpFusionMenuScript)MenuManager.Instance.CurrentMenu;
+        PlayerMonster target = spares[0];
+        int xp = target.Xp;
+        var fuel = spares.Skip(1).Reverse().ToList();
+        foreach (PlayerMonster m in fuel.Prepend(target))
+        {
+            MenuMonsterCardScript card = Assert.IsType<MenuMonsterCardScript>(fusion.InventoryBox.Grid.GetCard(m));
+            card.OnPointerDown(null);
+            card.OnPointerUp(null);
+            Assert.True(game.RunUntil(() => { SkipDialogs(); return PopUpManager.Instance.CurrentPopUp == null && TutorialManager.Instance.TutoMask.MaskEnabled; }, 10), "no hint after " + m.MonsterId + ": " + TutorialState());
+        }
+        Assert.Same(target, fusion.TargetMonsterGrid.GetCard(0).PlayerMonster);
+        Assert.Equal(fuel, fusion.TargetFuelGrid.GetMonstersInGrid());
+        fusion.FuseButton.onClick.Invoke();
+        Assert.False(TutorialManager.Instance.TutoMask.MaskEnabled);
+
+        // The result, tapped through; back on the screen the rail's last dialog, then the mask on the back button.
+        Transform result = fusion.transform.Find("ResultZone");
+        Assert.True(game.RunUntil(() => result.gameObject.activeSelf, 5), "no fusion result");
+        Assert.True(game.RunUntil(() =>
+        {
+            SkipDialogs();
+            if (result.gameObject.activeSelf && Time.time >= _nextTap) { _nextTap = Time.time + 0.5f; result.Find("BigButton").GetComponent<Button>().onClick.Invoke(); }
+            return TutorialManager.Instance.StateIs(TutorialStep.WaitingEndDungeon2) && TutorialManager.Instance.TutoMask.MaskEnabled;
+        }, 30), "the fusion did not end the rail: " + TutorialState());
+        Assert.True(target.Xp > xp, "the target gained no XP");
+        Assert.DoesNotContain(data.MonstersInventory, m => fuel.Contains(m));
+        fusion.BackButton.onClick.Invoke();
+        Assert.False(TutorialManager.Instance.TutoMask.MaskEnabled);
+        // The monster menu goes on to the second dungeon's rail: its dialog, then its mask, which a footer monsters tap
+        // (the fusion rail's listener gone from it) leaves up.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("MonsterMenu") && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20),
+            "the back button did not lead on to the second dungeon's rail: " + TutorialState());
+        footer.onClick.Invoke();
+        Assert.True(TutorialManager.Instance.TutoMask.MaskEnabled);
+    }
+
+    [Fact]
+    public void TheTutorialsSecondDungeonAndEvolutionRailsEndTheTutorialWithItsGift()
+    {
+        using var game = new GameHarness();
+        // As the fusion rail leaves a player: the first campaign's first dungeon cleared, a team, the fused WormWood at its
+        // last level and two more from the dungeons' loot; then the home screen.
+        PlayerMonster worm = null;
+        PlayerMonster[] fuel = null;
+        BootInTutorial(game, TutorialStep.WaitingEndDungeon2, "InnMenu", data =>
+        {
+            worm = GiveAtLevel(data, "WormWood", 5);
+            fuel = new[] { GiveAtLevel(data, "WormWood", 1), GiveAtLevel(data, "WormWood", 1) };
+            CampaignsDefinitionManager.Instance.GetDungeonProgressionByID(FirstDungeon).Cleared = true;
+            data.UnlockNextDungeon(out _, out _, out _, 0);
+        });
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        MazeScript maze = UIComponentManager.Instance.MazeScript;
+        FooterPanelScript footer = MenuManager.Instance.FooterPanel;
+
+        // The dialog, then the mask on the footer's dungeon button, the only one enabled; the campaign, the new dungeon.
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("InnMenu") && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20), "no second dungeon rail: " + TutorialState());
+        Assert.Equal(new[] { false, true, false, false, false, false }, FooterEnabled(footer));
+        footer.DungeonButton.onClick.Invoke();
+        ShowMenu(game, "CampaignMenu", "no campaign menu: " + TutorialState());
+        Assert.True(TutorialManager.Instance.TutoMask.MaskEnabled);
+        ((CampaignMenuScript)MenuManager.Instance.CurrentMenu).ItemGameObjects[0].GetComponent<CampaignMenuItemScript>().Button.onClick.Invoke();
+        ShowMenu(game, "CampaignDetailMenu", "no campaign detail menu: " + TutorialState());
+        var item = ((CampaignDetailMenuScript)MenuManager.Instance.CurrentMenu).ItemGameObjects[0].GetComponent<CampaignDetailMenuItemScript>();
+        Assert.Equal("ch01_cp01_dg_02", item.DungeonDefinition.Id);
+        item.Button.onClick.Invoke();
+        ShowMenu(game, "AllySelectionMenu", "no ally selection: " + TutorialState());
+        ((AllySelectionMenu)MenuManager.Instance.CurrentMenu).ItemGameObjects[0].GetComponent<Button>().onClick.Invoke();
+        ShowMenu(game, "TeamSelectionMenu", "no team selection: " + TutorialState());
+        Assert.True(TutorialManager.Instance.TutoMask.MaskEnabled, "no mask on the start button");
+        ((TeamSelectionMenu)MenuManager.Instance.CurrentMenu)._startButton.onClick.Invoke();
+        Assert.True(game.RunUntil(() => maze.IsRunning, 10), "the run did not start: " + TutorialState());
+
+        // The key chest, then through the door to the exit; the results; three WormWoods in no team start the evolution rail.
+        Assert.True(PlayRoute(game, maze, new[] { (2, 0), (2, 2) }), "the second dungeon was not played to its exit: " + TutorialState());
+        Assert.True(game.RunUntil(() => { TapThroughResults(); return TutorialManager.Instance.InEvoTutorialRail; }, 40), "no evolution rail: " + TutorialState());
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.EvoTutoRail));
+        Assert.Equal(new[] { false, false, true, false, false, false }, FooterEnabled(footer));
+
+        // The monsters button, the evolution button the mask points at, the WormWood card, the fuse button.
+        footer.MonstersButton.onClick.Invoke();
+        ShowMenu(game, "MonsterMenu", "no monster menu: " + TutorialState());
+        Button evolution = MenuManager.Instance.CurrentMenu.transform.Find("EvolutionButton").GetComponent<Button>();
+        Assert.True(evolution.interactable && TutorialManager.Instance.TutoMask.MaskEnabled, "the evolution button is not offered");
+        evolution.onClick.Invoke();
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return MenuManager.Instance.CurrentMenu is EvoMenuScript && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20),
+            "the evolution menu does not point at the WormWood: " + TutorialState());
+        var evo = (EvoMenuScript)MenuManager.Instance.CurrentMenu;
+        MenuMonsterCardScript card = evo.InventoryBox.Grid.GetCard(worm);
+        card.OnPointerDown(null);
+        card.OnPointerUp(null);
+        Assert.Equal(fuel.Select(m => m.Id), evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.Id));
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return TutorialManager.Instance.TutoMask.MaskEnabled && PopUpManager.Instance.CurrentPopUp == null; }, 10), "no mask on the fuse button");
+        evo.FuseButton.onClick.Invoke();
+
+        // The evolution skipped to its reveal, the new form's pop-up closed: the tutorial is complete; its end dialog
+        // reboots the game into the full content, whose home screen sends the one-time gift.
+        Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<FusionEnnemyScript>() != null, 15), "no evolution");
+        evo.transform.Find("ResultZone/BigButton").GetComponent<Button>().onClick.Invoke();
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return PopUpManager.Instance.CurrentPopUp is MonsterPopUp popUp && popUp.IsReady; }, 10), "no new form: " + TutorialState());
+        ((MonsterPopUp)PopUpManager.Instance.CurrentPopUp).QuitAction();
+        Assert.Equal("CrabWood", data.GetMonsterById(worm.Id).MonsterId);
+        Assert.DoesNotContain(data.MonstersInventory, m => fuel.Any(f => f.Id == m.Id));
+        Assert.True(TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete));
+        Assert.True(UpdateManager.GetLocalRegistry().IsFTUVersion && PopUpManager.Instance.CurrentPopUp is DialogPopupScript, "no end dialog");
+        Assert.True(game.RunUntil(() => { SkipDialogs(); return Application.loadedLevelName == "Update"; }, 10), "no reboot after the tutorial's end");
+        Assert.True(game.RunUntil(GameScenes.ReachedEndState), "the reboot did not reach the scene Game");
+        Assert.False(UpdateManager.GetLocalRegistry().IsFTUVersion);
+        Assert.True(game.RunUntil(() =>
+        {
+            if (PopUpManager.Instance.CurrentPopUp is DailyNewsPopup news && news.IsReady) news.QuitAction();
+            SkipDialogs();
+            return IsMenu("InnMenu") && TutorialManager.Instance.IsFirstTimeTutoPlayed("TutorialReward");
+        }, 20), "no gift on the home screen: " + PopUpManager.Instance.CurrentPopUp?.name);
+        MessageModel gift = Assert.Single(InboxManager.Instance.GetInbox(), m => m.Title == "tutorialreward_title");
+        Assert.Equal(GlobalGameConfigManager.Instance.GameConfig.HCAmountAfterTutorial, (long)gift.Gift.Items.Single(v => v.ItemType == ValuableType.Diamond).Amount);
+        Assert.All(FooterEnabled(MenuManager.Instance.FooterPanel), Assert.True);
+    }
+
+    // What a run pays past its loot: a campaign's clear and completion rewards and what they unlock, the star box and the
+    // dungeon's bonus monster, an event's quest items and its clear reward.
+    [Fact]
+    public void ClearingAChaptersLastDungeonPaysItsCampaignsRewardsOnceAndOpensTheNextChapterAndTheHardMode()
+    {
+        using var game = new GameHarness();
+        // The first campaign cleared; the chapter's last campaign has one dungeon, whose loot has all been found.
+        BootPastTheTutorial(game, "CampaignMenu", seed: data => { ClearFirstCampaign(data, 0); AllLootFound("ch01_cp02_dg_01"); });
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        MazeScript maze = StartDungeon(game, "ch01_cp02_dg_01", () => Item<CampaignMenuItemScript>(i => i.CampaignDef.Id == "ch01_cp02").Button.onClick.Invoke());
+
+        // Every chest, then the exit: the next chapter, its campaign and its dungeon open.
+        Assert.True(PlayRoute(game, maze, ChestsThenExit), "the run did not end: " + TutorialState());
+        MissionRecord record = MenuManager.Instance.CurrentMissionRecord;
+        Assert.Equal(("ch02", "ch02_cp01", "ch02_cp01_dg_01"), (record.ChapterUnlocked?.Id, record.CampaignUnlocked?.Id, record.DungeonUnlocked?.Id));
+
+        // The clear reward, the hard mode's pop-up, the completion reward, each once; then the campaign menu on the new chapter.
+        Assert.Equal(new[] { LocalizationManager.Instance.Localize("reward_chapter_title"), "DifficultyUnlocked",
+            LocalizationManager.Instance.Localize("completed_reward_campaign_title") }, TapThroughRewards(game, "CampaignMenu"));
+        Assert.Equal(1L, (long)data.UnlockedDifficulties);
+        CampaignProgression campaign = data.GetChapterProgression(0)[0].Campaigns[1];
+        Assert.True(campaign.ClearedRewardGiven && campaign.CompletedRewardGiven);
+        GlobalGameConfigModel config = GlobalGameConfigManager.Instance.GameConfig;
+        Assert.Equal((ValuableType.Diamond, (long)config.CampaignClearDiamonds), Paid("campaign_reward"));
+        Assert.Equal((ValuableType.Diamond, (long)config.CampaignFullyCompleteDiamonds), Paid("campaign_completed_reward"));
+        var menu = (CampaignMenuScript)MenuManager.Instance.CurrentMenu;
+        Assert.True(game.RunUntil(() => !menu.CurrentlyChanging && menu.ItemGameObjects.Count == 1
+            && menu.ItemGameObjects[0].GetComponent<CampaignMenuItemScript>().CampaignDef.Id == "ch02_cp01", 10), "the menu did not step on to the new chapter");
+    }
+
+    [Fact]
+    public void AStarBoxAndADungeonsLootAllFoundGiveTheStarBoxsMonsterAndTheBonusMonsterInTheUnboxing()
+    {
+        using var game = new GameHarness();
+        // The first three dungeons open; the third's loot all found, its bonus monster not yet given.
+        BootPastTheTutorial(game, "CampaignMenu", seed: data =>
+        {
+            foreach (string id in new[] { FirstDungeon, "ch01_cp01_dg_02" })
+            {
+                CampaignsDefinitionManager.Instance.GetDungeonProgressionByID(id).Cleared = true;
+                data.UnlockNextDungeon(out _, out _, out _, 0);
+            }
+            AllLootFound("ch01_cp01_dg_03");
+        });
+        MazeScript maze = StartDungeon(game, "ch01_cp01_dg_03");
+        Assert.True(PlayRoute(game, maze, ChestsThenExit), "the run did not end: " + TutorialState());
+        Assert.Equal("StarBox", (string)MenuManager.Instance.CurrentMissionRecord.SpecialItem);
+
+        // The score card shows the star box as the run's treasure; the unboxing its monster, then the bonus monster.
+        ScoreCardMenuScript scoreCard = null;
+        MonsterUnboxingMenu unboxing = null;
+        bool starShown = false, bonusShown = false;
+        Assert.True(game.RunUntil(() =>
+        {
+            scoreCard ??= MenuManager.Instance.CurrentMenu as ScoreCardMenuScript;
+            unboxing ??= MenuManager.Instance.CurrentMenu as MonsterUnboxingMenu;
+            starShown |= unboxing != null && unboxing.transform.Find("StarBoxZone").gameObject.activeSelf;
+            bonusShown |= unboxing != null && unboxing.transform.Find("BonusZone").gameObject.activeSelf;
+            TapThroughResults();
+            return IsMenu("CampaignDetailMenu");
+        }, 40), "the run did not return to the campaign: " + TutorialState());
+        Assert.NotNull(scoreCard.transform.Find("Panel/Treasures/Icon").GetComponent<Image>().sprite);
+        Assert.True(starShown && bonusShown);
+        // Both monsters come as inbox gifts, the bonus one once, and the dungeon's bonus is marked given.
+        Func<string, string> card = zone => unboxing.transform.Find(zone + "/CardSlot").GetComponentInChildren<MenuMonsterCardScript>(true).PlayerMonster.MonsterId;
+        Assert.Equal(card("StarBoxZone"), Gift("starbox_gift").MonsterValuable.MonsterId);
+        Assert.Equal(("FairyLight", "FairyLight"), (card("BonusZone"), Gift("monster_unlocked_gift").MonsterValuable.MonsterId));
+        Assert.True(CampaignsDefinitionManager.Instance.GetDungeonProgressionByID("ch01_cp01_dg_03").BonusLoot);
+    }
+
+    [Fact]
+    public void AnEventRunsQuestItemCompletesItsObjectivesAndPaysItsClearRewardOnce()
+    {
+        using var game = new GameHarness();
+        // The fire event started, one of its two runes found.
+        var menu = (CampaignMenuScript)BootPastTheTutorial(game, "CampaignMenu",
+            seed: data => data.GetEventProgression("event_fire", true).AddQuestItem("FireRune", 1));
+        CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
+        MazeScript maze = StartDungeon(game, "ev_fire_dg_01", () =>
+        {
+            menu.SubheaderScript.SpecialTab.onClick.Invoke();
+            Assert.True(game.RunUntil(() => !menu.CurrentlyChanging && menu.ItemGameObjects.Any(i => i.GetComponent<CampaignMenuEventItemScript>() != null), 10), "no event list");
+            menu.ItemGameObjects.Single().GetComponent<Button>().onClick.Invoke();
+        });
+
+        // The key chest and the exit, past the crystal chest (its treasure would take the rune's place): a kill drops the rune
+        // (on a kill that drops no box; this draw of the dice has one).
+        UnityEngine.Random.InitState(1);
+        Assert.True(PlayRoute(game, maze, new[] { (2, 0), (2, 2) }), "the run did not end: " + TutorialState());
+        Assert.Equal("FireRune", (string)MenuManager.Instance.CurrentMissionRecord.SpecialItem);
+
+        // The rune counts in the event's progression, not in the player's items: its objectives met, its reward once.
+        Assert.Equal(new[] { LocalizationManager.Instance.Localize("reward_event_title") }, TapThroughRewards(game, "CampaignMenu"));
+        EventProgression progression = data.GetEventProgression("event_fire");
+        Assert.Equal((2L, 0L), (progression.GetQuestItemCount("FireRune"), data.GetSpecialItemCount("FireRune")));
+        Assert.True(progression.IsCleared(CampaignsDefinitionManager.Instance.GetEventByID("event_fire")) && progression.ClearedRewardGiven);
+        Assert.Equal((ValuableType.Diamond, 10L), Paid("campaign_reward"));
+    }
+
     #region Helpers
     /// <summary>
-    /// A player past the tutorial: the new player's boot, the tutorial's run left, four level-10 monsters in the
-    /// first team, the tutorial (and, unless asked, the events' one) marked complete, then the menus from the given one.
+    /// A player past the tutorial: as BootInTutorial, the tutorial (and, unless asked, the events' one) complete, the menu
+    /// shown.
     /// </summary>
     static MenuMonoBehaviour BootPastTheTutorial(GameHarness game, string menu, int unlockedDifficulties = 0, Action<CompressedProgressionData> seed = null,
         bool eventsTutorialDone = true)
+    {
+        BootInTutorial(game, TutorialStep.TutorialComplete, menu, data =>
+        {
+            data.UnlockedDifficulties = unlockedDifficulties;
+            // Past the one-time event tutorial too: the events tab is open.
+            if (eventsTutorialDone)
+            {
+                TutorialManager.Instance.SetFirstTimeTutorial("EventTuto", true);
+                data.EventsUnlockDate = DateTime.UtcNow.AddDays(-1);
+            }
+            seed?.Invoke(data);
+        });
+        ShowMenu(game, menu, "the menu " + menu + " was not shown: " + TutorialState());
+        return MenuManager.Instance.CurrentMenu;
+    }
+
+    /// <summary>
+    /// A player at the tutorial's step, as a save reloaded there: the new player's boot, the tutorial's run left, four
+    /// level-10 monsters in the first team, seed's changes; then the menus from the given one (unless null).
+    /// </summary>
+    static void BootInTutorial(GameHarness game, TutorialStep step, string menu, Action<CompressedProgressionData> seed = null)
     {
         MazeScript maze = Boot(game);
         PopUpManager.Instance.ClearDialogPool();
@@ -297,29 +718,20 @@ public class DungeonTests
         maze.CleanUpMaze();
         TutorialManager.Instance.ReleaseAriannaGuide();
         CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
-        var team = new List<int>();
-        foreach (string id in new[] { "ScarabFire", "MushroomWood", "JellyCubeWater", "FairyWood" })
-        {
-            var monster = new PlayerMonster(id);
-            monster.Xp = monster.Definition.XPForLevel(10);
-            Assert.True(data.AddMonster(monster, false));
-            team.Add(monster.Id);
-        }
-        team.Add(-1);
-        data.MonstersTeams[0].Monsters = team;
+        data.MonstersTeams[0].Monsters = new[] { "ScarabFire", "MushroomWood", "JellyCubeWater", "FairyWood" }.Select(id => GiveAtLevel(data, id, 10).Id).Append(-1).ToList();
         data.CurrentTeam = 0;
-        data.UnlockedDifficulties = unlockedDifficulties;
-        // Past the one-time event tutorial too: the events tab is open.
-        if (eventsTutorialDone)
-        {
-            TutorialManager.Instance.SetFirstTimeTutorial("EventTuto", true);
-            data.EventsUnlockDate = DateTime.UtcNow.AddDays(-1);
-        }
         seed?.Invoke(data);
-        TutorialManager.Instance.SetState(TutorialStep.TutorialComplete);
-        MenuManager.Instance.ReturnToMenuScene(menu);
-        ShowMenu(game, menu, "the menu " + menu + " was not shown: " + TutorialState());
-        return MenuManager.Instance.CurrentMenu;
+        TutorialManager.Instance.SetState(step);
+        if (menu != null)
+            MenuManager.Instance.ReturnToMenuScene(menu);
+    }
+
+    static PlayerMonster GiveAtLevel(CompressedProgressionData data, string id, int level)
+    {
+        var monster = new PlayerMonster(id);
+        monster.Xp = monster.Definition.XPForLevel(level);
+        Assert.True(data.AddMonster(monster, false));
+        return monster;
     }
 
     /// <summary>
@@ -368,12 +780,19 @@ public class DungeonTests
     }
 
     /// <summary>
-    /// From the campaign menu, as the player: the dungeon's start button, the first ally offered, the team's enter
-    /// button; returns once the run has started.
+    /// From the campaign menu, as the player: the dungeon's start button (in the first campaign, or in the detail menu
+    /// that open leads to), the first ally offered, the team's enter button; returns once the run has started.
     /// </summary>
-    static MazeScript StartDungeon(GameHarness game, string dungeon)
+    static MazeScript StartDungeon(GameHarness game, string dungeon, Action open = null)
     {
-        OpenDungeonItem(game, dungeon).Button.onClick.Invoke();
+        if (open == null)
+            OpenDungeonItem(game, dungeon).Button.onClick.Invoke();
+        else
+        {
+            open();
+            ShowMenu(game, "CampaignDetailMenu", "no campaign detail menu: " + TutorialState());
+            Item<CampaignDetailMenuItemScript>(i => i.DungeonDefinition.Id == dungeon).Button.onClick.Invoke();
+        }
         ShowMenu(game, "AllySelectionMenu", "no ally selection: " + TutorialState());
         var allies = (AllySelectionMenu)MenuManager.Instance.CurrentMenu;
         allies.ItemGameObjects.First().GetComponent<AllySelectionMenuItem>().OnItemClicked();
@@ -382,6 +801,13 @@ public class DungeonTests
         MazeScript maze = UIComponentManager.Instance.MazeScript;
         Assert.True(game.RunUntil(() => maze.IsRunning, 10), "the run did not start: " + TutorialState());
         return maze;
+    }
+
+    static (int, int)[] EveryChestThenTheExit(MazeScript maze)
+    {
+        MazeCell[] cells = maze.Maze.Floors[0].Cells.SelectMany(c => c).ToArray();
+        MazeCell exit = cells.Single(c => c.room != null && c.room.Name == RoomDefinition.ExitName);
+        return cells.Where(c => c.chest != null).Select(c => (c.X, c.Y)).Append((exit.X, exit.Y)).ToArray();
     }
 
     static void Face(MazeScript maze, int want)
@@ -426,8 +852,8 @@ public class DungeonTests
 
     /// <summary>
     /// Plays the run as the player would: walks the route's cells in turn (the shortest way, through doors, taking
-    /// what chests and fights stand on it), fights with the cards and their skills, reads the dialogs. True once the
-    /// run has ended.
+    /// what chests and fights stand on it), fights with the cards and their skills, reads the dialogs and level-ups.
+    /// True once the run has ended.
     /// </summary>
     static bool PlayRoute(GameHarness game, MazeScript maze, (int x, int y)[] route, float limit = 60)
     {
@@ -439,6 +865,11 @@ public class DungeonTests
             if (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog)
             {
                 if (dialog.IsReady) dialog.Skip();
+                return false;
+            }
+            if (PopUpManager.Instance.CurrentPopUp is LevelUpPopup levelUp)
+            {
+                if (levelUp.IsReady) levelUp.OkAction();
                 return false;
             }
             if (PopUpManager.Instance.CurrentPopUp != null || maze.IsBusy)
@@ -519,5 +950,74 @@ public class DungeonTests
         else if (menu is MonsterUnboxingMenu)
             menu.transform.Find("fullScreenButton").GetComponent<Button>().onClick.Invoke();
     }
+
+    // The three-by-three mazes: the key chest, the other chest, the exit through the door.
+    static readonly (int, int)[] ChestsThenExit = { (2, 0), (2, 1), (2, 2) };
+
+    /// <summary>
+    /// Reads the rail's dialog (unless there is none) until its mask shows the next button, the menu in place.
+    /// </summary>
+    static MenuMonoBehaviour RailMaskShown(GameHarness game, string failure, bool dialog = true)
+    {
+        bool read = !dialog;
+        Assert.True(game.RunUntil(() =>
+        {
+            read |= PopUpManager.Instance.CurrentPopUp is DialogPopupScript;
+            SkipDialogs();
+            return read && PopUpManager.Instance.CurrentPopUp == null && TutorialManager.Instance.TutoMask.MaskEnabled && MenuManager.Instance._menuCurrentLoading == null;
+        }, 10), failure + ": " + TutorialState());
+        return MenuManager.Instance.CurrentMenu;
+    }
+
+    /// <summary>
+    /// A tap on the screen: the mouse button pressed for a frame, then released.
+    /// </summary>
+    static void TapAnywhere(GameHarness game)
+    {
+        Engine.SetMouseButton(0, true);
+        game.Loop.Frame();
+        Engine.SetMouseButton(0, false);
+        game.Loop.Frame();
+        game.RunUntil(() => false, 0.2f);
+    }
+
+    static bool[] FooterEnabled(FooterPanelScript footer)
+    {
+        return new[] { footer.InnButton, footer.DungeonButton, footer.MonstersButton, footer.ShopButton, footer.SummonButton, footer.MiscButton }.Select(b => b.interactable).ToArray();
+    }
+
+    static T Item<T>(Func<T, bool> match) where T : Component =>
+        ((MenuListScript)MenuManager.Instance.CurrentMenu).ItemGameObjects.Select(i => i.GetComponent<T>()).Single(i => i != null && match(i));
+
+    /// <summary>TapThroughResults, and the new mode's pop-up, until the menu is shown; returns the reward and mode pop-ups met.</summary>
+    static List<string> TapThroughRewards(GameHarness game, string menu)
+    {
+        var seen = new List<string>();
+        Assert.True(game.RunUntil(() =>
+        {
+            PopUpGeneric popUp = PopUpManager.Instance.CurrentPopUp;
+            if (popUp != null && popUp.IsReady && Time.time >= _nextTap && (popUp is RewardPopup || popUp is DifficultyUnlockedPopupScript))
+                seen.Add(popUp is RewardPopup reward ? reward.TitleText.text : "DifficultyUnlocked");
+            if (popUp is DifficultyUnlockedPopupScript mode && mode.IsReady && Time.time >= _nextTap)
+                mode.OkAction();
+            else
+                TapThroughResults();
+            return IsMenu(menu);
+        }, 40), "the results did not lead to " + menu + ": " + TutorialState());
+        return seen;
+    }
+
+    /// <summary>Every common and rare loot of the dungeon found.</summary>
+    static void AllLootFound(string dungeon)
+    {
+        MazeProgression progression = CampaignsDefinitionManager.Instance.GetDungeonProgressionByID(dungeon);
+        progression.CommonLoot = new[] { true, true };
+        progression.RareLoot = new[] { true, true };
+    }
+
+    /// <summary>The one item of the one inbox gift of that id.</summary>
+    static Valuable Gift(string id) => Assert.Single(Assert.Single(InboxManager.Instance.GetInbox(), m => m.Gift?.Id == id).Gift.Items);
+
+    static (ValuableType, long) Paid(string id) => (Gift(id).ItemType, (long)Gift(id).Amount);
     #endregion
 }

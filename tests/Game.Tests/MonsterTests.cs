@@ -145,7 +145,7 @@ public class MonsterTests
     {
         using var game = new GameHarness();
         PlayerMonster target = null, rare = null, material = null;
-        ReturningPlayer(game, pd => { target = Give(pd, "MushroomWood"); rare = Give(pd, "JellyCubeWood"); material = Give(pd, "WormWood"); });
+        ReturningPlayer(game, pd => { target = Give(pd, "MushroomWood"); rare = Give(pd, "JellyCubeWood"); material = Give(pd, "TotemWood"); });
         Footer("MonstersButton");
         Click(Shown<MonsterMenuScript>(game, "MonsterMenu"), menuButton);
         var screen = Shown<MenuMonoBehaviour>(game, menu);
