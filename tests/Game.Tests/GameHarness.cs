@@ -35,6 +35,7 @@ public sealed class GameHarness : IDisposable
         // no boot left loading, no sound channel or settings of an earlier test.
         foreach (Type loader in new[] { typeof(LoadingManager), typeof(ImageManager), typeof(ServerCommandManager), typeof(BootLoaderManager), typeof(SoundManager), typeof(UserSettings) })
             loader.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(loader, true));
+        EvoMenuScript.isStarSystemMode = false; // the evolution screen's tab, kept for the process
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
