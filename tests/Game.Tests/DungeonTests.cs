@@ -418,6 +418,8 @@ public class DungeonTests
         Assert.True(game.RunUntil(() => { SkipDialogs(); return mask.MaskEnabled && PopUpManager.Instance.CurrentPopUp == null; }, 20), "the fusion rail did not start: " + TutorialState());
         Assert.True(footer.InnButton.interactable);
         Assert.False(footer.DungeonButton.interactable || footer.MonstersButton.interactable || footer.ShopButton.interactable || footer.SummonButton.interactable || footer.MiscButton.interactable);
+        // The return's events sent the first daily gift, the Daruma that the fusion rail fuses.
+        Assert.True(game.RunUntil(() => InboxManager.Instance.GetInbox().Any(m => m.Gift?.Items[0].MonsterValuable?.MonsterId == "DarumaWood"), 10), "no Daruma in the inbox");
     }
 
     [Fact]
@@ -425,22 +427,20 @@ public class DungeonTests
     {
         using var game = new GameHarness();
         // As the next-dungeon rail leaves the player: a team of four, five spare commons (a WormWood, the first dungeon's
-        // common drop, which the rail takes as the target) and its rare drop DarumaWood (content/Campaigns.json), its gold,
-        // its bonus monster in the inbox.
+        // common drop, which the rail takes as the target), its gold.
         List<PlayerMonster> spares = null;
-        DungeonDefinition dungeon = null;
         BootInTutorial(game, TutorialStep.WaitForEnoughMonsters, null, data =>
         {
-            spares = new[] { "WormWood", "MushroomWater", "MushroomWater", "ScarabWood", "RatWater", "DarumaWood" }.Select(id => GiveAtLevel(data, id, 1)).ToList();
+            spares = new[] { "WormWood", "MushroomWater", "MushroomWater", "ScarabWood", "RatWater" }.Select(id => GiveAtLevel(data, id, 1)).ToList();
             ProgressionManager.Instance.AddCoins(1000);
-            dungeon = CampaignsDefinitionManager.Instance.AllChapters[0].Campaigns[0].Dungeons[0];
-            InboxManager.Instance.SendGameplayMessage("msg_monster_unlocked_title", "msg_monster_unlocked_body", "msg_monster_unlocked_summary",
-                new Gift("monster_unlocked_gift", dungeon.GetBonusLoot()), dungeon.Caption);
         });
         CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
-        // Five spares below rare in no team: the check the run's return makes starts the fusion rail.
+        // Five spares below rare in no team: the check the run's return makes starts the fusion rail; the return's events
+        // then send the first daily gift, the Daruma that the rail fuses.
         TutorialManager.Instance.CheckIfPassToFusionTuto();
         Assert.True(TutorialManager.Instance.StateIs(TutorialStep.FusionTutoRail));
+        UpdateManager.Instance.EndDungeonReturnEvents(0f, null, true);
+        Assert.True(game.RunUntil(() => InboxManager.Instance.GetInbox().Count == 1, 10), "no daily gift");
         MenuManager.Instance.ReturnToMenuScene("InnMenu");
 
         // The home screen: the rail's dialog, then the mask on the inbox button.
@@ -450,7 +450,8 @@ public class DungeonTests
         Assert.True(game.RunUntil(() => { SkipDialogs(); return MenuManager.Instance.CurrentMenu is InboxMenuScript && IsMenu("InboxMenu") && TutorialManager.Instance.TutoMask.MaskEnabled; }, 20),
             "the inbox did not point at accept-all: " + TutorialState());
         ((InboxMenuScript)MenuManager.Instance.CurrentMenu).AcceptAllGiftButton.onClick.Invoke();
-        Assert.Contains(data.MonstersInventory, m => m.MonsterId == dungeon.GetBonusLoot().MonsterId);
+        PlayerMonster daruma = data.MonstersInventory.Last();
+        Assert.Equal("DarumaWood", daruma.MonsterId);
         Assert.Empty(InboxManager.Instance.GetInbox());
         Button footer = MenuManager.Instance.FooterPanel.MonstersButton;
         Assert.True(footer.interactable && TutorialManager.Instance.TutoMask.MaskEnabled, "the footer's monsters button is not shown: " + TutorialState());
@@ -467,7 +468,7 @@ public class DungeonTests
         var fusion = (XpFusionMenuScript)MenuManager.Instance.CurrentMenu;
         PlayerMonster target = spares[0];
         int xp = target.Xp;
-        var fuel = spares.Skip(1).Reverse().ToList();
+        var fuel = spares.Skip(1).Prepend(daruma).ToList();
         foreach (PlayerMonster m in fuel.Prepend(target))
         {
             MenuMonsterCardScript card = Assert.IsType<MenuMonsterCardScript>(fusion.InventoryBox.Grid.GetCard(m));
