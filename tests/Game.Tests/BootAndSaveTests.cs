@@ -140,12 +140,12 @@ public class BootAndSaveTests
         progression.SaveProgressionToDisk(true);
 
         File.WriteAllText(save, "not a save");
-        string log = Captured(() => Assert.Equal("Before", progression.ReadProgressionFromDisk().nickName));
+        string log = GameHarness.Logged(() => Assert.Equal("Before", progression.ReadProgressionFromDisk().nickName));
         Assert.Contains("SaveRestoredFromBackup : Save File corrupt", log);
         Assert.Equal(File.ReadAllBytes(Path.Combine(game.DataFolder, "GameSave_old.wtf")), File.ReadAllBytes(save));
 
         File.Delete(save);
-        log = Captured(() => Assert.Equal("Before", progression.ReadProgressionFromDisk().nickName));
+        log = GameHarness.Logged(() => Assert.Equal("Before", progression.ReadProgressionFromDisk().nickName));
         Assert.Contains("SaveRestoredFromBackup : Save File missing", log);
     }
 
@@ -438,19 +438,6 @@ public class BootAndSaveTests
     static void Click(Transform button)
     {
         button.GetComponent<Button>().onClick.Invoke();
-    }
-
-    /// <summary>
-    /// What the game logs (the analytics stand-ins log each event) while the action runs.
-    /// </summary>
-    static string Captured(Action action)
-    {
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { action(); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
     }
 
     /// <summary>

@@ -11,6 +11,9 @@ using Xunit;
 public class DungeonTests
 {
     const string FirstDungeon = "ch01_cp01_dg_01";
+    // The tutorial dungeon's scripted path: up the left corridor, right to the door, down through the first fight to the
+    // key chest, back up through the door, the treasure chest, down through the second fight to the exit.
+    static readonly (int, int)[] FirstDungeonRoute = { (0, 3), (2, 3), (2, 0), (2, 3), (4, 3), (4, 4), (4, 0) };
 
     [Fact]
     public void TheTutorialsFirstDungeonPlaysThroughAndHandsOnToTheInboxRail()
@@ -18,11 +21,7 @@ public class DungeonTests
         using var game = new GameHarness();
         MazeScript maze = Boot(game);
         Assert.Equal("tutorial_dungeon", MenuManager.Instance.CurMazeId);
-
-        // The scripted path: up the left corridor, right to the door, down through the first fight to the key chest,
-        // back up through the door, the treasure chest, down through the second fight to the exit.
-        var route = new[] { (0, 3), (2, 3), (2, 0), (2, 3), (4, 3), (4, 4), (4, 0) };
-        Assert.True(PlayRoute(game, maze, route), "the first dungeon was not played to its exit: " + TutorialState());
+        Assert.True(PlayRoute(game, maze, FirstDungeonRoute), "the first dungeon was not played to its exit: " + TutorialState());
 
         // The score card and the unboxing follow; then the home screen and the inbox rail.
         Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("InnMenu") && TutorialManager.Instance.StateIs(TutorialStep.InboxMenuRail); }, 30),
@@ -289,7 +288,7 @@ public class DungeonTests
         MazeScript maze = Boot(game);
         // Whatever the dice, the run's rare box comes due beside the common ones: the run has every loot of the tutorial
         // dungeon and the unboxing sends its bonus monster to the inbox (the inbox rail's gift).
-        Assert.True(PlayRoute(game, maze, new[] { (0, 3), (2, 3), (2, 0), (2, 3), (4, 3), (4, 4), (4, 0) }), "the first dungeon was not played: " + TutorialState());
+        Assert.True(PlayRoute(game, maze, FirstDungeonRoute), "the first dungeon was not played: " + TutorialState());
         Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("InnMenu") && TutorialManager.Instance.StateIs(TutorialStep.InboxMenuRail); }, 30), TutorialState());
         CompressedProgressionData data = ProgressionManager.Instance.PlayerData;
         TutorialMask mask = TutorialManager.Instance.TutoMask;
@@ -317,8 +316,8 @@ public class DungeonTests
         var summon = (SummonMenuScript)RailMaskShown(game, "the gacha rail did not point at the offer");
         summon.SummonOfferButtonsLeft.GetComponent<Button>().onClick.Invoke();
         Assert.True(game.RunUntil(() => summon.SummonChest != null, 10), "no summon: " + TutorialState());
-        TapAnywhere(game);
-        TapAnywhere(game);
+        game.TapScreen();
+        game.TapScreen();
         Assert.IsType<SummonMenuScript>(RailMaskShown(game, "the team building rail did not start"));
         GachaModel tuto = GachaManager.Instance.GachasModel.tutoGacha;
         Assert.Equal(gems - tuto.pricePoints[0].price, (long)ProgressionManager.Instance.PlayerProgression.Gems);
@@ -337,8 +336,7 @@ public class DungeonTests
             Vector3 pointed = (i == 0 ? mask.transform.Find("maskedPanel") : mask.transform.Cast<Transform>().Last(t => t.name.StartsWith("ClickTuto"))).position;
             MenuMonsterCardScript card = Enumerable.Range(0, box.Grid.NbCard).Select(c => box.Grid.GetCard(c))
                 .OrderBy(c => Math.Abs(c.transform.position.x - pointed.x) + Math.Abs(c.transform.position.y - pointed.y)).First();
-            card.OnPointerDown(null);
-            card.OnPointerUp(null);
+            GameHarness.TapCard(card);
             chosen.Add(card.PlayerMonster.Id);
             game.RunUntil(() => false, 0.1f);
         }
@@ -366,7 +364,7 @@ public class DungeonTests
 
         // The home screen's dialog, then the mask on the footer's dungeon button, the only one open.
         Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("InnMenu") && mask.MaskEnabled; }, 20), "the rail did not start: " + TutorialState());
-        Assert.True(footer.DungeonButton.interactable && !footer.InnButton.interactable && !footer.MonstersButton.interactable);
+        Assert.Equal(new[] { false, true, false, false, false, false }, FooterEnabled(footer));
         footer.DungeonButton.onClick.Invoke();
         // The campaign menu: its dialog, the mask on the first campaign.
         Assert.True(game.RunUntil(() => { SkipDialogs(); return IsMenu("CampaignMenu") && data.CurrentTutorialSubStep == 3; }, 20), "no campaign step: " + TutorialState());
@@ -413,11 +411,9 @@ public class DungeonTests
         Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("CampaignDetailMenu"); }, 30), "the second run did not return: " + TutorialState());
         Assert.True(TutorialManager.Instance.StateIs(TutorialStep.FusionTutoRail), TutorialState());
         // The footer stays closed while the return plays; after the rail's dialog only the home button is open, under the mask.
-        Assert.False(footer.InnButton.interactable || footer.DungeonButton.interactable || footer.MonstersButton.interactable || footer.ShopButton.interactable
-            || footer.SummonButton.interactable || footer.MiscButton.interactable, "the footer is open during the return");
+        Assert.Equal(new bool[6], FooterEnabled(footer));
         Assert.True(game.RunUntil(() => { SkipDialogs(); return mask.MaskEnabled && PopUpManager.Instance.CurrentPopUp == null; }, 20), "the fusion rail did not start: " + TutorialState());
-        Assert.True(footer.InnButton.interactable);
-        Assert.False(footer.DungeonButton.interactable || footer.MonstersButton.interactable || footer.ShopButton.interactable || footer.SummonButton.interactable || footer.MiscButton.interactable);
+        Assert.Equal(new[] { true, false, false, false, false, false }, FooterEnabled(footer));
         // The return's events sent the first daily gift, the Daruma that the fusion rail fuses.
         Assert.True(game.RunUntil(() => InboxManager.Instance.GetInbox().Any(m => m.Gift?.Items[0].MonsterValuable?.MonsterId == "DarumaWood"), 10), "no Daruma in the inbox");
     }
@@ -472,8 +468,7 @@ public class DungeonTests
         foreach (PlayerMonster m in fuel.Prepend(target))
         {
             MenuMonsterCardScript card = Assert.IsType<MenuMonsterCardScript>(fusion.InventoryBox.Grid.GetCard(m));
-            card.OnPointerDown(null);
-            card.OnPointerUp(null);
+            GameHarness.TapCard(card);
             Assert.True(game.RunUntil(() => { SkipDialogs(); return PopUpManager.Instance.CurrentPopUp == null && TutorialManager.Instance.TutoMask.MaskEnabled; }, 10), "no hint after " + m.MonsterId + ": " + TutorialState());
         }
         Assert.Same(target, fusion.TargetMonsterGrid.GetCard(0).PlayerMonster);
@@ -555,8 +550,7 @@ public class DungeonTests
             "the evolution menu does not point at the WormWood: " + TutorialState());
         var evo = (EvoMenuScript)MenuManager.Instance.CurrentMenu;
         MenuMonsterCardScript card = evo.InventoryBox.Grid.GetCard(worm);
-        card.OnPointerDown(null);
-        card.OnPointerUp(null);
+        GameHarness.TapCard(card);
         Assert.Equal(fuel.Select(m => m.Id), evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.Id));
         Assert.True(game.RunUntil(() => { SkipDialogs(); return TutorialManager.Instance.TutoMask.MaskEnabled && PopUpManager.Instance.CurrentPopUp == null; }, 10), "no mask on the fuse button");
         evo.FuseButton.onClick.Invoke();
@@ -968,18 +962,6 @@ public class DungeonTests
             return read && PopUpManager.Instance.CurrentPopUp == null && TutorialManager.Instance.TutoMask.MaskEnabled && MenuManager.Instance._menuCurrentLoading == null;
         }, 10), failure + ": " + TutorialState());
         return MenuManager.Instance.CurrentMenu;
-    }
-
-    /// <summary>
-    /// A tap on the screen: the mouse button pressed for a frame, then released.
-    /// </summary>
-    static void TapAnywhere(GameHarness game)
-    {
-        Engine.SetMouseButton(0, true);
-        game.Loop.Frame();
-        Engine.SetMouseButton(0, false);
-        game.Loop.Frame();
-        game.RunUntil(() => false, 0.2f);
     }
 
     static bool[] FooterEnabled(FooterPanelScript footer)

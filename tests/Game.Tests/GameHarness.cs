@@ -54,9 +54,6 @@ public sealed class GameHarness : IDisposable
     public bool RunUntil(Func<bool> condition, float limitSeconds = 60f) { return Loop.RunUntil(condition, limitSeconds); }
 
     /// <summary>
-    /// A folder of the repository (beside src/), found above this source file or above the test's output.
-    /// </summary>
-    /// <summary>
     /// A new player boots (the tutorial's first dungeon), then comes back past the tutorial, with a name and the news
     /// seen (seed changes the save before that): the scene "Update" is loaded again to sync, install the rest of the
     /// content and show the home screen.
@@ -77,6 +74,43 @@ public sealed class GameHarness : IDisposable
         Engine.LoadScene("Update");
     }
 
+    /// <summary>
+    /// A tap on the screen: the mouse button pressed for a frame, then released.
+    /// </summary>
+    public void TapScreen()
+    {
+        Engine.SetMouseButton(0, true);
+        Loop.Frame();
+        Engine.SetMouseButton(0, false);
+        Loop.Frame();
+        RunUntil(() => false, 0.2f);
+    }
+
+    /// <summary>
+    /// A tap on a card: pressed and released at once.
+    /// </summary>
+    public static void TapCard(MenuMonsterCardScript card)
+    {
+        card.OnPointerDown(null);
+        card.OnPointerUp(null);
+    }
+
+    /// <summary>
+    /// What the game logs (its analytics stand-ins among it) while the action runs.
+    /// </summary>
+    public static string Logged(Action action)
+    {
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { action(); }
+        finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
+    /// <summary>
+    /// A folder of the repository (beside src/), found above this source file or above the test's output.
+    /// </summary>
     public static string RepositoryFolder(string name, [CallerFilePath] string source = "")
     {
         foreach (string start in new[] { Path.GetDirectoryName(source), AppContext.BaseDirectory })

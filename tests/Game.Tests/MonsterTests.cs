@@ -31,8 +31,8 @@ public class MonsterTests
         Press(new[] { summon.SummonOfferButtonsLeft, summon.SummonOfferButtonsMiddle }[pricePoint].GetComponent<Button>());
         // The draw synced, the chest opens: a tap shows every monster left, another goes back to the menu.
         Assert.True(game.RunUntil(() => summon.SummonChest != null, 10), "no summon animation");
-        TapScreen(game);
-        TapScreen(game);
+        game.TapScreen();
+        game.TapScreen();
         Assert.True(game.RunUntil(() => summon.SummonChest == null && MenuManager.Instance.ContentPanel.activeSelf, 5), "not back to the menu");
 
         Dictionary<string, long> paid = Wallet().ToDictionary(kv => kv.Key, kv => wallet[kv.Key] - kv.Value);
@@ -112,8 +112,8 @@ public class MonsterTests
         Footer("MonstersButton");
         Click(Shown<MonsterMenuScript>(game, "MonsterMenu"), "FusionButton");
         var fusion = Shown<XpFusionMenuScript>(game, "XpFuseMenu");
-        Tap(Card(fusion.InventoryBox, target));
-        foreach (PlayerMonster m in fuel) Tap(Card(fusion.InventoryBox, m));
+        GameHarness.TapCard(Card(fusion.InventoryBox, target));
+        foreach (PlayerMonster m in fuel) GameHarness.TapCard(Card(fusion.InventoryBox, m));
         Assert.Same(target, fusion.TargetMonsterGrid.GetCard(0).PlayerMonster);
         Assert.Equal(fuel, fusion.TargetFuelGrid.GetMonstersInGrid());
 
@@ -151,7 +151,7 @@ public class MonsterTests
         var screen = Shown<MenuMonoBehaviour>(game, menu);
         MonsterBox box = screen.GetComponentsInChildren<MonsterBox>().Single();
         foreach (PlayerMonster m in menu == "XpFuseMenu" ? new[] { target, rare, material } : new[] { rare, material })
-            Tap(Card(box, m));
+            GameHarness.TapCard(Card(box, m));
 
         Click(screen, goButton);
         foreach (string warning in new[] { "_rarewarning_title", "_evomaterialwarning_title" })
@@ -182,7 +182,7 @@ public class MonsterTests
         long coins = ProgressionManager.Instance.PlayerProgression.Coins;
         var evo = OpenEvo(game);
         // At its last level, with the fuel its evolution needs, set in the slots from the box.
-        Tap(Card(evo.InventoryBox, crab));
+        GameHarness.TapCard(Card(evo.InventoryBox, crab));
         Assert.Equal(new[] { "WormWood", "WormWood", "WormWood" }, evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.MonsterId));
         var fuel = evo.TargetFuelGrid.GetMonstersInGrid();
 
@@ -225,7 +225,7 @@ public class MonsterTests
         var evo = OpenEvo(game);
         // A monster with no further form can only gain a star: the screen turns to star evolution, the fuel of its
         // second star (two copies) set in its slots.
-        Tap(Card(evo.InventoryBox, fairy));
+        GameHarness.TapCard(Card(evo.InventoryBox, fairy));
         Assert.True(EvoMenuScript.isStarSystemMode);
         Assert.Equal(new[] { "FairyWood", "FairyWood" }, evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.MonsterId));
 
@@ -269,11 +269,11 @@ public class MonsterTests
         MonsterGrid picked = sell.GetComponentsInChildren<MonsterGrid>().First(g => g != box.Grid);
 
         // A team's monster is refused; three picked, the middle one taken back.
-        Tap(Card(box, leader));
+        GameHarness.TapCard(Card(box, leader));
         Assert.Equal("evomenu_inteampopup_title", Title(ShownPopUp(game)));
         PopUpManager.Instance.CloseTopPopup();
-        foreach (PlayerMonster m in new[] { mushroom, rat, bee }) Tap(Card(box, m));
-        Tap(picked.GetCard(PD.GetMonsterById(rat.Id)));
+        foreach (PlayerMonster m in new[] { mushroom, rat, bee }) GameHarness.TapCard(Card(box, m));
+        GameHarness.TapCard(picked.GetCard(PD.GetMonsterById(rat.Id)));
         // Level 5 × 10 for a common monster, 2000 for the golden bee.
         Assert.Equal("2050", sell.transform.Find("sellAmount").GetComponent<Text>().text);
 
@@ -301,17 +301,17 @@ public class MonsterTests
         TeamPanelScript panel = menu.GetComponentsInChildren<TeamPanelScript>().Single();
 
         // 25 + 16 + 14, then 16 more would pass the cost limit of 60, 5 more reach it.
-        foreach (PlayerMonster x in m.Take(4)) Tap(Card(box, x));
+        foreach (PlayerMonster x in m.Take(4)) GameHarness.TapCard(Card(box, x));
         Assert.Equal("team_score_too_high_title", Title(ShownPopUp(game)));
         PopUpManager.Instance.CloseTopPopup();
-        Tap(Card(box, m[4]));
+        GameHarness.TapCard(Card(box, m[4]));
         Assert.Equal(new[] { m[0].Id, m[1].Id, m[2].Id, m[4].Id, -1 }, panel.CurTeam.Monsters);
         Assert.True(panel.Grid.GetCard(TeamDefinition.FriendIdx).Friend, "the ally's slot is not the mystery friend");
         Assert.Equal("60 / 60", menu.transform.Find("TeamStatZone/CostPanel/Text").GetComponent<Text>().text);
 
         // The next team: one monster in it, it can't be left; cleared, it can.
         Click(panel, "Pagination/Next");
-        Tap(Card(box, m[5]));
+        GameHarness.TapCard(Card(box, m[5]));
         Click(panel, "Pagination/Next");
         Assert.Equal("teammenu_teamunvalid_title", Title(ShownPopUp(game)));
         PopUpManager.Instance.CloseTopPopup();
@@ -421,7 +421,7 @@ public class MonsterTests
         Assert.True(!unknown.Discovered && unknown.transform.Find("QuestionMark").gameObject.activeSelf);
         // A tap on a known one shows it, at its last level.
         MenuMonsterCardScript known = Card(box, box.MonsterList.First(m => m.MonsterId == "MushroomWood"));
-        Tap(known);
+        GameHarness.TapCard(known);
         var details = Assert.IsType<MonsterPopUp>(ShownPopUp(game));
         Assert.Equal(("MushroomWood", known.PlayerMonster.Definition.LvlMax), (details.Monster.MonsterId, details.Monster.Level));
         details.QuitAction();
@@ -580,18 +580,6 @@ public class MonsterTests
     }
 
     /// <summary>
-    /// A tap on the screen: the mouse button pressed for a frame, then released.
-    /// </summary>
-    static void TapScreen(GameHarness game)
-    {
-        Engine.SetMouseButton(0, true);
-        game.Loop.Frame();
-        Engine.SetMouseButton(0, false);
-        game.Loop.Frame();
-        game.RunUntil(() => false, 0.2f);
-    }
-
-    /// <summary>
     /// The save that the server stand-in stored for the (only) player.
     /// </summary>
     static PlayerProgressionModel ServerSave(GameHarness game)
@@ -614,12 +602,4 @@ public class MonsterTests
         return Assert.IsType<MenuMonsterCardScript>(box.Grid.GetCard(monster));
     }
 
-    /// <summary>
-    /// A tap on a card: pressed and released at once.
-    /// </summary>
-    static void Tap(MenuMonsterCardScript card)
-    {
-        card.OnPointerDown(null);
-        card.OnPointerUp(null);
-    }
 }
