@@ -1006,15 +1006,17 @@ public class MazeScript : MonoBehaviour
 	public void LootDropDiceRoll(out bool commonBox, out bool rareBox)
 	{
 		float lootsMul = Difficulty.lootsMul;
+		float rareShare = PerEnemy(_maze.Economy.fightsRareDrop) * lootsMul;
 		commonBox = UnityEngine.Random.value < PerEnemy(_maze.Economy.fightsCommonDrop) * lootsMul;
-		rareBox = UnityEngine.Random.value < PerEnemy(_maze.Economy.fightsRareDrop) * lootsMul;
 		if (TutorialManager.Instance.StateIs(TutorialStep.FirstDungeon))
 		{
-			_rareDropsDue += PerEnemy(_maze.Economy.fightsRareDrop) * lootsMul;
+			_rareDropsDue += rareShare;
 			rareBox = _rareDropsDue > 0.999f;
 			if (rareBox)
 				_rareDropsDue -= 1f;
 		}
+		else
+			rareBox = UnityEngine.Random.value < rareShare;
 	}
 
 	/// <summary>
