@@ -2,6 +2,8 @@
 // component that the code expects (wired by Builder) and the named children that the code looks up.
 using System;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Host
@@ -157,11 +159,22 @@ namespace Host
             Make("ScreenPrefabs/PvPTeamMenu", typeof(PvPTeamMenu));
             // A card: one sprite per element and per rarity; its links to a box, a team panel and a pop-up are set at run time.
             System.Collections.Generic.List<Sprite> Sprites(int count) { var l = new System.Collections.Generic.List<Sprite>(); while (l.Count < count) l.Add(new Sprite()); return l; }
+            // The pointer's press, release and exit reach the card through its event trigger.
             foreach (string card in new[] { "MenuMonsterCard", "MenuMonsterCardShortClick" })
-                Builder.Add<MenuMonsterCardScript>(Make(card, null, typeof(Image), typeof(Button), "SpecialText:LocalizedTextField", "BottomText:LocalizedTextField",
+            {
+                MenuMonsterCardScript script = Builder.Add<MenuMonsterCardScript>(Make(card, null, typeof(Image), typeof(Button), typeof(EventTrigger),
+                    "SpecialText:LocalizedTextField", "BottomText:LocalizedTextField",
                     "CardFrame:Image", "RarityAnchor/Rarity:Image", "MonsterImage:Image", "Stars/1", "Stars/2", "Stars/3", "Stars/4", "Stars/5",
                     "QuestionMark:Image", "Tick:Image", "Label:Image", "Label/Text:LocalizedTextField"), ("BoxOrigin", null), ("TeamPanelOrigin", null), ("GeneratedPopUp", null),
                     ("CardsBGSprites", Sprites(5)), ("ElementsSprites", Sprites(5)), ("RaritySprites", Sprites(6)));
+                foreach (var (id, call) in new (EventTriggerType, UnityAction<BaseEventData>)[] { (EventTriggerType.PointerDown, script.OnPointerDown),
+                    (EventTriggerType.PointerUp, script.OnPointerUp), (EventTriggerType.PointerExit, script.OnPointerExit) })
+                {
+                    var entry = new EventTrigger.Entry { eventID = id };
+                    entry.callback.AddPersistentListener(call);
+                    script.GetComponent<EventTrigger>().triggers.Add(entry);
+                }
+            }
             foreach (string slot in new[] { "CardSlot", "CardSlotWhite" })
                 Make(slot, typeof(DropSlot), "Glow:Image");
             Make("MonsterGrid", typeof(MonsterGrid));

@@ -7,6 +7,8 @@ using System.Runtime.CompilerServices;
 using GameServer;
 using Host;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 // The tests share the game's static state (singletons, the engine stand-in): one at a time.
@@ -87,12 +89,21 @@ public sealed class GameHarness : IDisposable
     }
 
     /// <summary>
-    /// A tap on a card: pressed and released at once.
+    /// A tap on a button, as the event system delivers it (nothing happens on an inactive or non-interactable one).
+    /// </summary>
+    public static void Press(Component button)
+    {
+        button.GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+    }
+
+    /// <summary>
+    /// A tap on a card: its event trigger gets the pointer pressed and released at once.
     /// </summary>
     public static void TapCard(MenuMonsterCardScript card)
     {
-        card.OnPointerDown(null);
-        card.OnPointerUp(null);
+        var trigger = card.GetComponent<EventTrigger>();
+        trigger.OnPointerDown(new PointerEventData(EventSystem.current));
+        trigger.OnPointerUp(new PointerEventData(EventSystem.current));
     }
 
     /// <summary>

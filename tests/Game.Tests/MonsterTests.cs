@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Host;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -397,9 +398,9 @@ public class MonsterTests
         // The details: a card held shows its monster, and the pop-up's arrow the box's next one.
         Click(box, "next");
         MenuMonsterCardScript held = box.Grid.GetCard(0);
-        held.OnPointerDown(null);
+        held.GetComponent<EventTrigger>().OnPointerDown(new PointerEventData(EventSystem.current));
         var details = Assert.IsType<MonsterPopUp>(ShownPopUp(game));
-        held.OnPointerUp(null);
+        held.GetComponent<EventTrigger>().OnPointerUp(new PointerEventData(EventSystem.current));
         Assert.Same(held.PlayerMonster, details.Monster);
         Click(details, "nextButton");
         Assert.Same(box.MonsterList[1], details.Monster);

@@ -166,6 +166,7 @@ namespace UnityEngine
             for (Type t = from.GetType(); t != null && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(Fields))
                 {
+                    if (f.IsDefined(typeof(NonSerializedAttribute))) continue;
                     object v = f.GetValue(from);
                     f.SetValue(to, v is Delegate ? v : Map(v, map, visited));
                 }

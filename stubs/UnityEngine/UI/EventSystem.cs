@@ -1,5 +1,7 @@
-// Stand-in for Unity (UnityEngine.EventSystems): UIBehaviour, EventSystem, the event data and raycast results.
+// Stand-in for Unity (UnityEngine.EventSystems): UIBehaviour, EventSystem, EventTrigger, the event data and raycast results.
+using System;
 using System.Collections.Generic;
+using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
@@ -27,6 +29,39 @@ namespace UnityEngine.EventSystems
         {
             raycastResults.Clear();
         }
+    }
+
+    public enum EventTriggerType { PointerExit = 1, PointerDown = 2, PointerUp = 3 }
+
+    /// <summary>
+    /// Delivers the pointer's events on its object to the calls of its entries (bound in the editor).
+    /// </summary>
+    public class EventTrigger : MonoBehaviour
+    {
+        [Serializable]
+        public class TriggerEvent : UnityEvent<BaseEventData> { }
+
+        [Serializable]
+        public class Entry
+        {
+            public EventTriggerType eventID;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+
+        public List<Entry> triggers = new List<Entry>();
+
+        void Execute(EventTriggerType id, BaseEventData eventData)
+        {
+            foreach (Entry entry in triggers)
+                if (entry.eventID == id)
+                    entry.callback.Invoke(eventData);
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData) { Execute(EventTriggerType.PointerDown, eventData); }
+
+        public virtual void OnPointerUp(PointerEventData eventData) { Execute(EventTriggerType.PointerUp, eventData); }
+
+        public virtual void OnPointerExit(PointerEventData eventData) { Execute(EventTriggerType.PointerExit, eventData); }
     }
 
     public class BaseEventData

@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine.UI): Selectable and its kinds (Button, Toggle, InputField, Scrollbar): state only.
+// Stand-in for Unity (UnityEngine.UI): Selectable and its kinds (Button, Toggle, InputField, Scrollbar): state and events.
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 
@@ -29,22 +29,13 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
+        [System.Serializable]
         public class ButtonClickedEvent : UnityEvent { }
 
-        private ButtonClickedEvent _onClick;
-        private int _onClickOwner;
+        // The calls bound in the editor are copied by Instantiate, the listeners added at run time are not (UnityEvent).
+        [SerializeField] private ButtonClickedEvent _onClick = new ButtonClickedEvent();
 
-        // A copy made by Instantiate starts with no listeners, as in Unity (listeners added at run time are not
-        // copied): the event belongs to the button whose id it was made under, and the copy's id differs.
-        public ButtonClickedEvent onClick
-        {
-            get
-            {
-                if (_onClick == null || _onClickOwner != GetInstanceID()) onClick = new ButtonClickedEvent();
-                return _onClick;
-            }
-            set { _onClick = value; _onClickOwner = GetInstanceID(); }
-        }
+        public ButtonClickedEvent onClick { get { return _onClick; } }
 
         // A click as the event system delivers it: only on an active, enabled, interactable button.
         public virtual void OnPointerClick(PointerEventData eventData)
@@ -67,7 +58,11 @@ namespace UnityEngine.UI
     {
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
+        [System.Serializable]
+        public class OnChangeEvent : UnityEvent<string> { }
+
         public OnValidateInput onValidateInput;
+        [SerializeField] private OnChangeEvent _onValueChanged = new OnChangeEvent();
         public int characterLimit;
         private int _caretPosition;
 
@@ -81,11 +76,16 @@ namespace UnityEngine.UI
                 string v = value ?? "";
                 if (characterLimit > 0 && v.Length > characterLimit)
                     v = v.Substring(0, characterLimit);
+                bool changed = v != _text;
                 _text = v;
                 if (_caretPosition > _text.Length)
                     _caretPosition = _text.Length;
+                if (changed)
+                    onValueChanged.Invoke(_text);
             }
         }
+
+        public OnChangeEvent onValueChanged { get { return _onValueChanged; } }
 
         public void MoveTextEnd(bool shift) { _caretPosition = _text.Length; }
     }
