@@ -28,12 +28,16 @@ namespace Host
             // A phone's screen: the monster boxes fit their pages to it.
             ((RectTransform)canvas.transform).sizeDelta = new Vector2(640, 1136);
             Builder.Children(canvas, "PopUpSlot:Image", "NotificationSlot",
-                "TipsText:Text,BestFitStaticFont", "OwnedCurrency/Text:Text", "OwnedCurrency/ButtonMoreDiamonds", "OwnedCurrency/PlusButton",
+                "TipsText:Text,BestFitStaticFont", "OwnedCurrency/Text:Text", "OwnedCurrency/ButtonMoreDiamonds:Button", "OwnedCurrency/PlusButton:Button",
                 "tutorialMask/topPanel:Image", "tutorialMask/bottomPanel:Image", "tutorialMask/leftPanel:Image", "tutorialMask/rightPanel:Image",
                 "tutorialMask/maskedPanel:Image", "dungeonView:InGameHudView");
             Builder.Add<UIComponentManager>(canvas, ("_canvas", canvas), ("MazeScript", maze), ("ArenaView", null),
                 ("TipsText", canvas.transform.Find("TipsText").GetComponent<Text>()),
                 ("OwnedCurrency", canvas.transform.Find("OwnedCurrency").gameObject));
+            // The currency bar's buttons for more diamonds (shown over the pop-ups that cost some) open the diamond mini shop.
+            foreach (string more in new[] { "OwnedCurrency/ButtonMoreDiamonds", "OwnedCurrency/PlusButton" })
+                canvas.transform.Find(more).GetComponent<Button>().onClick.AddListener(() =>
+                    PopUpManager.Instance.ShowMiniShop("navigationbutton_shop", "vip_buyvippoints_body", "DiamondMiniShop", "OwnedCurrency"));
             return canvas;
         }
 
@@ -103,6 +107,9 @@ namespace Host
             HeaderScript header = panel.transform.Find("HeaderPanel").GetComponent<HeaderScript>();
             Builder.Add<Button>(header.transform.Find("HeaderBG/VIPButton").gameObject).onClick.AddListener(header.ClickOnVIPButton);
             header.transform.Find("HeaderBG/LeftInfos/ChangeName").GetComponent<Button>().onClick.AddListener(header.OpenChangeNamePopUp);
+            // Its buttons for more gold and diamonds open the shop on that tab, by its deep link.
+            header.transform.Find("HeaderBG/RightInfos/ButtonMoreGold").GetComponent<Button>().onClick.AddListener(() => DeepLinkManager.Instance.TravelTo("ShopMenu/GoldShop"));
+            header.transform.Find("HeaderBG/RightInfos/ButtonMoreDiamonds").GetComponent<Button>().onClick.AddListener(() => DeepLinkManager.Instance.TravelTo("ShopMenu/DiamondShop"));
             new GameObject("UIFXCamera").AddComponent<Camera>();
             // The monster screens (issue 13): the menus' frame under the name they find its background by
             // ("Canvas/MenuView/BG/MainBG"), the tutorial mask's panels hidden until a tutorial shows them (the box pages only

@@ -66,7 +66,9 @@ namespace Host
                 "BonusZone/CardSlot", "BonusZone:BonusScript", "Header/Title:LocalizedTextField", "menuButton/Text:LocalizedTextField");
             Make("MenuMysteryBox", typeof(MysteryBoxScript));
             // The campaign menus, the ally and team selection, the raid, full-box and event pop-ups (issue 12).
-            GameObject eventItem = Make("ScreenPrefabs/CampaignMenuEventItem", typeof(CampaignMenuEventItemScript), typeof(Button), "StartButtonObject:Button");
+            // An event's item is its own button (the menu listens on it; the item sets whether it can be tapped).
+            GameObject eventItem = Make("ScreenPrefabs/CampaignMenuEventItem", null, typeof(Button), "StartButtonObject:Button");
+            Builder.Add<CampaignMenuEventItemScript>(eventItem, ("OpenButton", eventItem.GetComponent<Button>()));
             Builder.Add(Make("ScreenPrefabs/CampaignMenu", null, "Loading:Image,LoadingAnimScript", "difficultyCombo/ElementTemplate:Button,DifficultyElementScript"),
                 typeof(CampaignMenuScript), 0, ("_CampaignSubHeaderPrefab", null), ("itemEventPrefab", eventItem));
             Make("ScreenPrefabs/CampaignMenuSubHeader", typeof(CampaignSubHeaderScript), "SpecialTab/Mask:Image");
@@ -194,7 +196,7 @@ namespace Host
             // The fight history and its rows (pooled); the pop-ups: the leagues' prizes (a row each), the season's reward,
             // the division change (their rays), out of fight tokens.
             Make("ScreenPrefabs/PvPHistoryMenu", typeof(PvPHistoryMenu));
-            Make("ScreenPrefabs/PvPHistorySubHeader", null);
+            Make("ScreenPrefabs/PvPHistorySubHeader", typeof(pvpSubHeaderScript));
             Make("ScreenPrefabs/PvPHistoryItem", typeof(PvPHistoryItemScript), "Panel");
             Make("PopUpPrefabs/PvpPrizesPopup", typeof(PvpPrizesPopupScript), "LeagueGiftItem:PvPLeaguePrizeUIItem");
             Make("PopUpPrefabs/SeasonRewardPopup", Builder.TypeNamed("DivisionRewardPopup"), "Ray1:Image", "Ray2:Image", "Ray3:Image");
@@ -267,6 +269,47 @@ namespace Host
                 "TeamStatZone:TeamStatsScript").transform.Find("TeamStatZone").GetComponent<TeamStatsScript>().ElementsSprites = Sprites(5);
             Make("ScreenPrefabs/TeamPanel", typeof(TeamPanelScript), "TeamGrid:MonsterGrid", "Pagination/Next:Button", "Pagination/Previous:Button", "Pagination/Text:Text");
             Make("AttackElementLabel", typeof(RateTextScript), "Logo:Image", "Text:Text");
+
+            // The taps that the editor binds on the prefabs.
+            Bind("PopUpPrefabs/RaidPopUp", typeof(RaidPopupScript), ("ValidateButton", "ValidateAndClose"), ("CloseButton", "Close"));
+            Bind("PopUpPrefabs/VIPLowStatusPopUp", typeof(VIPLowStatusPopUp), ("ValidateButton", "ValidateAction"), ("QuitButton", "QuitAction"),
+                ("DetailsButton", "ClickOnDetailsButton"));
+            Bind("PopUpPrefabs/VIPPopup", typeof(VIPPopUp), ("QuitButton", "QuitAction"));
+            Bind("PopUpPrefabs/VIPLevelUpPopUp", typeof(VIPLevelUpPopup), ("OkButton", "OkAction"), ("DetailsButton", "ClickOnDetailsButton"));
+            // A tap anywhere on the dialog finishes its text, the next one closes it.
+            Bind("PopUpPrefabs/DialogPopup", typeof(DialogPopupScript), ("", "Skip"));
+            Bind("PopUpPrefabs/RewardPopup", typeof(RewardPopup), ("OkButton", "OkAction"));
+            Bind("PopUpPrefabs/LevelUpPopUp", typeof(LevelUpPopup), ("OkButton", "OkAction"));
+            Bind("PopUpPrefabs/DifficultyUnlockedPopup", typeof(DifficultyUnlockedPopupScript), ("OkButton", "OkAction"));
+            Bind("PopUpPrefabs/SeasonRewardPopup", Builder.TypeNamed("DivisionRewardPopup"), ("OkButton", "OkAction"));
+            Bind("PopUpPrefabs/DivisionChangePopUp", Builder.TypeNamed("DivisionChangePopup"), ("OkButton", "OkAction"), ("ShareButton", "OnShare"));
+            Bind("ScreenPrefabs/FriendMenuItem", typeof(FriendMenuItem), ("", "OnItemClicked"));
+            Bind("ScreenPrefabs/CampaignMenu", typeof(DifficultyComboScript), ("difficultyCombo/OpenButton", "Unfold"), ("difficultyCombo/CloseButton", "Fold"));
+            Bind("ScreenPrefabs/CampaignMenu", typeof(DifficultyElementScript), ("difficultyCombo/ElementTemplate", "OnButtonClicked"));
+            Bind("ScreenPrefabs/PvPHistorySubHeader", typeof(pvpSubHeaderScript), ("BackButton", "OnBack"));
+            Bind("ScreenPrefabs/SummonMenu", typeof(SummonMenuScript), ("backButton", "GoBack"));
+            Bind("PopUpPrefabs/PvpPrizesPopup", typeof(PvpPrizesPopupScript), ("QuitButton", "QuitAction"));
+            Bind("PopUpPrefabs/RedeemCodePopUp", typeof(RedeemCodePopUp), ("QuitButton", "QuitAction"));
+            Bind("PopUpPrefabs/EnterAllyCodePopUp", typeof(EnterAllyCodePopUp), ("QuitButton", "QuitAction"), ("CopyButton", "CopyToClipBoard"));
+            EnterAllyCodePopUp allyCode = Resources.Load<GameObject>("PopUpPrefabs/EnterAllyCodePopUp").GetComponent<EnterAllyCodePopUp>();
+            allyCode.transform.Find("inputField").GetComponent<InputField>().onValueChanged.AddPersistentListener(allyCode.OnValueChangeHandle);
+            Bind("PopUpPrefabs/EnterNamePopUp", typeof(EnterNamePopUp), ("QuitButton", "QuitAction"));
+            Bind("PopUpPrefabs/EnlistPopUp", typeof(EnlistPopup), ("QuitButton", "QuitAction"), ("UnitImage", "CheckOutMonster"), ("ExplanationButton", "ShowExplanation"));
+            Bind("PopUpPrefabs/RefillPopUp", typeof(RefillEnergyPopUp), ("QuitButton", "QuitAction"));
+            Bind("IGNPrefabs/IGN_DailyNotification", typeof(IGNDailyChallenge), ("bigButton", "SkipNotification"));
+            Bind("IGNPrefabs/IGN_AchievementNotification", typeof(IGNAchievement), ("bigButton", "SkipNotification"));
+        }
+
+        /// <summary>
+        /// Binds taps as the editor does: each (button, method) pair is a button under the prefab (made where missing;
+        /// "" the root's own) whose tap calls the method of the prefab's component of that type.
+        /// </summary>
+        static void Bind(string prefab, Type type, params (string button, string method)[] calls)
+        {
+            GameObject root = Resources.Load<GameObject>(prefab);
+            Component target = root.GetComponentInChildren(type, true);
+            foreach (var (button, method) in calls)
+                Builder.Bind(root, button, (UnityAction)Delegate.CreateDelegate(typeof(UnityAction), target, method));
         }
 
         /// <summary>

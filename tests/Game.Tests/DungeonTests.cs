@@ -58,7 +58,8 @@ public class DungeonTests
         // Once unlocked, the hard mode lists its own first campaign, open because the normal one is.
         ProgressionManager.Instance.PlayerData.UnlockedDifficulties = 1;
         combo.UpdateAccessibility();
-        modes[1].OnButtonClicked();
+        GameHarness.Press(combo.OpenButton.transform);
+        GameHarness.Press(modes[1]);
         Assert.Equal(1, ProgressionManager.Instance.PlayerData.SelectedDifficulty);
         Assert.True(game.RunUntil(() => !menu.CurrentlyChanging, 5));
         menu.ItemGameObjects.Single().GetComponent<CampaignMenuItemScript>().Button.onClick.Invoke();
@@ -99,7 +100,7 @@ public class DungeonTests
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp is RefillEnergyPopUp && PopUpManager.Instance.CurrentPopUp.IsReady, 5), "no refill pop-up");
         Assert.Equal(1, data.CurrentEnergy);
         Assert.Equal("CampaignDetailMenu", MenuManager.Instance.CurrentMenu.name);
-        ((RefillEnergyPopUp)PopUpManager.Instance.CurrentPopUp).QuitAction();
+        GameHarness.Press(PopUpManager.Instance.CurrentPopUp.transform.Find("QuitButton"));
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5));
 
         // Enough energy but the box nearly full: the question; going on anyway leads to the ally selection.
@@ -182,7 +183,7 @@ public class DungeonTests
         for (int i = 0; i < 4; i++)
             popup.Increment();
         Assert.Equal(2, popup.NumRaids);
-        popup.ValidateAndClose();
+        GameHarness.Press(popup.transform.Find("ValidateButton"));
 
         Assert.True(game.RunUntil(() => MenuManager.Instance.CurrentMenu is ScoreCardMenuScript, 5), "no score card after the raids");
         MissionRecord record = MenuManager.Instance.CurrentMissionRecord;
@@ -213,7 +214,7 @@ public class DungeonTests
         Assert.Equal("event_fire", item.EventDef.Id);
         Assert.Null(item.Progression);
 
-        item.GetComponent<Button>().onClick.Invoke();
+        GameHarness.Press(item);
         var popup = Assert.IsType<EventBeginPopUp>(PopUpManager.Instance.CurrentPopUp);
         game.RunUntil(() => false, 0.2f);
         popup.transform.Find("startButton").GetComponent<Button>().onClick.Invoke();
@@ -234,7 +235,7 @@ public class DungeonTests
         Assert.False(TutorialManager.Instance.IsEventUnlocked());
         // A cleared run (a raid is the shortest one).
         OpenDungeonItem(game, FirstDungeon).transform.Find("Panel/RaidButton").GetComponent<Button>().onClick.Invoke();
-        ((RaidPopupScript)PopUpManager.Instance.CurrentPopUp).ValidateAndClose();
+        GameHarness.Press(((RaidPopupScript)PopUpManager.Instance.CurrentPopUp).transform.Find("ValidateButton"));
 
         // Its return goes to the campaign menu, where the tutorial's dialog then its mask point at the events tab.
         Assert.True(game.RunUntil(() => { TapThroughResults(); return MenuManager.Instance.CurrentMenu is CampaignMenuScript && TutorialManager.Instance.TutoMask.MaskEnabled; }, 30),
@@ -560,7 +561,7 @@ public class DungeonTests
         Assert.True(game.RunUntil(() => UnityEngine.Object.FindObjectOfType<FusionEnnemyScript>() != null, 15), "no evolution");
         evo.transform.Find("ResultZone/BigButton").GetComponent<Button>().onClick.Invoke();
         Assert.True(game.RunUntil(() => { SkipDialogs(); return PopUpManager.Instance.CurrentPopUp is MonsterPopUp popUp && popUp.IsReady; }, 10), "no new form: " + TutorialState());
-        ((MonsterPopUp)PopUpManager.Instance.CurrentPopUp).QuitAction();
+        GameHarness.Press(PopUpManager.Instance.CurrentPopUp.transform.Find("closingCross"));
         Assert.Equal("CrabWood", data.GetMonsterById(worm.Id).MonsterId);
         Assert.DoesNotContain(data.MonstersInventory, m => fuel.Any(f => f.Id == m.Id));
         Assert.True(TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete));
@@ -570,7 +571,7 @@ public class DungeonTests
         Assert.False(UpdateManager.GetLocalRegistry().IsFTUVersion);
         Assert.True(game.RunUntil(() =>
         {
-            if (PopUpManager.Instance.CurrentPopUp is DailyNewsPopup news && news.IsReady) news.QuitAction();
+            if (PopUpManager.Instance.CurrentPopUp is DailyNewsPopup news && news.IsReady) GameHarness.Press(news.transform.Find("closingButton"));
             SkipDialogs();
             return IsMenu("InnMenu") && TutorialManager.Instance.IsFirstTimeTutoPlayed("TutorialReward");
         }, 20), "no gift on the home screen: " + PopUpManager.Instance.CurrentPopUp?.name);
@@ -790,7 +791,7 @@ public class DungeonTests
         }
         ShowMenu(game, "AllySelectionMenu", "no ally selection: " + TutorialState());
         var allies = (AllySelectionMenu)MenuManager.Instance.CurrentMenu;
-        allies.ItemGameObjects.First().GetComponent<AllySelectionMenuItem>().OnItemClicked();
+        GameHarness.Press(allies.ItemGameObjects.First().transform);
         ShowMenu(game, "TeamSelectionMenu", "no team selection: " + TutorialState());
         ((TeamSelectionMenu)MenuManager.Instance.CurrentMenu)._startButton.onClick.Invoke();
         MazeScript maze = UIComponentManager.Instance.MazeScript;
@@ -842,7 +843,7 @@ public class DungeonTests
     static void SkipDialogs()
     {
         if (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog && dialog.IsReady)
-            dialog.Skip();
+            GameHarness.Press(dialog);
     }
 
     /// <summary>
@@ -859,12 +860,12 @@ public class DungeonTests
                 return true;
             if (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog)
             {
-                if (dialog.IsReady) dialog.Skip();
+                if (dialog.IsReady) GameHarness.Press(dialog);
                 return false;
             }
             if (PopUpManager.Instance.CurrentPopUp is LevelUpPopup levelUp)
             {
-                if (levelUp.IsReady) levelUp.OkAction();
+                if (levelUp.IsReady) GameHarness.Press(levelUp.transform.Find("OkButton"));
                 return false;
             }
             if (PopUpManager.Instance.CurrentPopUp != null || maze.IsBusy)
@@ -932,11 +933,9 @@ public class DungeonTests
         _nextTap = Time.time + 0.5f;
         PopUpGeneric popUp = PopUpManager.Instance.CurrentPopUp;
         if (popUp is DialogPopupScript dialog)
-            dialog.Skip();
-        else if (popUp is LevelUpPopup levelUp && levelUp.IsReady)
-            levelUp.OkAction();
-        else if (popUp is RewardPopup reward && reward.IsReady)
-            reward.OkAction();
+            GameHarness.Press(dialog);
+        else if ((popUp is LevelUpPopup || popUp is RewardPopup) && popUp.IsReady)
+            GameHarness.Press(popUp.transform.Find("OkButton"));
         if (popUp != null)
             return;
         MenuMonoBehaviour menu = MenuManager.Instance.CurrentMenu;
@@ -982,7 +981,7 @@ public class DungeonTests
             if (popUp != null && popUp.IsReady && Time.time >= _nextTap && (popUp is RewardPopup || popUp is DifficultyUnlockedPopupScript))
                 seen.Add(popUp is RewardPopup reward ? reward.TitleText.text : "DifficultyUnlocked");
             if (popUp is DifficultyUnlockedPopupScript mode && mode.IsReady && Time.time >= _nextTap)
-                mode.OkAction();
+                GameHarness.Press(mode.transform.Find("OkButton"));
             else
                 TapThroughResults();
             return IsMenu(menu);

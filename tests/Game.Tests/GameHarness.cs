@@ -89,6 +89,17 @@ public sealed class GameHarness : IDisposable
     }
 
     /// <summary>
+    /// The device's back key pressed for a frame, then released.
+    /// </summary>
+    public void PressBack()
+    {
+        Engine.SetKey(KeyCode.Escape, true);
+        Loop.Frame();
+        Engine.SetKey(KeyCode.Escape, false);
+        Loop.Frame();
+    }
+
+    /// <summary>
     /// A tap on a button, as the event system delivers it (nothing happens on an inactive or non-interactable one).
     /// </summary>
     public static void Press(Component button)

@@ -81,7 +81,7 @@ public class MenuShopTests
         Assert.Equal(new[] { "Offer_Diamonds_S", "Offer_Diamonds_L" }, Rows(miniShop));
 
         // An in-app offer: the store declines it; the failure message, nothing credited, the purchase lock released.
-        miniShop.QuitAction();
+        Click(miniShop, "closingCross");
         Settle(game);
         for (int attempt = 0; attempt < 2; attempt++)
         {
@@ -356,10 +356,7 @@ public class MenuShopTests
 
     static void PressBack(GameHarness game)
     {
-        Engine.SetKey(KeyCode.Escape, true);
-        game.Loop.Frame();
-        Engine.SetKey(KeyCode.Escape, false);
-        game.Loop.Frame();
+        game.PressBack();
         Settle(game);
     }
 

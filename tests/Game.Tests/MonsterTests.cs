@@ -198,7 +198,7 @@ public class MonsterTests
         var popUp = Assert.IsType<MonsterPopUp>(ShownPopUp(game));
         Assert.Single(PopUpManager.Instance.PopUpSlot.GetComponentsInChildren<MonsterPopUp>(true));
         Assert.Equal("BigCrabWood", popUp.Monster.MonsterId);
-        popUp.QuitAction();
+        Click(popUp, "closingCross");
         Assert.True(game.RunUntil(() => !evo.transform.Find("ResultZone").gameObject.activeSelf, 5), "not back to the menu");
 
         // The same monster (uid) in its new form, its stars and ability level kept; the cost of an Elite final form paid.
@@ -343,7 +343,7 @@ public class MonsterTests
         Footer("DungeonButton");
         Press(Shown<CampaignMenuScript>(game, "CampaignMenu").ItemGameObjects.First().GetComponent<CampaignMenuItemScript>().Button);
         Press(Shown<CampaignDetailMenuScript>(game, "CampaignDetailMenu").ItemGameObjects.First().GetComponent<CampaignDetailMenuItemScript>().Button);
-        Shown<AllySelectionMenu>(game, "AllySelectionMenu").ItemGameObjects.First().GetComponent<AllySelectionMenuItem>().OnItemClicked();
+        Press(Shown<AllySelectionMenu>(game, "AllySelectionMenu").ItemGameObjects.First().GetComponent<Button>());
         var selection = Shown<TeamSelectionMenu>(game, "TeamSelectionMenu");
         TeamPanelScript panel = selection.transform.Find("Panel/TeamPanelSlot").GetComponentInChildren<TeamPanelScript>();
 
@@ -393,7 +393,7 @@ public class MonsterTests
         Press(plus);
         var shop = Assert.IsType<MiniShopPopUp>(ShownPopUp(game));
         Assert.Equal("monsterbox_not_enough_room_title", Title(shop));
-        shop.QuitAction();
+        Click(shop, "closingCross");
 
         // The details: a card held shows its monster, and the pop-up's arrow the box's next one.
         Click(box, "next");
@@ -425,7 +425,7 @@ public class MonsterTests
         GameHarness.TapCard(known);
         var details = Assert.IsType<MonsterPopUp>(ShownPopUp(game));
         Assert.Equal(("MushroomWood", known.PlayerMonster.Definition.LvlMax), (details.Monster.MonsterId, details.Monster.Level));
-        details.QuitAction();
+        Click(details, "closingCross");
 
         // Its sorting offers no level, attack, hp or latest, and leaves the player's own choice as it was.
         Click(box, "sortingButton");
@@ -506,8 +506,8 @@ public class MonsterTests
     {
         while (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog)
         {
-            dialog.Skip();
-            dialog.Skip();
+            Press(dialog.GetComponent<Button>());
+            Press(dialog.GetComponent<Button>());
             game.RunUntil(() => false, 0.5f);
         }
     }

@@ -62,7 +62,8 @@ public class SocialTests
         Item(inbox, m => m.Gift.Items[0].ItemType == ValuableType.Monster).OnOpenClicked();
         Press(WaitPopUp<InboxMessagePopUp>(game), "_claimButton");
         Press(WaitPopUp<MiniShopPopUp>(game), "_closingCross");
-        WaitPopUp<InboxMessagePopUp>(game).QuitAction();
+        WaitPopUp<InboxMessagePopUp>(game);
+        game.PressBack();
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5));
         Assert.Equal(2, InboxManager.Instance.GetInbox().Count);
         inbox.AcceptAllGiftButton.onClick.Invoke();
@@ -191,7 +192,7 @@ public class SocialTests
 
         for (int i = 0; i < 2; i++)
         {
-            row.OnItemClicked();
+            GameHarness.Press(row);
             var greeting = WaitPopUp<SendGreetingPopUp>(game);
             Field<ScrollRectSnapping>(greeting, "_scroll").SetCurrentIndex((int)InboxManager.GreetingType.GreetingHello);
             Press(greeting, "_SendButton");
@@ -229,7 +230,7 @@ public class SocialTests
         Press(redeem, "_validateButton");
         MessagePopUp refused = WaitPopUp<MessagePopUp>(game);
         Assert.Equal("redeemcode_notvalidcode_title", Field<LocalizedTextField>(refused, "_title").LocalizedText);
-        refused.ValidateAndClose();
+        Press(refused, "_button");
         Field<InputField>(WaitPopUp<RedeemCodePopUp>(game), "_inputField").text = "welcome";
         Press(redeem, "_validateButton");
 
@@ -279,7 +280,7 @@ public class SocialTests
         Assert.Equal(config.EnlistedNeededForRewardLevel[0], data.EnlistedPlayers.Count);
         MenuManager.Instance.FooterPanel.InnButton.onClick.Invoke();
 
-        WaitPopUp<RewardPopup>(game).OkAction();
+        GameHarness.Press(WaitPopUp<RewardPopup>(game).transform.Find("OkButton"));
         Assert.Equal(1, data.EnlistRewardLevel);
         Valuable mailed = InboxManager.Instance.GetInbox().Single(m => m.Title == "msg_enlist_reward_title").Gift.Items.Single();
         Assert.Equal(("FireBottle", (long)config.EnlistNumPotions), (mailed.ItemId, mailed.Amount.Value));
@@ -389,12 +390,12 @@ public class SocialTests
         {
             MessagePopUp message = WaitPopUp<MessagePopUp>(game);
             said = Field<LocalizedTextField>(message, "_title").LocalizedText;
-            message.ValidateAndClose();
+            Press(message, "_button");
         }
         game.RunUntil(() => false, 0.3f);
         if (PopUpManager.Instance.CurrentPopUp is EnterAllyCodePopUp open)
         {
-            open.QuitAction();
+            GameHarness.Press(open.transform.Find("QuitButton"));
         }
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5), Shown());
         return said;
