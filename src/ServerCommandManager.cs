@@ -31,7 +31,7 @@ public class ServerCommandManager
 	public delegate void LoginResultDelegate(RequestResultType status, string error);
 
 	/// <summary>
-	/// The setting that seeds ConfigRegistry.BackendEndpointURL when the registry has none.
+	/// The setting that, when given, is ConfigRegistry.BackendEndpointURL.
 	/// </summary>
 	public const string BACKEND_URL_VARIABLE = "GAME_BACKEND_URL";
 
@@ -249,15 +249,16 @@ public class ServerCommandManager
 	}
 
 	/// <summary>
-	/// The backend address: the registry's, else the one that the setting gives (kept in the
-	/// registry from then on). Empty when neither has one.
+	/// The backend address: the one that the setting gives (kept in the registry), else the
+	/// registry's. Empty when neither has one.
 	/// </summary>
 	private static string GetEndpoint()
 	{
 		ConfigRegistry registry = UpdateManager.GetLocalRegistry();
-		if (string.IsNullOrEmpty(registry.BackendEndpointURL))
+		string setting = Environment.GetEnvironmentVariable(BACKEND_URL_VARIABLE);
+		if (!string.IsNullOrEmpty(setting) || string.IsNullOrEmpty(registry.BackendEndpointURL))
 		{
-			registry.BackendEndpointURL = Environment.GetEnvironmentVariable(BACKEND_URL_VARIABLE) ?? string.Empty;
+			registry.BackendEndpointURL = setting ?? string.Empty;
 		}
 		return registry.BackendEndpointURL.TrimEnd('/');
 	}

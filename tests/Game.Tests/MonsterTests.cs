@@ -79,7 +79,7 @@ public class MonsterTests
         var bestiary = PD.MonstersBestiary.ToList();
         long gems = ProgressionManager.Instance.PlayerProgression.Gems;
         // The game server out of reach: the backend's address is a closed port.
-        UpdateManager.GetLocalRegistry().BackendEndpointURL = "http://127.0.0.1:" + FreePort();
+        Environment.SetEnvironmentVariable(ServerCommandManager.BACKEND_URL_VARIABLE, "http://127.0.0.1:" + FreePort());
 
         Press(summon.SummonOfferButtonsLeft.GetComponent<Button>());
         var message = Assert.IsType<MessagePopUp>(ShownPopUp(game, 20));
