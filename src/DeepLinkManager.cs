@@ -258,6 +258,7 @@ public class DeepLinkManager
 					CampaignsDefinitionManager.Instance.AllChapters[chapterIndex].Campaigns[campaignIndex];
 				
 				CampaignsDefinitionManager.Instance.LoadCampaign(camp);
+				_noDeepLinkToExecute = null;
 				CampaignsDefinitionManager.Instance.LoadDungeon(camp.Dungeons[dungeonCount].Id,
 				                                                camp, DungeonLoaded);
 				return false;
@@ -272,6 +273,7 @@ public class DeepLinkManager
 					if(ProgressionManager.Instance.PlayerData.IsCampaignUnlocked(camp.Id, ProgressionManager.Instance.PlayerData.SelectedDifficulty))
 					{
 						CampaignsDefinitionManager.Instance.LoadCampaign(camp);
+						_noDeepLinkToExecute = null;
 						CampaignsDefinitionManager.Instance.LoadDungeon(link[2], camp, DungeonLoaded);
 					}
 					return false;

@@ -243,6 +243,22 @@ public class BootAndSaveTests
         Assert.Equal(syncs + 1, relay.Posted("/command/Sync"));
     }
 
+    [Fact]
+    public void DungeonLinkOutsideTheGameSceneEndsOnTheCampaignDetailMenu()
+    {
+        using var session = new Session();
+        var (game, relay) = (session.Game, session.Relay);
+        RebootPastTheTutorial(game, relay);
+
+        DeepLinkManager.Instance.TravelTo("CampaignDetailMenu/Campaigns/ch01_cp01_dg_01");
+        Assert.True(game.RunUntil(() => Application.loadedLevelName == "Game" && MenuManager.Instance.CurrentMenu is CampaignDetailMenuScript m && m.IsReady),
+            "no campaign detail menu (menu: " + MenuManager.Instance.CurrentMenu?.name + ")");
+        game.RunUntil(() => false, 2);
+        while (PopUpManager.Instance.CurrentPopUp != null) Close(game, PopUpManager.Instance.CurrentPopUp);
+        game.RunUntil(() => false, 2);
+        Assert.IsType<CampaignDetailMenuScript>(MenuManager.Instance.CurrentMenu);
+    }
+
     // ---- 5. Support ----
 
     [Fact]
