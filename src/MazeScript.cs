@@ -1214,6 +1214,10 @@ public class MazeScript : MonoBehaviour
 			return;
 		_pressing = false;
 		Vector3 delta = Input.mousePosition - _pressPosition;
+		if (UserSettings.Instance.CurrentSettings.ReverseSwipeX)
+			delta.x = -delta.x;
+		if (UserSettings.Instance.CurrentSettings.ReverseSwipeY)
+			delta.y = -delta.y;
 		if (Mathf.Abs(delta.x) < SwipeThreshold && Mathf.Abs(delta.y) < SwipeThreshold)
 		{
 			if (InFight)

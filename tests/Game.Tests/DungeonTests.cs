@@ -85,6 +85,29 @@ public class DungeonTests
     }
 
     [Fact]
+    public void TheSettingsReversedSwipesTurnTheSwipeOverOnTheirAxis()
+    {
+        using var game = new GameHarness();
+        BootPastTheTutorial(game, "CampaignMenu");
+        MazeScript maze = StartDungeon(game, FirstDungeon);
+        UserSettings.Instance.CurrentSettings.ReverseSwipeX = UserSettings.Instance.CurrentSettings.ReverseSwipeY = true;
+        int facing = maze.ViewDirection;
+
+        // A swipe left then turns left, a swipe up turns back.
+        foreach (var (dx, dy, want) in new[] { (-200f, 0f, (facing + 3) % 4), (0f, 200f, (facing + 1) % 4) })
+        {
+            Assert.True(game.RunUntil(() => !maze.IsBusy && PopUpManager.Instance.CurrentPopUp == null, 5));
+            Engine.MousePosition = new Vector3(500, 800, 0);
+            Engine.SetMouseButton(0, true);
+            game.Loop.Frame();
+            Engine.MousePosition += new Vector3(dx, dy, 0);
+            Engine.SetMouseButton(0, false);
+            game.Loop.Frame();
+            Assert.Equal(want, maze.ViewDirection);
+        }
+    }
+
+    [Fact]
     public void ADungeonsStartAsksForARefillWhenTheEnergyIsShortAndAboutTheBoxWhenItIsNearlyFull()
     {
         using var game = new GameHarness();
