@@ -331,6 +331,18 @@ public class BootAndSaveTests
         Assert.Equal("Game", Application.loadedLevelName);
     }
 
+    [Fact]
+    public void DeviceTransferCoolDownMessageTellsTheWaitLeft()
+    {
+        using var session = new Session();
+        session.Relay.Answer = path => path == "/command/ExecuteDeviceTransfer" ? Envelope(3600) : null;
+        Boot(session.Game, session.Relay);
+
+        DeviceTransferManager.Instance.ShowSelected(new DungeonMonstersGame { playerID = "7", playerName = "Other", level = 3 });
+        Click(WaitForPopUp<DTDoTransferPopUp>(session.Game), "confirmButton");
+        Assert.Contains("3600", WaitForPopUp<MessagePopUp>(session.Game).transform.Find("body").GetComponent<Text>().text);
+    }
+
     // ---- helpers ----
 
     static void StartBoot(Relay relay)
