@@ -2,7 +2,7 @@
 // RedeemPromotionalCode looks the code up in codes.json of the data folder, a list written by hand:
 //   [{"code": "WELCOME", "gift": {"items": [{"itemType": 1, "amount": 50}]}, "endAt": "2030-01-01T00:00:00Z"}]
 // Each entry is handed back as the PromotionalGiftModel the game reads (objectId, when absent, is the
-// code; giftedAt is now), once per player. Purchases are refused (no store behind the stand-in) and
+// code; giftedAt is now), once per player, until its endAt. Purchases are refused (no store behind the stand-in) and
 // so are device transfers (no Facebook account).
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,7 @@ namespace GameServer
 	{
 		/// <summary>
 		/// Param {clientTime, promotionalCode}; answer PromotionalGiftModel, or null (the game's
-		/// "not a valid code") for a code not listed or already redeemed by the player.
+		/// "not a valid code") for a code not listed, past its endAt or already redeemed by the player.
 		/// </summary>
 		private JToken RedeemPromotionalCode(Account caller, JToken param)
 		{
@@ -22,7 +22,8 @@ namespace GameServer
 			JObject entry = null;
 			foreach (JObject listed in (_store.ReadHandWritten("codes.json") as JArray ?? new JArray()).Children<JObject>())
 			{
-				if (string.Equals(CodeOf(listed), code, StringComparison.OrdinalIgnoreCase))
+				DateTime endAt = Json.ReadTime(listed["endAt"]);
+				if (string.Equals(CodeOf(listed), code, StringComparison.OrdinalIgnoreCase) && (endAt == DateTime.MinValue || endAt > DateTime.UtcNow))
 				{
 					entry = listed;
 					break;

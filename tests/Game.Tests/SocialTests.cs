@@ -241,6 +241,24 @@ public class SocialTests
     }
 
     [Fact]
+    public void AnExpiredRedeemCodeIsRefusedAsAnUnknownOne()
+    {
+        using var game = new GameHarness();
+        var gift = new Gift();
+        gift.Items.Add(new Valuable(ValuableType.Diamond, 50));
+        WriteServerFile(game, "codes.json", new[] { new { code = "WELCOME", gift, endAt = DateTime.UtcNow.AddDays(-1) } });
+        StartReturningPlayer(game);
+        long gems = ProgressionManager.Instance.PlayerProgression.Gems.Value;
+        MiscMenuItem(game, "miscmenu_redeemcode");
+
+        var redeem = WaitPopUp<RedeemCodePopUp>(game);
+        Field<InputField>(redeem, "_inputField").text = "WELCOME";
+        Press(redeem, "_validateButton");
+        Assert.Equal("redeemcode_notvalidcode_title", Field<LocalizedTextField>(WaitPopUp<MessagePopUp>(game), "_title").LocalizedText);
+        Assert.Equal(gems, ProgressionManager.Instance.PlayerProgression.Gems.Value);
+    }
+
+    [Fact]
     public void FacebookConnectingAndSharingEndCleanlyWhenTheSignInIsRefused()
     {
         using var game = new GameHarness();
