@@ -54,6 +54,8 @@ namespace UnityEngine.Purchasing
             _approveNextPurchase = true;
         }
 
+        internal static void Reset() { _approveNextPurchase = false; }
+
         public void InitiatePurchase(string productId)
         {
             var product = products.WithID(productId);

@@ -162,7 +162,7 @@ namespace UnityEngine
                 if (!b.destroyed && b.gameObject.Live && b.enabled) Lifecycle.Call(b, name, arg);
         }
 
-        // Tests: destroy everything, forget scenes, prefabs, coroutines, time and input.
+        // Tests: destroy everything, forget scenes, prefabs, coroutines, time, input and a purchase's approval.
         public static void Reset()
         {
             foreach (var go in objects.ToArray())
@@ -177,6 +177,7 @@ namespace UnityEngine
             Coroutines.Clear();
             Time.Reset();
             Input.Reset();
+            Purchasing.TestStore.Reset();
             SceneState.Loaded("");
             PlayerPrefs.Forget();
             LastOpenedURL = null;
