@@ -267,6 +267,18 @@ namespace Host
                 "TeamStatZone:TeamStatsScript").transform.Find("TeamStatZone").GetComponent<TeamStatsScript>().ElementsSprites = Sprites(5);
             Make("ScreenPrefabs/TeamPanel", typeof(TeamPanelScript), "TeamGrid:MonsterGrid", "Pagination/Next:Button", "Pagination/Previous:Button", "Pagination/Text:Text");
             Make("AttackElementLabel", typeof(RateTextScript), "Logo:Image", "Text:Text");
+            // The other pop-ups that src pushes (issue 20): the rating's five stars, the gacha's monster list (closed by its button),
+            // the device transfer's profile entry (a template); the rest wire their own buttons.
+            GameObject rating = Make("PopUpPrefabs/RatingPopUp", null, "Stars/1:Button", "Stars/2:Button", "Stars/3:Button", "Stars/4:Button", "Stars/5:Button");
+            Builder.Add<RatingPopUp>(rating, ("_stars", new System.Collections.Generic.List<Button>(rating.transform.Find("Stars").GetComponentsInChildren<Button>())));
+            Make("PopUpPrefabs/FeedbackPopUp", typeof(FeedbackPopUp));
+            GameObject monsterList = Make("PopUpPrefabs/MonsterListPopUp", typeof(MonsterListPopUp));
+            Builder.Bind(monsterList, "CloseButton", monsterList.GetComponent<MonsterListPopUp>().ValidateAndClose);
+            Make("PopUpPrefabs/MonsterLinkerPopUp", typeof(MonsterLinkerPopUp));
+            Make("PopUpPrefabs/ConfirmationOfPurchase", typeof(PurchaseConfirmationPopUp));
+            Make("PopUpPrefabs/SpecialGiftPopup", typeof(SpecialGiftPopup));
+            Make("PopUpPrefabs/EnlistExplanationPopUp", typeof(EnlistExplanationPopUp));
+            Make("PopUpPrefabs/DTSelectProfilePopUp", typeof(DTSelectProfilePopUp), "gameTemplate:Button,GameDisplay");
         }
 
         /// <summary>

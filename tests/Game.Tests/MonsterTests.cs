@@ -91,6 +91,19 @@ public class MonsterTests
         Assert.Equal(bestiary.OrderBy(id => id), PD.MonstersBestiary.OrderBy(id => id));
     }
 
+    [Fact]
+    public void SeeAllListsTheGachasPoolAndItsButtonClosesIt()
+    {
+        using var game = new GameHarness();
+        ReturningPlayer(game);
+        var summon = SummonTab(game, "main_gacha");
+        Click(summon, "seeAllButton");
+        var list = Assert.IsType<MonsterListPopUp>(ShownPopUp(game));
+        Assert.Equal(summon.CurrentModel.loots.Select(l => l.monsterId).OrderBy(id => id), list.GetComponentInChildren<MonsterBox>().MonsterList.Select(m => m.MonsterId).OrderBy(id => id));
+        GameHarness.Press(list.transform.Find("CloseButton"));
+        Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 2), "the list stayed open");
+    }
+
     // ---- 2. XP fusion ----
 
     [Fact]
