@@ -269,6 +269,17 @@ namespace Host
                 "TeamStatZone:TeamStatsScript").transform.Find("TeamStatZone").GetComponent<TeamStatsScript>().ElementsSprites = Sprites(5);
             Make("ScreenPrefabs/TeamPanel", typeof(TeamPanelScript), "TeamGrid:MonsterGrid", "Pagination/Next:Button", "Pagination/Previous:Button", "Pagination/Text:Text");
             Make("AttackElementLabel", typeof(RateTextScript), "Logo:Image", "Text:Text");
+            // The other pop-ups that src pushes (issue 20): the rating's five stars, the device transfer's profile entry (a
+            // template); the rest wire their own buttons.
+            GameObject rating = Make("PopUpPrefabs/RatingPopUp", null, "Stars/1:Button", "Stars/2:Button", "Stars/3:Button", "Stars/4:Button", "Stars/5:Button");
+            Builder.Add<RatingPopUp>(rating, ("_stars", new System.Collections.Generic.List<Button>(rating.transform.Find("Stars").GetComponentsInChildren<Button>())));
+            Make("PopUpPrefabs/FeedbackPopUp", typeof(FeedbackPopUp));
+            Make("PopUpPrefabs/MonsterListPopUp", typeof(MonsterListPopUp));
+            Make("PopUpPrefabs/MonsterLinkerPopUp", typeof(MonsterLinkerPopUp));
+            Make("PopUpPrefabs/ConfirmationOfPurchase", typeof(PurchaseConfirmationPopUp));
+            Make("PopUpPrefabs/SpecialGiftPopup", typeof(SpecialGiftPopup));
+            Make("PopUpPrefabs/EnlistExplanationPopUp", typeof(EnlistExplanationPopUp));
+            Make("PopUpPrefabs/DTSelectProfilePopUp", typeof(DTSelectProfilePopUp), "gameTemplate:Button,GameDisplay");
 
             // The taps that the editor binds on the prefabs.
             Bind("PopUpPrefabs/RaidPopUp", typeof(RaidPopupScript), ("ValidateButton", "ValidateAndClose"), ("CloseButton", "Close"));
@@ -298,6 +309,7 @@ namespace Host
             Bind("PopUpPrefabs/RefillPopUp", typeof(RefillEnergyPopUp), ("QuitButton", "QuitAction"));
             Bind("IGNPrefabs/IGN_DailyNotification", typeof(IGNDailyChallenge), ("bigButton", "SkipNotification"));
             Bind("IGNPrefabs/IGN_AchievementNotification", typeof(IGNAchievement), ("bigButton", "SkipNotification"));
+            Bind("PopUpPrefabs/MonsterListPopUp", typeof(MonsterListPopUp), ("CloseButton", "ValidateAndClose"));
         }
 
         /// <summary>
