@@ -47,7 +47,6 @@ public class MazeScript : MonoBehaviour
 
 	private FightNode _currentFight;
 	private MazeCell _fightCell;
-	private EnnemyScript _target;
 	private float _fightClock;
 	private float _rareDropsDue;
 	private bool _permanentAbilitiesStarted;
@@ -116,11 +115,6 @@ public class MazeScript : MonoBehaviour
 	public bool IsBusy
 	{
 		get { return _busy; }
-	}
-
-	public EnnemyScript Target
-	{
-		get { return _target; }
 	}
 
 	public AttractModeController AttractModeController
@@ -457,7 +451,6 @@ public class MazeScript : MonoBehaviour
 			_currentFight.OnFightComplete -= HandleFightComplete;
 		_currentFight = null;
 		_fightCell = null;
-		_target = null;
 		if (_mazeObjects != null)
 			Destroy(_mazeObjects);
 		_mazeObjects = null;
@@ -742,7 +735,6 @@ public class MazeScript : MonoBehaviour
 		FightNode node = rc.Fight;
 		_currentFight = node;
 		_fightCell = cell;
-		_target = null;
 		_fightClock = 0f;
 		node.OnFightComplete += HandleFightComplete;
 
@@ -801,7 +793,6 @@ public class MazeScript : MonoBehaviour
 		FightManager.Instance.FightComplete();
 		_currentFight = null;
 		_fightCell = null;
-		_target = null;
 		InGameHudView.Instance.ClearTutoFingers();
 		if (!_runEnded)
 			TutorialManager.Instance.EndFight(cell.X, cell.Y);
@@ -847,21 +838,10 @@ public class MazeScript : MonoBehaviour
 		hud.UpdateTutoFingers(false);
 	}
 
-	/// <summary>
-	/// Chooses the enemy the cards attack.
-	/// </summary>
-	public void SelectTarget(EnnemyScript enemy)
-	{
-		if (_currentFight != null && enemy != null && !enemy.IsDead && _currentFight.ennemies.Contains(enemy))
-			_target = enemy;
-	}
-
 	EnnemyScript CurrentTarget(EnnemyScript wanted)
 	{
 		if (wanted != null && !wanted.IsDead && _currentFight.ennemies.Contains(wanted))
 			return wanted;
-		if (_target != null && !_target.IsDead)
-			return _target;
 		foreach (EnnemyScript enemy in _currentFight.ennemies)
 		{
 			if (enemy != null && !enemy.IsDead)
@@ -871,8 +851,8 @@ public class MazeScript : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The card's monster attacks the target (or the chosen enemy, or the first one alive) when its
-	/// gauge is full; every attack brings the team's skills one step nearer.
+	/// The card's monster attacks the target (or the first enemy alive) when its gauge is full;
+	/// every attack brings the team's skills one step nearer.
 	/// </summary>
 	public bool Attack(MonsterFightCard card, EnnemyScript target = null)
 	{
