@@ -140,6 +140,7 @@ public class InGameHudView : MonoBehaviour
 				cooldown = monster.MonsterId == config.TutorialAbilityMonster ? config.TutorialSmallAbilityCounter : config.TutorialBigAbilityCounter;
 			}
 			GameObject cardObject = new GameObject("Card" + i);
+			cardObject.AddComponent<RectTransform>();
 			cardObject.transform.SetParent(zone, false);
 			MonsterFightCard card = cardObject.AddComponent<MonsterFightCard>();
 			card.Configure(new MonsterFightModel(monster, cooldown));

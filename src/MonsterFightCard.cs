@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using DG.Tweening;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
@@ -23,6 +25,7 @@ public class MonsterFightCard : MonoBehaviour
 	public bool HasTutoFinger;
 
 	private Button _button;
+	private Tween _hold;
 
 	public PlayerMonster Monster
 	{
@@ -38,6 +41,15 @@ public class MonsterFightCard : MonoBehaviour
 			if (_button == null)
 				_button = gameObject.AddComponent<Button>();
 			_button.onClick.AddListener(OnClick);
+			GameObject abilityButton = new GameObject("AbilityButton");
+			abilityButton.transform.SetParent(transform, false);
+			abilityButton.AddComponent<Button>().onClick.AddListener(OnAbilityClick);
+			// A hold as long as a menu card's (MenuMonsterCardScript); released sooner, it is no hold.
+			EventTrigger.Entry down = new EventTrigger.Entry { eventID = EventTriggerType.PointerDown };
+			down.callback.AddListener(data => _hold = DOVirtual.DelayedCall(0.5f, OnHold));
+			EventTrigger.Entry up = new EventTrigger.Entry { eventID = EventTriggerType.PointerUp };
+			up.callback.AddListener(data => _hold.Kill());
+			gameObject.AddComponent<EventTrigger>().triggers.AddRange(new[] { down, up });
 		}
 		UpdateInitiativeTurn();
 		UpdateAbility();

@@ -14,6 +14,9 @@ public class DungeonTests
     // The tutorial dungeon's scripted path: up the left corridor, right to the door, down through the first fight to the
     // key chest, back up through the door, the treasure chest, down through the second fight to the exit.
     static readonly (int, int)[] FirstDungeonRoute = { (0, 3), (2, 3), (2, 0), (2, 3), (4, 3), (4, 4), (4, 0) };
+    // Its cards tapped in this order: the wood ones take two hits to fell the fire mushroom, the fire ones the water
+    // scarab, so the fire crab's skill (ready at the fifth attack) comes ready while the cube lives.
+    static readonly int[] FirstDungeonCards = { 1, 3, 0, 4, 2 };
 
     [Fact]
     public void TheTutorialsFirstDungeonPlaysThroughAndHandsOnToTheInboxRail()
@@ -21,7 +24,7 @@ public class DungeonTests
         using var game = new GameHarness();
         MazeScript maze = Boot(game);
         Assert.Equal("tutorial_dungeon", MenuManager.Instance.CurMazeId);
-        Assert.True(PlayRoute(game, maze, FirstDungeonRoute), "the first dungeon was not played to its exit: " + TutorialState());
+        Assert.True(PlayRoute(game, maze, FirstDungeonRoute, cards: FirstDungeonCards), "the first dungeon was not played to its exit: " + TutorialState());
 
         // The score card and the unboxing follow; then the home screen and the inbox rail.
         Assert.True(game.RunUntil(() => { TapThroughResults(); return IsMenu("InnMenu") && TutorialManager.Instance.StateIs(TutorialStep.InboxMenuRail); }, 30),
@@ -847,10 +850,10 @@ public class DungeonTests
 
     /// <summary>
     /// Plays the run as the player would: walks the route's cells in turn (the shortest way, through doors, taking
-    /// what chests and fights stand on it), fights with the cards and their skills, reads the dialogs and level-ups.
-    /// True once the run has ended.
+    /// what chests and fights stand on it), fights with the cards (in the order given, if any) and their skills, reads
+    /// the dialogs and level-ups. True once the run has ended.
     /// </summary>
-    static bool PlayRoute(GameHarness game, MazeScript maze, (int x, int y)[] route, float limit = 60)
+    static bool PlayRoute(GameHarness game, MazeScript maze, (int x, int y)[] route, float limit = 60, int[] cards = null)
     {
         int leg = 0;
         return game.RunUntil(() =>
@@ -871,7 +874,7 @@ public class DungeonTests
                 return false;
             if (maze.InFight)
             {
-                Fight(maze);
+                Fight(maze, cards);
                 return false;
             }
             while (leg < route.Length - 1 && maze.CurrentCell.X == route[leg].x && maze.CurrentCell.Y == route[leg].y)
@@ -882,15 +885,22 @@ public class DungeonTests
     }
 
     /// <summary>
-    /// A fight's move: a ready skill, else an attack with a ready card, else the next turn (as the fight's clock would
-    /// give it, unless a tutorial mask holds the fight).
+    /// A fight's move, as taps: a ready skill's button, else a ready card (the first in the order, if given), else the
+    /// next turn (as the fight's clock would give it, unless a tutorial mask holds the fight).
     /// </summary>
-    static void Fight(MazeScript maze)
+    static void Fight(MazeScript maze, int[] order)
     {
-        foreach (MonsterFightCard card in InGameHudView.Instance.Cards)
-            if (maze.UseAbility(card))
+        List<MonsterFightCard> cards = InGameHudView.Instance.Cards;
+        foreach (MonsterFightCard card in cards.Where(c => c.monsterFightModel.AbilityReady))
+        {
+            GameHarness.Press(card.transform.Find("AbilityButton"));
+            if (!card.monsterFightModel.AbilityReady)
                 return;
-        if (!maze.AttackWithReadyCard() && !(TutorialManager.Instance.StateIs(TutorialStep.FirstDungeon) && TutorialManager.Instance.TutoMask.IsActive))
+        }
+        MonsterFightCard ready = (order == null ? cards : order.Select(i => cards[i])).FirstOrDefault(c => c.monsterFightModel.IsReady);
+        if (ready != null)
+            GameHarness.Press(ready);
+        else if (!(TutorialManager.Instance.StateIs(TutorialStep.FirstDungeon) && TutorialManager.Instance.TutoMask.IsActive))
             maze.AdvanceFightTurn();
     }
 

@@ -65,8 +65,19 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
+        [NonSerialized] List<UnityAction<T0>> _listeners;
+
+        List<UnityAction<T0>> Listeners { get { return _listeners ??= new List<UnityAction<T0>>(); } }
+
         public void AddPersistentListener(UnityAction<T0> call) { AddPersistent(call); }
 
-        public void Invoke(T0 arg0) { InvokePersistent(arg0); }
+        public void AddListener(UnityAction<T0> call) { Listeners.Add(call); }
+
+        public void Invoke(T0 arg0)
+        {
+            InvokePersistent(arg0);
+            foreach (UnityAction<T0> call in Listeners.ToArray())
+                call(arg0);
+        }
     }
 }
