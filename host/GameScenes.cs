@@ -113,6 +113,7 @@ namespace Host
 
             // The arena (issue 14): its HUD (UIComponentManager.ArenaView), shown with the arena's context.
             canvas.GetComponent<UIComponentManager>().ArenaView = ArenaHud(arenaRoot);
+            contexts.ArenaGameObjects.Add(canvas.GetComponent<UIComponentManager>().ArenaView.gameObject);
 
             foreach (GameObject root in new[] { mazeRoot, canvas, switcher }) root.SetActive(true);
         }
