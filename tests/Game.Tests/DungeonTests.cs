@@ -207,7 +207,7 @@ public class DungeonTests
         raidButton.GetComponent<Button>().onClick.Invoke();
         var popup = Assert.IsType<RaidPopupScript>(PopUpManager.Instance.CurrentPopUp);
         for (int i = 0; i < 4; i++)
-            popup.Increment();
+            GameHarness.Press(popup._incrementButton);
         Assert.Equal(2, popup.NumRaids);
         GameHarness.Press(popup.transform.Find("ValidateButton"));
 

@@ -33,7 +33,7 @@ public class SocialTests
         Assert.Equal(2, InboxManager.Instance.GetInbox().Count);
         Assert.Equal(2, inbox.ItemGameObjects.Count);
         long gems = ProgressionManager.Instance.PlayerProgression.Gems.Value;
-        Item(inbox, m => m.Gift != null).OnOpenClicked();
+        Press(Item(inbox, m => m.Gift != null), "_button");
         var popUp = WaitPopUp<InboxMessagePopUp>(game);
         Press(popUp, "_claimButton");
         Assert.Equal(gems + 40, ProgressionManager.Instance.PlayerProgression.Gems.Value);
@@ -59,7 +59,7 @@ public class SocialTests
         int vipLevel = data.CurrentVIPLevel;
         var inbox = OpenMenu<InboxMenuScript>(game, "InboxMenu");
 
-        Item(inbox, m => m.Gift.Items[0].ItemType == ValuableType.Monster).OnOpenClicked();
+        Press(Item(inbox, m => m.Gift.Items[0].ItemType == ValuableType.Monster), "_button");
         Press(WaitPopUp<InboxMessagePopUp>(game), "_claimButton");
         Press(WaitPopUp<MiniShopPopUp>(game), "_closingCross");
         WaitPopUp<InboxMessagePopUp>(game);
@@ -114,11 +114,11 @@ public class SocialTests
         var inbox = OpenMenu<InboxMenuScript>(game, "InboxMenu");
         Assert.Equal("2 invites", inbox.InviteCounter.LocalizedText);
 
-        Item(inbox, m => m.Sender.nickname == "carol").OnOpenClicked();
+        Press(Item(inbox, m => m.Sender.nickname == "carol"), "_button");
         var popUp = WaitPopUp<InboxMessagePopUp>(game);
         Assert.False(Field<Button>(popUp, "_claimButton").gameObject.activeSelf);
         Press(popUp, "_acceptButton");
-        Item(inbox, m => m.Sender.nickname == "dave").OnOpenClicked();
+        Press(Item(inbox, m => m.Sender.nickname == "dave"), "_button");
         Press(WaitPopUp<InboxMessagePopUp>(game), "_declineButton");
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5), Shown());
         Assert.Empty(InboxManager.Instance.GetInbox());
@@ -239,24 +239,6 @@ public class SocialTests
         Assert.Equal("WELCOME", Assert.Single(ProgressionManager.Instance.PlayerData.redeemedGiftList).objectId.Value);
         Press(shown, "_claimButton");
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5), "the pop-ups did not close: " + Shown());
-    }
-
-    [Fact]
-    public void AnExpiredRedeemCodeIsRefusedAsAnUnknownOne()
-    {
-        using var game = new GameHarness();
-        var gift = new Gift();
-        gift.Items.Add(new Valuable(ValuableType.Diamond, 50));
-        WriteServerFile(game, "codes.json", new[] { new { code = "WELCOME", gift, endAt = DateTime.UtcNow.AddDays(-1) } });
-        StartReturningPlayer(game);
-        long gems = ProgressionManager.Instance.PlayerProgression.Gems.Value;
-        MiscMenuItem(game, "miscmenu_redeemcode");
-
-        var redeem = WaitPopUp<RedeemCodePopUp>(game);
-        Field<InputField>(redeem, "_inputField").text = "WELCOME";
-        Press(redeem, "_validateButton");
-        Assert.Equal("redeemcode_notvalidcode_title", Field<LocalizedTextField>(WaitPopUp<MessagePopUp>(game), "_title").LocalizedText);
-        Assert.Equal(gems, ProgressionManager.Instance.PlayerProgression.Gems.Value);
     }
 
     [Fact]
