@@ -2,11 +2,6 @@
 public class ISN_Error
 {
     public string Description { get; private set; }
-
-    public ISN_Error(string description)
-    {
-        Description = description;
-    }
 }
 
 public class ISN_Result
@@ -14,11 +9,6 @@ public class ISN_Result
     public ISN_Error Error { get; private set; }
     public bool IsSucceeded { get { return Error == null; } }
     public bool IsFailed { get { return Error != null; } }
-
-    public ISN_Result(ISN_Error error)
-    {
-        Error = error;
-    }
 }
 
 public class GK_Player
@@ -37,13 +27,9 @@ public class GK_AchievementTemplate
 public class GK_UserInfoLoadResult : ISN_Result
 {
     public GK_Player playerTemplate { get; private set; }
-
-    public GK_UserInfoLoadResult(ISN_Error error) : base(error) { }
 }
 
 public class GK_AchievementProgressResult : ISN_Result
 {
     public GK_AchievementTemplate Achievement { get; private set; }
-
-    public GK_AchievementProgressResult(ISN_Error error) : base(error) { }
 }

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine.Purchasing
 {
-    public enum InitializationFailureReason { PurchasingUnavailable, NoProductsAvailable, AppNotKnown }
+    public enum InitializationFailureReason { }
     public enum PurchaseFailureReason { ProductUnavailable, PaymentDeclined, UserCancelled }
     public enum PurchaseProcessingResult { Complete, Pending }
 

@@ -7,9 +7,5 @@ namespace UnityEngine
     {
         internal bool done;
         public bool isDone { get { return done; } }
-        public float progress { get { return done ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        internal static AsyncOperation Done() { return new AsyncOperation { done = true }; }
     }
 }

@@ -4,13 +4,10 @@ using System;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type[] Types;
         public RequireComponent(Type t) { Types = new[] { t }; }
-        public RequireComponent(Type t, Type t2) { Types = new[] { t, t2 }; }
-        public RequireComponent(Type t, Type t2, Type t3) { Types = new[] { t, t2, t3 }; }
     }
 }

@@ -52,7 +52,7 @@ namespace UnityEngine
         static GameObject CopyTree(GameObject src, Dictionary<object, object> map)
         {
             var go = new GameObject(src.name, src.transform is RectTransform, true);
-            go.tag = src.tag; go.layer = src.layer; go.isStatic = src.isStatic; go.hideFlags = src.hideFlags;
+            go.tag = src.tag; go.layer = src.layer; go.isStatic = src.isStatic;
             go.activeSelfFlag = src.activeSelfFlag;
             map[src] = go;
             map[src.transform] = go.transform;

@@ -10,8 +10,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
-        internal string method;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waiting;
         internal float waitUntil;
@@ -25,33 +23,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public virtual void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting { get { return Time.realtimeSinceStartup < until; } }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return !predicate(); } }
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return predicate(); } }
-    }
 
     internal static class Coroutines
     {
@@ -59,7 +30,7 @@ namespace UnityEngine
         class Timer { public MonoBehaviour owner; public string method; public float at; public float rate; }
         static readonly List<Timer> timers = new List<Timer>();
 
-        internal static Coroutine Start(MonoBehaviour mb, IEnumerator routine, string method)
+        internal static Coroutine Start(MonoBehaviour mb, IEnumerator routine)
         {
             if (routine == null) { Debug.LogError("StartCoroutine: routine is null"); return null; }
             if (mb.destroyed || mb.gameObject == null || !mb.gameObject.Live)
@@ -67,7 +38,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + mb.name + "' is inactive!");
                 return null;
             }
-            var co = new Coroutine { owner = mb, root = routine, method = method };
+            var co = new Coroutine { owner = mb };
             co.stack.Push(routine);
             running.Add(co);
             Advance(co);
@@ -96,7 +67,6 @@ namespace UnityEngine
                     continue;
                 }
                 object cur = top.Current;
-                if (cur is CustomYieldInstruction cy) { if (!cy.keepWaiting) continue; co.waiting = cy; return; }
                 if (cur is IEnumerator nested) { co.stack.Push(nested); continue; }
                 if (cur is Coroutine other && other.done) cur = null;
                 if (cur is WaitForSeconds w) co.waitUntil = Time.time + w.seconds;
@@ -123,7 +93,6 @@ namespace UnityEngine
                 case null: return co.waitFrame < Time.frameCount;
                 case WaitForSeconds _: return Time.time >= co.waitUntil;
                 case Coroutine c: return c.done;
-                case CustomYieldInstruction cy: return !cy.keepWaiting;
                 case AsyncOperation op: return op.isDone;
                 default: return co.waitFrame < Time.frameCount;
             }
@@ -139,15 +108,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Stop(MonoBehaviour mb, IEnumerator routine)
-        {
-            foreach (var co in running.ToArray()) if (co.owner == mb && co.root == routine) Finish(co);
-        }
-        internal static void Stop(MonoBehaviour mb, Coroutine c) { if (c != null && c.owner == mb) Finish(c); }
-        internal static void StopByName(MonoBehaviour mb, string name)
-        {
-            foreach (var co in running.ToArray()) if (co.owner == mb && co.method == name) Finish(co);
-        }
         internal static void StopAll(MonoBehaviour mb)
         {
             foreach (var co in running.ToArray()) if (co.owner == mb) Finish(co);
@@ -160,10 +120,6 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour mb, string method)
         {
             timers.RemoveAll(t => t.owner == mb && (method == null || t.method == method));
-        }
-        internal static bool IsInvoking(MonoBehaviour mb, string method)
-        {
-            return timers.Exists(t => t.owner == mb && (method == null || t.method == method));
         }
         internal static void RunInvokes()
         {

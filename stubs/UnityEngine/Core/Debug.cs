@@ -6,24 +6,17 @@ namespace UnityEngine
     public static class Debug
     {
         static readonly object gate = new object();
-        public static bool isDebugBuild { get { return true; } }
         static void Write(string level, object message)
         {
             lock (gate) Console.Out.WriteLine(level + (message == null ? "Null" : message.ToString()));
         }
         public static void Log(object message) { Write("[Log] ", message); }
         public static void Log(object message, Object context) { Write("[Log] ", message); }
-        public static void LogFormat(string format, params object[] args) { Write("[Log] ", string.Format(format, args)); }
         public static void LogWarning(object message) { Write("[Warning] ", message); }
         public static void LogWarning(object message, Object context) { Write("[Warning] ", message); }
-        public static void LogWarningFormat(string format, params object[] args) { Write("[Warning] ", string.Format(format, args)); }
         public static void LogError(object message) { Write("[Error] ", message); }
         public static void LogError(object message, Object context) { Write("[Error] ", message); }
-        public static void LogErrorFormat(string format, params object[] args) { Write("[Error] ", string.Format(format, args)); }
         public static void LogException(Exception exception) { Write("[Exception] ", exception); }
         public static void LogException(Exception exception, Object context) { Write("[Exception] ", exception); }
-        public static void Assert(bool condition) { if (!condition) Write("[Assert] ", "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write("[Assert] ", message); }
-        public static void Break() { }
     }
 }

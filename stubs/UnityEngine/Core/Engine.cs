@@ -27,30 +27,15 @@ namespace UnityEngine
         public static int ScreenHeight { get; set; } = 1920;
         public static float ScreenDpi { get; set; } = 96f;
         public static NetworkReachability Reachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
-        // Input state, read by Input (GetKeyDown/Up compare with the previous frame).
+        // Input state, read by Input (GetKeyUp and GetMouseButtonDown/Up compare with the previous frame).
         public static void SetKey(KeyCode key, bool pressed) { Input.Set((int)key, pressed); }
         public static void SetMouseButton(int button, bool pressed) { Input.Set((int)KeyCode.Mouse0 + button, pressed); }
         public static Vector3 MousePosition { get { return Input.mouse; } set { Input.mouse = value; } }
 
         public static void RegisterScene(string name, Action builder) { scenes[name] = builder; }
 
-        // Registers a prefab for Resources.Load: the object is taken out of the scene and kept aside (its scripts get no
-        // messages) until instantiated. Build it inactive (SetActive(false) first, so that nothing wakes up), or with
-        // CreatePrefab; an inactive root is made active as a prefab (its copies start active) unless activate is false.
-        public static void RegisterPrefab(string path, GameObject prefab, bool activate = true)
-        {
-            prefab.transform.SetParent(null, false);
-            if (!prefab.asset)
-            {
-                prefab.asset = true;
-                Lifecycle.Deactivate(prefab);
-            }
-            if (activate) prefab.activeSelfFlag = true;
-            prefabs[Normalize(path)] = prefab;
-        }
-
-        // Makes an empty prefab root (kept aside from the start: its scripts get no messages) and registers it. Parent
-        // children to it before adding their components.
+        // Makes an empty prefab root for Resources.Load (kept aside from the start: its scripts get no messages until
+        // instantiated) and registers it. Parent children to it before adding their components.
         public static GameObject CreatePrefab(string path, string name = null)
         {
             var go = new GameObject(name ?? System.IO.Path.GetFileName(path), false, true);
@@ -88,7 +73,6 @@ namespace UnityEngine
             SceneLoaded?.Invoke(name);
         }
         internal static void RequestScene(string name) { pendingScene = name; }
-        internal static bool SceneRegistered(string name) { return scenes.ContainsKey(name); }
 
         // Runs an action on the player loop (from another thread): at the start of the next frame.
         public static void Post(Action a) { lock (mainThread) mainThread.Enqueue(a); }
@@ -155,13 +139,6 @@ namespace UnityEngine
             if (pendingScene != null) LoadScene(pendingScene);
         }
 
-        // Sends OnApplicationPause / OnApplicationFocus / OnApplicationQuit to the live scripts.
-        public static void SendApplicationMessage(string name, object arg = null)
-        {
-            foreach (var b in Scripts())
-                if (!b.destroyed && b.gameObject.Live && b.enabled) Lifecycle.Call(b, name, arg);
-        }
-
         // Tests: destroy everything, forget scenes, prefabs, coroutines, time, input and a purchase's approval.
         public static void Reset()
         {
@@ -214,7 +191,6 @@ namespace UnityEngine
         {
             foreach (var go in objects.ToArray()) if (!go.destroyed && !go.asset && go.transform.parent == null) yield return go;
         }
-        internal static int RootIndex(GameObject go) { int i = 0; foreach (var r in Roots()) { if (r == go) return i; i++; } return -1; }
         internal static List<Object> FindLive(Type type)
         {
             var l = new List<Object>();

@@ -29,8 +29,6 @@ namespace UnityEngine
         public static bool touchPressureSupported { get { return false; } }
         public static int touchCount { get { return 0; } }
         public static Touch GetTouch(int index) { throw new System.ArgumentOutOfRangeException(nameof(index)); }
-        public static bool GetKey(KeyCode key) { return held.Contains((int)key); }
-        public static bool GetKeyDown(KeyCode key) { return down.Contains((int)key); }
         public static bool GetKeyUp(KeyCode key) { return up.Contains((int)key); }
         public static bool GetMouseButton(int button) { return held.Contains(MouseBase + button); }
         public static bool GetMouseButtonDown(int button) { return down.Contains(MouseBase + button); }

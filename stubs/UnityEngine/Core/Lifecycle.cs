@@ -33,7 +33,7 @@ namespace UnityEngine
             {
                 var ps = m.GetParameters();
                 object r = m.Invoke(target, ps.Length == 0 ? null : new[] { arg ?? (ps[0].ParameterType.IsValueType ? Activator.CreateInstance(ps[0].ParameterType) : null) });
-                if (r is IEnumerator routine && target is MonoBehaviour mb && !mb.destroyed) Coroutines.Start(mb, routine, name);
+                if (r is IEnumerator routine && target is MonoBehaviour mb && !mb.destroyed) Coroutines.Start(mb, routine);
                 return r;
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, target); }
@@ -48,15 +48,6 @@ namespace UnityEngine
             if (!Has(mb, name)) return false;
             Call(mb, name, value);
             return true;
-        }
-        internal static object InvokeByName(MonoBehaviour mb, string name, object value)
-        {
-            var m = Find(mb.GetType(), name);
-            if (m == null) return null;
-            var ps = m.GetParameters();
-            try { return m.Invoke(mb, ps.Length == 0 ? null : new[] { value }); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, mb); }
-            return null;
         }
 
         static IEnumerable<GameObject> Subtree(GameObject go, bool activeOnly)

@@ -10,7 +10,7 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         static readonly object gate = new object();
-        static Dictionary<string, string[]> values; // key -> [type (i|f|s), value]
+        static Dictionary<string, string[]> values; // key -> [type (i|s), value]
         static string loadedFrom;
 
         static string FilePath { get { return Application.persistentDataPath + "/PlayerPrefs.json"; } }
@@ -47,25 +47,13 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) { Set(key, "i", value.ToString(CultureInfo.InvariantCulture)); }
-        public static void SetFloat(string key, float value) { Set(key, "f", value.ToString("R", CultureInfo.InvariantCulture)); }
         public static void SetString(string key, string value) { Set(key, "s", value ?? ""); }
-        public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue)
         {
             string v = Get(key, "i");
             return v != null && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int r) ? r : defaultValue;
         }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-        public static float GetFloat(string key, float defaultValue)
-        {
-            string v = Get(key, "f");
-            return v != null && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : defaultValue;
-        }
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { return Get(key, "s") ?? defaultValue; }
-        public static bool HasKey(string key) { lock (gate) return Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (gate) { if (Values.Remove(key)) Save(); } }
-        public static void DeleteAll() { lock (gate) { Values.Clear(); Save(); } }
         public static void Save()
         {
             lock (gate)

@@ -1,5 +1,5 @@
 // Stand-in for Unity (UnityEngine): Resources: text assets from the output's Resources folder, prefabs that the host
-// registered (Engine.RegisterPrefab), and blank placeholders for art.
+// registered (Engine.CreatePrefab), and blank placeholders for art.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,14 +57,13 @@ namespace UnityEngine
             }
             if (type == typeof(Object) || type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
-                Debug.LogWarning("Resources.Load: nothing at '" + path + "' (no prefab registered with Engine.RegisterPrefab, no file).");
+                Debug.LogWarning("Resources.Load: nothing at '" + path + "' (no prefab registered with Engine.CreatePrefab, no file).");
                 return null;
             }
             if (type == typeof(TextAsset)) return null;
             return Placeholder(type, path);
         }
 
-        public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
         public static ResourceRequest LoadAsync(string path, Type type)
         {
@@ -77,7 +76,6 @@ namespace UnityEngine
             foreach (Object o in LoadAll(path, typeof(T))) l.Add((T)o);
             return l.ToArray();
         }
-        public static Object[] LoadAll(string path) { return LoadAll(path, typeof(Object)); }
         public static Object[] LoadAll(string path, Type type)
         {
             var l = new List<Object>();
@@ -91,8 +89,5 @@ namespace UnityEngine
             }
             return l.ToArray();
         }
-
-        public static AsyncOperation UnloadUnusedAssets() { return AsyncOperation.Done(); }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
     internal static class SceneState
     {
         internal static string Name = "";
-        internal static int Index;
-        internal static void Loaded(string name) { Name = name ?? ""; Index++; Time.LevelLoaded(); }
+        internal static void Loaded(string name) { Name = name ?? ""; }
     }
 }

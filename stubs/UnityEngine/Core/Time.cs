@@ -8,16 +8,10 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
-        public static float timeSinceLevelLoad { get { return time - levelLoadTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return time; } }
-        public static float smoothDeltaTime { get { return deltaTime; } }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }
         public static float timeScale { get { return scale; } set { scale = value < 0 ? 0 : value; } }
-        static float levelLoadTime;
 
         internal static void Advance(float seconds)
         {
@@ -28,10 +22,9 @@ namespace UnityEngine
             deltaTime = seconds * scale;
             time += deltaTime;
         }
-        internal static void LevelLoaded() { levelLoadTime = time; }
         internal static void Reset()
         {
-            scale = 1f; time = 0; deltaTime = 0; unscaledTime = 0; unscaledDeltaTime = 0; frameCount = 0; levelLoadTime = 0;
+            scale = 1f; time = 0; deltaTime = 0; unscaledTime = 0; unscaledDeltaTime = 0; frameCount = 0;
             fixedDeltaTime = 0.02f;
         }
     }

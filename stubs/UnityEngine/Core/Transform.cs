@@ -29,8 +29,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale { get { return parentT == null ? localScl : Vector3.Scale(parentT.lossyScale, localScl); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * new Vector3(1f, 0f, 0f); } }
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -40,13 +38,7 @@ namespace UnityEngine
             }
         }
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
-        public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { LookAt(target.position, worldUp); }
-        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
             Vector3 f = worldPosition - position;
@@ -81,9 +73,6 @@ namespace UnityEngine
             }
             rotation = q;
         }
-        public void Translate(Vector3 t) { localPosition += localRot * t; }
-        public void Rotate(Vector3 euler) { localRot = localRot * Quaternion.Euler(euler); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         internal readonly List<Transform> ChildList = new List<Transform>();
 
         public Transform parent { get { return parentT; } set { SetParent(value, true); } }
@@ -91,7 +80,6 @@ namespace UnityEngine
         public int childCount { get { return ChildList.Count; } }
         public Transform GetChild(int index) { return ChildList[index]; }
         public IEnumerator GetEnumerator() { return ChildList.ToArray().GetEnumerator(); }
-        public bool hasChanged { get; set; }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public virtual void SetParent(Transform p, bool worldPositionStays)
@@ -140,7 +128,6 @@ namespace UnityEngine
             if (parentT != null) { parentT.ChildList.Remove(this); parentT = null; }
         }
 
-        public int GetSiblingIndex() { return parentT != null ? parentT.ChildList.IndexOf(this) : Engine.RootIndex(gameObject); }
         public void SetSiblingIndex(int index)
         {
             if (parentT == null) return;
@@ -151,9 +138,6 @@ namespace UnityEngine
             l.Insert(index, this);
         }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void DetachChildren() { foreach (var c in ChildList.ToArray()) c.SetParent(null); }
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
 
         public Transform Find(string path)
         {
@@ -175,9 +159,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-
         Vector2 anchored;
         float z;
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
@@ -231,29 +212,6 @@ namespace UnityEngine
                 anchored += new Vector2(o.x * pivot.x, o.y * pivot.y);
             }
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Rect pr = ParentRect;
-            Vector2 s = sizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - pr.width * (anchorMax.x - anchorMin.x);
-            else s.y = size - pr.height * (anchorMax.y - anchorMin.y);
-            sizeDelta = s;
-        }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.x, r.y, 0f);
-            corners[1] = new Vector3(r.x, r.y + r.height, 0f);
-            corners[2] = new Vector3(r.x + r.width, r.y + r.height, 0f);
-            corners[3] = new Vector3(r.x + r.width, r.y, 0f);
-        }
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            GetLocalCorners(corners);
-            var m = localToWorldMatrix;
-            for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint3x4(corners[i]);
-        }
-        public void ForceUpdateRectTransforms() { }
         internal override void CopyPlacement(Transform from)
         {
             base.CopyPlacement(from);

@@ -6,7 +6,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public void MovePosition(Vector3 position) => this.position = position;
     }
 
     public class Collider : Component

@@ -3,9 +3,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Texture : Object
     {
@@ -44,8 +44,6 @@ namespace UnityEngine
                 throw new ArgumentException("Texture2D.SetPixels: the array has " + (colors?.Length ?? 0) + " colours, " + _pixels.Length + " needed");
             Array.Copy(colors, _pixels, colors.Length);
         }
-
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
 
         public void Apply() { }
 

@@ -3,8 +3,6 @@ namespace UnityEngine
 {
     public class RectOffset
     {
-        public int left;
-        public int right;
         public int top;
         public int bottom;
     }
@@ -12,7 +10,6 @@ namespace UnityEngine
     public enum TextAnchor
     {
         UpperLeft, UpperCenter, UpperRight,
-        MiddleLeft, MiddleCenter, MiddleRight,
-        LowerLeft, LowerCenter, LowerRight
+        MiddleLeft, MiddleCenter
     }
 }
