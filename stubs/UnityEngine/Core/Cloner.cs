@@ -13,7 +13,7 @@ namespace UnityEngine
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly Dictionary<Type, List<FieldInfo>> fieldCache = new Dictionary<Type, List<FieldInfo>>();
 
-        internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
+        internal static Object Clone(Object original, Vector3? position, Quaternion? rotation)
         {
             if ((object)original == null || original.destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -31,15 +31,9 @@ namespace UnityEngine
             foreach (var kv in map)
                 if (kv.Key is Component from && !(from is Transform)) CopyFields(from, (Component)kv.Value, map, visited);
 
-            // Place it: local values kept under the new parent, or world values kept when asked.
+            // Place it at the root: where the original stands in the world, or where asked.
             Transform rt = root.transform;
-            if (parent == null) worldStays = true;
-            if (worldStays) { rt.localPosition = srcGo.transform.position; rt.localRotation = srcGo.transform.rotation; rt.localScale = srcGo.transform.lossyScale; }
-            if (parent != null) rt.LinkQuiet(parent);
-            if (worldStays && parent != null)
-            {
-                rt.position = srcGo.transform.position; rt.rotation = srcGo.transform.rotation;
-            }
+            rt.localPosition = srcGo.transform.position; rt.localRotation = srcGo.transform.rotation; rt.localScale = srcGo.transform.lossyScale;
             if (position.HasValue) rt.position = position.Value;
             if (rotation.HasValue) rt.rotation = rotation.Value;
             root.asset = false;

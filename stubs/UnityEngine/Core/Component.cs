@@ -45,6 +45,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return Coroutines.Start(this, routine); }
 
-        public void Invoke(string methodName, float time) { Coroutines.AddInvoke(this, methodName, time, -1f); }
+        public void Invoke(string methodName, float time) { Coroutines.AddInvoke(this, methodName, time); }
     }
 }

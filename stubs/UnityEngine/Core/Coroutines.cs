@@ -27,7 +27,7 @@ namespace UnityEngine
     internal static class Coroutines
     {
         static readonly List<Coroutine> running = new List<Coroutine>();
-        class Timer { public MonoBehaviour owner; public string method; public float at; public float rate; }
+        class Timer { public MonoBehaviour owner; public string method; public float at; }
         static readonly List<Timer> timers = new List<Timer>();
 
         internal static Coroutine Start(MonoBehaviour mb, IEnumerator routine)
@@ -113,13 +113,13 @@ namespace UnityEngine
             foreach (var co in running.ToArray()) if (co.owner == mb) Finish(co);
         }
 
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float rate)
+        internal static void AddInvoke(MonoBehaviour mb, string method, float time)
         {
-            timers.Add(new Timer { owner = mb, method = method, at = Time.time + time, rate = rate });
+            timers.Add(new Timer { owner = mb, method = method, at = Time.time + time });
         }
-        internal static void CancelInvoke(MonoBehaviour mb, string method)
+        internal static void CancelInvokes(MonoBehaviour mb)
         {
-            timers.RemoveAll(t => t.owner == mb && (method == null || t.method == method));
+            timers.RemoveAll(t => t.owner == mb);
         }
         internal static void RunInvokes()
         {
@@ -127,8 +127,7 @@ namespace UnityEngine
             {
                 if (!timers.Contains(t) || t.at > Time.time) continue;
                 if (t.owner.destroyed) { timers.Remove(t); continue; }
-                if (t.rate > 0) t.at += Math.Max(t.rate, 0.0001f) * (float)Math.Max(1, Math.Floor((Time.time - t.at) / t.rate) + 1);
-                else timers.Remove(t);
+                timers.Remove(t);
                 if (!t.owner.gameObject.Live) continue;
                 if (!Lifecycle.CallByName(t.owner, t.method, null))
                     Debug.LogError("Trying to Invoke method: " + t.owner.GetType().Name + "." + t.method + " couldn't be called.");

@@ -117,7 +117,7 @@ namespace UnityEngine
                 if (b.enabledCalled) { b.enabledCalled = false; Call(b, "OnDisable"); }
                 if (b.awoken) Call(b, "OnDestroy");
             }
-            if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); Coroutines.CancelInvoke(mb, null); }
+            if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); Coroutines.CancelInvokes(mb); }
             c.destroyed = true;
             c.gameObject?.components.Remove(c);
         }
@@ -136,7 +136,7 @@ namespace UnityEngine
                 foreach (var c in g.components.ToArray())
                 {
                     if (c is Behaviour b && b.enabledCalled) { b.enabledCalled = false; Call(b, "OnDisable"); }
-                    if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); Coroutines.CancelInvoke(mb, null); }
+                    if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); Coroutines.CancelInvokes(mb); }
                 }
             // What an OnDestroy moved out of the hierarchy (e.g. back into a pool) is not destroyed with it.
             foreach (var g in all)
