@@ -868,7 +868,7 @@ public class DungeonTests
 
     static void SkipDialogs()
     {
-        if (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog && dialog.IsReady)
+        if (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog && dialog.IsReady && dialog.gameObject.activeInHierarchy)
             GameHarness.Press(dialog);
     }
 

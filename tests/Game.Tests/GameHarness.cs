@@ -100,11 +100,13 @@ public sealed class GameHarness : IDisposable
     }
 
     /// <summary>
-    /// A tap on a button, as the event system delivers it (nothing happens on an inactive or non-interactable one).
+    /// A tap on a button, as the event system delivers it; the button must be there to press (active, interactable).
     /// </summary>
-    public static void Press(Component button)
+    public static void Press(Component control)
     {
-        button.GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+        Button button = control.GetComponent<Button>();
+        Assert.True(button.interactable && button.gameObject.activeInHierarchy, button.name + " can't be pressed");
+        button.OnPointerClick(new PointerEventData(EventSystem.current));
     }
 
     /// <summary>

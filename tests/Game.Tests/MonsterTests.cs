@@ -29,7 +29,7 @@ public class MonsterTests
         int before = PD.MonstersInventory.Count;
         Dictionary<string, long> wallet = Wallet();
 
-        Press(new[] { summon.SummonOfferButtonsLeft, summon.SummonOfferButtonsMiddle }[pricePoint].GetComponent<Button>());
+        GameHarness.Press(new[] { summon.SummonOfferButtonsLeft, summon.SummonOfferButtonsMiddle }[pricePoint].GetComponent<Button>());
         // The draw synced, the chest opens: a tap shows every monster left, another goes back to the menu.
         Assert.True(game.RunUntil(() => summon.SummonChest != null, 10), "no summon animation");
         game.TapScreen();
@@ -64,7 +64,7 @@ public class MonsterTests
         int before = PD.MonstersInventory.Count;
         Dictionary<string, long> wallet = Wallet();
 
-        Press(new[] { summon.SummonOfferButtonsLeft, summon.SummonOfferButtonsMiddle }[pricePoint].GetComponent<Button>());
+        GameHarness.Press(new[] { summon.SummonOfferButtonsLeft, summon.SummonOfferButtonsMiddle }[pricePoint].GetComponent<Button>());
         Assert.Equal(title, Title(ShownPopUp(game)));
         Assert.Equal(before, PD.MonstersInventory.Count);
         Assert.Equal(wallet, Wallet());
@@ -82,7 +82,7 @@ public class MonsterTests
         // The game server out of reach: the backend's address is a closed port.
         Environment.SetEnvironmentVariable(ServerCommandManager.BACKEND_URL_VARIABLE, "http://127.0.0.1:" + FreePort());
 
-        Press(summon.SummonOfferButtonsLeft.GetComponent<Button>());
+        GameHarness.Press(summon.SummonOfferButtonsLeft.GetComponent<Button>());
         var message = Assert.IsType<MessagePopUp>(ShownPopUp(game, 20));
         Assert.Equal("gacha_fail_sync_title", Title(message));
         Assert.Null(summon.SummonChest);
@@ -134,13 +134,13 @@ public class MonsterTests
         // The luck roll and the ability's chance, drawn in this order: a seed that gives a lucky fusion and a level passed on.
         int seed = Enumerable.Range(0, 1000).First(i => { UnityEngine.Random.InitState(i); return UnityEngine.Random.value < 0.2f && UnityEngine.Random.Range(0f, 1f) <= 0.3f; });
         UnityEngine.Random.InitState(seed);
-        Press(fusion.FuseButton);
+        GameHarness.Press(fusion.FuseButton);
         Transform result = fusion.transform.Find("ResultZone");
         Assert.True(game.RunUntil(() => result.gameObject.activeSelf, 5), "no fusion result");
-        Press(result.Find("BigButton").GetComponent<Button>());
+        GameHarness.Press(result.Find("BigButton").GetComponent<Button>());
         Assert.True(game.RunUntil(() => result.Find("Success").gameObject.activeSelf, 10), "the fusion result did not end");
         Assert.Equal(LocalizationManager.Instance.Localize("fusionmenu_success_medium"), result.Find("Success").GetComponent<Text>().text);
-        Press(result.Find("BigButton").GetComponent<Button>());
+        GameHarness.Press(result.Find("BigButton").GetComponent<Button>());
         Assert.True(game.RunUntil(() => !result.gameObject.activeSelf, 5), "the result did not close");
 
         // Gain per fuel: (rarity base + ratio × its XP) × same monster (2.8) or element (1.2) × its stars' bonus; × 1.5 for luck.
@@ -200,12 +200,12 @@ public class MonsterTests
         Assert.Equal(new[] { "WormWood", "WormWood", "WormWood" }, evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.MonsterId));
         var fuel = evo.TargetFuelGrid.GetMonstersInGrid();
 
-        Press(evo.FuseButton);
+        GameHarness.Press(evo.FuseButton);
         // A tap while the old form turns into the new one skips to the reveal: the new form's pop-up, once.
         FusionEnnemyScript newForm = null;
         Assert.True(game.RunUntil(() => (newForm = UnityEngine.Object.FindObjectOfType<FusionEnnemyScript>()) != null
             && DG.Tweening.DOTween.TweensByTarget(newForm.SpriteRenderer)?.Count > 0, 15), "no evolution");
-        Press(evo.transform.Find("ResultZone/BigButton").GetComponent<Button>());
+        GameHarness.Press(evo.transform.Find("ResultZone/BigButton").GetComponent<Button>());
         ShownPopUp(game);
         SkipDialogs(game);
         var popUp = Assert.IsType<MonsterPopUp>(ShownPopUp(game));
@@ -243,11 +243,11 @@ public class MonsterTests
         Assert.True(EvoMenuScript.isStarSystemMode);
         Assert.Equal(new[] { "FairyWood", "FairyWood" }, evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.MonsterId));
 
-        Press(evo.FuseButton);
+        GameHarness.Press(evo.FuseButton);
         Transform result = evo.transform.Find("SecondaryResultZone");
         Assert.True(game.RunUntil(() => result.Find("Success").gameObject.activeSelf, 15), "no star evolution result");
         SkipDialogs(game);
-        Press(result.Find("ResultPanel/Button").GetComponent<Button>());
+        GameHarness.Press(result.Find("ResultPanel/Button").GetComponent<Button>());
         Assert.True(game.RunUntil(() => !result.gameObject.activeSelf, 5), "not back to the menu");
         // Back in the menu, the device's back key leaves the screen.
         Engine.SetKey(KeyCode.Escape, true);
@@ -354,9 +354,9 @@ public class MonsterTests
         });
         long energy = PD.CurrentEnergy;
         Footer("DungeonButton");
-        Press(Shown<CampaignMenuScript>(game, "CampaignMenu").ItemGameObjects.First().GetComponent<CampaignMenuItemScript>().Button);
-        Press(Shown<CampaignDetailMenuScript>(game, "CampaignDetailMenu").ItemGameObjects.First().GetComponent<CampaignDetailMenuItemScript>().Button);
-        Press(Shown<AllySelectionMenu>(game, "AllySelectionMenu").ItemGameObjects.First().GetComponent<Button>());
+        GameHarness.Press(Shown<CampaignMenuScript>(game, "CampaignMenu").ItemGameObjects.First().GetComponent<CampaignMenuItemScript>().Button);
+        GameHarness.Press(Shown<CampaignDetailMenuScript>(game, "CampaignDetailMenu").ItemGameObjects.First().GetComponent<CampaignDetailMenuItemScript>().Button);
+        GameHarness.Press(Shown<AllySelectionMenu>(game, "AllySelectionMenu").ItemGameObjects.First().GetComponent<Button>());
         var selection = Shown<TeamSelectionMenu>(game, "TeamSelectionMenu");
         TeamPanelScript panel = selection.transform.Find("Panel/TeamPanelSlot").GetComponentInChildren<TeamPanelScript>();
 
@@ -366,7 +366,7 @@ public class MonsterTests
         Assert.Same(FriendManager.Instance.SelectedAlly.leaderMonster, panel.Grid.GetCard(TeamDefinition.FriendIdx).PlayerMonster);
         Click(panel, "Pagination/Next");
         Assert.Equal(1, PD.CurrentTeam);
-        Press(selection._startButton);
+        GameHarness.Press(selection._startButton);
         Assert.True(game.RunUntil(() => UIComponentManager.Instance.MazeScript.IsRunning, 10), "the run did not start");
         Assert.Equal(teams[1].Take(4), InGameHudView.Instance.MonsterTeam.Take(4).Select(m => m.Id));
         Assert.Equal(energy - CampaignsDefinitionManager.Instance.CurrentDungeon.EnergyForCurrentDifficulty, PD.CurrentEnergy);
@@ -403,7 +403,7 @@ public class MonsterTests
         Click(box, "previous");
         Assert.Equal(box.NbTotalPage - 1, box.CurrentPage);
         Button plus = box.Grid.GetSlot((int)PD.TotalMonsterSlot - box.CurrentPage * box.Grid.Length).PlusButton;
-        Press(plus);
+        GameHarness.Press(plus);
         var shop = Assert.IsType<MiniShopPopUp>(ShownPopUp(game));
         Assert.Equal("monsterbox_not_enough_room_title", Title(shop));
         Click(shop, "closingCross");
@@ -493,15 +493,9 @@ public class MonsterTests
         return m;
     }
 
-    static void Footer(string button) { Press(MenuManager.Instance.FooterPanel.transform.Find(button).GetComponent<Button>()); }
+    static void Footer(string button) { GameHarness.Press(MenuManager.Instance.FooterPanel.transform.Find(button).GetComponent<Button>()); }
 
-    static void Click(Component root, string path) { Press(root.transform.Find(path).GetComponent<Button>()); }
-
-    static void Press(Button button)
-    {
-        Assert.True(button.interactable && button.gameObject.activeInHierarchy, button.name + " can't be pressed");
-        button.onClick.Invoke();
-    }
+    static void Click(Component root, string path) { GameHarness.Press(root.transform.Find(path).GetComponent<Button>()); }
 
     /// <summary>
     /// The menu once its transition has ended, with its first-time dialog (if any) tapped through.
@@ -519,8 +513,8 @@ public class MonsterTests
     {
         while (PopUpManager.Instance.CurrentPopUp is DialogPopupScript dialog)
         {
-            Press(dialog.GetComponent<Button>());
-            Press(dialog.GetComponent<Button>());
+            GameHarness.Press(dialog.GetComponent<Button>());
+            GameHarness.Press(dialog.GetComponent<Button>());
             game.RunUntil(() => false, 0.5f);
         }
     }
@@ -571,7 +565,7 @@ public class MonsterTests
         bool loaded = false;
         summon.OnGachaLoaded += sender => loaded = true;
         int index = GachaManager.Instance.GetDisplayedGachas("Main").FindIndex(g => g.id == gachaId);
-        Press(Tabs(summon)[index]);
+        GameHarness.Press(Tabs(summon)[index]);
         Assert.True(game.RunUntil(() => loaded, 5), "the tab did not load");
         Assert.Equal(gachaId, summon.CurrentModel.id);
         return summon;

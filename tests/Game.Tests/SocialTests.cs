@@ -462,9 +462,7 @@ public class SocialTests
 
     static void Press(object owner, string buttonField)
     {
-        Button button = Field<Button>(owner, buttonField);
-        Assert.True(button.gameObject.activeInHierarchy && button.interactable, buttonField + " is not there to press");
-        button.onClick.Invoke();
+        GameHarness.Press(Field<Button>(owner, buttonField));
     }
 
     static void SyncInbox(GameHarness game)
