@@ -462,8 +462,10 @@ public class DungeonTests
         // then send the first daily gift, the Daruma that the rail fuses.
         TutorialManager.Instance.CheckIfPassToFusionTuto();
         Assert.True(TutorialManager.Instance.StateIs(TutorialStep.FusionTutoRail));
-        UpdateManager.Instance.EndDungeonReturnEvents(0f, null, true);
-        Assert.True(game.RunUntil(() => InboxManager.Instance.GetInbox().Count == 1, 10), "no daily gift");
+        // The return's update check ends (its loading pop-up closed) before the home screen shows the rail's dialog.
+        bool checkedUpdates = false;
+        UpdateManager.Instance.EndDungeonReturnEvents(0f, sender => checkedUpdates = true, true);
+        Assert.True(game.RunUntil(() => checkedUpdates && InboxManager.Instance.GetInbox().Count == 1, 10), "no daily gift");
         MenuManager.Instance.ReturnToMenuScene("InnMenu");
 
         // The home screen: the rail's dialog, then the mask on the inbox button.

@@ -251,8 +251,9 @@ public class MenuShopTests
         int mails = InboxManager.Instance.GetInbox().Count;
 
         // Back from a dungeon: a sync, then the day's gift (the chain's second day) and the local notifications.
-        UpdateManager.Instance.EndDungeonReturnEvents(0f, null, true);
-        Assert.True(game.RunUntil(() => InboxManager.Instance.GetInbox().Count == mails + 1, 10), "no daily gift");
+        bool checkedUpdates = false; // the sync's update check ends (its loading pop-up closed) before the next pop-up opens
+        UpdateManager.Instance.EndDungeonReturnEvents(0f, sender => checkedUpdates = true, true);
+        Assert.True(game.RunUntil(() => checkedUpdates && InboxManager.Instance.GetInbox().Count == mails + 1, 10), "no daily gift");
         MessageModel gift = InboxManager.Instance.GetInbox().Single(m => m.Title == "msg_daily_gift_title");
         Assert.Equal("FriendCoin", gift.Gift.Items[0].ItemId);
         Assert.Contains(notifications.ScheduledNotifications, n => n.Id == -666);
