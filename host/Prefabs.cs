@@ -66,9 +66,13 @@ namespace Host
                 "BonusZone/CardSlot", "BonusZone:BonusScript", "Header/Title:LocalizedTextField", "menuButton/Text:LocalizedTextField");
             Make("MenuMysteryBox", typeof(MysteryBoxScript));
             // The campaign menus, the ally and team selection, the raid, full-box and event pop-ups (issue 12).
-            // An event's item is its own button (the menu listens on it; the item sets whether it can be tapped).
-            GameObject eventItem = Make("ScreenPrefabs/CampaignMenuEventItem", null, typeof(Button), "StartButtonObject:Button");
-            Builder.Add<CampaignMenuEventItemScript>(eventItem, ("OpenButton", eventItem.GetComponent<Button>()));
+            // An event's item is its own button (the menu listens on it; the item sets whether it can be tapped); its parts sit
+            // under one main panel, its first child (the list switches it on and off), the start button in the unstarted part.
+            GameObject eventItem = Make("ScreenPrefabs/CampaignMenuEventItem", null, typeof(Button), "Panel/UnstartedRoot/StartButtonObject:Button");
+            Builder.Add<CampaignMenuEventItemScript>(eventItem, ("OpenButton", eventItem.GetComponent<Button>()),
+                ("UnstartedRoot", Builder.Child(eventItem, "Panel/UnstartedRoot")), ("StartButtonObject", Builder.Child(eventItem, "Panel/UnstartedRoot/StartButtonObject")));
+            while (eventItem.transform.childCount > 1)
+                eventItem.transform.GetChild(1).SetParent(eventItem.transform.GetChild(0), false);
             Builder.Add(Make("ScreenPrefabs/CampaignMenu", null, "Loading:Image,LoadingAnimScript", "difficultyCombo/ElementTemplate:Button,DifficultyElementScript"),
                 typeof(CampaignMenuScript), 0, ("_CampaignSubHeaderPrefab", null), ("itemEventPrefab", eventItem));
             Make("ScreenPrefabs/CampaignMenuSubHeader", typeof(CampaignSubHeaderScript), "SpecialTab/Mask:Image");
@@ -296,6 +300,7 @@ namespace Host
             Bind("PopUpPrefabs/DivisionChangePopUp", Builder.TypeNamed("DivisionChangePopup"), ("OkButton", "OkAction"), ("ShareButton", "OnShare"));
             Bind("ScreenPrefabs/FriendMenuItem", typeof(FriendMenuItem), ("", "OnItemClicked"));
             Bind("ScreenPrefabs/CampaignMenu", typeof(DifficultyComboScript), ("difficultyCombo/OpenButton", "Unfold"), ("difficultyCombo/CloseButton", "Fold"));
+            Resources.Load<GameObject>("ScreenPrefabs/CampaignMenu").transform.Find("difficultyCombo/CloseButton").gameObject.SetActive(false);
             Bind("ScreenPrefabs/CampaignMenu", typeof(DifficultyElementScript), ("difficultyCombo/ElementTemplate", "OnButtonClicked"));
             Bind("ScreenPrefabs/PvPHistorySubHeader", typeof(pvpSubHeaderScript), ("BackButton", "OnBack"));
             Bind("ScreenPrefabs/SummonMenu", typeof(SummonMenuScript), ("backButton", "GoBack"));
@@ -310,6 +315,9 @@ namespace Host
             Bind("IGNPrefabs/IGN_DailyNotification", typeof(IGNDailyChallenge), ("bigButton", "SkipNotification"));
             Bind("IGNPrefabs/IGN_AchievementNotification", typeof(IGNAchievement), ("bigButton", "SkipNotification"));
             Bind("PopUpPrefabs/MonsterListPopUp", typeof(MonsterListPopUp), ("CloseButton", "ValidateAndClose"));
+            Bind("PopUpPrefabs/InboxMessagePopUp", typeof(InboxMessagePopUp), ("QuitButton", "QuitAction"));
+            // The return button that the credits place under their text.
+            Bind("ScreenPrefabs/CreditsMenu", typeof(CreditsMenu), ("ButtonTransform", "GoBackAction"));
         }
 
         /// <summary>

@@ -1096,6 +1096,7 @@ public class MazeScript : MonoBehaviour
 		if (cleared && !tutorial)
 		{
 			CompressedProgressionData playerData = ProgressionManager.Instance.PlayerData;
+			playerData.DungeonsDoneInCurrentSession++;
 			playerData.UnlockNextDungeon(out dungeonUnlocked, out campaignUnlocked, out chapterUnlocked, playerData.SelectedDifficulty);
 			EventDefinition eventDefinition = CampaignsDefinitionManager.Instance.CurrentCampaign as EventDefinition;
 			if (eventDefinition != null)

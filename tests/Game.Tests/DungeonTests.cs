@@ -168,6 +168,23 @@ public class DungeonTests
     }
 
     [Fact]
+    public void ClearedDungeonsBringTheRatingPopUpWhoseLowGradeLeadsToTheFeedbackPopUp()
+    {
+        using var game = new GameHarness();
+        BootPastTheTutorial(game, "CampaignMenu", seed: data => data.LastRatingDate = DateTime.UtcNow.AddDays(-2));
+        GlobalGameConfigManager.Instance.GameConfig.MinDungeonsInSessionForRating = 1;
+        MazeScript maze = StartDungeon(game, FirstDungeon);
+        Assert.True(PlayRoute(game, maze, EveryChestThenTheExit(maze)), "the run did not end: " + TutorialState());
+
+        Assert.True(game.RunUntil(() => { TapThroughResults(); return PopUpManager.Instance.CurrentPopUp is RatingPopUp { IsReady: true }; }, 30),
+            "no rating pop-up: " + TutorialState());
+        Assert.Equal(1, ProgressionManager.Instance.PlayerData.DungeonsDoneInCurrentSession);
+        GameHarness.Press(PopUpManager.Instance.CurrentPopUp.transform.Find("Stars/1"));
+        Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp is FeedbackPopUp, 5), "no feedback pop-up");
+        Assert.Equal(1, ProgressionManager.Instance.PlayerData.LastRatedGrade);
+    }
+
+    [Fact]
     public void ATeamThatDoesNotFightBackLosesTheRunAndUnlocksNothing()
     {
         using var game = new GameHarness();

@@ -26,13 +26,13 @@ public class MenuShopTests
         PressBack(game);
         Assert.Null(PopUpManager.Instance.CurrentPopUp);
 
-        // The footer goes to a screen; a screen pushed over it; the back key pops it.
+        // The footer goes to a screen; a screen pushed over it; its return button pops it.
         MenuManager.Instance.FooterPanel.MiscButton.onClick.Invoke();
         Wait(game, "MiscMenu");
         Item((MenuListScript)MenuManager.Instance.CurrentMenu, "miscmenu_credits").onClick.Invoke();
         Wait(game, "CreditsMenu");
         Assert.Equal(2, MenuManager.Instance.MenuSize);
-        PressBack(game);
+        GameHarness.Press(((CreditsMenu)MenuManager.Instance.CurrentMenu).ButtonTransform);
         Wait(game, "MiscMenu");
         Assert.Equal(1, MenuManager.Instance.MenuSize);
 
@@ -290,7 +290,7 @@ public class MenuShopTests
         Item(misc, "miscmenu_credits").onClick.Invoke();
         Wait(game, "CreditsMenu");
         Assert.Contains("<color=#FFFFBB>Game design</color>", ((CreditsMenu)MenuManager.Instance.CurrentMenu).ScrollerObject.text);
-        PressBack(game);
+        GameHarness.Press(((CreditsMenu)MenuManager.Instance.CurrentMenu).ButtonTransform);
         Wait(game, "MiscMenu");
 
         // The default name gets the header's rename button: the name pop-up refuses a name with symbols, keeps one

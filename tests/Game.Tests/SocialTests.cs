@@ -62,8 +62,7 @@ public class SocialTests
         Press(Item(inbox, m => m.Gift.Items[0].ItemType == ValuableType.Monster), "_button");
         Press(WaitPopUp<InboxMessagePopUp>(game), "_claimButton");
         Press(WaitPopUp<MiniShopPopUp>(game), "_closingCross");
-        WaitPopUp<InboxMessagePopUp>(game);
-        game.PressBack();
+        GameHarness.Press(WaitPopUp<InboxMessagePopUp>(game).transform.Find("QuitButton"));
         Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5));
         Assert.Equal(2, InboxManager.Instance.GetInbox().Count);
         inbox.AcceptAllGiftButton.onClick.Invoke();
