@@ -137,13 +137,13 @@ public class MonsterPopUp : PopUpGeneric
 
     private void OpenLinker()
     {
-        PopUpManager.Instance.OriginOfMonsterLinker = this;
-        MonsterLinkerPopUp linker = PopUpManager.Instance.PushPopup("MonsterLinkerPopUp") as MonsterLinkerPopUp;
-        linker.Configure(_monster.MonsterId);
         if (TutorialManager.Instance.DoingFirstTimeMonsterLinker)
         {
             TutorialManager.Instance.EndFirstTimeMonsterFinderTuto();
         }
+        PopUpManager.Instance.OriginOfMonsterLinker = this;
+        MonsterLinkerPopUp linker = PopUpManager.Instance.PushPopup("MonsterLinkerPopUp") as MonsterLinkerPopUp;
+        linker.Configure(_monster.MonsterId);
     }
 
     public void ShowNext()

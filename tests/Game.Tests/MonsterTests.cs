@@ -223,6 +223,31 @@ public class MonsterTests
     }
 
     [Fact]
+    public void TheFinderGuideLeadsFromAMissingFuelToItsLinkerAndBackToTheFuelsPopUp()
+    {
+        using var game = new GameHarness();
+        PlayerMonster crab = null;
+        ReturningPlayer(game, pd => { crab = Give(pd, "CrabWood", 20); Give(pd, "WormWood"); Give(pd, "WormWood"); });
+        var evo = OpenEvo(game);
+        // Short of its third fuel, which a dungeon gives: the guide's first dialog, then its mask on that slot's card.
+        GameHarness.TapCard(Card(evo.InventoryBox, crab));
+        SkipDialogs(game);
+        Assert.True(TutorialManager.Instance.DoingFirstTimeMonsterLinker);
+        GameHarness.TapCard(evo.TargetFuelGrid.SlotList[2].GetComponent<EvoSlotScript>().Card);
+        ShownPopUp(game);
+        SkipDialogs(game);
+        var fuel = Assert.IsType<MonsterPopUp>(ShownPopUp(game));
+        // The loupe opens the linker; its cross brings back the guide's last dialog, and that dialog's tap the fuel's pop-up.
+        Click(fuel, "linkerButton");
+        var linker = Assert.IsType<MonsterLinkerPopUp>(ShownPopUp(game));
+        Click(linker, "closingCross");
+        GameHarness.Press(Assert.IsType<DialogPopupScript>(ShownPopUp(game)));
+        Assert.Same(fuel, ShownPopUp(game));
+        Click(fuel, "closingCross");
+        Assert.True(game.RunUntil(() => PopUpManager.Instance.CurrentPopUp == null, 5), "the fuel's pop-up did not close");
+    }
+
+    [Fact]
     public void StarEvolutionAddsAStarAndConsumesTheFuel()
     {
         using var game = new GameHarness();
