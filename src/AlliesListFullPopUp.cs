@@ -52,7 +52,10 @@ public class AlliesListFullPopUp : PopUpGeneric
 		// the declined handler.
 		_manageAlliesButton.onClick.AddListener(DeclineClicked);
 		// The cross closes without firing either handler, so neither callback runs for this path.
-		_closingCrossButton.onClick.AddListener(() => { CloseWithNoValidation(null); }); 
+		if (_closingCrossButton != null)
+		{
+			_closingCrossButton.onClick.AddListener(() => { CloseWithNoValidation(null); });
+		}
 	}
 
 	void DeclineClicked()
