@@ -308,10 +308,13 @@ public class CampaignDetailMenuItemScript : IListItem
 			// EnergyCounter is stored in the step counter's text. Later reads parse that text
 			// back, so it must hold only an integer.
 			this.EnergyCounter = this.DungeonDefinition.EnergyForCurrentDifficulty;
-			this.SetChestCounter(this.MazeProgression.OpenedChests.Count, this.DungeonDefinition.DungeonIndex.ChestNb);
-			// Raiding is offered only when it is allowed and every chest in the dungeon has been
-			// opened.
-			this._raidDungeonButton.gameObject.SetActive(raidable && this.MazeProgression.OpenedChests.Count >= this.DungeonDefinition.DungeonIndex.ChestNb);
+			if (this.DungeonDefinition.DungeonIndex != null)
+			{
+				this.SetChestCounter(this.MazeProgression.OpenedChests.Count, this.DungeonDefinition.DungeonIndex.ChestNb);
+				// Raiding is offered only when it is allowed and every chest in the dungeon has been
+				// opened.
+				this._raidDungeonButton.gameObject.SetActive(raidable && this.MazeProgression.OpenedChests.Count >= this.DungeonDefinition.DungeonIndex.ChestNb);
+			}
 			this.ConfigureLootPanel();
 			// The bonus loot shows as locked until the progress records that the bonus loot has
 			// been earned.
