@@ -207,6 +207,12 @@ public class CampaignDetailMenuScript : MenuListScript
             }
         }
 
+        if (_campaignProg == null)
+        {
+            Debug.LogWarning("Initializing campaign for campaign detail menu with null progression");
+            return;
+        }
+
         MissionRecord missionRecord = MenuManager.Instance.CurrentMissionRecord;
 
         // The return flow runs once per mission record. OnMenuLeaving and OnAnimationFinished set
@@ -573,7 +579,7 @@ public class CampaignDetailMenuScript : MenuListScript
 
     void UpdateSubHeader()
     {
-        if (_campaignDef == null)
+        if (_campaignDef == null || _campaignProg == null)
             return;
 
         if (SubHeader)
@@ -673,15 +679,14 @@ public class CampaignDetailMenuScript : MenuListScript
                 int numLootRare = _campaignDef.CountTotalLoots(false, true, false);
 
                 Text bonus = Utils.FindComponent<Text>(SubHeader, "CampaignHeader/ChestProgress/Text");
-                // The percentage is floored, so 2 of 3 gives 66%. If a total is 0, the float
-                // division does not throw, and its result is what gets formatted.
-                bonus.text = Mathf.FloorToInt(((float)_campaignProg.CountOpenedChest() / (float)numChest) * 100f) + "%";
+                // The percentage is floored, so 2 of 3 gives 66%. A total of 0 shows 0%.
+                bonus.text = (numChest > 0 ? Mathf.FloorToInt(((float)_campaignProg.CountOpenedChest() / (float)numChest) * 100f) : 0) + "%";
 
                 bonus = Utils.FindComponent<Text>(SubHeader, "CampaignHeader/CommonProgress/Text");
-                bonus.text = Mathf.FloorToInt(((float)_campaignProg.CountCommonLoot() / (float)numLootCommon) * 100f) + "%";
+                bonus.text = (numLootCommon > 0 ? Mathf.FloorToInt(((float)_campaignProg.CountCommonLoot() / (float)numLootCommon) * 100f) : 0) + "%";
 
                 bonus = Utils.FindComponent<Text>(SubHeader, "CampaignHeader/RareProgress/Text");
-                bonus.text = Mathf.FloorToInt(((float)_campaignProg.CountRareLoot() / (float)numLootRare) * 100f) + "%";
+                bonus.text = (numLootRare > 0 ? Mathf.FloorToInt(((float)_campaignProg.CountRareLoot() / (float)numLootRare) * 100f) : 0) + "%";
 
                 //스프라이트 지움
                 img.sprite = null;
