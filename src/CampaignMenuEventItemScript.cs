@@ -253,9 +253,9 @@ public class CampaignMenuEventItemScript : IListItem {
 
             // Floor keeps a percentage from reaching 100 before every chest is opened, e.g. 19/20
             // shows 95.
-            ChestCompletion.text = (Mathf.FloorToInt(_progression.CountOpenedChest() / (float)chestTotal * 100f)).ToString() + "%";
-            CommonCompletion.text = (Mathf.FloorToInt(_progression.CountCommonLoot() / (float)commonTotal * 100f)).ToString() + "%";
-            RareCompletion.text = (Mathf.FloorToInt(_progression.CountRareLoot() / (float)rareTotal * 100f)).ToString() + "%";
+            ChestCompletion.text = (chestTotal > 0 ? Mathf.FloorToInt(_progression.CountOpenedChest() / (float)chestTotal * 100f) : 0).ToString() + "%";
+            CommonCompletion.text = (commonTotal > 0 ? Mathf.FloorToInt(_progression.CountCommonLoot() / (float)commonTotal * 100f) : 0).ToString() + "%";
+            RareCompletion.text = (rareTotal > 0 ? Mathf.FloorToInt(_progression.CountRareLoot() / (float)rareTotal * 100f) : 0).ToString() + "%";
         } else {
             CompleteTag.SetActive(false);
         }
