@@ -516,9 +516,8 @@ public class CampaignMenuScript : MenuListScript
 		int currentDifficulty = ProgressionManager.Instance.PlayerData.SelectedDifficulty;
 		List<ChapterProgression> listChapter = ProgressionManager.Instance.PlayerData.GetSelectedChapterProgression();
 		bool playScaleEffect = false;
-		// Reads listChapter[_currentIndexChapter] before the Count check below, so the selected
-		// difficulty must have at least one chapter progression when this runs.
-		_subheaderScript.UpdateSubHeader(_currentIndexChapter, currentChapter.Id, listChapter[_currentIndexChapter].CountCampaignCleared(), currentChapter.Campaigns.Count);
+		// The cleared count is 0 when the selected difficulty has no chapter progression yet.
+		_subheaderScript.UpdateSubHeader(_currentIndexChapter, currentChapter.Id, listChapter.Count > 0 ? listChapter[_currentIndexChapter].CountCampaignCleared() : 0, currentChapter.Campaigns.Count);
 		if (listChapter.Count > 0)
 		{
 			// Get unlocked campaigns from progress system
