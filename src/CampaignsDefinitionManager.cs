@@ -241,7 +241,7 @@ public class CampaignsDefinitionManager : InitialLoadable {
         _specialEvents = fileContent;
 
         foreach (var eventItem in fileContent.events) {
-            for (int i = 0; i < eventItem.Dungeons.Count; i++) {
+            for (int i = 0; _questIndex != null && i < eventItem.Dungeons.Count; i++) {
                 eventItem.Dungeons[i].DungeonIndex = _questIndex.FindDungeon(eventItem.Dungeons[i].Id);
 
                 if (eventItem.Dungeons[i].DungeonIndex == null) {
