@@ -524,6 +524,11 @@ public class CompressedProgressionData
             EnlistedPlayer.uid = this.replaceId(EnlistedPlayer.uid, idsDict);
         }
 
+        if (this.IsIdConvertable(this.EnlistReferer))
+        {
+            this.EnlistReferer = this.replaceId(this.EnlistReferer, idsDict);
+        }
+
         foreach (MessageModel message in ReceivedInbox.Messages)
         {
             // Messages without a sender carry no ids and are skipped.
