@@ -14,7 +14,7 @@ public class DeviceChecker {
 		Process process = null;
 		try
 		{
-			process = Process.Start(SU);
+			process = Process.Start(new ProcessStartInfo(SU) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
 			writeCommandToConsole(process,"exit 0");
 			process.WaitForExit();
 			var exitCode = process.ExitCode;
@@ -40,12 +40,10 @@ public class DeviceChecker {
 	}
 
 	/// <summary>
-	/// Output is read to the end before and after writing the command.
+	/// Output is read to the end after writing the command.
 	/// </summary>
 	private static string writeCommandToConsole(Process proc, string command)
 	{
-		proc.StandardOutput.ReadToEnd();
-
 		proc.StandardInput.Write(command + "\n");
 
 		return proc.StandardOutput.ReadToEnd();
