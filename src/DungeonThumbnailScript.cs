@@ -62,8 +62,8 @@ public class DungeonThumbnailScript : MonoBehaviour {
 		_dungeonDef = dungeon;
 		_progressDef = progress;
 		
-		string bossId = _dungeonDef.DungeonIndex.BossId;
-		MonsterDefinition monsterDef = MonsterDefinitionManager.Instance.GetMonster(bossId);
+		string bossId = _dungeonDef != null && _dungeonDef.DungeonIndex != null ? _dungeonDef.DungeonIndex.BossId : null;
+		MonsterDefinition monsterDef = bossId != null ? MonsterDefinitionManager.Instance.GetMonster(bossId) : null;
 		
 		_theScale = scale;
 		
