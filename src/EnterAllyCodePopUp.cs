@@ -141,11 +141,12 @@ public class EnterAllyCodePopUp : PopUpGeneric {
 	{
 		if(inputedText.Length != 15)
 		{
-			// A 15-character input with dashes in it passes this length check and then fails below
-			// once the dashes are removed, since '-' is neither letter nor digit.
+			// A 15-character input with dashes in it passes this length check and then fails below,
+			// since fewer than 15 characters remain once the dashes are removed.
 			if(inputedText.Length != 17 || inputedText[5] != '-' || inputedText[11] != '-') return false;
 		}
 		string text = inputedText.Replace("-","");
+		if(text.Length != 15) return false;
 		for(int i = 0; i < text.Length; ++i)
 		{
 			if(!char.IsUpper(text[i]) || text[i] == 'O')

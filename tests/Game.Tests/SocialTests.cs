@@ -86,6 +86,11 @@ public class SocialTests
 
         Press(friends, "_addFriend");
         var enter = WaitPopUp<EnterAllyCodePopUp>(game);
+        // Fifteen characters with the two dashes hold only thirteen of the code's: refused.
+        Field<InputField>(enter, "_inputField").text = bob.AllyCode.Substring(0, 13).Insert(10, "-").Insert(5, "-");
+        Press(enter, "_validateButton");
+        Assert.True(Field<Text>(enter, "_errorText").gameObject.activeSelf);
+        Assert.Same(enter, PopUpManager.Instance.CurrentPopUp);
         Field<InputField>(enter, "_inputField").text = bob.AllyCode.Insert(10, "-").Insert(5, "-");
         Press(enter, "_validateButton");
         Press(WaitPopUp<AllyInvitePopUp>(game), "_acceptButton");
