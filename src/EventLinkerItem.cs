@@ -96,9 +96,9 @@ public class EventLinkerItem : MonoBehaviour
             // Find next start time
             var startDate = _eventDefinition.GetStartDateTime(DateTime.Now);
             // Steps the start date forward by whole periods until it is no longer in the past. A
-            // PeriodicityDays of zero or less never advances the date, so the loop would not end
-            // for a past start.
-            while( startDate < DateTime.Now )
+            // PeriodicityDays of zero or less never advances the date, so the past start is kept
+            // as is.
+            while( startDate < DateTime.Now && _eventDefinition.PeriodicityDays > 0 )
             {
                 // Cannot be reached while the loop condition holds; the exit comes from the while
                 // test.
@@ -205,9 +205,9 @@ public class EventLinkerItem : MonoBehaviour
                 {
                     // Timer running (event not yet unlocked) find first start time
                     DateTime startDate = _eventDefinition.GetStartDateTime(DateTime.Now);
-                    // Same forward stepping as in ConfigureItem; it depends on PeriodicityDays
-                    // being positive in the same way.
-                    while (startDate < DateTime.Now)
+                    // Same forward stepping as in ConfigureItem; it only steps when PeriodicityDays
+                    // is positive in the same way.
+                    while (startDate < DateTime.Now && _eventDefinition.PeriodicityDays > 0)
                     {
                         if (startDate >= DateTime.Now)
                         {
@@ -325,9 +325,9 @@ public class EventLinkerItem : MonoBehaviour
 
             // Each percentage is floored, so 99.9% shows as 99 and 100 appears only at full
             // completion.
-            ChestCompletion.text = Mathf.FloorToInt(((float)_progression.CountOpenedChest() / (float)countChests) * 100) + "%";
-            CommonCompletion.text = Mathf.FloorToInt(((float)_progression.CountCommonLoot() / (float)countCommons) * 100) + "%";
-            RareCompletion.text = Mathf.FloorToInt(((float)_progression.CountRareLoot() / (float)countRares) * 100)  + "%";
+            ChestCompletion.text = (countChests > 0 ? Mathf.FloorToInt(((float)_progression.CountOpenedChest() / (float)countChests) * 100) : 0) + "%";
+            CommonCompletion.text = (countCommons > 0 ? Mathf.FloorToInt(((float)_progression.CountCommonLoot() / (float)countCommons) * 100) : 0) + "%";
+            RareCompletion.text = (countRares > 0 ? Mathf.FloorToInt(((float)_progression.CountRareLoot() / (float)countRares) * 100) : 0)  + "%";
         }
         else
         {
