@@ -57,6 +57,11 @@ public class GameDisplay : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        DeviceTransferManager.Instance.FacebookImageLoaded -= FBImageLoaded;
+    }
+
     private void FBImageLoaded()
     {
         if (DeviceTransferManager.Instance.FbPic != null)
