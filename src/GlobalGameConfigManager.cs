@@ -129,8 +129,8 @@ public class GlobalGameConfigManager : InitialLoadable
 
     public QuestThread GetThreadFromID(string threadId)
     {
-        // A null id returns null without scanning the threads.
-        if (threadId != null)
+        // A null id or a missing thread list returns null without scanning the threads.
+        if (threadId != null && GameConfig.QuestThreads != null)
         {
             foreach (QuestThread thread in GameConfig.QuestThreads)
             {
