@@ -38,12 +38,13 @@ public class HPBar : MonoBehaviour
             {
                 // The main bar reaches the new value in 0.15 s, while the trailing bar waits 0.4 s
                 // and then takes 0.3 s, finishing at 0.7 s.
-                DOTween.To(() => Bar.Value, val => Bar.Value = val, _HP, 0.15f).SetEase(Ease.Linear);
+                DOTween.To(() => Bar.Value, val => Bar.Value = val, _HP, 0.15f).SetEase(Ease.Linear).SetTarget(this);
 
-                DOTween.To(() => SubBar.Value, val => SubBar.Value = val, _HP, 0.3f).SetEase(Ease.OutQuad).SetDelay(0.4f);
+                DOTween.To(() => SubBar.Value, val => SubBar.Value = val, _HP, 0.3f).SetEase(Ease.OutQuad).SetDelay(0.4f).SetTarget(this);
             }
             else
             {
+                DOTween.Kill(this);
                 Bar.Value = value;
                 SubBar.Value = value;
             }

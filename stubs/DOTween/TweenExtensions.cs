@@ -79,6 +79,12 @@ namespace DG.Tweening
             return t;
         }
 
+        public static T SetTarget<T>(this T t, object target) where T : Tween
+        {
+            if (t != null && t.active) t.target = target;
+            return t;
+        }
+
         public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween
         {
             if (t != null && t.active && !t.startupDone) t.isRelative = isRelative;
