@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 public static class HeapManager
 {
@@ -13,7 +14,7 @@ public static class HeapManager
     /// <summary>
     /// Set of objects already scanned. To prevent infinite loops
     /// </summary>
-    private static HashSet<int> _graphCheck = new HashSet<int>();
+    private static HashSet<object> _graphCheck = new HashSet<object>(new ReferenceComparer());
 
     /// <summary>
     /// Cache of all types in HeapRoots objects and their fields
@@ -42,7 +43,7 @@ public static class HeapManager
                 string result = ScanObject(keyValuePair.Key, keyValuePair.Value, obj);
                 _fieldsCache.Clear();
                 _graphCheck.Clear();
-                if (result != null)
+                    if (result != null)
                     return result;
             }
             _fieldsCache.Clear();
@@ -70,10 +71,9 @@ public static class HeapManager
         // it is not scanned further.
         if (rootInfo.IsValueType)
             return null;
-        // Visited objects are keyed by GetHashCode, not identity, so two distinct objects with
-        // equal hash codes count as one and the second is skipped; this set is also what stops
-        // cycles from recursing forever.
-        if (!_graphCheck.Add(rootObject.GetHashCode()))
+        // Visited objects are keyed by reference identity, so distinct objects are each scanned
+        // once; this set is also what stops cycles from recursing forever.
+        if (!_graphCheck.Add(rootObject))
             return null;
 
 
@@ -200,6 +200,22 @@ public static class HeapManager
         theList.AddRange(fieldInfoList);
         return theList.ToArray();
     }
+    /// <summary>
+    /// Compares objects by reference identity only
+    /// </summary>
+    private class ReferenceComparer : IEqualityComparer<object>
+    {
+        public new bool Equals(object x, object y)
+        {
+            return ReferenceEquals(x, y);
+        }
+
+        public int GetHashCode(object obj)
+        {
+            return RuntimeHelpers.GetHashCode(obj);
+        }
+    }
+
     /// <summary>
     /// This comparer checks if field infos are equal by checking their declaring types
     /// </summary>
