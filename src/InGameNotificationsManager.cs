@@ -121,7 +121,7 @@ public class InGameNotificationsManager {
 		if (activeNotificationTween != null) {
 			var rt = (RectTransform)activeNotificationTween.target;
 			activeNotificationTween.Kill ();
-			rt.DOAnchorPos (new Vector2 (0, rt.rect.height), AnimationDuration, false).SetEase (Ease.OutQuad).OnComplete (DeleteNotification);
+			activeNotificationTween = rt.DOAnchorPos (new Vector2 (0, rt.rect.height), AnimationDuration, false).SetEase (Ease.OutQuad).OnComplete (DeleteNotification);
 		}
 	}
 		
