@@ -84,6 +84,7 @@ public class InnMenuScript : MenuMonoBehaviour
     private void ControlPvPButtonAccess()
     {
         ConfigRegistry registry = UpdateManager.GetLocalRegistry();
+        PvPButton.interactable = true;
         // Isolated players and an unfinished tutorial get a plain non-interactable button with no
         // popup. Existing listeners are left in place.
         if (ProgressionManager.Instance.PlayerProgression.Isolated || !TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete))
@@ -657,13 +658,21 @@ public class InnMenuScript : MenuMonoBehaviour
         if (UIComponentManager.Instance!=null && UIComponentManager.Instance.MazeScript != null)
             UIComponentManager.Instance.MazeScript.SetDemoDungeonActive(false);
         
-        // Only the inbox subscriptions are removed here. The other widget subscriptions made in
-        // Start stay on their managers.
+        // The widget subscriptions made in Start are removed from their managers here.
         if (_msgWidget != null)
             InboxManager.Instance.OnInboxUpdated -= _msgWidget.OnSourceUpdate;
 
         if (_dcWidget != null)
            InboxManager.Instance.OnInboxUpdated -= _dcWidget.OnSourceUpdate;
+
+        if (_newsWidget != null)
+            NewsManager.Instance.OnLastNewsSeenUpdated -= _newsWidget.OnSourceUpdate;
+
+        if (_enlistWidget != null)
+        {
+            InboxManager.Instance.OnInboxUpdated -= _enlistWidget.OnSourceUpdate;
+            FriendManager.Instance.OnEnlistedFriendSeenNumberUpdated -= _enlistWidget.OnSourceUpdate;
+        }
 
     }
 
