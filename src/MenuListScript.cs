@@ -87,6 +87,9 @@ public abstract class MenuListScript : MenuMonoBehaviour
 		// entering.
 		_currentlyChanging = true;
 
+		if (itemList == null)
+			itemList = new List<GameObject>();
+
 		if (itemList == null || itemList.Count == 0)
 		{
 			if (_currentVertList != null)
@@ -332,6 +335,8 @@ public abstract class MenuListScript : MenuMonoBehaviour
 
     public float ComputeNewVerticalScrollPosition(int index)
     {
+        if (_itemGOList.Count == 0)
+            return 1f;
         float contentHeight = ContentHeight;
         float gridHeight = (_currentGrid.transform as RectTransform).sizeDelta.y;
         float itemHeight = (_itemGOList[0].transform as RectTransform).sizeDelta.y;
