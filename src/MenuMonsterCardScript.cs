@@ -255,8 +255,11 @@ public class MenuMonsterCardScript : PoolableMonoBehaviour
     }
     else
     {
-      // Also reached when _specialText is null, which then throws.
-      _specialText.gameObject.SetActive(false);
+      // Also reached when _specialText is null, which is then skipped.
+      if (_specialText != null)
+      {
+        _specialText.gameObject.SetActive(false);
+      }
       if (IsSetUpForPvpMenus)
       {
         if (specialIndex != -1)
@@ -356,6 +359,7 @@ public class MenuMonsterCardScript : PoolableMonoBehaviour
     if (this == null)
     {
       ImageManager.Instance.ReleaseTexture(tex);
+      LoadingManager.Instance.ReportObjectLoaded(this);
       return;
     }
     ReleaseTexture();
