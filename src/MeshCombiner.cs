@@ -19,7 +19,8 @@ public class MeshCombiner
         Dictionary<Material, List<CombineInstance>>instances = new Dictionary<Material, List<CombineInstance>>();
         // Every mesh is expressed in the root's local space, so the merged objects sit at the
         // root's local origin.
-        CollectInstances(rootObject.transform, instances, rootObject.transform.worldToLocalMatrix);
+        for (int i = 0; i < rootObject.transform.childCount; ++i)
+            CollectInstances(rootObject.transform.GetChild(i), instances, rootObject.transform.worldToLocalMatrix);
 
         // Destroy specific children without batching.
         CleanupChildren(rootObject.transform, true);
@@ -66,6 +67,8 @@ public class MeshCombiner
             // New objects are parented only after cleanup, so cleanup never removes them.
             child.transform.parent = rootObject.transform;
             child.transform.localPosition = Vector3.zero;
+            child.transform.localRotation = Quaternion.identity;
+            child.transform.localScale = Vector3.one;
         }
 	}
 
