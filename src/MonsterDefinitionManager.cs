@@ -62,9 +62,12 @@ public class MonsterDefinitionManager : InitialLoadable
 				if(_glitchedMonsterDefinition == null)
 	            {
 					// The fallback is built once from MushroomShadow and shared, so only the first
-					// unknown id is tracked. If MushroomShadow itself is missing, this call
-					// recurses into the same branch.
-					_glitchedMonsterDefinition = GetMonster("MushroomShadow", true).Clone();
+					// unknown id is tracked. If MushroomShadow itself is missing, no fallback
+					// is built and null is returned.
+					MonsterDefinition shadowDefinition = GetMonster("MushroomShadow", false);
+					if (shadowDefinition == null)
+						return null;
+					_glitchedMonsterDefinition = shadowDefinition.Clone();
 	                _glitchedMonsterDefinition.MonsterID = "glitch";
 					_glitchedMonsterDefinition.XpMax = 20000;
 					_glitchedMonsterDefinition.LvlMax = 200;
