@@ -30,6 +30,7 @@ public class MonsterGrid : MonoBehaviour {
 	public float Margin {
 		get { return _itemMargin; }
 		set {
+			_slotSize += new Vector2(value - _itemMargin, value - _itemMargin);
 			_itemMargin = value;
 			UpdateLayout();
 		}
@@ -148,6 +149,7 @@ public class MonsterGrid : MonoBehaviour {
 		foreach(MenuMonsterCardScript card in _cardList) {
 			Destroy(card.gameObject);
 		}
+		_cardList.Clear();
 	}
 
 	/// <summary>
