@@ -157,12 +157,10 @@ public class MonsterUnboxingMenu : MenuMonoBehaviour {
             _currentStep = UnboxingStep.StarBoxUnBoxing;
             SwitchUnboxingZones();
             _openButton.gameObject.SetActive(false);
-            SwapButtons(_starboxZone.transform as RectTransform);
         } else if (everyFirstTime && !_hasStarBox && _hasBonusLoot) {
             _currentStep = UnboxingStep.BonusLootUnBoxing;
             SwitchUnboxingZones();
             _openButton.gameObject.SetActive(false);
-            SwapButtons(_menuButton.transform as RectTransform);
             _menuButton.gameObject.FindComponent<LocalizedTextField>("Text").LocalizedText = "monsterunboxingmenu_nextbutton";
         } else if (MissionRecord.CommonLootNb + MissionRecord.RareLootNb > 0) {
             GenerateLayout();
