@@ -18,6 +18,7 @@ public class PoolManager
     private GameObject _poolRoot;
     private Dictionary<string, PooledRessource> _pools = new Dictionary<string, PooledRessource>();
     private Dictionary<GameObject, string> _issuedObjects = new Dictionary<GameObject, string>();
+    private Dictionary<GameObject, Tween> _lifeTimers = new Dictionary<GameObject, Tween>();
 
     // ------------------------------------------------------------------------------ singleton construction
     private PoolManager()
@@ -77,14 +78,15 @@ public class PoolManager
     public GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, float lifeTime)
     {
         GameObject res = Instantiate(prefabName, position, rotation);
-        // After lifeTime seconds the object goes back to its queue; if it was released earlier,
-        // Release no longer finds it and destroys it.
-        DOVirtual.DelayedCall(lifeTime, () => OnLifeTimeOver(res));
+        // After lifeTime seconds the object goes back to its queue; if it is released earlier,
+        // the timer is cancelled.
+        _lifeTimers[res] = DOVirtual.DelayedCall(lifeTime, () => OnLifeTimeOver(res));
         return res;
     }
 
     private void OnLifeTimeOver(GameObject obj)
     {
+        _lifeTimers.Remove(obj);
         Release(obj);
     }
 
@@ -164,6 +166,12 @@ public class PoolManager
     public void Release(GameObject obj)
     {
         string prefabName = null;
+        Tween timer;
+        if (_lifeTimers.TryGetValue(obj, out timer))
+        {
+            _lifeTimers.Remove(obj);
+            timer.Kill();
+        }
         // Objects not issued by this pool are destroyed rather than queued.
         if (!_issuedObjects.TryGetValue(obj, out prefabName))
         {
