@@ -233,15 +233,18 @@ public class ProgressionManager : InitialLoadable
     /// <param name="newProgression">le nouveau contenu de sauvegarde valide</param>
     public void OverrideProgression(PlayerProgressionModel newProgression)
     {
-        newProgression.CompressedData.DAC = DeviceChecker.DeviceStatus();
         PlayerProgression = newProgression;
         if (newProgression != null)
         {
+            newProgression.CompressedData.DAC = DeviceChecker.DeviceStatus();
             AnalyticsManager.AllowAnalytics = !newProgression.Isolated;
         }
         IsLoaded = PlayerProgression != null;
 
-        UpdateDebug();
+        if (IsLoaded)
+        {
+            UpdateDebug();
+        }
     }
 
     /// <summary>
@@ -1092,7 +1095,7 @@ public class ProgressionManager : InitialLoadable
             }
 
             List<ChapterProgression> chaptersProgression = PlayerData.GetChapterProgression(difficulty);
-            for (int iC = 0; iC < chaptersProgression.Count; iC++)
+            for (int iC = 0; chaptersProgression != null && iC < chaptersProgression.Count; iC++)
             {
                 for (int iCa = 0; iCa < chaptersProgression[iC].Campaigns.Count; iCa++)
                 {
