@@ -110,7 +110,7 @@ public class PvpPrizesPopupScript : PopUpGeneric {
         // Out-of-range indices are clamped to the first or last item, never rejected.
         indexTo = Mathf.Clamp(indexTo, 0, _gridItems.Count - 1);
         float target = ComputeNewVerticalScrollPosition(indexTo);
-        DOTween.To(() => ScrollPosition, (x) => ScrollPosition = x, target, duration).SetId("ScrollingTween").SetEase(Ease.InOutQuad).SetDelay(delay);
+        DOTween.To(() => ScrollPosition, (x) => ScrollPosition = x, target, duration).SetId("ScrollingTween").SetEase(Ease.InOutQuad).SetDelay(delay).OnComplete(() => { if (onComplete != null) onComplete(this); });
     }
 
     public float ComputeNewVerticalScrollPosition(int index) {
