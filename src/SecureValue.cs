@@ -127,6 +127,7 @@ public class SecureValue<T>
 
     public static bool operator ==(SecureValue<T> a, SecureValue<T> b) 
     {
+        if (ReferenceEquals(a, null) || ReferenceEquals(b, null)) return ReferenceEquals(a, b);
         string valA = (a.Value != null) ? a.Value.ToString() : "null";
         string valB = (b.Value != null) ? b.Value.ToString() : "null";
         return valA == valB;
@@ -148,6 +149,7 @@ public class SecureValue<T>
     }
     public static bool operator !=(SecureValue<T> a, SecureValue<T> b) 
     {
+        if (ReferenceEquals(a, null) || ReferenceEquals(b, null)) return !ReferenceEquals(a, b);
         string valA = (a.Value != null) ? a.Value.ToString() : "null";
         string valB = (b.Value != null) ? b.Value.ToString() : "null";
         return valA != valB;
