@@ -19,9 +19,8 @@ public class SecureValueConverter<T> : JsonConverter {
                     throw new JsonReaderException("Error reading Token type at depth " + reader.Depth + " should have found a property name");
                 }
                 reader.Read();
-                // Unboxing cast: the token's runtime type must be exactly T, so a JSON integer,
-                // read as long, fails for an int T.
-                var resValue = new SecureValue<T>((T)reader.Value);
+                // The token's value is converted to T, so a JSON integer, read as long, fits an int T.
+                var resValue = new SecureValue<T>(ToT(reader.Value));
                 // Ends on EndObject, the last token of this value.
                 reader.Read();
                 if (reader.TokenType != JsonToken.EndObject) {
@@ -30,12 +29,19 @@ public class SecureValueConverter<T> : JsonConverter {
                 return resValue;
             }
 
-            return new SecureValue<T>((T)reader.Value);
+            return new SecureValue<T>(ToT(reader.Value));
         } catch (Exception ex) {
             // Any read or cast error is logged and gives null instead of throwing.
             Debug.Log(ex);
             return null;
         }
+    }
+
+    private static T ToT(object value) {
+        if (value == null || value is T) {
+            return (T)value;
+        }
+        return (T)Convert.ChangeType(value, typeof(T));
     }
 
     public override bool CanConvert(Type objectType) {
