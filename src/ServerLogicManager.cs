@@ -171,6 +171,7 @@ public class ServerLogicManager  {
 		// failure right away.
 		if(_isReportingCheat)
 		{
+            _syncIsRequestedAfterReport = true;
             ForceTimeOut();
 			return ;
 		}
@@ -641,7 +642,7 @@ public class ServerLogicManager  {
 						{
 							registry.UserId = login;
 							registry.Pass = pass;
-                            CallbackInvoker.Instance.InvokeCallback(PersisRegistry, new CallbackParam(registry,taskToReport));
+                            CallbackInvoker.Instance.InvokeCallback(PersisRegistry, registry);
 						}
 
 
@@ -1619,6 +1620,11 @@ public class ServerLogicManager  {
 	
 	private void SyncAlliesFailureCallBack(object param)
 	{
+		CallbackParam cParam = param as CallbackParam;
+
+		if (cParam.task != _syncAlliesTask)
+			return;
+
 		_syncAlliesTask = null;
 
 		_syncAlliesSuccess(null);
