@@ -86,6 +86,7 @@ public class ServerProgression : CoreProgressionModel
         pm.TotalFuseXP = TotalFuseXP;
         pm.Coins = Coins;
         pm.Gems = Gems;
+        pm.SaveTime = SaveTime;
         pm.CourtesyGems = CourtesyGems;
         pm.Purchases = Purchases;
         pm.TotalValue = TotalValue;
