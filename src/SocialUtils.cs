@@ -171,7 +171,7 @@ public class SocialUtils {
     {
         if (FB.IsLoggedIn)
         {
-            FB.API("/me/picture?redirect=false&type=large", HttpMethod.GET, delegate (IGraphResult result)
+            FB.API("/me/picture?type=large", HttpMethod.GET, delegate (IGraphResult result)
             {
                 GetPicture(result, successCallback, failCallback);
             });
@@ -199,9 +199,8 @@ public class SocialUtils {
         {
             Texture2D tex = result.Texture;
             Debug.Log("h :: " + tex.height + " and w : " + tex.width);
-            // The sprite always covers the fixed 128 by 128 region from the bottom-left corner,
-            // whatever size the downloaded texture has.
-            Sprite sprite = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2());
+            // The sprite covers the whole downloaded texture, whatever size it has.
+            Sprite sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2());
             successCallback(sprite);
         }
     }
