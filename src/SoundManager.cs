@@ -202,7 +202,7 @@ public class SoundManager
 			loadData.fadeIn = fadeIn;
 			loadData.forceRestart = forceRestart;
 			
-			if (!_preloadedMusic.TryGetValue(musicPrefabName, out loadData.audioClip))
+			if (!_preloadedMusic.TryGetValue(musicPrefabName, out loadData.audioClip) || loadData.audioClip == null)
 			{
 				loadData.audioClip = Resources.Load<AudioClip>("Sound/Music/" + musicPrefabName);
 	
