@@ -33,6 +33,14 @@ public class SpecialItemLootScript : PoolableMonoBehaviour
 
 	void onSpriteLoaded(string texName, Texture2D tex)
 	{
+		// A load for an item this object no longer shows is handed back and not displayed.
+		if (_itemId == null || texName != Utils.ItemTextureFromId(_itemId))
+		{
+			ImageManager.Instance.ReleaseTexture(tex);
+			LoadingManager.Instance.ReportObjectLoaded(this);
+			return;
+		}
+
 		ReleaseTexture();
 
 		_texture = tex;
