@@ -246,7 +246,7 @@ public class SummonMenuScript : MenuMonoBehaviour
 			// parameter or no matching gacha, the first tab is used.
 			if (_params.Length > 1){
 				GachaModel model = GachaManager.Instance.GetGachaById(_params[1]);
-				if (model != null){
+				if (model != null && _models.IndexOf(model) >= 0){
 					SetActiveGacha(_models.IndexOf(model), true, OnTabChangeDone);
 				}else{
 					SetActiveGacha(0, true, OnTabChangeDone);
