@@ -260,6 +260,10 @@ public class TeamPanelScript : MonoBehaviour
         {
             _teamIndex = 0;
         }
+        if (_teamLists.Count == 0)
+        {
+            return;
+        }
         // Switching to an explicit page is refused while the current team is neither full nor
         // holding only the friend.
         if (teamPage != -1 && !IsTeamValid())
