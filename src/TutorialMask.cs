@@ -113,6 +113,7 @@ public class TutorialMask : MonoBehaviour
 
 	public void AddTutoWidget(string prefab, Vector2 position, Vector3 scale = default(Vector3), Transform parent = null)
 	{
+		ResolveComponent();
 		if (scale == default(Vector3)) scale = Vector3.one;
 		_clickTutoAnchor.gameObject.SetActive(true);
 		GameObject newTutoHand = Utils.InstantiatePrefab(prefab);
@@ -166,6 +167,7 @@ public class TutorialMask : MonoBehaviour
 		_swipeTutoAnchor.gameObject.SetActive(state);
 		if (state)
 		{
+			if (_swipeTutoGO != null) Object.Destroy(_swipeTutoGO);
 			_swipeTutoGO = Utils.InstantiatePrefab("Tutorial/SwipeTuto", _swipeTutoAnchor, Vector3.zero);
 		}
 		else
@@ -359,8 +361,9 @@ public class TutorialMask : MonoBehaviour
 	private void FadeOutComplete(Tween animation, bool doFadeOut)
 	{
 		animation.Complete();
-		// Only a fade-out deactivates the overlay, and it does so after the tween completes.
-		if (doFadeOut)
+		// Only a fade-out deactivates the overlay, and it does so after the tween completes,
+		// unless the mask was shown again in the meantime.
+		if (doFadeOut && !_maskEnabled)
 		{
 			gameObject.SetActive(false);
 			SetPanelsActive(false);
