@@ -58,7 +58,7 @@ namespace Host
             script.BackgroundImageHandler.ImagePath = "Backgrounds/UpdateBackground.jpg";
             // The back key's handler: it keeps itself across scenes (DontDestroyOnLoad) and ignores the scene "Update".
             new GameObject("AndroidBackButtonHandler").AddComponent<AndroidBackButtonHandler>();
-            // The device-transfer button (issue 11): its click opens the transfer.
+            // The device-transfer button: its click opens the transfer.
             Builder.Add<Button>(script.DeviceTransferButton).onClick.AddListener(script.OpenDeviceTransfer);
         }
 
@@ -111,14 +111,14 @@ namespace Host
             header.transform.Find("HeaderBG/RightInfos/ButtonMoreGold").GetComponent<Button>().onClick.AddListener(() => DeepLinkManager.Instance.TravelTo("ShopMenu/GoldShop"));
             header.transform.Find("HeaderBG/RightInfos/ButtonMoreDiamonds").GetComponent<Button>().onClick.AddListener(() => DeepLinkManager.Instance.TravelTo("ShopMenu/DiamondShop"));
             new GameObject("UIFXCamera").AddComponent<Camera>();
-            // The monster screens (issue 13): the menus' frame under the name they find its background by
+            // The monster screens: the menus' frame under the name they find its background by
             // ("Canvas/MenuView/BG/MainBG"), the tutorial mask's panels hidden until a tutorial shows them (the box pages only
             // then), the camera of the fusion and evolution results (found by name).
             menuView.name = "MenuView";
             canvas.GetComponent<UIComponentManager>().TutorialMask.SetPanelsActive(false);
             new GameObject("3DOverlayCamera").AddComponent<Camera>();
 
-            // The arena (issue 14): its HUD (UIComponentManager.ArenaView), shown with the arena's context.
+            // The arena: its HUD (UIComponentManager.ArenaView), shown with the arena's context.
             canvas.GetComponent<UIComponentManager>().ArenaView = ArenaHud(arenaRoot);
             contexts.ArenaGameObjects.Add(canvas.GetComponent<UIComponentManager>().ArenaView.gameObject);
 

@@ -38,7 +38,7 @@ namespace Host
             Make("PopUpPrefabs/TimeCheatErrorPopUp", typeof(TimeCheatPopUp));
             Make("PopUpPrefabs/DailyNewsPopUp", typeof(DailyNewsPopup));
             Make("PopUpPrefabs/NewsDisplay", typeof(NewsDisplay), "callToActionButton:Button,ButtonFXScript");
-            // Dungeons, fights and loot (issue 12): the swipe hint, the pooled pickups (LootFactory), the chest's rays.
+            // Dungeons, fights and loot: the swipe hint, the pooled pickups (LootFactory), the chest's rays.
             Make("Tutorial/SwipeTuto", null);
             Make("PoppingText", typeof(PoppingTextScript), "Text:Text");
             Make("SpinningCoin", typeof(LootDrop), typeof(Rigidbody), "SpinningCoinVisual:Animator");
@@ -51,7 +51,7 @@ namespace Host
                 Make(box, typeof(LootDrop), typeof(Rigidbody), "Cube");
             Make("ChestRays", null);
             Make("FXPrefabs/Firework2", null);
-            // The score card, the unboxing and its boxes (issue 12; the cards, their slots, the list, the refill and VIP pop-ups
+            // The score card, the unboxing and its boxes (the cards, their slots, the list, the refill and VIP pop-ups
             // are registered below with the other screens that use them).
             Make("ScreenPrefabs/ScoreCardMenu", typeof(ScoreCardMenuScript), typeof(Button), "FireworkSlot",
                 "Panel/WinHeader/RedBanner:Image", "Panel/WinHeader/RedBanner/TitleText:LocalizedTextField", "Panel/DungeonNameText:LocalizedTextField",
@@ -65,7 +65,7 @@ namespace Host
             Make("ScreenPrefabs/MonsterUnboxingMenu", typeof(MonsterUnboxingMenu), "UnboxingZone", "StarBoxZone/CardSlot", "StarBoxZone:StarBoxOpeningScript",
                 "BonusZone/CardSlot", "BonusZone:BonusScript", "Header/Title:LocalizedTextField", "menuButton/Text:LocalizedTextField");
             Make("MenuMysteryBox", typeof(MysteryBoxScript));
-            // The campaign menus, the ally and team selection, the raid, full-box and event pop-ups (issue 12).
+            // The campaign menus, the ally and team selection, the raid, full-box and event pop-ups.
             // An event's item is its own button (the menu listens on it; the item sets whether it can be tapped); its parts sit
             // under one main panel, its first child (the list switches it on and off), the start button in the unstarted part.
             GameObject eventItem = Make("ScreenPrefabs/CampaignMenuEventItem", null, typeof(Button), "Panel/UnstartedRoot/StartButtonObject:Button");
@@ -120,7 +120,7 @@ namespace Host
             Make("PopUpPrefabs/DifficultyUnlockedPopup", typeof(DifficultyUnlockedPopupScript), "Ray1:Image", "Ray2:Image", "Ray3:Image");
             Make("PopUpPrefabs/LevelUpPopUp", typeof(LevelUpPopup), "Ray1:Image", "Ray2:Image", "Ray3:Image", "PopUp/Star1/LevelLabel:Text",
                 "PopUp/Star2/LevelLabel:Text", "PopUp/Title:Text", "PopUp/Details:Text", "PopUp/Details2:Text");
-            // Menus, shop, VIP, challenges and quests, news, settings (issue 16).
+            // Menus, shop, VIP, challenges and quests, news, settings.
             Make("ScreenPrefabs/VerticalList", typeof(VerticalListScript), typeof(GridLayoutGroup));
             Make("ScreenPrefabs/MiscMenu", typeof(MiscMenuScript));
             Make("ScreenPrefabs/MiscMenuItem", null, "BGImage:Image", "Text:Text", typeof(Button));
@@ -157,7 +157,7 @@ namespace Host
             GameObject namePopUp = Resources.Load<GameObject>("PopUpPrefabs/EnterNamePopUp");
             namePopUp.transform.Find("inputField").GetComponent<InputField>().characterLimit = 16;
             Builder.Children(namePopUp, "validateButton/Text:LocalizedTextField");
-            // PvP (issue 14): the home screen with its leaderboard rows (the player's own in its colour), the team editor, and
+            // PvP: the home screen with its leaderboard rows (the player's own in its colour), the team editor, and
             // the monster cards, their grids and the box (the grid and card prefabs are loaded by name, so the box's fields
             // for them stay empty).
             Builder.Add<RankedPlayerMenuItem>(Make("ScreenPrefabs/PvPMenu", typeof(PvPHomeMenu), "RankedPlayerItem:RankedPlayerMenuItem", "RankedPlayerEmptyItem")
@@ -206,7 +206,7 @@ namespace Host
             Make("PopUpPrefabs/SeasonRewardPopup", Builder.TypeNamed("DivisionRewardPopup"), "Ray1:Image", "Ray2:Image", "Ray3:Image");
             Make("PopUpPrefabs/DivisionChangePopUp", Builder.TypeNamed("DivisionChangePopup"), "Ray1:Image", "Ray2:Image", "Ray3:Image");
             Make("PopUpPrefabs/NoMoreFightTokensPopup", typeof(NoMoreFightTokensPopup));
-            // Deep links, support, device transfer (issue 11).
+            // Deep links, support, device transfer.
             Make("ScreenPrefabs/SupportMenu", typeof(SupportMenu));
             Make("PopUpPrefabs/RedeemCodePopUp", typeof(RedeemCodePopUp), "validateButton/Text:LocalizedTextField");
             Make("PopUpPrefabs/OfferPopUp", typeof(OfferPopUp));
@@ -214,7 +214,7 @@ namespace Host
             Make("PopUpPrefabs/DTFailPopUp", typeof(DTFailPopUp));
             Make("PopUpPrefabs/DTDoTransferPopUp", typeof(DTDoTransferPopUp));
             Make("PopUpPrefabs/MonsterPopUp", typeof(MonsterPopUp));
-            // Inbox, gifts, friends and ally codes, enlisting, redeem codes, Facebook (issue 15).
+            // Inbox, gifts, friends and ally codes, enlisting, redeem codes, Facebook.
             Make("ScreenPrefabs/InboxMenu", typeof(InboxMenuScript));
             Make("ScreenPrefabs/InboxMenuSubHeader", null);
             Make("ScreenPrefabs/InboxMessageItem", typeof(InboxMessageItem), typeof(OfferDisplay));
@@ -232,7 +232,7 @@ namespace Host
             T[] Four<T>(GameObject root, string name) where T : Component { var a = new T[4]; for (int i = 0; i < 4; i++) a[i] = Builder.Child(root, name + i, typeof(T)).GetComponent<T>(); return a; }
             GameObject enlist = Make("PopUpPrefabs/EnlistPopUp", null);
             Builder.Add<EnlistPopup>(enlist, ("NeededTexts", Four<Text>(enlist, "Needed")), ("RewardTexts", Four<Text>(enlist, "Reward")), ("RewardBGs", Four<Image>(enlist, "RewardBG")));
-            // Monsters (issue 13): the hub, the bestiary, selling (its bursting cards), the sorting pop-up, summoning (its tabs, its
+            // Monsters: the hub, the bestiary, selling (its bursting cards), the sorting pop-up, summoning (its tabs, its
             // price buttons and their annotations, the chest view), XP fusion and evolution (their slots, the 3D result monster,
             // the orbiting cards, the stars), the team editor (its panel and stats).
             Make("ScreenPrefabs/MonsterMenu", typeof(MonsterMenuScript), "TeamButton/Lock", "FusionButton/Lock", "EvolutionButton/Lock", "SellButton/Lock", "BestiaryButton/Lock");
@@ -273,7 +273,7 @@ namespace Host
                 "TeamStatZone:TeamStatsScript").transform.Find("TeamStatZone").GetComponent<TeamStatsScript>().ElementsSprites = Sprites(5);
             Make("ScreenPrefabs/TeamPanel", typeof(TeamPanelScript), "TeamGrid:MonsterGrid", "Pagination/Next:Button", "Pagination/Previous:Button", "Pagination/Text:Text");
             Make("AttackElementLabel", typeof(RateTextScript), "Logo:Image", "Text:Text");
-            // The other pop-ups that src pushes (issue 20): the rating's five stars, the device transfer's profile entry (a
+            // The other pop-ups that src pushes: the rating's five stars, the device transfer's profile entry (a
             // template); the rest wire their own buttons.
             GameObject rating = Make("PopUpPrefabs/RatingPopUp", null, "Stars/1:Button", "Stars/2:Button", "Stars/3:Button", "Stars/4:Button", "Stars/5:Button");
             Builder.Add<RatingPopUp>(rating, ("_stars", new System.Collections.Generic.List<Button>(rating.transform.Find("Stars").GetComponentsInChildren<Button>())));

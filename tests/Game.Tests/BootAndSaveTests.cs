@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 11: boot errors, in-game updates, the save, deep links, support, device transfer. The game reaches the server
+// Boot errors, in-game updates, the save, deep links, support, device transfer. The game reaches the server
 // stand-in through a Relay, which keeps what the game sent and can be down or answer a command itself.
 public class BootAndSaveTests
 {

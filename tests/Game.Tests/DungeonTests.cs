@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 12: the campaign menu, starting a dungeon, a dungeon run and what follows it, raids, events, the tutorial.
+// The campaign menu, starting a dungeon, a dungeon run and what follows it, raids, events, the tutorial.
 public class DungeonTests
 {
     const string FirstDungeon = "ch01_cp01_dg_01";

@@ -7,7 +7,7 @@ using UnityEngine.Purchasing;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 16's jobs: the menus, the shop and purchases, energy and VIP, challenges and quests, the daily gift and news,
+// The menus, the shop and purchases, energy and VIP, challenges and quests, the daily gift and news,
 // the settings; a returning player (tutorial done) on the home screen, against the game server stand-in.
 public class MenuShopTests
 {

@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// The monster jobs (issue 13): summoning, XP fusion, evolution and star evolution, selling, teams, the box, the
+// The monster jobs: summoning, XP fusion, evolution and star evolution, selling, teams, the box, the
 // bestiary and the monster pop-up, driven as the player drives them on the screens of a returning player.
 public class MonsterTests
 {

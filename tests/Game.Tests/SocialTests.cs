@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 15: the inbox and its gifts, friends and ally codes, allies for a dungeon, enlisting, redeem codes, Facebook.
+// The inbox and its gifts, friends and ally codes, allies for a dungeon, enlisting, redeem codes, Facebook.
 // The game's player is a returning player past the tutorial; the other player is a second client of the server
 // stand-in, spoken to by plain HTTP with the game's own parameter classes.
 public class SocialTests
