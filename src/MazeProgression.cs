@@ -52,15 +52,15 @@ public class MazeProgression
   public void init(Amazing.Maze_Generator.Maze maze)
   {
     this.VisitedCells = new uint[maze.Floors.Count][];
-    for (int index1 = 0; index1 < maze.Floors.Count; ++index1)
+    for (int floorIndex = 0; floorIndex < maze.Floors.Count; ++floorIndex)
     {
-      MazeFloor floor = maze.Floors[index1];
-      floor.Index = index1;
-      int num = floor.Width * floor.Height;
+      MazeFloor floor = maze.Floors[floorIndex];
+      floor.Index = floorIndex;
+      int cellCount = floor.Width * floor.Height;
       // Ceiling division so the last partial word still fits. For example, a 10x7 floor has 70
       // cells, and (70-1)/32+1 gives 3 words.
-      int length = (num - 1) / 32 + 1;
-      this.VisitedCells[index1] = new uint[length];
+      int length = (cellCount - 1) / usedBits + 1;
+      this.VisitedCells[floorIndex] = new uint[length];
     }
   }
 
@@ -105,10 +105,10 @@ public class MazeProgression
     uint[] visitedCell = this.VisitedCells[floor.Index];
     // Row-major cell index. For example, x=5, y=2 on a width-10 floor gives 25, which is word 0,
     // bit 25.
-    int num1 = y * floor.Width + x;
-    int index = num1 / 32;
-    int num2 = num1 % 32;
-    visitedCell[index] |= 1U << num2;
+    int cellIndex = y * floor.Width + x;
+    int index = cellIndex / usedBits;
+    int bit = cellIndex % usedBits;
+    visitedCell[index] |= 1U << bit;
   }
 
   public void SetDoorOpened(string name) => this.OpenedDoors.Add(name);
@@ -121,10 +121,10 @@ public class MazeProgression
     if (this.VisitedCells == null || this.VisitedCells.Length <= floor.Index)
       return false;
     uint[] visitedCell = this.VisitedCells[floor.Index];
-    int num1 = y * floor.Width + x;
-    int index = num1 / 32;
-    int num2 = num1 % 32;
-    return visitedCell.Length > index && ((long) visitedCell[index] & (long) (1U << num2)) != 0L;
+    int cellIndex = y * floor.Width + x;
+    int index = cellIndex / usedBits;
+    int bit = cellIndex % usedBits;
+    return visitedCell.Length > index && (visitedCell[index] & (1U << bit)) != 0U;
   }
 
   public bool IsDoorOpened(string name) => this.OpenedDoors.Contains(name);
@@ -147,10 +147,10 @@ public class MazeProgression
   /// </summary>
   public bool IsCompleted(DungeonDefinition dungeon)
   {
-    bool flag1 = dungeon.DungeonIndex.ChestNb == this.OpenedChests.Count;
-    bool flag2 = dungeon.CountTotalLoots(true, false, false) == this.CountCommonLootObtained();
-    bool flag3 = dungeon.CountTotalLoots(false, true, false) == this.CountRareLootObtained();
-    return flag1 && flag2 && flag3;
+    bool allChestsOpened = dungeon.DungeonIndex.ChestNb == this.OpenedChests.Count;
+    bool allCommonLootObtained = dungeon.CountTotalLoots(true, false, false) == this.CountCommonLootObtained();
+    bool allRareLootObtained = dungeon.CountTotalLoots(false, true, false) == this.CountRareLootObtained();
+    return allChestsOpened && allCommonLootObtained && allRareLootObtained;
   }
 
   /// <summary>
@@ -162,26 +162,26 @@ public class MazeProgression
   {
     if (dungeonIndex.doors == null || dungeonIndex.chests == null)
       return;
-    List<string> stringList1 = new List<string>();
-    List<string> stringList2 = new List<string>();
+    List<string> unknownDoors = new List<string>();
+    List<string> unknownChests = new List<string>();
     foreach (string openedDoor in this.OpenedDoors)
     {
       if (!dungeonIndex.doors.Contains(openedDoor))
-        stringList1.Add(openedDoor);
+        unknownDoors.Add(openedDoor);
     }
     foreach (string openedChest in this.OpenedChests)
     {
       if (!dungeonIndex.chests.Contains(openedChest))
-        stringList2.Add(openedChest);
+        unknownChests.Add(openedChest);
     }
-    foreach (string str in stringList1)
+    foreach (string str in unknownDoors)
       this.OpenedDoors.Remove(str);
-    foreach (string str in stringList2)
+    foreach (string str in unknownChests)
       this.OpenedChests.Remove(str);
-    if (stringList1.Count <= 0)
+    if (unknownDoors.Count <= 0)
       return;
-    Debug.LogWarning((object) ("Reset progression for dungeon : " + dungeonIndex.Id));
-    this.VisitedCells = (uint[][]) null;
+    Debug.LogWarning("Reset progression for dungeon : " + dungeonIndex.Id);
+    this.VisitedCells = null;
     this.OpenedDoors = new HashSet<string>();
     this.OpenedChests = new HashSet<string>();
   }
@@ -192,16 +192,16 @@ public class MazeProgression
   /// </summary>
   public void CloseARandomKeyChest(Amazing.Maze_Generator.Maze maze)
   {
-    List<string> stringList = new List<string>();
+    List<string> keyChests = new List<string>();
     foreach (string openedChest in this.OpenedChests)
     {
       ChestDefinition chest = maze.FindChest(openedChest);
       if (chest != null && chest.Content == ValuableType.SilverKey)
-        stringList.Add(openedChest);
+        keyChests.Add(openedChest);
     }
-    if (stringList.Count <= 0)
+    if (keyChests.Count <= 0)
       return;
-    int index = UnityEngine.Random.Range(0, stringList.Count);
-    this.OpenedChests.Remove(stringList[index]);
+    int index = UnityEngine.Random.Range(0, keyChests.Count);
+    this.OpenedChests.Remove(keyChests[index]);
   }
 }
