@@ -68,7 +68,7 @@ public class AOGenerator {
         }
         // A filled rounded block marks teleporters, and outside demo mode the rooms named exactly
         // "Exit" or "Entrance".
-        if (cell.teleporter != null || (!demoMode && cell.room != null && ((cell.room.Name == "Exit" || cell.room.Name == "Entrance")))) {
+        if (cell.teleporter != null || (!demoMode && cell.room != null && ((cell.room.Name == RoomDefinition.ExitName || cell.room.Name == RoomDefinition.EntranceName)))) {
           DrawHorizontalLine(xPos + 3, yPos+2, 4);
           for (int idx = 3; idx <= 6; idx++) {
             DrawHorizontalLine(xPos + 2, yPos + idx, 6);
@@ -136,25 +136,25 @@ public class AOGenerator {
     int[] kernel = { 20, 50, 120, 128, 120, 50, 20 };
     // Separable blur, row pass into _clone then column pass back into _grid. The 4-texel border
     // keeps the 3-texel reach inside the array.
-    for (int y = 4; y < 128-4; y++) {
-      for (int x = 4; x < 128-4; x++) {
+    for (int y = 4; y < GRIDSIZE-4; y++) {
+      for (int x = 4; x < GRIDSIZE-4; x++) {
         int index = y * GRIDSIZE + x;
         int value = 0;
-        int kind = index - 3;
+        int sampleIndex = index - 3;
         for (int idx=0; idx < 7; idx++) {
-          value += _grid[kind++] * kernel[idx];
+          value += _grid[sampleIndex++] * kernel[idx];
         }
         _clone[index] = (byte)(value / 508);
       }
     }
-    for (int y = 4; y < 128-4; y++) {
-      for (int x = 4; x < 128-4; x++) {
+    for (int y = 4; y < GRIDSIZE-4; y++) {
+      for (int x = 4; x < GRIDSIZE-4; x++) {
         int index = y * GRIDSIZE + x;
         int value = 0;
-        int kind = index - 128 * 3;
+        int sampleIndex = index - GRIDSIZE * 3;
         for (int idx = 0; idx < 7; idx++) {
-          value += _clone[kind] * kernel[idx];
-          kind += GRIDSIZE;
+          value += _clone[sampleIndex] * kernel[idx];
+          sampleIndex += GRIDSIZE;
         }
         _grid[index] = (byte)(value / 508);
       }
