@@ -50,25 +50,25 @@ public class LevelUpPopup : PopUpGeneric
 
     public void InitializeText()
     {
-        long num = (long)ProgressionManager.Instance.PlayerProgression.XpLevel;
-        Text text = Utils.FindComponent<Text>(base.gameObject, "PopUp/Star1/LevelLabel");
-        text.text = num.ToString();
-        Text text2 = Utils.FindComponent<Text>(base.gameObject, "PopUp/Star2/LevelLabel");
-        text2.text = num.ToString();
-        Text text3 = Utils.FindComponent<Text>(base.gameObject, "PopUp/Title");
-        text3.text = LocalizationManager.Instance.Localize("levelup_title");
-        Text text4 = Utils.FindComponent<Text>(base.gameObject, "PopUp/Details");
-        text4.text = string.Format(LocalizationManager.Instance.Localize("levelup_congrats"), ProgressionManager.Instance.PlayerData.XpMax);
+        long level = (long)ProgressionManager.Instance.PlayerProgression.XpLevel;
+        Text levelLabel1 = Utils.FindComponent<Text>(base.gameObject, "PopUp/Star1/LevelLabel");
+        levelLabel1.text = level.ToString();
+        Text levelLabel2 = Utils.FindComponent<Text>(base.gameObject, "PopUp/Star2/LevelLabel");
+        levelLabel2.text = level.ToString();
+        Text titleLabel = Utils.FindComponent<Text>(base.gameObject, "PopUp/Title");
+        titleLabel.text = LocalizationManager.Instance.Localize("levelup_title");
+        Text detailsLabel = Utils.FindComponent<Text>(base.gameObject, "PopUp/Details");
+        detailsLabel.text = string.Format(LocalizationManager.Instance.Localize("levelup_congrats"), ProgressionManager.Instance.PlayerData.XpMax);
         StringBuilder stringBuilder = new StringBuilder();
-        Text text5 = Utils.FindComponent<Text>(base.gameObject, "PopUp/Details2");
-        stringBuilder.Append(this.StatReport("levelup_torch", num, GlobalGameConfigManager.Instance.GameConfig.LevelsEnergyMax, text5.fontSize + 2));
+        Text statsLabel = Utils.FindComponent<Text>(base.gameObject, "PopUp/Details2");
+        stringBuilder.Append(this.StatReport("levelup_torch", level, GlobalGameConfigManager.Instance.GameConfig.LevelsEnergyMax, statsLabel.fontSize + 2));
         stringBuilder.Append("\n");
-        stringBuilder.Append(this.StatReport("levelup_monsters", num, GlobalGameConfigManager.Instance.GameConfig.LevelsNumMonsters, text5.fontSize + 2));
+        stringBuilder.Append(this.StatReport("levelup_monsters", level, GlobalGameConfigManager.Instance.GameConfig.LevelsNumMonsters, statsLabel.fontSize + 2));
         stringBuilder.Append("\n");
-        stringBuilder.Append(this.StatReport("levelup_team_score", num, GlobalGameConfigManager.Instance.GameConfig.LevelsMonsterCost, text5.fontSize + 2));
+        stringBuilder.Append(this.StatReport("levelup_team_score", level, GlobalGameConfigManager.Instance.GameConfig.LevelsMonsterCost, statsLabel.fontSize + 2));
         stringBuilder.Append("\n");
-        stringBuilder.Append(this.StatReport("levelup_friends", num, GlobalGameConfigManager.Instance.GameConfig.LevelsFriendsLimit, text5.fontSize + 2));
-        text5.text = stringBuilder.ToString();
+        stringBuilder.Append(this.StatReport("levelup_friends", level, GlobalGameConfigManager.Instance.GameConfig.LevelsFriendsLimit, statsLabel.fontSize + 2));
+        statsLabel.text = stringBuilder.ToString();
         // Bonus index is level minus 2, clamped to the list: level 1 or 2 gives index 0, and
         // levels past the end reuse the last entry. An empty list fails.
         this.idx = (long)ProgressionManager.Instance.PlayerProgression.XpLevel - 2L;
@@ -82,7 +82,7 @@ public class LevelUpPopup : PopUpGeneric
         }
         InboxManager.Instance.SendGameplayMessage("msg_level_up_title", "msg_level_up_body", "msg_level_up_summary", new Gift("level_up_gift", GlobalGameConfigManager.Instance.GameConfig.LevelUpBonusPerLevel[(int)this.idx], null), new string[]
         {
-            num.ToString()
+            level.ToString()
         });
         this.updateReadystate(true);
     }
@@ -93,16 +93,16 @@ public class LevelUpPopup : PopUpGeneric
     /// </summary>
     private object StatReport(string labelLocKey, long level, int[] values, int fontSize = 50)
     {
-        string text = string.Format("<color=#000000>{0}</color>", values[(int)Math.Min(level - 1L, (long)(values.Length - 1))]);
+        string valueText = string.Format("<color=#000000>{0}</color>", values[(int)Math.Min(level - 1L, (long)(values.Length - 1))]);
         // Gain over the previous level; at level 1 the previous index is -1 and fails. Beyond the
         // table the gain is 0 and no "(+n)" is shown.
-        long num = (long)values[(int)Math.Min(level - 1L, (long)(values.Length - 1))] - (long)values[(int)Math.Min(level - 2L, (long)(values.Length - 1))];
+        long gain = (long)values[(int)Math.Min(level - 1L, (long)(values.Length - 1))] - (long)values[(int)Math.Min(level - 2L, (long)(values.Length - 1))];
         string arg = string.Empty;
-        if (num != 0L)
+        if (gain != 0L)
         {
-            arg = string.Format("<color=#00AA00> (+{0})</color>", num);
+            arg = string.Format("<color=#00AA00> (+{0})</color>", gain);
         }
-        return string.Format(LocalizationManager.Instance.Localize(labelLocKey), text, arg);
+        return string.Format(LocalizationManager.Instance.Localize(labelLocKey), valueText, arg);
     }
 
     public override void OnPopUpOpened()
