@@ -133,8 +133,8 @@ public class InboxMenuScript : MenuListScript
 				// non-invite messages are kept.
 				if (InboxManager.Instance.DeleteMessage(current))
 				{
-					bool reply = false;
-					InboxManager.Instance.ReplyToInvite(current.Sender, false, out reply, false);
+					bool isAlreadyFriend = false;
+					InboxManager.Instance.ReplyToInvite(current.Sender, false, out isAlreadyFriend, false);
 					AnalyticsManager.Instance.TrackDesign("AnswerReceivedInvite", new string[]
 					{
 						"Confirm",
@@ -154,28 +154,28 @@ public class InboxMenuScript : MenuListScript
 
 	private void UpdateButtonStatus()
 	{
-		bool flag = false;
-		bool flag2 = true;
-		bool flag3 = true;
-		bool flag4 = FriendManager.Instance.EnoughFriendRoom();
+		bool hasInvites = false;
+		bool noGiftLeft = true;
+		bool showDeleteAll = true;
+		bool enoughFriendRoom = FriendManager.Instance.EnoughFriendRoom();
 		foreach (MessageModel current in this._messageList)
 		{
 			if (current.MsgType == InboxMessageType.InviteRequest)
 			{
-				flag = true;
+				hasInvites = true;
 			}
 			else if (current.Gift != null)
 			{
-				flag2 = false;
+				noGiftLeft = false;
 			}
 		}
 		// Delete All replaces Accept All when no gift is left and either there are no invites, or
 		// invites remain but friend room is full and the player has already seen the full-allies
 		// prompt. Example: two invites, no gifts, full friend list, prompt already shown, so only
 		// Delete All is visible.
-		flag3 = (((flag2 && !flag) || (flag2 && flag && !flag4 && this._alliesFullPrompted)) ? true : false);
-		this.AcceptAllGiftButton.gameObject.SetActive(!flag3);
-		this.DeleteAllButton.gameObject.SetActive(flag3);
+		showDeleteAll = ((noGiftLeft && !hasInvites) || (noGiftLeft && hasInvites && !enoughFriendRoom && this._alliesFullPrompted));
+		this.AcceptAllGiftButton.gameObject.SetActive(!showDeleteAll);
+		this.DeleteAllButton.gameObject.SetActive(showDeleteAll);
 		this.AcceptAllGiftButton.interactable = (this._messageList.Count > 0);
 		this.DeleteAllButton.interactable = (this._messageList.Count > 0);
 	}
@@ -184,12 +184,12 @@ public class InboxMenuScript : MenuListScript
 	{
 		// Only monster items are counted against free unit slots. Example: 5 monsters with 3 free
 		// slots puts 2 in the "not enough room" text.
-		int num = this.CountMonstersInInbox();
-		if (ProgressionManager.Instance.PlayerData.NbRemainingSlot < num)
+		int monsterCount = this.CountMonstersInInbox();
+		if (ProgressionManager.Instance.PlayerData.NbRemainingSlot < monsterCount)
 		{
 			string text = LocalizationManager.Instance.Format("inboxmenu_notenoughunitroom_body", new string[]
 			{
-				(num - ProgressionManager.Instance.PlayerData.NbRemainingSlot).ToString()
+				(monsterCount - ProgressionManager.Instance.PlayerData.NbRemainingSlot).ToString()
 			});
 			MiniShopPopUp miniShopPopUp = PopUpManager.Instance.ShowMiniShop("inboxmenu_notenoughunitroom_title", text, "BoxSlotMiniShop", "NotEnoughSlotInAcceptAll", PopUpManager.EPopUpAnimation.ScaleUp, 0f);
 			// Validating, for example after buying slots, runs the slot check again. Declining
@@ -209,7 +209,7 @@ public class InboxMenuScript : MenuListScript
 		// gifts can be detected and shown with the old level.
 		long currentVIPLevel = ProgressionManager.Instance.PlayerData.CurrentVIPLevel;
 		PopUpManager.Instance.CloseTopPopup();
-		bool flag = false;
+		bool alliesListFull = false;
 		UIComponentManager.Instance.AddFading.FadeFromTo(new Color(1f, 1f, 1f, 1f), new Color(1f, 1f, 0f, 0f), 0.5f, null, true, false);
 		// Gifts are claimed before any invite is answered, so the VIP check below sees only what
 		// the gift credits changed. Invites are handled in a second pass so that each invite can
@@ -230,43 +230,43 @@ public class InboxMenuScript : MenuListScript
 			VIPLevelUpPopup vIPLevelUpPopup = PopUpManager.Instance.PushPopup("VIPLevelUpPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp) as VIPLevelUpPopup;
 			vIPLevelUpPopup.InitializeText((int)currentVIPLevel);
 		}
-		foreach (MessageModel current2 in this._messageList)
+		foreach (MessageModel message in this._messageList)
 		{
-			if (current2.MsgType == InboxMessageType.InviteRequest)
+			if (message.MsgType == InboxMessageType.InviteRequest)
 			{
 				if (FriendManager.Instance.EnoughFriendRoom())
 				{
-					bool flag2 = false;
-					bool inFriendHistoric = FriendManager.Instance.IsInFriendHistoric(current2.Sender.objectId);
-					if (InboxManager.Instance.ReplyToInvite(current2.Sender, true, out flag2, true))
+					bool isAlreadyFriend = false;
+					bool inFriendHistoric = FriendManager.Instance.IsInFriendHistoric(message.Sender.objectId);
+					if (InboxManager.Instance.ReplyToInvite(message.Sender, true, out isAlreadyFriend, true))
 					{
 						AnalyticsManager.Instance.TrackDesign("AnswerReceivedInvite", new string[]
 						{
 							"Confirm",
 							"true"
 						});
-						if (InboxManager.Instance.DeleteMessage(current2))
+						if (InboxManager.Instance.DeleteMessage(message))
 						{
 							// A sender already in the friend history gets its invite gift dropped,
 							// so the same sender cannot credit the invite reward twice.
 							if (inFriendHistoric)
 							{
-								current2.Gift = null;
+								message.Gift = null;
 							}
-							else if (current2.Gift != null && current2.Gift.Items != null)
+							else if (message.Gift != null && message.Gift.Items != null)
 							{
-								foreach (Valuable current3 in current2.Gift.Items)
+								foreach (Valuable valuable in message.Gift.Items)
 								{
-									OfferManager.Instance.CreditValuable(current3, true, true);
+									OfferManager.Instance.CreditValuable(valuable, true, true);
 								}
 							}
 						}
 					}
-					// flag2 is filled in by ReplyToInvite. When it is set, the invite message is
+					// isAlreadyFriend is filled in by ReplyToInvite. When it is set, the invite message is
 					// deleted even if the reply itself returned false.
-					if (flag2)
+					if (isAlreadyFriend)
 					{
-						InboxManager.Instance.DeleteMessage(current2);
+						InboxManager.Instance.DeleteMessage(message);
 					}
 				}
 				else
@@ -274,11 +274,11 @@ public class InboxMenuScript : MenuListScript
 					// One invite that cannot fit is enough to stop the normal finish below. The
 					// player gets the allies-full popup instead, and HandleAlliesFullOkClicked
 					// later does the refresh, no-message text and save.
-					flag = true;
+					alliesListFull = true;
 				}
 			}
 		}
-		if (flag)
+		if (alliesListFull)
 		{
 			this.RefreshMessageList(null);
 			// Setting this flag lets UpdateButtonStatus show Delete All for invites that are left
@@ -324,7 +324,7 @@ public class InboxMenuScript : MenuListScript
 
 	private int CountMonstersInInbox()
 	{
-		int num = 0;
+		int monsterCount = 0;
 		for (int i = 0; i < this._messageList.Count; i++)
 		{
 			Gift gift = this._messageList[i].Gift;
@@ -334,12 +334,12 @@ public class InboxMenuScript : MenuListScript
 				{
 					if (gift.Items[j].ItemType == ValuableType.Monster)
 					{
-						num++;
+						monsterCount++;
 					}
 				}
 			}
 		}
-		return num;
+		return monsterCount;
 	}
 
 	private bool TryClaimGift(MessageModel msg)
@@ -416,21 +416,21 @@ public class InboxMenuScript : MenuListScript
 
 	public void RefreshSubHeader()
 	{
-		int num = 0;
-		int num2 = 0;
+		int inviteCount = 0;
+		int messageCount = 0;
 		for (int i = 0; i < this._messageList.Count; i++)
 		{
 			if (this._messageList[i].MsgType == InboxMessageType.InviteRequest)
 			{
-				num++;
+				inviteCount++;
 			}
 			else
 			{
-				num2++;
+				messageCount++;
 			}
 		}
-		this.InviteCounter.LocalizedText = string.Format(LocalizationManager.Instance.Localize("inboxmenu_invitescount", (long)num, false), num);
-		this.MessageCounter.LocalizedText = string.Format(LocalizationManager.Instance.Localize("inboxmenu_messagescount", (long)num2, false), num2);
+		this.InviteCounter.LocalizedText = string.Format(LocalizationManager.Instance.Localize("inboxmenu_invitescount", inviteCount, false), inviteCount);
+		this.MessageCounter.LocalizedText = string.Format(LocalizationManager.Instance.Localize("inboxmenu_messagescount", messageCount, false), messageCount);
 	}
 
 	private bool _isATutoPlaying = false;
@@ -464,27 +464,27 @@ public class InboxMenuScript : MenuListScript
 		}
 	}
 
-	public bool CheckIfMessageListDifferent(List<MessageModel> list, List<MessageModel> list2)
+	public bool CheckIfMessageListDifferent(List<MessageModel> oldList, List<MessageModel> newList)
 	{
-		// A null list on both sides gets past the first two checks and then throws on list.Count.
+		// A null list on both sides gets past the first two checks and then throws on oldList.Count.
 		// The first call from RefreshMessageList passes a null _messageList with a non-null inbox,
 		// which returns true before Count is read.
-		if ((list == null && list2 != null) || (list != null && list2 == null) || list.Count != list2.Count)
+		if ((oldList == null && newList != null) || (oldList != null && newList == null) || oldList.Count != newList.Count)
 		{
 			return true;
 		}
-		// This is a multiset comparison: each item in list2 removes one matching entry from a copy
-		// of list, so order does not matter but duplicate counts do. Example: {A,A,B} against
+		// This is a multiset comparison: each item in newList removes one matching entry from a copy
+		// of oldList, so order does not matter but duplicate counts do. Example: {A,A,B} against
 		// {A,B,B} fails on the second B.
-		List<MessageModel> list3 = new List<MessageModel>(list);
-		foreach (MessageModel current in list2)
+		List<MessageModel> remaining = new List<MessageModel>(oldList);
+		foreach (MessageModel current in newList)
 		{
-			if (!list3.Remove(current))
+			if (!remaining.Remove(current))
 			{
 				return true;
 			}
 		}
-		return list3.Count != 0;
+		return remaining.Count != 0;
 	}
 
 	public void DeleteMessage(MessageModel _message, InboxMessageItem inboxMessageItem)
