@@ -122,9 +122,9 @@ public class AlliesCacheManager : InitialLoadable
             {
                 hashSet.Add(ally.objectId);
             }
-            foreach (Ally ally2 in ProgressionManager.Instance.PlayerData.PendingInvites)
+            foreach (Ally pendingInvite in ProgressionManager.Instance.PlayerData.PendingInvites)
             {
-                hashSet.Add(ally2.objectId);
+                hashSet.Add(pendingInvite.objectId);
             }
         }
         return new List<string>(hashSet);
@@ -160,10 +160,10 @@ public class AlliesCacheManager : InitialLoadable
         {
             // lastUse takes the newest of the cached value and the pending record (true) or friend
             // record (false).
-            Ally friend = FriendManager.Instance.GetFriend(ally.objectId, true);
-            if (friend != null && friend.lastUse > ally.lastUse) ally.lastUse = friend.lastUse;
-            Ally friend2 = FriendManager.Instance.GetFriend(ally.objectId, false);
-            if (friend2 != null && friend2.lastUse > ally.lastUse) ally.lastUse = friend2.lastUse;
+            Ally pendingRecord = FriendManager.Instance.GetFriend(ally.objectId, true);
+            if (pendingRecord != null && pendingRecord.lastUse > ally.lastUse) ally.lastUse = pendingRecord.lastUse;
+            Ally friendRecord = FriendManager.Instance.GetFriend(ally.objectId, false);
+            if (friendRecord != null && friendRecord.lastUse > ally.lastUse) ally.lastUse = friendRecord.lastUse;
 
             if (ally.leaderMonster != null)
             {
@@ -218,12 +218,12 @@ public class AlliesCacheManager : InitialLoadable
     {
         foreach (UsedAlly ua in _allies.usedAllies.ToArray())
         {
-            Ally friend2 = FriendManager.Instance.GetFriend(ua.objectId, false);
+            Ally friend = FriendManager.Instance.GetFriend(ua.objectId, false);
             Ally pending = FriendManager.Instance.GetFriend(ua.objectId, true);
             if (pending != null)
             {
                 // When a player is both friend and pending, isPending keeps its previous value.
-                if (friend2 != null)
+                if (friend != null)
                 {
                     Debug.LogWarning("A friend is also a pending friend");
                 }
@@ -268,11 +268,11 @@ public class AlliesCacheManager : InitialLoadable
         {
             var pending = FriendManager.Instance.GetFriend(usedAlly.objectId, true);
 
-            UsedAlly usedAlly2 = new UsedAlly();
-            usedAlly2.objectId = usedAlly.objectId;
-            usedAlly2.usedAt = DateTime.UtcNow;
-            usedAlly2.isPending = pending != null;
-            this._allies.usedAllies.Add(usedAlly2);
+            UsedAlly record = new UsedAlly();
+            record.objectId = usedAlly.objectId;
+            record.usedAt = DateTime.UtcNow;
+            record.isPending = pending != null;
+            this._allies.usedAllies.Add(record);
             this.Save();
         }
     }
@@ -286,10 +286,10 @@ public class AlliesCacheManager : InitialLoadable
     public List<Ally> GetNewAllyList(int countOfFriends = 5)
     {
         List<Ally> result = new List<Ally>();
-        int num = 0;
+        int friendCount = 0;
         this.RefreshFriendPool();
         this.RefreshUsedAllies(true);
-        List<Ally> list = new List<Ally>();
+        List<Ally> friends = new List<Ally>();
         countOfFriends = Math.Min(countOfFriends, AlliesCacheManager.AllyProposingCount);
         // Also capped by the pool size. When fewer friends qualify, the loop ends when the pool
         // runs out.
@@ -301,32 +301,32 @@ public class AlliesCacheManager : InitialLoadable
             {
                 if (string.IsNullOrEmpty(ally.tag) || ally.tag != "banned")
                 {
-                    list.Add(ally);
-                    num++;
+                    friends.Add(ally);
+                    friendCount++;
                 }
             }
-            if (num == countOfFriends)
+            if (friendCount == countOfFriends)
             {
                 break;
             }
         }
-        List<Ally> list2 = new List<Ally>();
-        int num2 = AlliesCacheManager.AllyProposingCount - num;
-        int num3 = 0;
-        foreach (Ally ally2 in this._allyPool)
+        List<Ally> cachedAllies = new List<Ally>();
+        int cachedNeeded = AlliesCacheManager.AllyProposingCount - friendCount;
+        int cachedCount = 0;
+        foreach (Ally pooledAlly in this._allyPool)
         {
-            if (this._allies.GetUsedAlly(ally2.objectId) == null && list.Find(O => O.objectId == ally2.objectId) == null)
+            if (this._allies.GetUsedAlly(pooledAlly.objectId) == null && friends.Find(O => O.objectId == pooledAlly.objectId) == null)
             {
-                list2.Add(ally2);
-                num3++;
+                cachedAllies.Add(pooledAlly);
+                cachedCount++;
             }
-            if (num3 == num2)
+            if (cachedCount == cachedNeeded)
             {
                 break;
             }
         }
-        result.AddRange(list2);
-        result.AddRange(list);
+        result.AddRange(cachedAllies);
+        result.AddRange(friends);
         if (result.Count < AlliesCacheManager.AllyProposingCount)
         {
             // The new bots replace _botList and stay held until DeclareUsedAlly clears them.
@@ -384,23 +384,23 @@ public class AlliesCacheManager : InitialLoadable
     /// </summary>
     public static Ally GetFakeBotAlly()
     {
-        string text = Utils.GenerateRandomName();
+        string nickname = Utils.GenerateRandomName();
 
-        int num = (int)ProgressionManager.Instance.PlayerProgression.XpLevel.Value + UnityEngine.Random.Range(-3, 4);
+        int level = (int)ProgressionManager.Instance.PlayerProgression.XpLevel.Value + UnityEngine.Random.Range(-3, 4);
 
-        if (num < 1)
+        if (level < 1)
         {
-            num = 1;
+            level = 1;
         }
-        int num2 = GlobalGameConfigManager.Instance.GameConfig.LevelsEnergyMax.Length;
-        if (num >= num2)
+        int maxLevel = GlobalGameConfigManager.Instance.GameConfig.LevelsEnergyMax.Length;
+        if (level >= maxLevel)
         {
-            num = num2;
+            level = maxLevel;
         }
 
         Ally ally = new Ally();
-        ally.nickname = text;
-        ally.level = num;
+        ally.nickname = nickname;
+        ally.level = level;
         ally.objectId = null;
         ally.updatedAt = DateTime.UtcNow;
 
@@ -412,7 +412,7 @@ public class AlliesCacheManager : InitialLoadable
         playerMonster.RandomizeStarGrowth();
 
         // The chance to evolve rises from 0 at level 15 to 0.6 at level 60.
-        if (!string.IsNullOrEmpty(playerMonster.Definition.EvolvedMonster) && RandomRamp(num, 15, 60, 0f, 0.6f))
+        if (!string.IsNullOrEmpty(playerMonster.Definition.EvolvedMonster) && RandomRamp(level, 15, 60, 0f, 0.6f))
         {
             playerMonster.MonsterId = playerMonster.Definition.EvolvedMonster;
         }
@@ -425,7 +425,7 @@ public class AlliesCacheManager : InitialLoadable
             // 10..40, then 16..46, and so on, with a top chance of 0.5.
             for (int i = 0; i < ability.maxLevel - 1; i++)
             {
-                if (AlliesCacheManager.RandomRamp(num, 10 + 6 * i, 40 + 6 * i, 0f, 0.5f))
+                if (AlliesCacheManager.RandomRamp(level, 10 + 6 * i, 40 + 6 * i, 0f, 0.5f))
                 {
                     playerMonster.AbilityLevel++;
                 }
@@ -434,7 +434,7 @@ public class AlliesCacheManager : InitialLoadable
         // Each star rolls over a window of 30+10j..50+10j, with a top chance of 0.6.
         for (int j = 0; j < playerMonster.Definition.FinalEvolution.StarsMonsterNeeded.Length; j++)
         {
-            if (AlliesCacheManager.RandomRamp(num, 30 + 10 * j, 50 + 10 * j, 0f, 0.6f))
+            if (AlliesCacheManager.RandomRamp(level, 30 + 10 * j, 50 + 10 * j, 0f, 0.6f))
             {
                 playerMonster.Stars++;
             }
@@ -445,19 +445,19 @@ public class AlliesCacheManager : InitialLoadable
         if (ProgressionManager.Instance.PlayerData.CurrentTeam >= 0)
         {
             TeamDefinition team = ProgressionManager.Instance.PlayerData.GetTeam(ProgressionManager.Instance.PlayerData.CurrentTeam);
-            int num3 = 0;
-            int num4 = 0;
-            foreach (int num5 in team.Monsters)
+            int totalStrength = 0;
+            int monsterCount = 0;
+            foreach (int monsterId in team.Monsters)
             {
-                if (num5 > 0)
+                if (monsterId > 0)
                 {
-                    PlayerMonster monsterById = ProgressionManager.Instance.PlayerData.GetMonsterById(num5);
-                    num3 += monsterById.UnitStrength;
-                    num4++;
+                    PlayerMonster monsterById = ProgressionManager.Instance.PlayerData.GetMonsterById(monsterId);
+                    totalStrength += monsterById.UnitStrength;
+                    monsterCount++;
                 }
             }
             // An empty team falls back to level 5.
-            if (num4 == 0)
+            if (monsterCount == 0)
             {
                 playerMonster.Xp = playerMonster.Definition.XPForLevel(5);
             }
@@ -466,7 +466,7 @@ public class AlliesCacheManager : InitialLoadable
                 // The target is the team's average unit strength times 0.5..1.2. For example, 3000
                 // spread over 3 monsters with a factor of 0.9 gives 900. The loop keeps the
                 // highest level at or below the target, and ends at level 5 if none qualifies.
-                int value = (int)((float)num3 * UnityEngine.Random.Range(0.5f, 1.2f) / (float)num4);
+                int value = (int)((float)totalStrength * UnityEngine.Random.Range(0.5f, 1.2f) / (float)monsterCount);
 
                 for (int k = playerMonster.Definition.LvlMax; k >= 5; k--)
                 {
@@ -494,17 +494,17 @@ public class AlliesCacheManager : InitialLoadable
     /// </summary>
     private static bool RandomRamp(int lvl, int lvlMin, int lvlMax, float probaA, float probaB)
     {
-        float num = (lvl - lvlMin) / (float)(lvlMax - lvlMin);
-        if (num < 0f)
+        float ramp = (lvl - lvlMin) / (float)(lvlMax - lvlMin);
+        if (ramp < 0f)
         {
-            num = 0f;
+            ramp = 0f;
         }
-        if (num > 1f)
+        if (ramp > 1f)
         {
-            num = 1f;
+            ramp = 1f;
         }
-        float num2 = probaA + num * (probaB - probaA);
-        return UnityEngine.Random.value < num2;
+        float chance = probaA + ramp * (probaB - probaA);
+        return UnityEngine.Random.value < chance;
     }
 
     public static Ally GetFakeAlly(string name = null, string monsterId = null, int minLevel = -1)
@@ -533,7 +533,7 @@ public class AlliesCacheManager : InitialLoadable
         }
         else
         {
-            string[] array = new string[]
+            string[] fallbackMonsterIds = new string[]
             {
                 "MushroomWater",
                 "MushroomFire",
@@ -556,7 +556,7 @@ public class AlliesCacheManager : InitialLoadable
                 "CrabShadow",
                 "CrabLight"
             };
-            ally.leaderMonster = PlayerMonster.RandomPlayerMonster(minLevel, monsterId ?? array[UnityEngine.Random.Range(0, array.Length)]);
+            ally.leaderMonster = PlayerMonster.RandomPlayerMonster(minLevel, monsterId ?? fallbackMonsterIds[UnityEngine.Random.Range(0, fallbackMonsterIds.Length)]);
         }
         ally.bot = true;
         ally.leaderMonster.Id = TeamDefinition.AllyMonsterGenericID;
