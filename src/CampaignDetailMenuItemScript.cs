@@ -114,8 +114,8 @@ public class CampaignDetailMenuItemScript : IListItem
 			// CurrentDungeon, not this item's DungeonDefinition.
 			CampaignsDefinitionManager.Instance.CurrentDungeon = this.DungeonDefinition;
 			RaidPopupScript raidPopupScript = PopUpManager.Instance.PushPopup("RaidPopUp", 0f, PopUpManager.EPopUpAnimation.ScaleUp) as RaidPopupScript;
-			RaidPopupScript raidPopupScript2 = raidPopupScript.Configure(this.EnergyCounter, this._dungeonDefinition.Id);
-			raidPopupScript2.PopUpValidated += new PopUpGeneric.CallbackHandler(this.RaidPopup_PopUpValidated);
+			raidPopupScript.Configure(this.EnergyCounter, this._dungeonDefinition.Id);
+			raidPopupScript.PopUpValidated += new PopUpGeneric.CallbackHandler(this.RaidPopup_PopUpValidated);
 		}
 	}
 
@@ -149,7 +149,7 @@ public class CampaignDetailMenuItemScript : IListItem
 		// This records the cost of a single run, not the total for every raid.
 		RefillEnergyPopUp.lastDungeonFoodNeed = this.EnergyCounter;
 		ProgressionManager.Instance.PlayerData.RemoveEnergy(this._raidCount * this.EnergyCounter);
-		ProgressionManager.Instance.PlayerData.AddSpecialItem("RaidTicket", (long)(-(long)this._raidCount));
+		ProgressionManager.Instance.PlayerData.AddSpecialItem("RaidTicket", -(long)this._raidCount);
 		this.MazeProgression.LastPlayed = DateTime.UtcNow;
 		this.MazeProgression.plays += this._raidCount;
 		MazeScript.ExitWithSilverKey = false;
@@ -172,34 +172,34 @@ public class CampaignDetailMenuItemScript : IListItem
 		string dungeonJsonPath = CampaignsDefinitionManager.Instance.CurrentCampaign.GetDungeonJsonPath(MenuManager.Instance.CurMazeId);
 		// The dungeon's JSON is read for its Economy values, which are the per-fight gold, XP and
 		// drop rates used below.
-		CompactMazeRepresentation jsonobject = FileManager.Instance.GetJSONObject<CompactMazeRepresentation>(dungeonJsonPath, true, false);
+		CompactMazeRepresentation mazeRepresentation = FileManager.Instance.GetJSONObject<CompactMazeRepresentation>(dungeonJsonPath, true, false);
 		Difficulty applicableDifficulty = GlobalGameConfigManager.Instance.ApplicableDifficulty;
 		// Each reward scales with the raid count, the dungeon's per-fight economy, the difficulty
 		// multiplier and a random factor from the config range. Gold with 3 raids, fightsGold 100,
 		// scMul 1.5 and a roll of 0.8 comes to (long)(3*100*1.5*0.8) = 360. The cast to long
 		// truncates.
-		long num = (long)((float)this._raidCount * jsonobject.Economy.fightsGold * applicableDifficulty.scMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinGoldPercent, GlobalGameConfigManager.Instance.GameConfig.RaidMaxGoldPercent));
-		long num2 = (long)((float)this._raidCount * jsonobject.Economy.fightsXP * applicableDifficulty.xpMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinXPPercent, GlobalGameConfigManager.Instance.GameConfig.RaidMaxXPPercent));
+		long goldAmount = (long)((float)this._raidCount * mazeRepresentation.Economy.fightsGold * applicableDifficulty.scMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinGoldPercent, GlobalGameConfigManager.Instance.GameConfig.RaidMaxGoldPercent));
+		long xpGain = (long)((float)this._raidCount * mazeRepresentation.Economy.fightsXP * applicableDifficulty.xpMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinXPPercent, GlobalGameConfigManager.Instance.GameConfig.RaidMaxXPPercent));
 		// Ceil(x - 0.5) rounds to the nearest whole drop, with .5 rounding down: 2.5 gives 2 and
 		// 2.6 gives 3. The rare count below uses the same rounding.
-		long num3 = (long)Mathf.Ceil((float)this._raidCount * jsonobject.Economy.fightsCommonDrop * applicableDifficulty.lootsMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinDrops, GlobalGameConfigManager.Instance.GameConfig.RaidMaxDrops) - 0.5f);
-		long num4 = (long)Mathf.Ceil((float)this._raidCount * jsonobject.Economy.fightsRareDrop * applicableDifficulty.lootsMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinDrops, GlobalGameConfigManager.Instance.GameConfig.RaidMaxDrops) - 0.5f);
+		long commonDrops = (long)Mathf.Ceil((float)this._raidCount * mazeRepresentation.Economy.fightsCommonDrop * applicableDifficulty.lootsMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinDrops, GlobalGameConfigManager.Instance.GameConfig.RaidMaxDrops) - 0.5f);
+		long rareDrops = (long)Mathf.Ceil((float)this._raidCount * mazeRepresentation.Economy.fightsRareDrop * applicableDifficulty.lootsMul * UnityEngine.Random.Range(GlobalGameConfigManager.Instance.GameConfig.RaidMinDrops, GlobalGameConfigManager.Instance.GameConfig.RaidMaxDrops) - 0.5f);
 		// Common and rare drops together are capped at 20. Rare drops are kept first and common
 		// drops fill what is left, never going below zero. With 15 common and 8 rare, common
 		// becomes 12.
-		if (num3 + num4 > 20L)
+		if (commonDrops + rareDrops > 20L)
 		{
-			num3 = Math.Max(0L, 20L - num4);
+			commonDrops = Math.Max(0L, 20L - rareDrops);
 		}
 		// This runs after the common trim, so when rare alone is above 20 the common count is
 		// already 0 and rare is then cut to 20.
-		if (num4 > 20L)
+		if (rareDrops > 20L)
 		{
-			num4 = 20L;
+			rareDrops = 20L;
 		}
 		// The record carries the whole batch of raids so the score card shows the combined
 		// rewards. The XP count is cast to int here.
-		MissionRecord currentMissionRecord = new MissionRecord(num, num3, num4, true, null, CampaignsDefinitionManager.Instance.CurrentDungeon, null, null, null, (int)num2);
+		MissionRecord currentMissionRecord = new MissionRecord(goldAmount, commonDrops, rareDrops, true, null, CampaignsDefinitionManager.Instance.CurrentDungeon, null, null, null, (int)xpGain);
 		// The record starts with the return flow marked as not passed.
 		currentMissionRecord.DungeonReturnFlowPassed = false;
 		MenuManager.Instance.CurrentMissionRecord = currentMissionRecord;
@@ -356,29 +356,29 @@ public class CampaignDetailMenuItemScript : IListItem
 
 	private void SetSlotItem(bool rare, NPCMonster monster)
 	{
-		GameObject gameObject = Utils.InstantiatePrefab("ScreenPrefabs/CampaignDetailMenuItemLootSlot");
-		GameObject gameObject2 = gameObject.transform.FindChild("UnknownRare").gameObject;
-		GameObject gameObject3 = gameObject.transform.FindChild("UnknownCommon").gameObject;
+		GameObject lootSlot = Utils.InstantiatePrefab("ScreenPrefabs/CampaignDetailMenuItemLootSlot");
+		GameObject unknownRare = lootSlot.transform.FindChild("UnknownRare").gameObject;
+		GameObject unknownCommon = lootSlot.transform.FindChild("UnknownCommon").gameObject;
 		if (monster != null)
 		{
 			MenuMonsterCardScript menuMonsterCardScript = MenuMonsterCardScript.Instantiate(null, true, null, true, false);
 			menuMonsterCardScript.SetMonster(monster, false, false);
 			menuMonsterCardScript.transform.localScale = new Vector3(0.8f, 0.8f, 1f);
-			menuMonsterCardScript.transform.SetParent(gameObject.transform);
+			menuMonsterCardScript.transform.SetParent(lootSlot.transform);
 			menuMonsterCardScript.transform.localPosition = Vector3.zero;
-			gameObject2.SetActive(false);
-			gameObject3.SetActive(false);
+			unknownRare.SetActive(false);
+			unknownCommon.SetActive(false);
 		}
 		else
 		{
-			gameObject2.SetActive(rare);
-			gameObject3.SetActive(!rare);
+			unknownRare.SetActive(rare);
+			unknownCommon.SetActive(!rare);
 		}
-		gameObject.SetActive(true);
+		lootSlot.SetActive(true);
 		// The grid cell takes the size of the slot prefab so that every slot lays out at its
 		// native size.
-		this._lootGrid.cellSize = (gameObject.transform as RectTransform).sizeDelta;
-		gameObject.transform.SetParent(this._lootGrid.transform);
+		this._lootGrid.cellSize = (lootSlot.transform as RectTransform).sizeDelta;
+		lootSlot.transform.SetParent(this._lootGrid.transform);
 	}
 
 	private void ConfigureLootPanel()
@@ -415,7 +415,7 @@ public class CampaignDetailMenuItemScript : IListItem
 		// The flag's scale is captured before it is set to 3, so the tween shrinks it back to that
 		// original scale.
 		Vector3 localScale = targetFlag.transform.localScale;
-		float num = 0.3f;
+		float stampDuration = 0.3f;
 		targetFlag.SetActive(false);
 		// Z is set to 0 here, and that holds until the tween restores the captured scale.
 		targetFlag.transform.localScale = new Vector3(3f, 3f, 0f);
@@ -425,11 +425,11 @@ public class CampaignDetailMenuItemScript : IListItem
 		{
 			this.ActivateClearFlag(targetFlag);
 		}, true);
-		DOVirtual.DelayedCall(delay + num, new TweenCallback(this.BumpInitScale), true);
-		targetFlag.transform.DOScale(localScale, num).SetEase(Ease.OutQuad).SetDelay(delay);
+		DOVirtual.DelayedCall(delay + stampDuration, new TweenCallback(this.BumpInitScale), true);
+		targetFlag.transform.DOScale(localScale, stampDuration).SetEase(Ease.OutQuad).SetDelay(delay);
 		// The return value is the time until the bump tween ends: the delay, plus 0.3 for the
 		// stamp, plus 0.3 for the bump.
-		return num + delay + 0.3f;
+		return stampDuration + delay + 0.3f;
 	}
 
 	public void BumpInitScale()
