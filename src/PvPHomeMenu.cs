@@ -126,8 +126,8 @@ public class PvPHomeMenu : MenuMonoBehaviour
 				{
 					// True when the new league index is higher than the stored one; it picks both
 					// the analytics event and the popup animation.
-					bool flag = ProgressionManager.Instance.PlayerData.PlayerPVPProfile.leagueLevel < PvPManager.Instance.NewLeagueIndex;
-					if (flag)
+					bool promoted = ProgressionManager.Instance.PlayerData.PlayerPVPProfile.leagueLevel < PvPManager.Instance.NewLeagueIndex;
+					if (promoted)
 					{
 						AnalyticsManager.Instance.TrackDesign("ReachDivision", PvPManager.Instance.NewLeagueIndex, "DivisionIndex", PvPManager.Instance.NewLeagueIndex.ToString());
 					}
@@ -135,8 +135,8 @@ public class PvPHomeMenu : MenuMonoBehaviour
 					{
 						AnalyticsManager.Instance.TrackDesign("DivisionDown", PvPManager.Instance.NewLeagueIndex, "DivisionIndex", PvPManager.Instance.NewLeagueIndex.ToString());
 					}
-					DivisionChangePopup divisionChangePopup = PopUpManager.Instance.PushPopup("DivisionChangePopUp", 0f, (!flag) ? PopUpManager.EPopUpAnimation.ScaleUp : PopUpManager.EPopUpAnimation.ElasticFromTop) as DivisionChangePopup;
-					divisionChangePopup.Configure(PvPManager.Instance.NewLeagueIndex, flag);
+					DivisionChangePopup divisionChangePopup = PopUpManager.Instance.PushPopup("DivisionChangePopUp", 0f, (!promoted) ? PopUpManager.EPopUpAnimation.ScaleUp : PopUpManager.EPopUpAnimation.ElasticFromTop) as DivisionChangePopup;
+					divisionChangePopup.Configure(PvPManager.Instance.NewLeagueIndex, promoted);
 					ProgressionManager.Instance.PlayerData.PlayerPVPProfile.leagueLevel = PvPManager.Instance.NewLeagueIndex;
 					ProgressionManager.Instance.SaveProgressionToDisk();
 				}
@@ -316,22 +316,22 @@ public class PvPHomeMenu : MenuMonoBehaviour
 	/// </summary>
 	public float ComputeNewVerticalScrollPosition(int index, int nbElem)
 	{
-		float y = (_grid.transform as RectTransform).sizeDelta.y;
-		float num = _grid.cellSize.y + _grid.spacing.y;
-		float y2 = (_scroll.transform as RectTransform).sizeDelta.y;
+		float gridHeight = (_grid.transform as RectTransform).sizeDelta.y;
+		float rowHeight = _grid.cellSize.y + _grid.spacing.y;
+		float viewHeight = (_scroll.transform as RectTransform).sizeDelta.y;
 		// Number of whole rows that fit in the scroll view. For example 400 / 90 truncates to 4,
 		// so indexes 0 and 1 return 1.
-		int num2 = (int)(y2 / num);
-		if (index < num2 / 2)
+		int visibleRows = (int)(viewHeight / rowHeight);
+		if (index < visibleRows / 2)
 		{
 			return 1f;
 		}
-		if (index >= nbElem - num2 / 2)
+		if (index >= nbElem - visibleRows / 2)
 		{
 			return 0f;
 		}
-		float num3 = ((float)index + 0.5f) * num;
-		return 1f - (num3 * (1f + y2 / y) - 0.5f * y2) / y;
+		float rowCenter = ((float)index + 0.5f) * rowHeight;
+		return 1f - (rowCenter * (1f + viewHeight / gridHeight) - 0.5f * viewHeight) / gridHeight;
 	}
 
 	private void DisableMenuButtons()
@@ -541,13 +541,13 @@ public class PvPHomeMenu : MenuMonoBehaviour
 			return 0f;
 		}
 		float height = maskOfScroll.rect.height;
-		float y = (_grid.transform as RectTransform).sizeDelta.y;
-		float y2 = (_gridItems[0].transform as RectTransform).sizeDelta.y;
-		float num = y - height;
+		float gridHeight = (_grid.transform as RectTransform).sizeDelta.y;
+		float rowHeight = (_gridItems[0].transform as RectTransform).sizeDelta.y;
+		float scrollRange = gridHeight - height;
 		// Linear mapping: each row moves one row height across the scrollable range (grid height
 		// minus mask height), clamped to [0,1]. For example grid 990, mask 400, row 90 and index 3
 		// give 1 - 270/590 ≈ 0.54.
-		float result = Mathf.Clamp01(1f - (float)index * y2 / num);
+		float result = Mathf.Clamp01(1f - (float)index * rowHeight / scrollRange);
 		return result;
 	}
 }
