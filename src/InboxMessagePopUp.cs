@@ -61,7 +61,7 @@ public class InboxMessagePopUp : PopUpGeneric
 
     public InboxMessagePopUp Configure(MessageModel message, Utils.CallbackHandler onMessageDelete)
     {
-        float num = 0f;
+        float contentHeight = 0f;
         this._msg = message;
         this._onMessageDelete = onMessageDelete;
         this._title.LocalizedText = this._msg.FormattedTitle;
@@ -69,7 +69,7 @@ public class InboxMessagePopUp : PopUpGeneric
         this._body.LocalizedText = this._msg.FormattedBody;
         // Running content height: body text plus 20 of padding, and later the sender display
         // height for invites.
-        num = this._body.preferredHeight + 20f;
+        contentHeight = this._body.preferredHeight + 20f;
         // All action buttons start hidden so a reused pop-up shows only the ones for this message.
         this._deleteButton.gameObject.SetActive(false);
         this._acceptButton.gameObject.SetActive(false);
@@ -82,7 +82,7 @@ public class InboxMessagePopUp : PopUpGeneric
             case InboxMessageType.InviteRequest:
                 this._allyDisplay.SetAlly(this._msg.Sender);
                 this._allyDisplay.gameObject.SetActive(true);
-                num += (this._allyDisplay.transform as RectTransform).sizeDelta.y;
+                contentHeight += (this._allyDisplay.transform as RectTransform).sizeDelta.y;
                 this._acceptButton.gameObject.SetActive(true);
                 this._declineButton.gameObject.SetActive(true);
                 break;
@@ -103,12 +103,12 @@ public class InboxMessagePopUp : PopUpGeneric
         // The message area takes what the content leaves after the gift zone and a 50 margin, so
         // ConfigureGift must run first to size that zone.
         this._messageZone.sizeDelta = new Vector2(this._messageZone.sizeDelta.x, this._content.sizeDelta.y - this._GiftZone.sizeDelta.y - 50f);
-        this._messageContent.sizeDelta = new Vector2(this._messageContent.sizeDelta.x, num);
+        this._messageContent.sizeDelta = new Vector2(this._messageContent.sizeDelta.x, contentHeight);
         // The scrollbar and vertical scrolling are enabled only when the content is at least as
         // tall as the viewport.
-        bool flag = num >= (this._scrollRect.transform as RectTransform).sizeDelta.y;
-        this._scrollbar.gameObject.SetActive(flag);
-        this._scrollRect.vertical = flag;
+        bool scrollable = contentHeight >= (this._scrollRect.transform as RectTransform).sizeDelta.y;
+        this._scrollbar.gameObject.SetActive(scrollable);
+        this._scrollRect.vertical = scrollable;
         this.updateReadystate(true);
         return this;
     }
@@ -235,9 +235,9 @@ public class InboxMessagePopUp : PopUpGeneric
         // With no room for another ally, the allies-full pop-up is shown and the invite stays.
         if (FriendManager.Instance.EnoughFriendRoom())
         {
-            bool replyFlag = false;
+            bool isAlreadyFriend = false;
             bool inFriendHistoric = FriendManager.Instance.IsInFriendHistoric(this._msg.Sender.objectId);
-            if (InboxManager.Instance.ReplyToInvite(this._msg.Sender, true, out replyFlag, false))
+            if (InboxManager.Instance.ReplyToInvite(this._msg.Sender, true, out isAlreadyFriend, false))
             {
                 if (InboxManager.Instance.DeleteMessage(this._msg))
                 {
@@ -259,9 +259,9 @@ public class InboxMessagePopUp : PopUpGeneric
                 base.OnPopUpValidated();
                 base.OnPopUpClosed();
             }
-            // replyFlag (already a friend) comes with a true reply, handled above; only a reply that
+            // isAlreadyFriend comes with a true reply, handled above; only a reply that
             // failed with it set would still delete the message and close here.
-            else if (replyFlag)
+            else if (isAlreadyFriend)
             {
                 InboxManager.Instance.DeleteMessage(this._msg);
                 base.OnPopUpValidated();
@@ -291,13 +291,13 @@ public class InboxMessagePopUp : PopUpGeneric
         if (InboxManager.Instance.DeleteMessage(this._msg))
         {
             this.CallMessageDelete();
-            bool flag = false;
+            bool isAlreadyFriend = false;
             AnalyticsManager.Instance.TrackDesign("AnswerReceivedInvite", new string[]
             {
                 "Confirm",
                 "false"
             });
-            InboxManager.Instance.ReplyToInvite(this._msg.Sender, false, out flag, false);
+            InboxManager.Instance.ReplyToInvite(this._msg.Sender, false, out isAlreadyFriend, false);
         }
         this.QuitAction();
     }
