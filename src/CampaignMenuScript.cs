@@ -467,13 +467,13 @@ public class CampaignMenuScript : MenuListScript
 			return -1;
 		if (comp1.Progression != null && comp2.Progression != null)
 		{
-			bool time1 = ((EventProgression)comp1.Progression).IsTimeOver(comp1.EventDef);
-			bool time2 = ((EventProgression)comp2.Progression).IsTimeOver(comp2.EventDef);
-			if (time1 && !time2)
+			bool timeOver1 = ((EventProgression)comp1.Progression).IsTimeOver(comp1.EventDef);
+			bool timeOver2 = ((EventProgression)comp2.Progression).IsTimeOver(comp2.EventDef);
+			if (timeOver1 && !timeOver2)
 				return 1;
 			else
 			{
-				if (!time1 && time2)
+				if (!timeOver1 && timeOver2)
 					return -1;
 			}
 			DateTime time1end = (comp1.Progression as EventProgression).GetFinishTime(comp1.EventDef);
