@@ -260,8 +260,8 @@ public class ProgressionManager : InitialLoadable
         PlayerData.Friends = new List<Ally>();
         PlayerData.FriendHistoric = new List<string>();
 
-        PlayerProgression.XpLevel = (long) 1;
-        PlayerProgression.Channel = (int) 0;
+        PlayerProgression.XpLevel = 1L;
+        PlayerProgression.Channel = 0;
         PlayerProgression.Watermark = UnityEngine.Random.Range(1000, 90000);
         PlayerData.CurrentEnergy = (long)PlayerData.EnergyMaximum;
         GlobalGameConfigModel config = GlobalGameConfigManager.Instance.GameConfig;
