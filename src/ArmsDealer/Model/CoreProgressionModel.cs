@@ -56,16 +56,16 @@ namespace ArmsDealer.Model
     public CoreProgressionModel()
     {
       // -1 marks that no fight-token checkpoint has been taken yet.
-      this.FightTokensCheckPoint = (SecureValue<double>) (-1.0);
+      this.FightTokensCheckPoint = -1.0;
       this.FightTokensTimeSecured = new NonRewindableTimeStamp(DateTime.MinValue);
       this.nickName = string.Empty;
       this.NickNameTL = string.Empty;
       this.SaveTime = DateTime.MinValue.ToUniversalTime();
       // Players start at level 1, not 0.
-      this.XpLevel = (SecureValue<long>) 1L;
-      this.Coins = (SecureValue<long>) 0L;
-      this.Gems = (SecureValue<long>) 0L;
-      this.CourtesyGems = (SecureValue<long>) 0L;
+      this.XpLevel = 1L;
+      this.Coins = 0L;
+      this.Gems = 0L;
+      this.CourtesyGems = 0L;
       this.Purchases = new List<PurchaseModel>();
     }
 
@@ -75,10 +75,10 @@ namespace ArmsDealer.Model
     /// </summary>
     public void AddGems(long amount, bool courtesy)
     {
-      this.Gems = (SecureValue<long>) ((long) this.Gems + amount);
+      this.Gems = (long) this.Gems + amount;
       if (!courtesy)
         return;
-      this.CourtesyGems = (SecureValue<long>) ((long) this.CourtesyGems + amount);
+      this.CourtesyGems = (long) this.CourtesyGems + amount;
     }
 
     /// <summary>
@@ -88,9 +88,9 @@ namespace ArmsDealer.Model
     /// </summary>
     public void SpendGems(long amount, out long courtesySpent)
     {
-      this.Gems = (SecureValue<long>) ((long) this.Gems - amount);
+      this.Gems = (long) this.Gems - amount;
       courtesySpent = Math.Min(amount, (long) this.CourtesyGems);
-      this.CourtesyGems = (SecureValue<long>) ((long) this.CourtesyGems - courtesySpent);
+      this.CourtesyGems = (long) this.CourtesyGems - courtesySpent;
     }
   }
 }
