@@ -28,7 +28,7 @@ public class Offer : Gift, IPromotionableContent
   [JsonProperty("priceType")]
   public PriceType PriceType;
   [JsonProperty("price")]
-  public SecureValue<long> Price = (SecureValue<long>) 0L;
+  public SecureValue<long> Price = 0L;
   [JsonProperty("dollarValue")]
   public float DollarValue;
   [JsonProperty("vipPoints")]
