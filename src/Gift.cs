@@ -15,7 +15,7 @@ public class Valuable
     [JsonProperty("monster")]
     public NPCMonster MonsterValuable;
     [JsonProperty("amount")]
-    public SecureValue<long> Amount = (SecureValue<long>)1L;
+    public SecureValue<long> Amount = 1L;
     [JsonProperty("image")]
     public string ImageOverride;
 
@@ -128,7 +128,7 @@ public class Valuable
 public class Gift // Can Contain Any Kind Of Valuables
 {
     [JsonProperty("id")]
-    public SecureValue<string> Id = (SecureValue<string>)"undefined";
+    public SecureValue<string> Id = "undefined";
     [JsonProperty("desc")]
     public string DescOverride;
     [JsonProperty("items")]
@@ -142,14 +142,14 @@ public class Gift // Can Contain Any Kind Of Valuables
 
     public Gift(string id, Valuable val, string imageOverride = null)
     {
-        Id = (SecureValue<string>)id;
+        Id = id;
         Items.Add(val);
         ImageOverride = imageOverride;
     }
 
     public Gift(string id, NPCMonster monster)
     {
-        Id = (SecureValue<string>)id;
+        Id = id;
         var mon = new Valuable(monster, 1);
         Items.Add(mon);
     }
