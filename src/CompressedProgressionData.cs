@@ -649,7 +649,7 @@ public class CompressedProgressionData
         float newValue = oldEnergy + units;
 
 
-        if ((float)newValue > (Int64)EnergyMaximum)
+        if (newValue > (Int64)EnergyMaximum)
             newValue = (Int64)EnergyMaximum;
         if (newValue < 0f)
             newValue = 0f;
