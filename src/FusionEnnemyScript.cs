@@ -33,7 +33,6 @@ public class FusionEnnemyScript : MonoBehaviour
         }
 
         float t1 = Time.time;
-        float t2 = Time.time;
 
         float cosX = Mathf.Cos(t1 * _anim.BreatheSpeed);
         // BreathePhase offsets the height pulse so width and height don't swell together. Scale 1
@@ -43,8 +42,8 @@ public class FusionEnnemyScript : MonoBehaviour
         float scaley = _anim.Scale + cosY * _anim.BreatheY;
         _sprite.transform.localScale = new Vector3(scalex, scaley, 1f);
 
-        float cosax = Mathf.Cos(t2 * _anim.FloatXSpeed);
-        float sinay = Mathf.Sin(t2 * _anim.FloatYSpeed);
+        float cosax = Mathf.Cos(t1 * _anim.FloatXSpeed);
+        float sinay = Mathf.Sin(t1 * _anim.FloatYSpeed);
         float coscax = cosax * _anim.FloatX;
         // The sprite drifts around (OffsetX, OffsetY) by at most FloatX and FloatY.
         float px = _anim.OffsetX + coscax;
