@@ -314,7 +314,7 @@ public class ChallengeMenuScript : MenuListScript
             }
         }
 
-        return _tempList.Count == 0 ? false : true;
+        return _tempList.Count != 0;
     }
 
     public void DeleteMessage(DailyChallenge dc, DailyChallengeMenuItemScript dcItem)
