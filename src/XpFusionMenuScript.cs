@@ -300,7 +300,7 @@ public class XpFusionMenuScript : FusionMenuScript
                 newCurrentValue = Target.GetXpRatioInLevel(-1);
                 // A ratio of exactly 1 means the preview fills the current level, which switches
                 // the bar to the "full" sprite once the tween finishes.
-                _fullXp = (newValue == 1) ? true : false;
+                _fullXp = newValue == 1;
                 DOTween.To(() => _XpGauge.Value, (float val) => _XpGauge.Value = val, newValue, 0.2f)
                     .OnComplete(ChangeXpBarColor);
                 DOTween.To(() => _CurrentXpGauge.Value, (float val) => _CurrentXpGauge.Value = val, newCurrentValue, 0.2f);
