@@ -58,14 +58,14 @@ public class ExplodingCardEffect : MonoBehaviour
         {
             // With 0.9 and 0.95 both calls pass true, so OnComplete is raised when the light
             // finishes first. Clearing it stops the halo from raising it again.
-            OpeningComplete(tmpGo, tLight > tRing ? false : true);
+            OpeningComplete(tmpGo, !(tLight > tRing));
         });
         _light.rectTransform.DOScale(new Vector3(2f, 2f, 1), tLight);
 
         var tmpHaloGo = this._halo.gameObject;
         _halo.DOColor(new Color(0f, 0f, 0f), tRing).OnComplete(() =>
         {
-            OpeningComplete(tmpHaloGo, tLight > tRing ? false : true);
+            OpeningComplete(tmpHaloGo, !(tLight > tRing));
         });
         _halo.rectTransform.DOScale(new Vector3(6, 6, 1), tRing);
     }
