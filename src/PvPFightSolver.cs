@@ -103,7 +103,7 @@ public class PvPFightSolver
 		MonsterState[] state = _playerWin ? _playerState : _opponentState;
 		string desc = _playerWin ? _playerWave.ToString() : _opponentWave.ToString();
 		desc += "-" + _random.SeedStr;
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < FightManager.TEAM_SIZE; i++)
 		{
 		    if (state[i] == null)
 		    {
@@ -459,7 +459,7 @@ public class PvPFightSolver
 	/// </summary>
 	private bool WaveIsDead(MonsterState[] wave)
 	{
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < FightManager.TEAM_SIZE; i++)
 		{
 			if (wave[i] != null && wave[i].IsDead == false)
 				return false;
@@ -553,8 +553,8 @@ public class PvPFightSolver
 
 	private MonsterState[] InitWave(int idx, PlayerMonster[,] playerTeam)
 	{
-		MonsterState[] state = new MonsterState[3];
-		for ( int i = 0; i < 3; i++)
+		MonsterState[] state = new MonsterState[FightManager.TEAM_SIZE];
+		for ( int i = 0; i < FightManager.TEAM_SIZE; i++)
 		{
 			state[i] = new MonsterState(playerTeam[idx, i], i);
 		}
@@ -574,7 +574,7 @@ public class PvPFightSolver
 		MonsterState bestState = null;
 		int maxDmgTaken = 0;
 		bool hasAttackableCandidate = false;
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < FightManager.TEAM_SIZE; i++)
 		{
 			MonsterState state = opponentState[i];
 			if (state.IsDead)
