@@ -169,7 +169,7 @@ public class CampaignsDefinitionManager : InitialLoadable {
         _currentDungeon.Id = "tutorial_dungeon";
         _currentDungeon.BGAssets = "MedievalBG";
         _currentDungeon.ColumnsType = 1;
-        _currentDungeon.theMaze = FileManager.Instance.GetJSONObject<CompactMazeRepresentation>("Tutorial/tutoDungeon.json", true, false);
+        _currentDungeon.theMaze = FileManager.Instance.GetJSONObject<CompactMazeRepresentation>(MazeScript.DemoDungeonPath, true, false);
 
         TutorialManager.Instance.SetFirstDungeonLoots(_currentDungeon);
         return _currentDungeon.theMaze;
