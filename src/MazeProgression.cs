@@ -147,7 +147,7 @@ public class MazeProgression
   /// </summary>
   public bool IsCompleted(DungeonDefinition dungeon)
   {
-    bool allChestsOpened = dungeon.DungeonIndex.ChestNb == this.OpenedChests.Count;
+    bool allChestsOpened = dungeon.DungeonIndex != null && dungeon.DungeonIndex.ChestNb == this.OpenedChests.Count;
     bool allCommonLootObtained = dungeon.CountTotalLoots(true, false, false) == this.CountCommonLootObtained();
     bool allRareLootObtained = dungeon.CountTotalLoots(false, true, false) == this.CountRareLootObtained();
     return allChestsOpened && allCommonLootObtained && allRareLootObtained;
