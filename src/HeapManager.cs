@@ -43,7 +43,7 @@ public static class HeapManager
                 string result = ScanObject(keyValuePair.Key, keyValuePair.Value, obj);
                 _fieldsCache.Clear();
                 _graphCheck.Clear();
-                    if (result != null)
+                if (result != null)
                     return result;
             }
             _fieldsCache.Clear();
