@@ -536,8 +536,9 @@ public class FightManager
                     }
                     else
                     {
-                        // In a dungeon this dereferences the card without checking it for null.
-                        cardObj = InGameHudView.Instance.GetCardByMonster(monster).gameObject;
+                        MonsterFightCard card = InGameHudView.Instance.GetCardByMonster(monster);
+                        if (card != null)
+                            cardObj = card.gameObject;
                     }
 
                     if (cardObj != null && targetFXPrefab != null)
@@ -1319,8 +1320,10 @@ public class FightManager
                 {
                     Monster monster;
                     EnnemyScript ennemy;
-                    // Keeps rolling until it finds a living enemy that has a script. If every
-                    // enemy is dead or missing, this loops forever, and an empty list throws.
+                    // Keeps rolling until it finds a living enemy that has a script; with none
+                    // left, no enemy is targeted.
+                    if (!_ennemyMonsters.Exists(m => EnemyScriptByMonster(m) != null && !EnemyScriptByMonster(m).IsDead))
+                        break;
                     do
                     {
                         int index = UnityEngine.Random.Range(0, _ennemyMonsters.Count);
