@@ -356,8 +356,7 @@ public class MonsterBox : MonoBehaviour
 		// grid height.
 		rectTransform.sizeDelta = new Vector2(rectTransform.rect.width, otherComponentHeight + _grid.CalculateGridSize(nbLine, 5).y * 0.9f);
 		_grid.InitializeGrid(nbLine, 5);
-		// This shows the second page, index 1, not the first.
-		ShowPage(1);
+		ShowPage(0);
 	}
 
 	public void InitializeAndFitIn(float fitIn, int maxNbLine = 5, bool extendToScreenWidth = false)
