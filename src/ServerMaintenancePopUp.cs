@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using JALTAREL.Core;
 using UnityEngine;
 using UnityEngine.UI;
@@ -99,18 +100,18 @@ public class ServerMaintenancePopUp : PopUpGeneric
         if (string.IsNullOrEmpty(retryST))
         {
             _retryTime = now.AddMinutes(5);
-            PlayerPrefs.SetString("retryServerET", _retryTime.ToString());
+            PlayerPrefs.SetString("retryServerET", _retryTime.ToString(CultureInfo.InvariantCulture));
         }
         else
         {
-            // The stored value is written with DateTime.ToString(), so parsing it back depends on
-            // the device culture staying the same.
-            _retryTime = Convert.ToDateTime(retryST);
+            // Written and read in the invariant culture, so a change of device language or region
+            // reads it back the same.
+            _retryTime = Convert.ToDateTime(retryST, CultureInfo.InvariantCulture);
 
             if (_retryTime < now)
             {
                 _retryTime = now.AddMinutes(5);
-                PlayerPrefs.SetString("retryServerET", _retryTime.ToString());
+                PlayerPrefs.SetString("retryServerET", _retryTime.ToString(CultureInfo.InvariantCulture));
             }
         }
 
