@@ -115,9 +115,9 @@ public class MonsterMenuScript : MenuMonoBehaviour
         if (TutorialManager.Instance.StateIs(TutorialStep.TutorialComplete))
         {
             LockMenus(false);
-            // This runs on every return to the top of the stack, creating and subscribing new
-            // widgets each time while the fields keep only the latest pair.
-            ConfigureNotifWidget();
+            // The widgets are made once, on the first return after the tutorial ends.
+            if (_fusionMenuWidget == null)
+                ConfigureNotifWidget();
         }
         else
         {

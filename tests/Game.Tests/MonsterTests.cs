@@ -442,6 +442,14 @@ public class MonsterTests
         Assert.Same(held.PlayerMonster, details.Monster);
         Click(details, "nextButton");
         Assert.Same(box.MonsterList[1], details.Monster);
+
+        // Back in the hub, each button keeps a single badge.
+        Click(details, "closingCross");
+        Engine.SetKey(KeyCode.Escape, true);
+        game.Loop.Frame();
+        Engine.SetKey(KeyCode.Escape, false);
+        foreach (string button in new[] { "FusionButton", "SellButton" })
+            Assert.Single(Shown<MonsterMenuScript>(game, "MonsterMenu").transform.Find(button).GetComponentsInChildren<NumberedNotificationWidget>());
     }
 
     [Fact]
