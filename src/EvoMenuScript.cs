@@ -334,6 +334,7 @@ public class EvoMenuScript : FusionMenuScript
 				if (i < _monster.Definition.FinalEvolution.StarsMonsterNeeded.Length)
 				{
 					_listOfStars[i].GetComponent<Image>().sprite = offStar;
+					_listOfStars[i].gameObject.SetActive(true);
 				}
 				else
 				{

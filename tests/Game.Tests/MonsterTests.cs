@@ -251,17 +251,29 @@ public class MonsterTests
     public void StarEvolutionAddsAStarAndConsumesTheFuel()
     {
         using var game = new GameHarness();
-        PlayerMonster fairy = null;
+        PlayerMonster fairy = null, mushroom = null;
         ReturningPlayer(game, pd =>
         {
-            ProgressionManager.Instance.AddCoins(10000);
+            ProgressionManager.Instance.AddCoins(20000);
             fairy = Give(pd, "FairyWood", 30, 1);
             Give(pd, "FairyWood");
             Give(pd, "FairyWood");
+            mushroom = Give(pd, "MushroomWood", 15);
+            Give(pd, "MushroomWood");
         });
         fairy = PD.GetMonsterById(fairy.Id);
-        long coins = ProgressionManager.Instance.PlayerProgression.Coins;
         var evo = OpenEvo(game);
+        // First a monster of two stars at most: its result shows two star places.
+        GameHarness.TapCard(Card(evo.InventoryBox, PD.GetMonsterById(mushroom.Id)));
+        GameHarness.Press(evo.FuseButton);
+        Transform result = evo.transform.Find("SecondaryResultZone");
+        Assert.True(game.RunUntil(() => result.Find("Success").gameObject.activeSelf, 15), "no star evolution result");
+        SkipDialogs(game);
+        GameHarness.Press(result.Find("ResultPanel/Button").GetComponent<Button>());
+        Assert.True(game.RunUntil(() => !result.gameObject.activeSelf, 5), "not back to the menu");
+        // The slide back to the menu (0.2 s) ends before the next tap, as a player's would.
+        game.RunUntil(() => false, 0.5f);
+        long coins = ProgressionManager.Instance.PlayerProgression.Coins;
         // A monster with no further form can only gain a star: the screen turns to star evolution, the fuel of its
         // second star (two copies) set in its slots.
         GameHarness.TapCard(Card(evo.InventoryBox, fairy));
@@ -269,8 +281,9 @@ public class MonsterTests
         Assert.Equal(new[] { "FairyWood", "FairyWood" }, evo.TargetFuelGrid.GetMonstersInGrid().Select(m => m.MonsterId));
 
         GameHarness.Press(evo.FuseButton);
-        Transform result = evo.transform.Find("SecondaryResultZone");
-        Assert.True(game.RunUntil(() => result.Find("Success").gameObject.activeSelf, 15), "no star evolution result");
+        Assert.True(game.RunUntil(() => result.Find("Success").gameObject.activeInHierarchy, 15), "no star evolution result");
+        // The fairy's three star places are all shown again.
+        Assert.True(result.Find("ResultPanel/Stars/3").gameObject.activeSelf, "the third star place stayed hidden");
         SkipDialogs(game);
         GameHarness.Press(result.Find("ResultPanel/Button").GetComponent<Button>());
         Assert.True(game.RunUntil(() => !result.gameObject.activeSelf, 5), "not back to the menu");
